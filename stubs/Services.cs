@@ -12,7 +12,6 @@ namespace CalroVex.MercuryCommonCalibrationService
 {
     public interface ICalibrationService { }
     public interface ICalibrationServiceTriosPluginDelegate { }
-    public interface ICalibrationSummaryBase { }
 }
 
 namespace CalroVex.MercuryCommonExecutionService
@@ -46,7 +45,6 @@ namespace CalroVex.MercuryCommonSignalsService
 
 namespace CalroVex.MercuryCommonTestService
 {
-    public interface ITest { }
     public interface ITestService { }
     public interface ITestServiceTriosPluginDelegate { }
     public enum MercuryTestStatus { }
