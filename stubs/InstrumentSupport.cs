@@ -7,18 +7,14 @@ namespace CalroVex.InstrumentSupport
     public enum CalibrationTypes { }
     public enum DefaultStandardsEnum { }
     public class FloatPropertyChangeWrapper { }
-    public interface IMercuryInstrument { }
     public interface IMercuryProcedure { }
     public interface IMercurySegment { }
-    public class INST_ACCESS { }
-    public enum InstrumentConnectionState { }
     public enum InstrumentModels { }
     public enum InstrumentRange { }
     public enum InstrumentType { }
     public class MercuryCTEStandard { }
     public class MercuryHeatCpStandard { }
     public enum MercuryHeatFlowType { }
-    public enum MercuryNodeRole { }
     public enum MercuryPanTypesEnum { }
     public enum MercuryProcedureEndStatus { }
     public enum MercuryProcedureRunStatus { }
@@ -43,7 +39,6 @@ namespace CalroVex.MercuryDeviceSupport
 {
     public interface IInstrumentItem { }
     public interface IMercuryCalibration { }
-    public interface IMercuryNode { }
     public interface IMercuryRecord { }
     public class InstrumentItemBase
     {
@@ -56,7 +51,6 @@ namespace CalroVex.MercuryDeviceSupport
     public class MercuryEventRecord { }
     public class MercuryGetRecord { }
     public class MercuryInstrumentItemSegmentFactory { }
-    public enum MercuryKnownFileType { }
     public class MercuryProcedure { }
     public class Record { }
 }
