@@ -240,6 +240,8 @@ namespace CalroVex.Mercury.General
         _autoCal.AddResults(Results, false);
       };
 
+      TheHistoryService.HistoryEvent += TheHistoryService_HistoryEvent;
+
       // The autocal is assigned after the handlers are attached but before any test can finish, so
       // FinalResults always has an instance to call.
       _autoCal = new EmptyAutoCal(this.TheExecutionService, Guid.NewGuid());

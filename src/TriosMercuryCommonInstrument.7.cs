@@ -393,6 +393,22 @@ namespace CalroVex.Mercury.General
 			/// overload.
 			/// </summary>
 			public virtual bool Equilibrate(double waitTime, TimeUnits timeUnits) => Equilibrate(UnitsHandlerBase.ToInternal(waitTime, timeUnits));
+
+			/// <summary>
+			/// Waits the given time (internal units, seconds) for the instrument to equilibrate;
+			/// false when the instrument is not online before or after the wait.
+			/// </summary>
+			public virtual bool Equilibrate(double waitTime)
+			{
+				if (!IsOnline)
+				{
+					return false;
+				}
+				System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, waitTime)));
+				return IsOnline;
+			}
+
+			public IInstrControlLimits limits_proxy => (_iinstrument as TriosMercuryCommonInstrument)?.Limits;
 		}
 		#endregion
 

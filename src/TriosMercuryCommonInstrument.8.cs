@@ -64,6 +64,8 @@ namespace CalroVex.Mercury.General
 
         #endregion
         #region Private Fields
+        private System.Collections.Generic.List<ICalibrationSummaryBase> _CoolingCalibrations = new System.Collections.Generic.List<ICalibrationSummaryBase>();
+        private System.Collections.Generic.List<ICalibrationSummaryBase> _TempCalibrations = new System.Collections.Generic.List<ICalibrationSummaryBase>();
         #endregion
         #region Private Methods
         #region Cooling Calibratons

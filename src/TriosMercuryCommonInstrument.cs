@@ -157,6 +157,7 @@ namespace CalroVex.Mercury.General
         {
             InstAccess = instAccess;
             UIHandler = uiHandler;
+            _command_proxy = new MercuryInstrRunProxy(this);
             // The UI handler is given a back-reference to this instrument right after it is
             // assigned.
             base.UIHandler.Instrument = this;
@@ -225,8 +226,6 @@ namespace CalroVex.Mercury.General
 
         public IInstrControlLimits limits_proxy
         {
-            // This throws when no command proxy has been assigned, since command_proxy returns the
-            // unset field.
             get { return command_proxy.limits_proxy; }
         }
 
@@ -265,6 +264,7 @@ namespace CalroVex.Mercury.General
 
         #region Execution Service Abstract Methods
         public abstract List<IThermalPan> GetDefaultTray();
+        public abstract IThermalPan CreateThermalPan();
         #endregion
 
         #region Auto Cal abstract methods
@@ -362,9 +362,38 @@ namespace CalroVex.Mercury.General
             }
         }
 
+        public CalroVex.MercuryCommonNotificationService.INotificationService TheNotificationService
+        {
+            get
+            {
+                return BootstrapperSingleton.TheBootstrapper?.NotificationService;
+            }
+        }
+
+        public IApplicationService TheApplicationService
+        {
+            get
+            {
+                return BootstrapperSingleton.TheBootstrapper?.ApplicationService;
+            }
+        }
+
+        public IHistoryService TheHistoryService
+        {
+            get
+            {
+                return BootstrapperSingleton.TheBootstrapper?.HistoryService;
+            }
+        }
+
         public ISignalsService TheSignalsService
         {
             get { return _theSignalsService; }
+        }
+
+        public IMercuryInstrument TheMercuryInstrument
+        {
+            get { return _theMercuryInstrument; }
         }
 
         #endregion

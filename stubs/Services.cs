@@ -65,3 +65,13 @@ namespace CalroVex.PublicInterfaces.Mercury.MercuryCommonNotificationService
 {
     public enum NotificationLevel { }
 }
+
+namespace CalroVex.MercuryCommonApplicationService
+{
+    public interface IApplicationService { }
+}
+
+namespace CalroVex.MercuryCommonHistoryService
+{
+    public interface IHistoryService { }
+}

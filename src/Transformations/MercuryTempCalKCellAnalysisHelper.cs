@@ -151,6 +151,21 @@ namespace CalroVex.Mercury.General.Transformations
         }
 
         /// <summary>
+        /// gets the temperature at which the ramp starts: the first point of the last zone, the
+        /// ramp that the analysis runs on
+        /// </summary>
+        /// <param name="rf"> results file that will be tooken from</param>
+        /// <returns></returns>
+        public static double GetStartTemp(ResultsFileMercury rf)
+        {
+            if (rf.Count == 0 || rf[rf.Count - 1].Matrix.PointCount == 0)
+            {
+                return 0.0;
+            }
+            return rf[rf.Count - 1].Matrix.GetDouble(VariableConstants.Temperature, 0);
+        }
+
+        /// <summary>
         /// does the analysis to get the Tonset value
         /// uses the results file when fitting to the file
         /// </summary>
@@ -288,6 +303,27 @@ namespace CalroVex.Mercury.General.Transformations
             LeftTemp = cpm.GetTempStart();
             RightTemp = curieOffset;
             RightTemp2 = rightEnd;
+        }
+
+        /// <summary>
+        /// Sets the melt onset window around the standard's temperature: from the start found in the
+        /// zone, but not before 14 degrees below the standard, to 16 degrees above it
+        /// </summary>
+        /// <param name="yVariable"> Y variable </param>
+        /// <param name="xVariable">x variable</param>
+        /// <param name="standardTemp"> The standards temperature </param>
+        /// <param name="rz"> the zone the calculations are done upon</param>
+        private void CalculateEndpointsOnset(Guid yVariable, Guid xVariable, float standardTemp, ResultsZone rz)
+        {
+            List<Guid> variableList = new List<Guid>();
+            variableList.Add(VariableConstants.ExperimentTimeSeconds);
+            variableList.Add(xVariable);
+            variableList.Add(yVariable);
+            variableList.Add(Guid.Empty);//dumby to keep index spaces.
+            variableList.Add(Guid.Empty);//dumby to keep index spaces.
+            CuriePtMatrix cpm = new CuriePtMatrix(rz.Matrix, variableList, standardTemp, false);
+            LeftTemp = Math.Max(cpm.GetTempStart(), standardTemp - TempOnsetLeftDef);
+            RightTemp = standardTemp + TempOnsetRightDef;
         }
     }
 }

@@ -103,6 +103,18 @@ namespace CalroVex.Mercury.General.Transformations
             return rampDef.DegreesPerMinute / 60;
         }
 
+        /// <summary>
+        /// The temperature at which the ramp starts: the first point of the last zone, the ramp the
+        /// analysis runs on; 0 when the file holds no data.
+        /// </summary>
+        public static double GetStartTemp(ResultsFileMercury rf)
+        {
+            if (rf.Count == 0 || rf[rf.Count - 1].Matrix.PointCount == 0)
+                return 0;
+
+            return rf[rf.Count - 1].Matrix.GetDouble(VariableConstants.Temperature, 0);
+        }
+
         public static double GetRampStopTemp(ResultsFileMercury rf)
         {
             var test = rf.TestObject;
