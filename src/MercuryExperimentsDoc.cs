@@ -20,6 +20,18 @@ namespace CalroVex.Mercury.General
 
         #endregion Private Fields
 
+        #region Public Constructors
+
+        public MercuryExperimentsDoc(IInstrument instrument)
+        {
+            // The instrument is stored first because CreateDefaultViews reaches the view factory
+            // through Instrument.
+            _instrument = instrument;
+            CreateDefaultViews();
+        }
+
+        #endregion Public Constructors
+
         #region Private Methods
 
         private void MercuryExperimentDocs_LoadProgressChanged(object sender, ProgressChangeEventArgs e)

@@ -1,120 +1,1282 @@
 // Stand-in for the host application shell (app, documents, views, menus, prefs, user, proxies, request center, camera control).
+// Plain: it holds and raises what the plug-in uses; dialogs never show, they answer what the host part set.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace CalroVex
+{
+    // In CalroVex (not CalroVex.Utils) because src also imports a namespace CalroVex.Utils.MainApp.
+    public static class MainApp
+    {
+        public static CalroVex.Utils.MainApplication App { get; set; } = new CalroVex.Utils.MainApplication();
+    }
+}
 
 namespace CalroVex.AppCommonContainer
 {
-    public class AppCommonInstrument : System.ComponentModel.INotifyPropertyChanged
+    using CalroVex.MercuryCommonExecutionService;
+    using CalroVex.Utils;
+
+    public class RunStateChangedEventArgs : EventArgs
     {
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-        protected virtual void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+        public RunStateChangedEventArgs(RunState oldState, RunState newState)
         {
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            OldState = oldState;
+            NewState = newState;
         }
+
+        public RunState OldState { get; }
+        public RunState NewState { get; }
+    }
+
+    public class AppCommonInstrument : INotifyPropertyChanged, CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+        public event EventHandler<RunStateChangedEventArgs> RunStateChanged;
+        public event EventHandler NewResults;
+
+        protected virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        protected void RaiseRunStateChangedEvent(RunState oldState, RunState newState)
+        {
+            RunStateChanged?.Invoke(this, new RunStateChangedEventArgs(oldState, newState));
+        }
+
+        protected virtual void RaiseNewResultsEvent()
+        {
+            NewResults?.Invoke(this, EventArgs.Empty);
+        }
+
+        public IUIHandler UIHandler { get; protected set; }
+
+        private Prism.Unity.UnityBootstrapper _bootstrapper;
+
+        // The application's bootstrapper unless the host part gives this instrument another one.
+        public Prism.Unity.UnityBootstrapper Bootstrapper
+        {
+            get { return _bootstrapper ?? BootstrapperSingleton.TheBootstrapper; }
+            set { _bootstrapper = value; }
+        }
+
         public virtual CalroVex.CommonComponents.ResultsHandler.ResultsFile Results { get; set; }
+        public virtual CalroVex.InstrumentSupport.InstrumentType InstrumentType { get; set; }
         public virtual string InstrumentTypeName { get; set; }
         public virtual string Name { get; set; }
         public virtual string SerialNumber { get; set; }
         public virtual string ConnectionPoint { get; set; }
         public virtual bool CanCreateExperiments { get; set; }
-        public virtual CalroVex.Utils.IAppViewFactory AppViewFactory { get; set; }
+        public virtual IAppViewFactory AppViewFactory { get; set; }
         public virtual bool CanRun { get; set; }
         public virtual bool IsRunning { get; set; }
         public virtual bool IsOnline { get; set; }
         public virtual bool IsMaster { get; set; }
-        public virtual CalroVex.Utils.UserLevels UserLevel { get; set; }
-        public virtual CalroVex.MercuryCommonExecutionService.RunState RunState { get; set; }
+        public virtual UserLevels UserLevel { get; set; }
+        public virtual RunState RunState { get; set; }
         public virtual bool IsBusy { get; set; }
         public virtual bool SingleInstanceOnly { get; set; }
-        protected virtual void RaiseNewResultsEvent() { throw new NotImplementedException("stub"); }
-        public virtual object GetUIRequest() { throw new NotImplementedException("stub"); }
-        public virtual CalroVex.CommonComponents.ResultsHandler.ResultsFile CreateExperiment() { throw new NotImplementedException("stub"); }
-        public virtual void CloseConnection() { throw new NotImplementedException("stub"); }
-        public virtual bool RunTest(CalroVex.Utils.IAppDoc runDoc) { throw new NotImplementedException("stub"); }
-        public virtual bool StopTest(bool stopOnError = false) { throw new NotImplementedException("stub"); }
+
+        public virtual object GetUIRequest()
+        {
+            return UIHandler?.GetUIRequest();
+        }
+
+        public virtual CalroVex.CommonComponents.ResultsHandler.ResultsFile CreateExperiment()
+        {
+            return Results;
+        }
+
+        public virtual void CloseConnection()
+        {
+            IsOnline = false;
+        }
+
+        public virtual bool RunTest(IAppDoc runDoc)
+        {
+            return false;
+        }
+
+        public virtual bool StopTest(bool stopOnError = false)
+        {
+            return false;
+        }
     }
 }
 
 namespace CalroVex.CommonComponents.General
 {
-    public class FileNameToken { }
+    public class FileNameToken
+    {
+        public FileNameToken(string token, string displayName)
+        {
+            Token = token;
+            DisplayName = displayName;
+        }
+
+        public string Token { get; }
+        public string DisplayName { get; }
+
+        public override string ToString() => Token;
+    }
+
     public class FileTokenHelper
     {
-        public virtual List<FileNameToken> Tokens { get; set; }
+        public static readonly FileNameToken InstrumentSerialNumberToken = new FileNameToken("<SerialNumber>", "Instrument serial number");
+        public static readonly FileNameToken InstrumentTypeToken = new FileNameToken("<InstrumentType>", "Instrument type");
+        public static readonly FileNameToken InstrumentNameToken = new FileNameToken("<InstrumentName>", "Instrument name");
+        public static readonly FileNameToken HolderToken = new FileNameToken("<Holder>", "Holder");
+        public static readonly FileNameToken OperatorToken = new FileNameToken("<Operator>", "Operator");
+        public static readonly FileNameToken ProjectToken = new FileNameToken("<Project>", "Project");
+        public static readonly FileNameToken SampleNameToken = new FileNameToken("<SampleName>", "Sample name");
+        public static readonly FileNameToken ProcedureNameToken = new FileNameToken("<ProcedureName>", "Procedure name");
+        public static readonly FileNameToken RunDateToken = new FileNameToken("<RunDate>", "Run date");
+        public static readonly FileNameToken RunNumberToken = new FileNameToken("<RunNumber>", "Run number");
+        public static readonly FileNameToken RunTimeToken = new FileNameToken("<RunTime>", "Run time");
+
+        public virtual List<FileNameToken> Tokens { get; set; } = new List<FileNameToken>();
     }
+
     public interface IDeepCopyableFrom { }
 }
 
 namespace CalroVex.PrismUtility
 {
     public interface IService { }
-    public class NotificationObject : System.ComponentModel.INotifyPropertyChanged
+
+    public class NotificationObject : INotifyPropertyChanged
     {
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-        protected virtual void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}
+
+namespace CalroVex.PublicInterfaces.Guardian
+{
+    public static class SettingConstants
+    {
+        public static readonly Guid CalibrateInstrumentSetting = new Guid("6b1f0d2e-3c4a-4e59-8a61-0c2d7e9f1a01");
+        public static readonly Guid EnforceFileVersioningGuid = new Guid("6b1f0d2e-3c4a-4e59-8a61-0c2d7e9f1a02");
+        public static readonly Guid SetFilePathInExperimentFormSettingGuid = new Guid("6b1f0d2e-3c4a-4e59-8a61-0c2d7e9f1a03");
+    }
+
+    public interface IGuardianUser
+    {
+        string Name { get; }
+        bool IsEnabled(Guid setting);
+    }
+
+    public interface IGuardian
+    {
+        IGuardianUser CurrentUser { get; }
+    }
+
+    // A signed-in user: enabled only for the settings the host part grants.
+    public class GuardianUser : IGuardianUser
+    {
+        public GuardianUser(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+        public HashSet<Guid> EnabledSettings { get; } = new HashSet<Guid>();
+        public bool IsEnabled(Guid setting) => EnabledSettings.Contains(setting);
+    }
+
+    public class Guardian : IGuardian
+    {
+        public GuardianUser User { get; set; } = new GuardianUser(string.Empty);
+        public IGuardianUser CurrentUser => User;
+    }
+}
+
+namespace CalroVex.AliasService.Interfaces
+{
+    public interface IAliasService
+    {
+        Guid? Get(string systemId, string alias);
+    }
+}
+
+namespace CalroVex.AliasService.Classes
+{
+    using CalroVex.AliasService.Interfaces;
+
+    // Aliases the host part registers; an unknown alias has none.
+    public class AliasTable : IAliasService
+    {
+        private readonly Dictionary<string, Guid> _aliases = new Dictionary<string, Guid>();
+
+        public void Add(string systemId, string alias, Guid id)
+        {
+            lock (_aliases) _aliases[systemId + "\n" + alias] = id;
+        }
+
+        public Guid? Get(string systemId, string alias)
+        {
+            lock (_aliases) return _aliases.TryGetValue(systemId + "\n" + alias, out var id) ? id : (Guid?)null;
+        }
+    }
+
+    public static class Factory
+    {
+        private static readonly Dictionary<Type, object> _services = new Dictionary<Type, object> { { typeof(IAliasService), new AliasTable() } };
+
+        public static void Register<T>(T service)
+        {
+            lock (_services) _services[typeof(T)] = service;
+        }
+
+        public static object Resolve<T>()
+        {
+            lock (_services) return _services.TryGetValue(typeof(T), out var s) ? s : null;
+        }
+    }
+}
+
+namespace CalroVex.MercuryCommonTestService
+{
+    public enum FilterType { Queued, Completed }
+}
+
+namespace CalroVex.UIComponents
+{
+    public class TAFolderBrowser
+    {
+        // The host part sets the answer and the folder a "user" would pick.
+        public static DialogResult Answer { get; set; } = DialogResult.Cancel;
+        public static string Directory { get; set; }
+
+        public string SelectedDirectory { get; private set; }
+
+        public DialogResult ShowDialog()
+        {
+            SelectedDirectory = Answer == DialogResult.OK ? Directory : null;
+            return Answer;
         }
     }
 }
 
 namespace CalroVex.Utils
 {
-    public class AppDocBase
+    using CalroVex.PublicInterfaces.Mercury.MercuryCommonNotificationService;
+    using CalroVex.PublicInterfaces.Utils.Enums;
+
+    public enum UserLevels { Developer, BuildEngineer, Standard }
+
+    // src compares the app's UserLevels with both UserLevels.X and UserLevel.X.
+    public static class UserLevel
     {
+        public const UserLevels Developer = UserLevels.Developer;
+        public const UserLevels BuildEngineer = UserLevels.BuildEngineer;
+        public const UserLevels Standard = UserLevels.Standard;
+    }
+
+    public enum AppDocType { InstrumentExperiment, InstrumentCalibration }
+    public enum AppViewType { AppViewMercuryExperiment, AppViewMercuryCalibration }
+    public enum DocumentType { Result, Results }
+    public enum StatusBarItem { Label }
+    public enum StatusBarPosition { LEFT, CENTER, ChromeLeft }
+
+    public interface IUndoRedoCommand { }
+    public interface IAppView { }
+    public interface INavigationProvider { }
+    public interface IInstrControlLimits { }
+    public interface ILimitsPool : IInstrControlLimits { }
+    public class LimitsPool : ILimitsPool { }
+
+    public class ProgressChangeEventArgs : EventArgs
+    {
+        public ProgressChangeEventArgs(int progress)
+        {
+            Progress = progress;
+        }
+
+        public int Progress { get; }
+    }
+
+    public interface IAppDoc
+    {
+        int Type { get; }
+        string Context { get; }
+        string FileName { get; set; }
+        bool Dirty { get; set; }
+        bool MustSaveAs { get; set; }
+        bool NextSaveAutoSave { get; set; }
+        bool IsDisposed { get; }
+    }
+
+    public interface IAppViewSettings
+    {
+        AppViewType ViewType { get; }
+        IAppView PhysicalView { get; }
+    }
+
+    public interface IAppViewFactory
+    {
+        IAppViewSettings CreateViewSettings(AppViewType viewType);
+    }
+
+    // The plug-in's view settings per view type, as the host part registers them.
+    public class AppViewFactory : IAppViewFactory
+    {
+        private readonly Dictionary<AppViewType, Func<IAppViewSettings>> _creators = new Dictionary<AppViewType, Func<IAppViewSettings>>();
+
+        public void Register(AppViewType viewType, Func<IAppViewSettings> creator)
+        {
+            _creators[viewType] = creator;
+        }
+
+        public IAppViewSettings CreateViewSettings(AppViewType viewType)
+        {
+            return _creators.TryGetValue(viewType, out var create) ? create() : null;
+        }
+    }
+
+    public interface IUIHandler
+    {
+        CalroVex.AppCommonContainer.AppCommonInstrument Instrument { get; set; }
+        IAppViewFactory AppViewFactory { get; }
+        object GetUIRequest();
+        object GetOwnerDrawnPane(object container, string contextKey, out bool addedByOwner, out object toolStrip);
+    }
+
+    public class UIHandler : IUIHandler
+    {
+        public CalroVex.AppCommonContainer.AppCommonInstrument Instrument { get; set; }
+        public IAppViewFactory AppViewFactory { get; set; } = new AppViewFactory();
+        public object UIRequest { get; set; }
+        public int UIRequestCount { get; private set; }
+        public Dictionary<string, object> OwnerDrawnPanes { get; } = new Dictionary<string, object>();
+
+        public object GetUIRequest()
+        {
+            UIRequestCount++;
+            return UIRequest;
+        }
+
+        public object GetOwnerDrawnPane(object container, string contextKey, out bool addedByOwner, out object toolStrip)
+        {
+            toolStrip = null;
+            addedByOwner = OwnerDrawnPanes.TryGetValue(contextKey ?? string.Empty, out var pane);
+            return pane;
+        }
+    }
+
+    public class MenuItemWrapper : MenuItem
+    {
+        public MenuItemWrapper(string menuCmd, string parameter = null)
+        {
+            MenuCmd = menuCmd;
+            Parameter = parameter;
+        }
+
+        public string MenuCmd { get; }
+        public string Parameter { get; set; }
+    }
+
+    public interface ICmdConsumer
+    {
+        bool TweakMenuItem(MenuItemWrapper mi);
+        bool HandleCmd(MenuItemWrapper mi);
+    }
+
+    public class AutomationCommand
+    {
+        public AutomationCommand(string command, string parameter)
+        {
+            Command = command;
+            Parameter = parameter;
+        }
+
+        public string Command { get; }
+        public string Parameter { get; }
+
+        public bool CommandMatch(string command) => string.Equals(Command, command, StringComparison.OrdinalIgnoreCase);
+    }
+
+    public interface IImageProvider
+    {
+        Panel ImageControlPanel { get; }
+        Image CaptureImage { get; }
+        bool CaptureEnabled { get; set; }
+    }
+
+    public class MercuryLogger
+    {
+        public List<string> Entries { get; } = new List<string>();
+
+        public void Debug(string message, bool notify = false, Exception ex = null)
+        {
+            lock (Entries) Entries.Add(ex == null ? message : message + " | " + ex.Message);
+        }
+    }
+
+    public class AppDocBase : IAppDoc, IAppDocMain, IDisposable
+    {
+        protected readonly object key = new object();
+        private readonly Stack<IUndoRedoCommand> _undo = new Stack<IUndoRedoCommand>();
+        private readonly Stack<IUndoRedoCommand> _redo = new Stack<IUndoRedoCommand>();
+        private IAppViewSettings _activeView;
+        private bool _deferDispose;
+        private bool _disposePending;
+
         public virtual int Type { get; set; }
         public virtual string Context { get; set; }
         protected virtual IAppViewFactory AppViewFactory { get; set; }
         public virtual event EventHandler<ProgressChangeEventArgs> LoadProgressChanged;
-        public virtual System.Drawing.Image Image16 { get; set; }
+        public virtual Image Image16 { get; set; }
         public virtual string UndoDescription { get; set; }
         public virtual string RedoDescription { get; set; }
-        public virtual bool Do(IUndoRedoCommand cmd) { throw new NotImplementedException("stub"); }
-        public virtual bool Undo() { throw new NotImplementedException("stub"); }
-        public virtual bool Redo() { throw new NotImplementedException("stub"); }
-        public virtual bool CanUndo() { throw new NotImplementedException("stub"); }
-        public virtual bool CanRedo() { throw new NotImplementedException("stub"); }
-        public virtual void Flush() { throw new NotImplementedException("stub"); }
-        public virtual void Flush(List<object> toRemove) { throw new NotImplementedException("stub"); }
-        public virtual bool CanRemoveView(IAppViewSettings view) { throw new NotImplementedException("stub"); }
-        public virtual bool CanRemoveAllViewsButOne(IAppViewSettings view) { throw new NotImplementedException("stub"); }
-        public virtual bool CanRemoveAllViews() { throw new NotImplementedException("stub"); }
-        public virtual bool TweakMenuItem(MenuItemWrapper mi) { throw new NotImplementedException("stub"); }
-        public virtual bool HandleCmd(MenuItemWrapper mi) { throw new NotImplementedException("stub"); }
-        public virtual void CreateDefaultViews() { throw new NotImplementedException("stub"); }
+
+        public string FileName { get; set; }
+        public bool Dirty { get; set; }
+        public bool MustSaveAs { get; set; }
+        public bool NextSaveAutoSave { get; set; }
+        public bool IsDisposed { get; private set; }
+        public bool HideSingleTab { get; set; }
+        public List<IAppViewSettings> Views { get; } = new List<IAppViewSettings>();
+
+        public IAppViewSettings ActiveView
+        {
+            get { return _activeView; }
+            set
+            {
+                if (value != null && !Views.Contains(value))
+                    throw new ArgumentException("The view is not in this document.");
+                _activeView = value;
+            }
+        }
+
+        public void AddView(IAppViewSettings view)
+        {
+            lock (key) Views.Add(view);
+        }
+
+        public bool DeferDispose
+        {
+            get { return _deferDispose; }
+            set
+            {
+                _deferDispose = value;
+                if (!value && _disposePending)
+                    Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            _disposePending = _deferDispose;
+            if (!_deferDispose)
+                IsDisposed = true;
+        }
+
+        protected void RaiseLoadProgressChanged(int progress)
+        {
+            LoadProgressChanged?.Invoke(this, new ProgressChangeEventArgs(progress));
+        }
+
+        public virtual bool Do(IUndoRedoCommand cmd)
+        {
+            lock (key)
+            {
+                _undo.Push(cmd);
+                _redo.Clear();
+                return true;
+            }
+        }
+
+        public virtual bool Undo()
+        {
+            lock (key)
+            {
+                if (_undo.Count == 0) return false;
+                _redo.Push(_undo.Pop());
+                return true;
+            }
+        }
+
+        public virtual bool Redo()
+        {
+            lock (key)
+            {
+                if (_redo.Count == 0) return false;
+                _undo.Push(_redo.Pop());
+                return true;
+            }
+        }
+
+        public virtual bool CanUndo() { lock (key) return _undo.Count > 0; }
+        public virtual bool CanRedo() { lock (key) return _redo.Count > 0; }
+
+        public virtual void Flush()
+        {
+            lock (key)
+            {
+                _undo.Clear();
+                _redo.Clear();
+            }
+        }
+
+        public virtual void Flush(List<object> toRemove)
+        {
+            lock (key)
+            {
+                var keep = _undo.Reverse().Where(c => !toRemove.Contains(c)).ToList();
+                _undo.Clear();
+                keep.ForEach(_undo.Push);
+                _redo.Clear();
+            }
+        }
+
+        public virtual bool CanRemoveView(IAppViewSettings view) => Views.Contains(view) && Views.Count > 1;
+        public virtual bool CanRemoveAllViewsButOne(IAppViewSettings view) => Views.Contains(view) && Views.Count > 1;
+        public virtual bool CanRemoveAllViews() => Views.Count > 0;
+        public virtual bool TweakMenuItem(MenuItemWrapper mi) => false;
+        public virtual bool HandleCmd(MenuItemWrapper mi) => false;
+
+        public virtual void CreateDefaultViews()
+        {
+        }
     }
-    public class AppViewSettingsBase
+
+    public class AppViewSettingsBase : IAppViewSettings
     {
-        public virtual bool FastRead(System.IO.BinaryReader reader, CalroVex.CommonComponents.General.FastSerialization.IFastSerializationLog log, object o) { throw new NotImplementedException("stub"); }
-        public virtual void FastWrite(System.IO.BinaryWriter writer, object o) { throw new NotImplementedException("stub"); }
+        protected readonly object Key = new object();
+
+        public AppViewSettingsBase(AppViewType viewType)
+        {
+            ViewType = viewType;
+        }
+
+        public AppViewType ViewType { get; }
+        public IAppView PhysicalView { get; set; }
+
+        public virtual bool FastRead(BinaryReader reader, CalroVex.CommonComponents.General.FastSerialization.IFastSerializationLog log, object o)
+        {
+            return reader.ReadInt32() == (int)ViewType;
+        }
+
+        public virtual void FastWrite(BinaryWriter writer, object o)
+        {
+            writer.Write((int)ViewType);
+        }
     }
-    public class AutomationCommand { }
-    public interface IAppDoc { }
-    public interface IAppView { }
-    public interface IAppViewFactory { }
-    public interface IAppViewSettings { }
-    public interface ICmdConsumer { }
-    public interface IImageProvider { }
-    public interface IInstrControlLimits { }
-    public interface ILimitsPool { }
-    public interface INavigationProvider { }
-    public interface IStatusBarLabel { }
-    public interface IUIHandler { }
-    public interface IUndoRedoCommand { }
-    public class MenuItemWrapper { }
-    public class MercuryLogger { }
-    public class ProgressChangeEventArgs { }
-    public enum UserLevels { }
+
+    public interface IStatusBarItem
+    {
+        bool Visible { get; set; }
+        StatusBarPosition? Position { get; }
+        void Add(StatusBarPosition position);
+    }
+
+    public interface IStatusBarLabel : IStatusBarItem
+    {
+        string Text { get; set; }
+        Image Image { get; set; }
+        ContextMenu ContextMenu { get; set; }
+    }
+
+    public interface IStatusBarHost
+    {
+        IStatusBarItem CreateNewStatusBarItem(StatusBarItem kind);
+    }
+
+    public class StatusBarLabel : IStatusBarLabel
+    {
+        private readonly List<IStatusBarItem> _bar;
+
+        public StatusBarLabel(List<IStatusBarItem> bar)
+        {
+            _bar = bar;
+        }
+
+        public string Text { get; set; }
+        public Image Image { get; set; }
+        public ContextMenu ContextMenu { get; set; }
+        public bool Visible { get; set; } = true;
+        public StatusBarPosition? Position { get; private set; }
+
+        public void Add(StatusBarPosition position)
+        {
+            Position = position;
+            lock (_bar)
+            {
+                if (!_bar.Contains(this))
+                    _bar.Add(this);
+            }
+        }
+    }
+
+    public interface IVariablesApp
+    {
+        CalroVex.CommonComponents.Variables.VariablesHandler VariablesHandler { get; }
+    }
+
+    public class AppSettings
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        public void SetPreferenceValue(string name, object value)
+        {
+            lock (_values) _values[name] = value;
+        }
+
+        public object GetPreferenceValue(string name)
+        {
+            lock (_values) return _values.TryGetValue(name, out var v) ? v : null;
+        }
+    }
+
+    public class AppPrefs
+    {
+        private readonly Dictionary<string, object> _user = new Dictionary<string, object>();
+
+        public string DataRoot { get; set; } = Path.Combine(Path.GetTempPath(), "CalroVexHost");
+
+        public void SetUserSetting(string name, object value)
+        {
+            lock (_user) _user[name] = value;
+        }
+
+        public object GetUserSetting(string name)
+        {
+            lock (_user) return _user.TryGetValue(name, out var v) ? v : null;
+        }
+
+        public string GetApplicationDataPath(ApplicationDataScope scope, string subFolder)
+        {
+            return Path.Combine(DataRoot, scope.ToString(), subFolder ?? string.Empty);
+        }
+    }
+
+    public class DocumentManager
+    {
+        public List<IAppDoc> Documents { get; } = new List<IAppDoc>();
+        public List<IAppDoc> Selected { get; } = new List<IAppDoc>();
+
+        public List<IAppDoc> GetSelectedDocuments()
+        {
+            lock (Documents) return Selected.ToList();
+        }
+    }
+
+    public interface IDocViewApp
+    {
+        IAppDoc ActiveDoc { get; set; }
+        IAppDoc RunningDoc { get; }
+        string CurrentContext { get; set; }
+        AppSettings Settings { get; }
+        DocumentManager DocumentManager { get; }
+        void SaveFile(IAppDoc doc, bool autoSave);
+        void ScheduleAutoSave(int seconds);
+        IAppDoc LoadFileSynchronous(DocumentType type, string fileName);
+        void LoadFiles(DocumentType type, string[] fileNames);
+    }
+
+    public class DocSavedEventArgs : EventArgs
+    {
+        public DocSavedEventArgs(IAppDoc doc, bool autoSave)
+        {
+            Doc = doc;
+            AutoSave = autoSave;
+        }
+
+        public IAppDoc Doc { get; }
+        public bool AutoSave { get; }
+    }
+
+    // The stand-in application: documents, prefs, settings, the signed-in user, the status bar and
+    // a UI "thread" (work is serialised; code run through InvokeForUI sees InvokeRequiredForUI false).
+    public class MainApplication : IDocViewApp, IStatusBarHost, ICmdConsumer, IVariablesApp,
+        CalroVex.CommonComponents.ResultsHandler.IHasInstrument, CalroVex.CommonComponents.ResultsHandler.IPerformBatchOnDoc
+    {
+        [ThreadStatic] private static int _uiDepth;
+        private readonly object _uiLock = new object();
+        private readonly List<Task> _pendingUi = new List<Task>();
+        private IAppDoc _activeDoc;
+        private Form _mainForm;
+
+        public Thread UIThread { get; set; } = Thread.CurrentThread;
+        public UserLevels UserLevel { get; set; } = UserLevels.Standard;
+        public AppPrefs Prefs { get; } = new AppPrefs();
+        public AppSettings Settings { get; } = new AppSettings();
+        public CalroVex.PublicInterfaces.Guardian.Guardian Guardian { get; set; } = new CalroVex.PublicInterfaces.Guardian.Guardian();
+        public DocumentManager DocumentManager { get; } = new DocumentManager();
+        public CalroVex.CommonComponents.Variables.VariablesHandler VariablesHandler { get; set; } = new CalroVex.CommonComponents.Variables.VariablesHandler();
+        public List<IStatusBarItem> StatusBarItems { get; } = new List<IStatusBarItem>();
+        public List<string> Commands { get; } = new List<string>();
+        public List<DocSavedEventArgs> Saves { get; } = new List<DocSavedEventArgs>();
+        public int AutoSaveSeconds { get; private set; }
+        public string CurrentContext { get; set; }
+        public IAppDoc RunningDoc { get; set; }
+        public CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument Instrument { get; set; }
+        public List<IAppDoc> BatchAppliedDocs { get; } = new List<IAppDoc>();
+
+        // The host part reads a document from a file (null when it cannot).
+        public Func<DocumentType, string, IAppDoc> FileLoader { get; set; }
+        public event EventHandler<DocSavedEventArgs> FileSaved;
+
+        public Form MainForm
+        {
+            get
+            {
+                lock (_uiLock) return _mainForm ?? (_mainForm = new Form());
+            }
+        }
+
+        public IAppDoc ActiveDoc
+        {
+            get { return _activeDoc; }
+            set
+            {
+                _activeDoc = value;
+                lock (DocumentManager.Documents)
+                {
+                    if (value != null && !DocumentManager.Documents.Contains(value))
+                        DocumentManager.Documents.Add(value);
+                }
+            }
+        }
+
+        public bool InvokeRequiredForUI => _uiDepth == 0 && Thread.CurrentThread != UIThread;
+
+        public object InvokeForUI(Delegate method, params object[] args)
+        {
+            lock (_uiLock)
+            {
+                _uiDepth++;
+                try
+                {
+                    return method.DynamicInvoke(args);
+                }
+                finally
+                {
+                    _uiDepth--;
+                }
+            }
+        }
+
+        public void BeginInvokeForUI(Delegate method, params object[] args)
+        {
+            lock (_pendingUi) _pendingUi.Add(Task.Run(() => InvokeForUI(method, args)));
+        }
+
+        // Waits for the work queued with BeginInvokeForUI.
+        public void WaitForUI()
+        {
+            Task[] pending;
+            lock (_pendingUi)
+            {
+                pending = _pendingUi.ToArray();
+                _pendingUi.Clear();
+            }
+            Task.WaitAll(pending);
+        }
+
+        public void SaveFile(IAppDoc doc, bool autoSave)
+        {
+            var e = new DocSavedEventArgs(doc, autoSave);
+            lock (Saves) Saves.Add(e);
+            FileSaved?.Invoke(this, e);
+            doc.Dirty = false;
+            doc.NextSaveAutoSave = false;
+        }
+
+        public void ScheduleAutoSave(int seconds)
+        {
+            AutoSaveSeconds = seconds;
+        }
+
+        public IAppDoc LoadFileSynchronous(DocumentType type, string fileName)
+        {
+            var doc = FileLoader?.Invoke(type, fileName);
+            if (doc != null)
+            {
+                lock (DocumentManager.Documents) DocumentManager.Documents.Add(doc);
+            }
+            return doc;
+        }
+
+        public void LoadFiles(DocumentType type, string[] fileNames)
+        {
+            foreach (var fileName in fileNames)
+                LoadFileSynchronous(type, fileName);
+        }
+
+        public void ApplyBatchSelectionsToDoc(IAppDoc doc)
+        {
+            lock (BatchAppliedDocs) BatchAppliedDocs.Add(doc);
+        }
+
+        public IStatusBarItem CreateNewStatusBarItem(StatusBarItem kind)
+        {
+            return new StatusBarLabel(StatusBarItems);
+        }
+
+        public bool TweakMenuItem(MenuItemWrapper mi)
+        {
+            return false;
+        }
+
+        public bool HandleCmd(MenuItemWrapper mi)
+        {
+            lock (Commands) Commands.Add(mi.MenuCmd);
+            if (mi.MenuCmd == "GotoActiveDocument" && RunningDoc != null)
+                ActiveDoc = RunningDoc;
+            return true;
+        }
+    }
+
+    public class Notice
+    {
+        public Notice(NotificationLevel? level, int number, string message, Exception exception, bool dialog)
+        {
+            Level = level;
+            Number = number;
+            Message = message;
+            Exception = exception;
+            Dialog = dialog;
+        }
+
+        public NotificationLevel? Level { get; }
+        public int Number { get; }
+        public string Message { get; }
+        public Exception Exception { get; }
+        public bool Dialog { get; }
+    }
+
+    // The app's notices: every notification is kept (debug ones with no level).
+    public static class MainAppNotify
+    {
+        public static List<Notice> Notices { get; } = new List<Notice>();
+        public static event EventHandler<Notice> Notified;
+
+        private static void Add(Notice notice)
+        {
+            lock (Notices) Notices.Add(notice);
+            Notified?.Invoke(null, notice);
+        }
+
+        public static void NotifyNoDialog(NotificationLevel level, int number, string message, Exception ex = null, bool log = true)
+        {
+            Add(new Notice(level, number, message, ex, false));
+        }
+
+        public static void NotifyDialog(NotificationLevel level, int number, string message, Exception ex = null, bool log = true, bool modal = false, object owner = null)
+        {
+            Add(new Notice(level, number, message, ex, true));
+        }
+
+        public static void NotifyNoDialogDebug(string message, Exception ex = null, bool log = true)
+        {
+            Add(new Notice(null, 0, message, ex, false));
+        }
+
+        public static void NotifyDialogDebug(string message, Exception ex = null, bool log = true)
+        {
+            Add(new Notice(null, 0, message, ex, true));
+        }
+    }
+
+    public class MessageBoxShownEventArgs : EventArgs
+    {
+        public MessageBoxShownEventArgs(string caption, string text, MessageBoxButtons buttons, MessageBoxIcon icon)
+        {
+            Caption = caption;
+            Text = text;
+            Buttons = buttons;
+            Icon = icon;
+        }
+
+        public string Caption { get; }
+        public string Text { get; }
+        public MessageBoxButtons Buttons { get; }
+        public MessageBoxIcon Icon { get; }
+    }
+
+    // Never shows UI: every box is recorded and answered with Answer, which the host part sets.
+    public static class TAMessageBox
+    {
+        public static DialogResult Answer { get; set; } = DialogResult.OK;
+        public static List<MessageBoxShownEventArgs> Shown { get; } = new List<MessageBoxShownEventArgs>();
+
+        public static DialogResult Show(IWin32Window owner, string caption, string text, MessageBoxButtons buttons, MessageBoxIcon icon, string details = null)
+        {
+            lock (Shown) Shown.Add(new MessageBoxShownEventArgs(caption, text, buttons, icon));
+            return Answer;
+        }
+    }
+
+    // Src writes SystemWindowsForms.X.Y for the WinForms values.
+    public static class SystemWindowsForms
+    {
+        public static class MessageBoxButtons
+        {
+            public const System.Windows.Forms.MessageBoxButtons OK = System.Windows.Forms.MessageBoxButtons.OK;
+            public const System.Windows.Forms.MessageBoxButtons YesNo = System.Windows.Forms.MessageBoxButtons.YesNo;
+        }
+
+        public static class MessageBoxIcon
+        {
+            public const System.Windows.Forms.MessageBoxIcon Error = System.Windows.Forms.MessageBoxIcon.Error;
+            public const System.Windows.Forms.MessageBoxIcon Information = System.Windows.Forms.MessageBoxIcon.Information;
+        }
+
+        public static class DialogResult
+        {
+            public const System.Windows.Forms.DialogResult Yes = System.Windows.Forms.DialogResult.Yes;
+        }
+    }
+
+    // Keeps the text it is given instead of printing.
+    public class TaListPrinter : IDisposable
+    {
+        public static List<string> Printed { get; } = new List<string>();
+        public static List<string> Previewed { get; } = new List<string>();
+        public static int PageSetups { get; private set; }
+
+        public void PrintList(bool showPrintDialog, string text)
+        {
+            lock (Printed) Printed.Add(text);
+        }
+
+        public void PrintPreview(string text)
+        {
+            lock (Previewed) Previewed.Add(text);
+        }
+
+        public void PageSetup()
+        {
+            PageSetups++;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public static class ImageHelper
+    {
+        public static CalroVex.CommonComponents.ResultsHandler.Attachment MakeAttachment(Image image, System.Drawing.Imaging.ImageFormat format)
+        {
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return new CalroVex.CommonComponents.ResultsHandler.Attachment("image." + format.ToString().ToLowerInvariant(), stream.ToArray());
+            }
+        }
+    }
+
+    public class ScalarPoolMonitor : CalroVex.CommonComponents.ResultsHandler.IParametersChange
+    {
+        public ScalarPoolMonitor(CalroVex.CommonComponents.General.ScalarPool pool)
+        {
+            Pool = pool;
+        }
+
+        public CalroVex.CommonComponents.General.ScalarPool Pool { get; }
+    }
+
+    public static class FileUtils
+    {
+        // A run file may be written when its folder exists and no file of that name is there yet.
+        public static bool CheckRunFileLocation(string path, out ushort notificationNumber, out string prompt)
+        {
+            notificationNumber = 0;
+            prompt = string.Empty;
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                notificationNumber = 2100;
+                prompt = "No run file name is set.";
+                return false;
+            }
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (!Directory.Exists(folder))
+            {
+                notificationNumber = 2101;
+                prompt = "The run file folder " + folder + " does not exist.";
+                return false;
+            }
+            if (File.Exists(path))
+            {
+                notificationNumber = 2102;
+                prompt = "The run file " + path + " already exists; the run number may be out of date.";
+                return false;
+            }
+            return true;
+        }
+    }
 }
 
 namespace CalroVex.VideoCapture
 {
-    public class VideoCaptureControlEx { }
+    public class VideoCaptureControl : UserControl
+    {
+        public string Caption { get; set; }
+    }
+
+    // A camera with no device behind it: it paints and captures a blank frame.
+    public class VideoCaptureControlEx : VideoCaptureControl
+    {
+        // The camera the host part "picks" in the select-camera dialog (null: cancelled).
+        public static string CameraToSelect { get; set; }
+
+        public VideoCaptureControlEx(string cameraName)
+        {
+            CameraName = cameraName ?? string.Empty;
+        }
+
+        public event EventHandler Connected;
+
+        public string CameraName { get; private set; }
+        public bool IsConnected { get; private set; }
+        public bool CaptureOn { get; set; }
+        public bool BufferFrames { get; set; }
+        public bool Paused { get; private set; }
+        public string DynVideoFile { get; private set; }
+        public int PropertiesShown { get; private set; }
+
+        public Image Image => new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
+
+        public void SelectCamera()
+        {
+            if (CameraToSelect == null)
+                return;
+            CameraName = CameraToSelect;
+            IsConnected = true;
+            Connected?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void ShowCameraProperties()
+        {
+            PropertiesShown++;
+        }
+
+        public void SetupLivePanel(Control placeholder)
+        {
+            Dock = placeholder.Dock;
+            Location = placeholder.Location;
+            Size = placeholder.Size;
+            Anchor = placeholder.Anchor;
+            TabIndex = placeholder.TabIndex;
+        }
+
+        public void StartDynVideo(string fileName)
+        {
+            DynVideoFile = fileName;
+            Paused = false;
+            CaptureOn = true;
+        }
+
+        public void PauseCapture()
+        {
+            Paused = true;
+        }
+
+        public void StopVideoCapture()
+        {
+            CaptureOn = false;
+            DynVideoFile = null;
+        }
+    }
 }
 
 namespace RequestCenter
 {
-    public interface IRequest { }
-    public interface IRequestHandler { }
-    public class RequestCenter { }
+    public interface IRequest
+    {
+        string Command { get; }
+        string Parameter { get; }
+    }
+
+    public class Request : IRequest
+    {
+        public Request(string command, string parameter = null)
+        {
+            Command = command;
+            Parameter = parameter;
+        }
+
+        public string Command { get; }
+        public string Parameter { get; }
+    }
+
+    public interface IRequestHandler
+    {
+        bool HandleRequest(IRequest request);
+        bool HandleCmd(string cmd, string parameter);
+    }
+
+    public class RequestCenter
+    {
+        private readonly List<IRequestHandler> _handlers = new List<IRequestHandler>();
+
+        public static RequestCenter Manager { get; } = new RequestCenter();
+
+        public void RegisterHandler(IRequestHandler handler)
+        {
+            lock (_handlers)
+            {
+                if (!_handlers.Contains(handler))
+                    _handlers.Add(handler);
+            }
+        }
+
+        public void UnregisterHandler(IRequestHandler handler)
+        {
+            lock (_handlers) _handlers.Remove(handler);
+        }
+
+        // Offers the request to each handler until one handles it.
+        public bool Send(IRequest request)
+        {
+            IRequestHandler[] handlers;
+            lock (_handlers) handlers = _handlers.ToArray();
+            return handlers.Any(h => h.HandleRequest(request));
+        }
+    }
+}
+
+namespace Prism.Mvvm
+{
+    public abstract class BindableBase : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected virtual bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(storage, value))
+                return false;
+            storage = value;
+            RaisePropertyChanged(propertyName);
+            return true;
+        }
+
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}
+
+namespace Prism.Regions
+{
+    public interface IRegionManager
+    {
+        void RequestNavigate(string regionName, string source);
+    }
+
+    // Records each navigation; the current view of a region is the last one navigated to.
+    public class RegionManager : IRegionManager
+    {
+        public List<KeyValuePair<string, string>> Navigations { get; } = new List<KeyValuePair<string, string>>();
+        public Dictionary<string, string> CurrentViews { get; } = new Dictionary<string, string>();
+
+        public void RequestNavigate(string regionName, string source)
+        {
+            lock (Navigations)
+            {
+                Navigations.Add(new KeyValuePair<string, string>(regionName, source));
+                CurrentViews[regionName] = source;
+            }
+        }
+    }
+}
+
+namespace Prism.Unity
+{
+    using Prism.Regions;
+    using global::Unity;
+    using global::Unity.Lifetime;
+
+    public abstract class UnityBootstrapper
+    {
+        public IUnityContainer Container { get; protected set; }
+
+        public virtual void Run()
+        {
+            Container = CreateContainer();
+            ConfigureContainer();
+        }
+
+        protected virtual IUnityContainer CreateContainer() => new UnityContainer();
+
+        protected virtual void ConfigureContainer()
+        {
+            if (!Container.IsRegistered<IRegionManager>())
+                Container.RegisterType<IRegionManager, RegionManager>(new ContainerControlledLifetimeManager());
+        }
+    }
+
+    public static class UnityContainerHelper
+    {
+        public static T TryResolve<T>(this IUnityContainer container)
+        {
+            try
+            {
+                return container.Resolve<T>();
+            }
+            catch (ResolutionFailedException)
+            {
+                return default(T);
+            }
+        }
+    }
+}
+
+namespace TANotificationCenter
+{
+    public class Notification
+    {
+        public string name { get; set; }
+        public object sender { get; set; }
+        public Dictionary<string, string> info { get; set; }
+        public Dictionary<string, object> infoEx { get; set; }
+    }
+
+    // Delivers each posted notification to the observers of its name and keeps the last one per name.
+    public class NotificationCenter
+    {
+        private readonly Dictionary<string, List<Action<Notification>>> _observers = new Dictionary<string, List<Action<Notification>>>();
+
+        public static NotificationCenter Manager { get; } = new NotificationCenter();
+
+        public Dictionary<string, Notification> Last { get; } = new Dictionary<string, Notification>();
+
+        public void addObserver(string name, Action<Notification> observer)
+        {
+            lock (_observers)
+            {
+                if (!_observers.TryGetValue(name, out var list))
+                    _observers[name] = list = new List<Action<Notification>>();
+                list.Add(observer);
+            }
+        }
+
+        public void post(string name, Notification notification)
+        {
+            Action<Notification>[] observers;
+            lock (_observers)
+            {
+                Last[name] = notification;
+                observers = _observers.TryGetValue(name, out var list) ? list.ToArray() : new Action<Notification>[0];
+            }
+            foreach (var observer in observers)
+                observer(notification);
+        }
+    }
 }
