@@ -128,8 +128,6 @@ namespace CalroVex.MercuryCommonExecutionService
                 _execute(parameter);
             }
         }
-
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public class ExecutionService : IExecutionService
@@ -341,7 +339,6 @@ namespace CalroVex.MercuryCommonTestService
         public IMercuryInstrument InstrumentService { get; set; }
         public ICalibrationService CalibrationService { get; set; }
         public INotificationService NotificationService { get; }
-        public ITestServiceTriosPluginDelegate PluginDelegate { get; set; }
         public List<IThermalPan> Tray { get; set; } = new List<IThermalPan>();
         public List<ITest> Tests { get; } = new List<ITest>();
         public ITest Current { get; set; }
@@ -395,7 +392,8 @@ namespace CalroVex.MercuryCommonTestService
             var reader = new BinaryReader(stream);
             while (stream.Position < stream.Length)
             {
-/*PENDING1*/IInstrumentItem item = null;
+IInstrumentItem item = instrument.GetProcedureOfType(MercuryProcedureType.Unknown);
+                MercuryInstrumentItemBinaryReader.ReadFromBinary(item, reader);
                 ITest test = new MercuryTest(instrument, this);
                 test.FromInstrument(item, instrument);
                 test.FastRead(reader, null, null);

@@ -111,14 +111,17 @@ namespace CalroVex.CommonComponents.Analysis
         }
     }
 
-    // Finds the limits of a step (or peak edge) in y against x near an expected temperature, from
-    // where dy/dx rises above and falls back below a fraction of its extreme.
-    // Columns by position: 0 time, 1 x, 2 y (further entries are unused).
+    // Finds the limits of a step (or of a peak's leading edge) in y against x near an expected
+    // temperature: the event's edge is the first one within 50 of it whose slope reaches half the
+    // steepest there; its limits are where |dy/dx| falls below 5 % of the edge's steepest slope.
+    // Columns by position: 0 time, 1 x, 2 y (further entries are unused). The edge is found on the
+    // slope's magnitude, so steps of either sign are found whatever invertDerivative says.
     public class CuriePtMatrix
     {
         private const double SearchHalfWidth = 50;
         private const double EdgeFraction = 0.05;
         private const double PlateauWidth = 10;
+        private const double LeadMargin = 10;
 
         private readonly bool _found;
         private readonly double _start;
@@ -132,38 +135,41 @@ namespace CalroVex.CommonComponents.Analysis
             if (c.Count < 5) return;
 
             var d = new double[c.Count];
-            for (int i = 0; i < c.Count; i++) d[i] = c.Slope(c.Y, i);
+            for (int i = 0; i < c.Count; i++) d[i] = Math.Abs(c.Slope(c.Y, i));
 
-            double sign = invertDerivative ? -1 : 1;
-            int p = Extreme(c, d, curieTemp, x => sign * x);
-            if (p < 0 || !(sign * d[p] > 0)) p = Extreme(c, d, curieTemp, Math.Abs);
+            int p = Edge(c, d, curieTemp);
             if (p < 0 || d[p] == 0) return;
 
-            double threshold = EdgeFraction * Math.Abs(d[p]);
+            double threshold = EdgeFraction * d[p];
             int s = p;
-            while (s > 0 && !(Math.Abs(d[s]) < threshold)) s--;
-            _start = Math.Max(c.X[0], c.X[s] - (c.X[p] - c.X[s]));
+            while (s > 0 && !(d[s] < threshold)) s--;
+            _start = Math.Max(c.X[0], c.X[s] - Math.Max(c.X[p] - c.X[s], LeadMargin));
 
             int e = p;
-            while (e < c.Count - 1 && !(Math.Abs(d[e]) < threshold)) e++;
-            if (!(Math.Abs(d[e]) < threshold)) return;
+            while (e < c.Count - 1 && !(d[e] < threshold)) e++;
+            if (!(d[e] < threshold)) return;
             _end = c.X[e];
             _rightEnd = Math.Min(_end + PlateauWidth, c.X[c.Count - 1]);
             _found = _rightEnd > _end;
         }
 
-        private static int Extreme(Curve c, double[] d, double near, Func<double, double> score)
+        private static int Edge(Curve c, double[] d, double near)
         {
-            int best = -1;
-            for (int pass = 0; pass < 2 && best < 0; pass++)
+            for (int pass = 0; pass < 2; pass++)
             {
+                Func<int, bool> inWindow = i => Curve.Finite(d[i]) && (pass == 1 || Math.Abs(c.X[i] - near) <= SearchHalfWidth);
+                double max = 0;
+                for (int i = 0; i < d.Length; i++)
+                    if (inWindow(i)) max = Math.Max(max, d[i]);
+                if (max == 0) continue;
                 for (int i = 0; i < d.Length; i++)
                 {
-                    if (!Curve.Finite(d[i]) || (pass == 0 && Math.Abs(c.X[i] - near) > SearchHalfWidth)) continue;
-                    if (best < 0 || score(d[i]) > score(d[best])) best = i;
+                    if (!inWindow(i) || d[i] < 0.5 * max) continue;
+                    while (i + 1 < d.Length && inWindow(i + 1) && d[i + 1] >= d[i]) i++;
+                    return i;
                 }
             }
-            return best;
+            return -1;
         }
 
         // Where the step has ended (curieOffset) and the end of the plateau after it (rightEnd).
@@ -174,7 +180,7 @@ namespace CalroVex.CommonComponents.Analysis
             return _found;
         }
 
-        // Before the step: its start, less its leading width again.
+        // Before the step: its start, less its leading width (at least 10) again.
         public double GetTempStart() => _start;
     }
 }

@@ -2,13 +2,13 @@
 // enums and factory, and the calibration validator bases (the analysis itself is in ThermalAnalysis.cs).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
-using System.Globalization;
 using CalroVex.CommonComponents.General;
 using CalroVex.CommonComponents.ResultsHandler;
 using CalroVex.PublicInterfaces.Utils.Enums;
