@@ -119,13 +119,3 @@ namespace CalroVex.CommonComponents.General.Properties
         public static string PostTestTemplateFilePathsAreInvalidContinueExperiment => "Some post-test template file paths are invalid. Continue the experiment?";
     }
 }
-
-namespace CalroVex.Mercury.General
-{
-    // src's plain "Resources.X" finds the namespace CalroVex.Mercury.Resources before its using-directives,
-    // so the host strings are also reachable here, one namespace further in.
-    public sealed class Resources : CalroVex.ThermalResources.Properties.Resources
-    {
-        private Resources() { }
-    }
-}
