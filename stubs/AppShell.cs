@@ -215,19 +215,25 @@ namespace CalroVex.AliasService.Classes
 {
     using CalroVex.AliasService.Interfaces;
 
-    // Aliases the host part registers; an unknown alias has none.
+    // Aliases per system: a system the host part registers gives each new alias an id on first use and keeps it;
+    // a system that is not registered has no aliases.
     public class AliasTable : IAliasService
     {
-        private readonly Dictionary<string, Guid> _aliases = new Dictionary<string, Guid>();
+        private readonly Dictionary<string, Dictionary<string, Guid>> _systems = new Dictionary<string, Dictionary<string, Guid>>();
 
-        public void Add(string systemId, string alias, Guid id)
+        public void AddSystem(string systemId)
         {
-            lock (_aliases) _aliases[systemId + "\n" + alias] = id;
+            lock (_systems) if (!_systems.ContainsKey(systemId)) _systems[systemId] = new Dictionary<string, Guid>();
         }
 
         public Guid? Get(string systemId, string alias)
         {
-            lock (_aliases) return _aliases.TryGetValue(systemId + "\n" + alias, out var id) ? id : (Guid?)null;
+            lock (_systems)
+            {
+                if (!_systems.TryGetValue(systemId, out var aliases)) return null;
+                if (!aliases.TryGetValue(alias, out var id)) aliases[alias] = id = Guid.NewGuid();
+                return id;
+            }
         }
     }
 
@@ -787,8 +793,17 @@ namespace CalroVex.Utils
             Task.WaitAll(pending);
         }
 
+        // A results document is written to its file name; every save is recorded.
         public void SaveFile(IAppDoc doc, bool autoSave)
         {
+            if (doc is CalroVex.CommonComponents.ResultsHandler.IResults results && results.Results != null && !string.IsNullOrEmpty(doc.FileName))
+            {
+                lock (results.Results)
+                {
+                    using (var writer = new BinaryWriter(File.Create(doc.FileName)))
+                        results.Results.FastWrite(writer, null);
+                }
+            }
             var e = new DocSavedEventArgs(doc, autoSave);
             lock (Saves) Saves.Add(e);
             FileSaved?.Invoke(this, e);
@@ -1019,6 +1034,29 @@ namespace CalroVex.Utils
             }
             return true;
         }
+    }
+}
+
+namespace CalroVex.CommonComponents.ResultsHandler
+{
+    using CalroVex.Utils;
+
+    // The application's document for one results file; it is the file's Doc.
+    public class ResultsDoc : AppDocBase, IResultsDoc, IResultsDocEx, IResultsDocMain
+    {
+        public ResultsDoc(ResultsFile results, InstrumentGeneral.IInstrument instrument = null)
+        {
+            Results = results;
+            Instrument = instrument;
+            FileName = results.FullFileName;
+            results.Doc = this;
+        }
+
+        public ResultsFile Results { get; }
+        public InstrumentGeneral.IInstrument Instrument { get; }
+        public RunningState RunningState => Results.InferredRunningState;
+        public bool IsStartUpResults { get; set; }
+        public bool IsExperimentDoc => false;
     }
 }
 

@@ -1,0 +1,149 @@
+// The plug-in's part of the example: the plainest concrete instrument, results file and print helper that derive
+// from the library, each abstract member in its plainest working form.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CalroVex.AppCommonContainer;
+using CalroVex.CommonComponents.General;
+using CalroVex.CommonComponents.General.FastSerialization;
+using CalroVex.InstrumentSupport.TrayAndPans;
+using CalroVex.CommonComponents.ResultsHandler;
+using CalroVex.InstrumentMercuryTypes.Segments;
+using CalroVex.InstrumentSupport;
+using CalroVex.Mercury.General;
+using CalroVex.Mercury.General.AutoCalClasses;
+using CalroVex.Mercury.General.CalibrationSummary;
+using CalroVex.MercuryCommonApplicationService;
+using CalroVex.MercuryCommonCalibrationService;
+using CalroVex.MercuryCommonSignalsService;
+using CalroVex.MercuryCommonTestService;
+using CalroVex.MercuryDeviceSupport;
+using CalroVex.ThermalCommon;
+using CalroVex.Utils;
+
+namespace CalroVex.Mercury.Example
+{
+    public class ExampleInstrument : TriosMercuryCommonInstrument
+    {
+        public ExampleInstrument(IUIHandler uiHandler, INST_ACCESS instAccess, IMercuryInstrument device)
+            : base(uiHandler, instAccess)
+        {
+            _theMercuryInstrument = device;
+        }
+
+        public override List<MercuryTemperatureKCellStandard> TemperatureStandardsList { get; set; }
+        public override List<MercuryTemperatureKCellStandard> DefaultTemperatureKCellStandards => MercuryTemperatureKCellStandard.DefaultStandards;
+        public override List<MercuryCTEStandard> CTEStandardList { get; set; }
+        public override List<MercuryCTEStandard> DefaultCTEStandards => MercuryCTEStandard.DefaultStandards;
+
+        public override int TriosInstrumentProtocolVersion => TheMercuryInstrument.InstrumentProtocolVersion;
+        public override List<int> AllKnownSignals() => new List<int> { SimulatedMercuryInstrument.TimeSignal, SimulatedMercuryInstrument.TemperatureSignal };
+        public override Dictionary<int, string> ExtraSignalList(bool modulated) => new Dictionary<int, string>();
+        public override List<MercuryTemperatureKCellStandard> GetTemperatureStandardTable() => GetTemperatureStandardsList();
+
+        public override List<KeyValuePair<MercuryProcedureType, string>> GetTestList(MercuryTestMode testMode, ApplicationUserLevel userLevel = ApplicationUserLevel.Operator) => GetTestList();
+
+        public override List<KeyValuePair<MercuryProcedureType, string>> GetTestList()
+        {
+            return new[] { MercuryProcedureType.TempCalKCell, MercuryProcedureType.MELT }
+                .Select(t => new KeyValuePair<MercuryProcedureType, string>(t, GetTestTypeName(t))).ToList();
+        }
+
+        public override List<KeyValuePair<MercuryTestMode, string>> GetModeList(ApplicationUserLevel userLevel = ApplicationUserLevel.Operator)
+        {
+            return Enum.GetValues(typeof(MercuryTestMode)).Cast<MercuryTestMode>()
+                .Select(m => new KeyValuePair<MercuryTestMode, string>(m, m.ToString())).ToList();
+        }
+
+        public override string GetTestTypeName(MercuryProcedureType testType) => testType.ToString();
+        public override List<int> GetUserLevelSignals(ApplicationUserLevel userLevel) => AllKnownSignals();
+
+        public override ResultsFileMercury CreateNewResultsFile() => new ExampleResultsFile();
+
+        protected override ResultsZone InitializeZone(IMercuryProcedure procedure, ResultsFile resultsFile) => resultsFile.AddZone();
+
+        protected override List<Guid> VariablesToHideFromUser { get; set; } = new List<Guid>();
+        protected override void LoadInInstrumentSpecificUserViews() { }
+
+        public override ICalibrationSummaryBase CreateSpecificCalSummary(CalibrationTypes type, ResultsFile analysisFile)
+            => new CalibrationSummaryBase(TheMercuryInstrument, TheTestService, analysisFile);
+
+        public override ICalibrationSummaryBase CreateCalSummaryFromInstrument(CalibrationTypes type)
+        {
+            return ((IMercuryNode)TheMercuryInstrument.Cortex).Calibrations.TryGetValue(type, out var response)
+                ? new CalibrationSummaryBase(TheMercuryInstrument, response)
+                : null;
+        }
+
+        public override ICalibrationSummaryBase ReadDerivedCalSummary(CalibrationTypes type, BinaryReader reader, ITestService testService = null)
+        {
+            var summary = new CalibrationSummaryBase(TheMercuryInstrument, testService ?? TheTestService);
+            return summary.FastRead(reader, new FastSerializationLog(), null) ? summary : null;
+        }
+
+        protected override void ClearTestsSampleInfo(ITest test) => test.SampleName = string.Empty;
+
+        public override List<IThermalPan> GetDefaultTray()
+        {
+            int count = TheMercuryInstrument.MaxPanNumber + (TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Powder ? 1 : 2);
+            return Enumerable.Range(0, count).Select(i => (IThermalPan)new ThermalPan { PanNumber = i }).ToList();
+        }
+
+        public override IThermalPan CreateThermalPan() => new ThermalPan();
+
+        protected override IAutoCalInterface CreateAutoCalFromProcedureType(MercuryProcedureType procedureType, Guid guid)
+            => new EmptyAutoCal(TheExecutionService, guid);
+    }
+
+    public class ExampleResultsFile : ResultsFileMercury
+    {
+        public override ITestService TestService => BootstrapperSingleton.TheBootstrapper?.TestService;
+        public override ISignalsService SignalsService => BootstrapperSingleton.TheBootstrapper?.SignalsService;
+
+        protected override void SetUniqueSummaryScalars(ScalarBucket summaryScalars) { }
+
+        public override IEnumerable<string[]> GetProcedureParameters(List<MercuryGetRecord> getBucket)
+        {
+            return InstrumentLayerProcedure?.Segments.Select((s, i) => new[] { (i + 1).ToString(), s.ToString() }) ?? Enumerable.Empty<string[]>();
+        }
+
+        public override IEnumerable<string[]> GetLocalizedSignalsList(List<MercuryGetRecord> getBucket)
+        {
+            return InstrumentLayerProcedure?.SignalSection.Select(id => new[] { id.ToString(), SignalsService?.Find(MercuryInstrumentTypes.Dsc, id)?.Description ?? string.Empty })
+                   ?? Enumerable.Empty<string[]>();
+        }
+
+        public override IEnumerable<string[]> GetCalibrationLog(List<MercuryGetRecord> getBucket) => Enumerable.Empty<string[]>();
+
+        protected override short ObjectTypeId => 13729;
+
+        protected override ITest CreateEmptyTestForDeserializing() => TestService?.CreateNew(null) ?? new MercuryTest();
+
+        public override object Clone()
+        {
+            var copy = new ExampleResultsFile();
+            copy.CopyFrom(this);
+            return copy;
+        }
+
+        public override ResultsMatrixCalculator CreateCalculator(ResultsMatrix matrix) => new ResultsMatrixCalculatorThermal(matrix);
+
+        public override MercuryInstrumentItemSegmentFactory GetDerivedSegmentFactory() => new MercuryInstrumentItemSegmentFactory();
+        public override MercuryProcedure GetDerivedSetProcedureCommand() => new MercuryProcedure();
+
+        protected override MercuryPrintHelper GetPrintHelper() => new ExamplePrintHelper(Doc);
+    }
+
+    public class ExamplePrintHelper : MercuryPrintHelper
+    {
+        public ExamplePrintHelper(IAppDoc appDoc) : base(appDoc) { }
+
+        protected override string RetrieveSampleText() => CurrentTest.SampleName;
+
+        protected override List<IParameterInformation> RetrieveSampleParameters()
+        {
+            return new List<IParameterInformation> { new ParameterInformation { Name = CalroVex.ThermalResources.Properties.Resources.Sample, Value = CurrentTest.SampleName } };
+        }
+    }
+}
