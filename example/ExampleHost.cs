@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using CalroVex.AppCommonBootstrapper;
 using CalroVex.CommonComponents.General;
 using CalroVex.CommonComponents.General.FastSerialization;
@@ -41,22 +42,17 @@ namespace CalroVex.Mercury.Example
 
         public static string ConfiguredAddress => ConfigurationManager.AppSettings["InstrumentAddress"] ?? "127.0.0.1";
 
-        public static ExampleHost Create(string folder, bool offline = false, string address = null)
+        // device: the instrument that is already there (a previous session's), else a new one at the configured address.
+        public static ExampleHost Create(string folder, bool offline = false, string address = null, SimulatedMercuryInstrument device = null)
         {
             var host = new ExampleHost { Folder = folder };
             Directory.CreateDirectory(folder);
             var app = new MainApplication();
             app.Prefs.DataRoot = Path.Combine(folder, "AppData");
             MainApp.App = app;
+            RequestCenter.RequestCenter.Manager = new RequestCenter.RequestCenter();
 
-            host.Device = new SimulatedMercuryInstrument(ConfiguredAddress, "DSC250-0001", DeviceType, MercuryInstrumentModels.DSC250)
-            {
-                MaxPanNumber = 50,
-                InstrumentProtocolVersion = 103,
-                CommonIDDVersion = 7,
-            };
-            host.Device.Cortex.Name = "Example DSC";
-            host.Device.Cortex.CurrentTemperature = 40;
+            host.Device = device ?? NewDevice();
             InstrumentItemSegmentFactorySingleton.SegmentFactory = new MercuryInstrumentItemSegmentFactory();
 
             host.Bootstrapper = new Bootstrapper(host.Device);
@@ -70,6 +66,9 @@ namespace CalroVex.Mercury.Example
 
             ((CalroVex.AliasService.Classes.AliasTable)CalroVex.AliasService.Classes.Factory.Resolve<CalroVex.AliasService.Interfaces.IAliasService>()).AddSystem("mercury");
 
+            // The application loads each plug-in's variable definitions at start.
+            MercuryVariablesLoader.Instance.EnsureLoaded();
+
             host.UI = new UIHandler();
             var views = (AppViewFactory)host.UI.AppViewFactory;
             views.Register(AppViewType.AppViewMercuryExperiment, () => new MercuryExperimentsViewSettings());
@@ -77,17 +76,39 @@ namespace CalroVex.Mercury.Example
 
             host.Access = new INST_ACCESS { dotIP = address ?? ConfiguredAddress, type = "MercuryDSC", name = "Example DSC", offline = offline };
             host.Instrument = new ExampleInstrument(host.UI, host.Access, host.Device);
+            host.Instrument.UserLevel = app.UserLevel;
             app.Instrument = host.Instrument;
 
             var service = host.Application;
             service.AllUsersInstrumentPath = app.Prefs.GetApplicationDataPath(ApplicationDataScope.AllUsers, host.Instrument.InstrumentTypeName);
-            service.FirmwareLogPath = Path.Combine(folder, "FirmwareLogs");
+            service.FirmwareLogPath = Path.Combine(folder, "FirmwareLogs") + Path.DirectorySeparatorChar;
+            ((CalroVex.MercuryCommonCalibrationService.CalibrationService)host.Bootstrapper.CalibrationService).CalibrationSetFolder = Path.Combine(service.AllUsersInstrumentPath, "CalibrationSets");
             service.DefaultSavePath = folder;
+            service.Guardian = app.Guardian;
 
             // The application opens each new results file in a document, and reads results files back into documents.
-            host.Instrument.NewResults += (sender, args) => new ResultsDoc(host.Instrument.Results, host.Instrument);
+            host.Instrument.NewResults += (sender, args) => new ResultsDoc(host.Instrument.Results, host.Instrument) { IsExperimentDoc = true };
             app.FileLoader = (type, file) => File.Exists(file) ? new ResultsDoc(host.ReadResults(file), host.Instrument) : null;
             return host;
+        }
+
+        // The device with its firmware logs (one per log file the Cortex keeps).
+        private static SimulatedMercuryInstrument NewDevice()
+        {
+            var device = new SimulatedMercuryInstrument(ConfiguredAddress, "DSC250-0001", DeviceType, MercuryInstrumentModels.DSC250)
+            {
+                MaxPanNumber = 50,
+                InstrumentProtocolVersion = 103,
+                CommonIDDVersion = 7,
+            };
+            device.Cortex.Name = "Example DSC";
+            device.Cortex.CurrentTemperature = 40;
+            foreach (MercuryKnownFileType log in Enum.GetValues(typeof(MercuryKnownFileType)))
+            {
+                if (log.ToString().EndsWith("Log"))
+                    device.Cortex.StoreFile(log, System.Text.Encoding.UTF8.GetBytes(log + " of " + device.SerialNumber + Environment.NewLine));
+            }
+            return device;
         }
 
         // A ramp to 100 °C and a ramp through the indium melt, recording time and temperature.
@@ -116,19 +137,44 @@ namespace CalroVex.Mercury.Example
 
         // Runs the procedure as the application does: the test starts, the preamble goes to the instrument, the
         // instrument's records come in, and the final results close the run. Returns the saved file.
-        public string RecordRun(MercuryProcedure procedure, string sampleName, string fileName)
+        // setUp: what the user sets on the test before starting it (standard, criteria, ...).
+        public string RecordRun(MercuryProcedure procedure, string sampleName, string fileName, Action<ITest> setUp = null)
         {
             ITest test = CreateTest(procedure, sampleName, fileName);
+            setUp?.Invoke(test);
             Execution.RaiseAboutToStartTest(test);
             Execution.RaiseProcedureStart(procedure, false);
             var preamble = (MercuryProcedurePreamble)Instrument.ProcedurePreambleFromTest(test);
-            foreach (var record in Device.Cortex.RunProcedure(procedure, PreambleBytes(preamble)))
+            var records = Device.Cortex.RunProcedure(procedure, PreambleBytes(preamble));
+            foreach (var record in records)
             {
                 Execution.RaiseNewRecord(record);
             }
+            // A real run outlasts the start of the plug-in's record worker, which FinalResults waits on: the final
+            // status comes once the worker has taken the run's last kept record.
+            var last = records.LastOrDefault(r => r.Tag != "DATA");
+            System.Threading.SpinWait.SpinUntil(() => last == null || (Instrument.Results as ResultsFileMercury)?.Records.Contains(last) == true, 10000);
+            FinishRun();
+            return test.AbsoluteFilePath;
+        }
+
+        // The run ends as the application ends it: once the plug-in has taken in the instrument's data file (its
+        // results hold the data file's length as their offset), the final results come with the instrument's status.
+        public void FinishRun()
+        {
+            int length = Device.Cortex.DataFile.Sum(r => r.Length);
+            System.Threading.SpinWait.SpinUntil(() => TakenIn() == length, 10000);
             Execution.RaiseFinalResults(null, CurrentStatus());
             ((MainApplication)MainApp.App).WaitForUI();
-            return test.AbsoluteFilePath;
+        }
+
+        private int TakenIn()
+        {
+            var results = Instrument.Results;
+            if (results == null)
+                return -1;
+            lock (results)
+                return results.ScalarPool[ThermalScalarIds.InstrumentDataFileOffset].GetInt();
         }
 
         public MercuryProcedureStatus CurrentStatus()

@@ -32,9 +32,29 @@ namespace CalroVex.Mercury.Example
             _theMercuryInstrument = device;
         }
 
-        public override List<MercuryTemperatureKCellStandard> TemperatureStandardsList { get; set; }
+        // The plug-in's own uses of the library's protected helpers: the system log message database and
+        // "send to queue" of a results file chosen in the history.
+        public void LoadSystemLogMessages() => InitializeSyslog();
+        public bool SendToQueue(MercuryTestStatus status, ResultsFileMercury resultsFile, bool keepSampleInfo)
+            => SendTestFromResultsFileToQueue(status, resultsFile, keepSampleInfo);
+
+        private List<MercuryTemperatureKCellStandard> _temperatureStandards;
+        private List<MercuryCTEStandard> _cteStandards;
+
+        // The tables as last loaded from the instrument data folder (loaded on first use) or as the user edited them.
+        public override List<MercuryTemperatureKCellStandard> TemperatureStandardsList
+        {
+            get => _temperatureStandards ?? (_temperatureStandards = GetTemperatureStandardsList());
+            set => _temperatureStandards = value;
+        }
+
         public override List<MercuryTemperatureKCellStandard> DefaultTemperatureKCellStandards => MercuryTemperatureKCellStandard.DefaultStandards;
-        public override List<MercuryCTEStandard> CTEStandardList { get; set; }
+
+        public override List<MercuryCTEStandard> CTEStandardList
+        {
+            get => _cteStandards ?? (_cteStandards = GetCTEStandardsList());
+            set => _cteStandards = value;
+        }
         public override List<MercuryCTEStandard> DefaultCTEStandards => MercuryCTEStandard.DefaultStandards;
 
         public override int TriosInstrumentProtocolVersion => TheMercuryInstrument.InstrumentProtocolVersion;
@@ -67,18 +87,18 @@ namespace CalroVex.Mercury.Example
         protected override void LoadInInstrumentSpecificUserViews() { }
 
         public override ICalibrationSummaryBase CreateSpecificCalSummary(CalibrationTypes type, ResultsFile analysisFile)
-            => new CalibrationSummaryBase(TheMercuryInstrument, TheTestService, analysisFile);
+            => new ExampleCalibrationSummary(TheMercuryInstrument, TheTestService, analysisFile, type);
 
         public override ICalibrationSummaryBase CreateCalSummaryFromInstrument(CalibrationTypes type)
         {
             return ((IMercuryNode)TheMercuryInstrument.Cortex).Calibrations.TryGetValue(type, out var response)
-                ? new CalibrationSummaryBase(TheMercuryInstrument, response)
+                ? new ExampleCalibrationSummary(TheMercuryInstrument, response)
                 : null;
         }
 
         public override ICalibrationSummaryBase ReadDerivedCalSummary(CalibrationTypes type, BinaryReader reader, ITestService testService = null)
         {
-            var summary = new CalibrationSummaryBase(TheMercuryInstrument, testService ?? TheTestService);
+            var summary = new ExampleCalibrationSummary(TheMercuryInstrument, testService ?? TheTestService);
             return summary.FastRead(reader, new FastSerializationLog(), null) ? summary : null;
         }
 
@@ -93,7 +113,76 @@ namespace CalroVex.Mercury.Example
         public override IThermalPan CreateThermalPan() => new ThermalPan();
 
         protected override IAutoCalInterface CreateAutoCalFromProcedureType(MercuryProcedureType procedureType, Guid guid)
-            => new EmptyAutoCal(TheExecutionService, guid);
+        {
+            return procedureType == MercuryProcedureType.TempCalKCell || procedureType == MercuryProcedureType.MidRangeDSC_Validation
+                ? new ExampleAutoCal(TheMercuryInstrument, TheExecutionService, guid, TheNotificationService)
+                : (IAutoCalInterface)new EmptyAutoCal(TheExecutionService, guid);
+        }
+    }
+
+    // The plug-in's autocal for its temperature and cell-constant runs: it reports the runs it calibrated or validated from.
+    public class ExampleAutoCal : AutoCal
+    {
+        public ExampleAutoCal(IMercuryInstrument instrument, CalroVex.MercuryCommonExecutionService.IExecutionService executionService, Guid guid,
+            CalroVex.MercuryCommonNotificationService.INotificationService logger)
+            : base(instrument, executionService, guid, logger) { }
+
+        public override void DoCalibration()
+        {
+            CalibrationSuccess = ResultsFiles.Count > 0;
+            NotificationService?.LogInfoMessage(0, "Calibrated from " + ResultsFiles.Count + " runs");
+        }
+
+        public override bool DoValidation()
+        {
+            NotificationService?.LogInfoMessage(0, "Validated from " + ValidationFiles.Count + " runs");
+            return ValidationFiles.Count > 0;
+        }
+    }
+
+    // The plug-in's summary: the library's summary named by its type, followed by the instrument response it stands for.
+    public class ExampleCalibrationSummary : CalibrationSummaryBase
+    {
+        public ExampleCalibrationSummary() { }
+        public ExampleCalibrationSummary(IMercuryInstrument instrument, ITestService testService) : base(instrument, testService) { }
+        public ExampleCalibrationSummary(IMercuryInstrument instrument, IMercuryCalibration response) : base(instrument, response) { }
+
+        // From an analysis file: the response is the calibration of that type that the summary will send.
+        public ExampleCalibrationSummary(IMercuryInstrument instrument, ITestService testService, ResultsFile analysisFile, CalibrationTypes type)
+            : base(instrument, testService, analysisFile)
+        {
+            InstrumentResponse = new MercuryCalibration(type, Guid.NewGuid());
+        }
+
+        public override string LocalizedType => InstrumentResponse?.CalibrationType.ToString() ?? "Calibration";
+
+        public override void FastWrite(BinaryWriter writer, object o)
+        {
+            base.FastWrite(writer, o);
+            writer.Write(InstrumentResponse is IInstrumentItem);
+            if (InstrumentResponse is IInstrumentItem response)
+                MercuryInstrumentItemBinaryWriter.WriteToBinary(response, writer);
+        }
+
+        public override bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
+        {
+            if (!base.FastRead(reader, log, o))
+                return false;
+            if (reader.ReadBoolean())
+            {
+                var response = new MercuryCalibration();
+                MercuryInstrumentItemBinaryReader.ReadFromBinary(response, reader);
+                InstrumentResponse = response;
+            }
+            return true;
+        }
+
+        public override object Clone()
+        {
+            var copy = new ExampleCalibrationSummary();
+            copy.CopyFrom(this);
+            return copy;
+        }
     }
 
     public class ExampleResultsFile : ResultsFileMercury

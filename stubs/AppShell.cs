@@ -1054,9 +1054,13 @@ namespace CalroVex.CommonComponents.ResultsHandler
 
         public ResultsFile Results { get; }
         public InstrumentGeneral.IInstrument Instrument { get; }
-        public RunningState RunningState => Results.InferredRunningState;
+        // Running while its instrument runs into these results; otherwise what the results tell.
+        public RunningState RunningState => Instrument is CalroVex.AppCommonContainer.AppCommonInstrument i
+            && i.RunState == CalroVex.MercuryCommonExecutionService.RunState.Running && ReferenceEquals(i.Results, Results)
+            ? RunningState.Running : Results.InferredRunningState;
         public bool IsStartUpResults { get; set; }
-        public bool IsExperimentDoc => false;
+        // The document the application opened for an instrument's new results (the host part sets it).
+        public bool IsExperimentDoc { get; set; }
     }
 }
 
@@ -1076,6 +1080,7 @@ namespace CalroVex.VideoCapture
         public VideoCaptureControlEx(string cameraName)
         {
             CameraName = cameraName ?? string.Empty;
+            BackColor = Color.Black;
         }
 
         public event EventHandler Connected;
@@ -1088,7 +1093,16 @@ namespace CalroVex.VideoCapture
         public string DynVideoFile { get; private set; }
         public int PropertiesShown { get; private set; }
 
-        public Image Image => new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
+        public Image Image
+        {
+            get
+            {
+                var frame = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
+                using (var g = Graphics.FromImage(frame))
+                    g.Clear(BackColor);
+                return frame;
+            }
+        }
 
         public void SelectCamera()
         {
@@ -1163,7 +1177,8 @@ namespace RequestCenter
     {
         private readonly List<IRequestHandler> _handlers = new List<IRequestHandler>();
 
-        public static RequestCenter Manager { get; } = new RequestCenter();
+        // One per application: the host part gives a fresh application a fresh request center.
+        public static RequestCenter Manager { get; set; } = new RequestCenter();
 
         public void RegisterHandler(IRequestHandler handler)
         {

@@ -76,9 +76,10 @@ namespace CalroVex.InstrumentSupport
             Cortex = new MercuryCortex(this) { Model = model };
             Transducer = new MercuryTransducer(this);
             AutoSampler = new MercuryAutoSampler(this);
-            _nodes.Add(Cortex);
-            _nodes.Add(Transducer);
+            // Listed in the order the device reports its nodes, not in the order the status bar shows them.
             _nodes.Add(AutoSampler);
+            _nodes.Add(Transducer);
+            _nodes.Add(Cortex);
         }
 
         public string Address { get; }
@@ -89,6 +90,8 @@ namespace CalroVex.InstrumentSupport
         public int InstrumentProtocolVersion { get; set; }
         public int CommonIDDVersion { get; set; }
         public double SamplingInterval { get; set; } = 1.0;
+        public string Location { get; set; } = string.Empty;
+        public int DisplayType { get; set; }
         public List<MessageInfo> SystemLogMessages { get; set; } = new List<MessageInfo>();
         public bool IsConnected { get; private set; }
         public ConnectAs ConnectedAs { get; private set; }
@@ -343,7 +346,11 @@ namespace CalroVex.MercuryDeviceSupport
             ProcedureRunStatus = MercuryProcedureRunStatus.PreTest;
 
             Append(new MercuryVersionRecord(instrument.VersionMajor, (uint)version));
+            Append(new MercuryGetRecord(MercuryStatusGet.GetNameResponse, new MercuryGetNameResponse { InstrumentName = Name }, version));
             Append(new MercuryGetRecord(MercuryStatusGet.GetSerialNumberResponse, new MercuryGetSerialNumberResponse { SerialNumber = instrument.SerialNumber }, version));
+            Append(new MercuryGetRecord(MercuryStatusGet.GetNetworkSettingsResponse, new MercuryGetNetworkSettingsResponse { IpAddress = instrument.Address }, version));
+            Append(new MercuryGetRecord(MercuryStatusGet.GetLocationResponse, new MercuryGetLocationResponse { Location = instrument.Location }, version));
+            Append(new MercuryGetRecord(MercuryStatusGet.GetDisplayTypeResponse, new MercuryGetDisplayTypeResponse { DisplayType = instrument.DisplayType }, version));
             Append(new MercuryGetRecord(MercuryStatusGet.GetCommonIDDVersionResponse, new MercuryGetCommonIDDVersionResponse { IDDVersion = instrument.CommonIDDVersion }, version));
             Append(new MercuryGetRecord(MercuryStatusGet.GetDefaultSamplingIntervalResponse, new MercuryGetDefaultSamplingIntervalResponse { SamplingInterval = instrument.SamplingInterval }, version));
 

@@ -7,7 +7,8 @@ namespace CalroVex.ThermalResources.Properties
     {
         protected Resources() { }
 
-        private static Bitmap Blank(int size) => new Bitmap(size, size);
+        // Each image carries its resource name in Tag, so the host can tell which one is shown.
+        private static Bitmap Blank(int size, [System.Runtime.CompilerServices.CallerMemberName] string name = null) => new Bitmap(size, size) { Tag = name };
 
         public static Bitmap clock => Blank(16);
         public static Bitmap nav_plain_blue_inactive => Blank(16);

@@ -543,7 +543,8 @@ namespace CalroVex.InstrumentMercuryTypes.Segments
 
     public class MercuryRampSegment : MercurySegment
     {
-        public const uint Id = 1;
+        // The instrument's id of a ramp segment (the calibration code finds the ramp zone by it).
+        public const uint Id = 196614;
 
         public MercuryRampSegment() { }
 

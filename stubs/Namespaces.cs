@@ -2,13 +2,10 @@
 
 namespace CalroVex.AliasResources { internal static class NamespacePlaceholder { } }
 namespace CalroVex.AliasService { internal static class NamespacePlaceholder { } }
-namespace CalroVex.AliasService.Interfaces { internal static class NamespacePlaceholder { } }
 namespace CalroVex.AppCommonBootStrapper { internal static class NamespacePlaceholder { } }
-namespace CalroVex.AppCommonBootstrapper { internal static class NamespacePlaceholder { } }
 namespace CalroVex.AppCommonPublicInterfaces { internal static class NamespacePlaceholder { } }
 namespace CalroVex.BarCodeReader.Dispatcher { internal static class NamespacePlaceholder { } }
 namespace CalroVex.CommonCalibration { internal static class NamespacePlaceholder { } }
-namespace CalroVex.CommonComponents.Analysis { internal static class NamespacePlaceholder { } }
 namespace CalroVex.CommonComponents.Analysis.Calculation { internal static class NamespacePlaceholder { } }
 namespace CalroVex.CommonComponents.Analysis.MTEventsAnalysis { internal static class NamespacePlaceholder { } }
 namespace CalroVex.CommonComponents.Analysis.MTSegmentKineticsAnalysis { internal static class NamespacePlaceholder { } }
@@ -29,12 +26,9 @@ namespace CalroVex.General.Interfaces { internal static class NamespacePlacehold
 namespace CalroVex.Global { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Guardian { internal static class NamespacePlaceholder { } }
 namespace CalroVex.HistoryService { internal static class NamespacePlaceholder { } }
-namespace CalroVex.InstrumentMercury { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypes { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypes.Actions.Commands { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypes.Actions.Commands.GDM { internal static class NamespacePlaceholder { } }
-namespace CalroVex.InstrumentMercuryTypes.Segments { internal static class NamespacePlaceholder { } }
-namespace CalroVex.InstrumentMercuryTypes.Statuses { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypesDsc { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypesDsc.DscDsc25 { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypesDsc.DscDsc250 { internal static class NamespacePlaceholder { } }
@@ -90,8 +84,6 @@ namespace CalroVex.MercuryCommonPluginService { internal static class NamespaceP
 namespace CalroVex.MercuryCommonPublicInterfaces { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonTemperatureService { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonTestService.Calibrations { internal static class NamespacePlaceholder { } }
-namespace CalroVex.MercuryCommonTestService.Enums { internal static class NamespacePlaceholder { } }
-namespace CalroVex.MercuryCommonTestService.Model { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonTestService.Model.Enums { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonTestService.Serialization { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonTestService.XMLModel { internal static class NamespacePlaceholder { } }
@@ -107,9 +99,7 @@ namespace CalroVex.MercuryDeviceSupport.Commands { internal static class Namespa
 namespace CalroVex.MercuryDsc.Instrument { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryRawData { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryResults { internal static class NamespacePlaceholder { } }
-namespace CalroVex.PublicInterfaces.Guardian { internal static class NamespacePlaceholder { } }
 namespace CalroVex.PublicInterfaces.Utils { internal static class NamespacePlaceholder { } }
-namespace CalroVex.PublicInterfaces.Utils.Enums { internal static class NamespacePlaceholder { } }
 namespace CalroVex.PublicInterfaces.Utils.General { internal static class NamespacePlaceholder { } }
 namespace CalroVex.PublicInterfaces.Utils.Variables { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ThermalCommon.PluginSupport.PluginManagement { internal static class NamespacePlaceholder { } }
@@ -118,9 +108,7 @@ namespace CalroVex.ThermalCommon.UI { internal static class NamespacePlaceholder
 namespace CalroVex.ThermalCommon.Visualization { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ThermalCommonUI { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ThermalResources { internal static class NamespacePlaceholder { } }
-namespace CalroVex.ThermalResources.Properties { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Types { internal static class NamespacePlaceholder { } }
-namespace CalroVex.UIComponents { internal static class NamespacePlaceholder { } }
 namespace CalroVex.UIComponents.Theming { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Utils.MainApp { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Utils.MenuEntries { internal static class NamespacePlaceholder { } }
@@ -128,8 +116,5 @@ namespace CalroVex.Utils.PyThunk.Experiment { internal static class NamespacePla
 namespace CalroVex.Utils.PyThunk.Units { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Variables { internal static class NamespacePlaceholder { } }
 namespace Prism.Ioc { internal static class NamespacePlaceholder { } }
-namespace Prism.Mvvm { internal static class NamespacePlaceholder { } }
-namespace Prism.Regions { internal static class NamespacePlaceholder { } }
-namespace Prism.Unity { internal static class NamespacePlaceholder { } }
 namespace TAResources.Control.TAButton { internal static class NamespacePlaceholder { } }
 namespace ThermalCommon.Model { internal static class NamespacePlaceholder { } }

@@ -691,7 +691,19 @@ namespace CalroVex.CommonComponents.ResultsHandler
         public string CompanyName { get; set; } = string.Empty;
         public DateTime RunDateTime { get; set; }
         public CalroVex.InstrumentSupport.InstrumentType InstrumentType { get; set; }
-        public string InstrumentSerialNumber { get; set; } = string.Empty;
+
+        /// <summary>Header field kept as the file's instrument serial number scalar.</summary>
+        public string InstrumentSerialNumber
+        {
+            get => ScalarPool.MainBucket.FromScalarStr(ScalarIds.InstrumentSerialNumber);
+            set
+            {
+                if (!string.IsNullOrEmpty(value) || ScalarPool.ContainsScalar(ScalarIds.InstrumentSerialNumber))
+                {
+                    ScalarPool[ScalarIds.InstrumentSerialNumber].SetValue(value ?? string.Empty);
+                }
+            }
+        }
 
         /// <summary>The document showing this file; set by the document.</summary>
         public IResultsDoc Doc { get; set; }

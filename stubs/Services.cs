@@ -208,7 +208,8 @@ namespace CalroVex.MercuryCommonExecutionService
         }
 
         // Resumes a run the instrument holds: the test comes from its preamble bytes (or from the procedure when there
-        // are none), then the start events are raised as for a new run; the host replays the records from the offset.
+        // are none), the start events are raised as for a new run, and the records of the instrument's data file from
+        // the offset on are passed on. The host raises the final results when the run ends.
         public void ResumeProcedure(IMercuryProcedure procedure, List<byte> testBytes, int offset, bool fetch)
         {
             ResumedProcedure = procedure;
@@ -225,6 +226,15 @@ namespace CalroVex.MercuryCommonExecutionService
             }
             RaiseAboutToStartTest(test);
             RaiseProcedureStart(procedure, true);
+            var cortex = _testService.InstrumentService?.Cortex;
+            if (cortex == null)
+            {
+                return;
+            }
+            foreach (var record in cortex.ReadDataFile(offset))
+            {
+                RaiseNewRecord(record);
+            }
         }
 
         public void RaiseAboutToStartTest(ITest test)
@@ -259,9 +269,12 @@ namespace CalroVex.MercuryCommonExecutionService
 
         public void RaiseReady(IMercuryFile file) => Ready?.Invoke(file);
 
+        // The finished test leaves the queue: Complete, or Incomplete when the run ended in error.
         public void RaiseFinalResults(IMercuryFile file, MercuryProcedureStatus status)
         {
             FinalResults?.Invoke(file, status);
+            if (CurrentTest != null)
+                CurrentTest.Status = status != null && status.ErrorEndStatus ? MercuryTestStatus.Incomplete : MercuryTestStatus.Complete;
             Started = false;
             CurrentSegment = null;
         }
