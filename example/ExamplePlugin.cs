@@ -29,6 +29,7 @@ namespace CalroVex.Mercury.Example
         public ExampleInstrument(IUIHandler uiHandler, INST_ACCESS instAccess, IMercuryInstrument device)
             : base(uiHandler, instAccess)
         {
+            MercuryVariablesLoader.Instance.EnsureLoaded();
             _theMercuryInstrument = device;
         }
 
@@ -228,11 +229,11 @@ namespace CalroVex.Mercury.Example
     {
         public ExamplePrintHelper(IAppDoc appDoc) : base(appDoc) { }
 
-        protected override string RetrieveSampleText() => CurrentTest.SampleName;
+        protected override string RetrieveSampleText() => CurrentTest?.SampleName ?? string.Empty;
 
         protected override List<IParameterInformation> RetrieveSampleParameters()
         {
-            return new List<IParameterInformation> { new ParameterInformation { Name = CalroVex.ThermalResources.Properties.Resources.Sample, Value = CurrentTest.SampleName } };
+            return new List<IParameterInformation> { new ParameterInformation { Name = CalroVex.ThermalResources.Properties.Resources.Sample, Value = CurrentTest?.SampleName ?? string.Empty } };
         }
     }
 }

@@ -157,7 +157,8 @@ namespace CalroVex.Mercury.General.Tests
 
             Assert.Equal(AutoCalResult.InstrumentMercuryNull, Check(new ResultsFile()));
             Assert.Equal(AutoCalResult.InstrumentMercuryNull, Check(new ExampleResultsFile()));
-            var detached = host.ReadResults(run.FullFileName);
+            var detached = host.LoadResults(run.FullFileName);
+            Assert.NotNull(detached.TestObject);
             new ResultsDoc(detached);
             Assert.Equal(AutoCalResult.InstrumentMercuryNull, Check(detached));
             var tga = host.ReadResults(run.FullFileName);
@@ -207,7 +208,6 @@ namespace CalroVex.Mercury.General.Tests
             Assert.All(notices, n => Assert.Equal(NotificationLevel.UserActionSuccess, n.Level));
             Assert.Contains("0.3000", notices[0].Message);
 
-            foreach (var n in MainAppNotify.Notices.Where(n => n.Number == 10833 || n.Level == null)) Console.WriteLine(n.Message);
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_SUCCESSFUL, validator.ValidateCalibration(Files(indium, nickel)));
         }
 
@@ -228,8 +228,6 @@ namespace CalroVex.Mercury.General.Tests
             // Indium runs are judged on their enthalpy alone.
             var indiumLate = Record(host, "indiumLate", Indium, 158.2, type: MercuryProcedureType.INDIUM);
             var indiumSmall = Record(host, "indiumSmall", Indium, 156.6, 28.71 * 0.9, type: MercuryProcedureType.INDIUM);
-            Console.WriteLine(validator.VerifySdtTempEnthalpyCalibration(Files(indiumLate)));
-            foreach (var n in MainAppNotify.Notices.Where(n => n.Number == 10833 || n.Level == null)) Console.WriteLine(n.Message);
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indiumLate)));
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED, validator.VerifySdtTempEnthalpyCalibration(Files(indiumSmall)));
             Assert.Contains("10.0", MainAppNotify.Notices.Last(n => n.Number == 10833).Message);
@@ -250,13 +248,13 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_UNKNOWN_FAILURE, validator.CanValidateEx(Files(new ExampleResultsFile())));
             host.Device.SamplingInterval = 10;
             var shortRun = Record(host, "short", Indium);
+            host.Device.SamplingInterval = 1;
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_CALIBRATION_NOT_VALID, validator.CanValidateEx(Files(run, shortRun)));
-            var tga = host.ReadResults(run.FullFileName);
+            var tga = host.LoadResults(run.FullFileName);
             tga.InstrumentType = InstrumentType.MERCURY_TG;
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_WRONG_INSTRUMENT_TYPE, validator.CanValidateEx(Files(tga)));
-            var other = host.ReadResults(run.FullFileName);
+            var other = host.LoadResults(run.FullFileName);
             other.InstrumentSerialNumber = "DSC250-0002";
-            Console.WriteLine(run.FullFileName + " " + other.FullFileName + " " + other.Count + " " + other[other.Count-1].Matrix.PointCount + " " + run[run.Count-1].Matrix.PointCount+ " " + shortRun.FullFileName);
             Assert.Equal(AutoCalResult.CAL_VALIDATOR_DIFFERNT_INSTRUMENT_SN, validator.CanValidateEx(Files(run, other)));
 
             Action<ITest> AppliedTemperatureCal(Guid id) => test => test.AppliedCalibrations = new List<ICalibrationSummaryBase>

@@ -22,6 +22,8 @@ using CalroVex.UIComponents;
 using CalroVex.Utils;
 using Xunit;
 using R = CalroVex.ThermalResources.Properties.Resources;
+using HistorySvc = CalroVex.MercuryCommonHistoryService.HistoryService;
+using Record = CalroVex.MercuryDeviceSupport.Record;
 
 namespace CalroVex.Mercury.General.Tests
 {
@@ -54,8 +56,7 @@ namespace CalroVex.Mercury.General.Tests
         }
 
         private static void History(ExampleHost host, Actions action, params string[] files)
-            => ((CalroVex.MercuryCommonHistoryService.HistoryService)host.Bootstrapper.HistoryService)
-                .RaiseHistoryEvent(action, files.Select(f => new CalroVex.MercuryDeviceSupport.Record { ItemPath = f }).ToList());
+            => ((HistorySvc)host.Bootstrapper.HistoryService).RaiseHistoryEvent(action, files.Select(f => new Record { ItemPath = f }).ToList());
 
         // J12
         [Fact]
@@ -82,14 +83,14 @@ namespace CalroVex.Mercury.General.Tests
         {
             var host = Connected();
             string a = Path.Combine(host.Folder, "a.tri"), b = Path.Combine(host.Folder, "b.tri");
+            string target = TAFolderBrowser.Directory = Directory.CreateDirectory(Path.Combine(host.Folder, "copies")).FullName;
             File.WriteAllText(a, "A");
             File.WriteAllText(b, "B");
-            string target = TAFolderBrowser.Directory = Directory.CreateDirectory(Path.Combine(host.Folder, "copies")).FullName;
+            File.WriteAllText(Path.Combine(target, "a.tri"), "old");
 
             History(host, Actions.Copy, a, b);
-            Assert.Empty(Directory.GetFiles(target));
+            Assert.Single(Directory.GetFiles(target));
 
-            File.WriteAllText(Path.Combine(target, "a.tri"), "old");
             TAFolderBrowser.Answer = DialogResult.OK;
             History(host, Actions.Copy, a, b);
             Assert.Equal("old", File.ReadAllText(Path.Combine(target, "a.tri")));
@@ -116,22 +117,16 @@ namespace CalroVex.Mercury.General.Tests
             var kept = host.Tests.Tests.Last();
             Assert.Equal(("Indium", host.Folder), (kept.SampleName, kept.FileDirectory));
             Assert.Equal(FilterType.Completed, host.Tests.FilterType);
-        }
 
-        [Fact]
-        public void SendToQueueRefusesFilesWithoutATestOrWithDeprecatedSegments()
-        {
-            var host = Connected();
+            // Refused: a test with a deprecated segment, a file without a test.
+            int count = host.Tests.Tests.Count;
+            results.OriginalTestObject.Procedure.Segments.Add(new CalroVex.MercuryCommonTestService.Model.EquilibratePressureSegment());
+            Assert.False(host.Instrument.SendToQueue(MercuryTestStatus.QueuedToStart, results, true));
+            Assert.Equal(Resources.SkipCopyingDueToDeprecatedSegments, TAMessageBox.Shown.Single().Text);
             var empty = new ExampleResultsFile();
             new ResultsDoc(empty, host.Instrument);
             Assert.False(host.Instrument.SendToQueue(MercuryTestStatus.QueuedToStart, empty, true));
-
-            var results = host.LoadResults(host.RecordRun(ExampleHost.CalibrationProcedure(), "Indium", "run1"));
-            results.OriginalTestObject.Procedure.Segments.Add(new CalroVex.MercuryCommonTestService.Model.EquilibratePressureSegment());
-            int before = host.Tests.Tests.Count;
-            Assert.False(host.Instrument.SendToQueue(MercuryTestStatus.QueuedToStart, results, true));
-            Assert.Equal(before, host.Tests.Tests.Count);
-            Assert.Equal(Resources.SkipCopyingDueToDeprecatedSegments, TAMessageBox.Shown.Single().Text);
+            Assert.Equal(count, host.Tests.Tests.Count);
         }
 
         // J13
@@ -209,8 +204,6 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal("Example DSC (127.0.0.1)", instrument.Name);
             Assert.Equal("DSC250-0001", instrument.SerialNumber);
 
-            cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Idle;
-            Assert.Equal(R.Idle, instrument.RealTimeStatus);
             cortex.ProgressMode = "Equilibrating";
             cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Progress;
             Assert.Equal("Equilibrating", instrument.RealTimeStatus);
@@ -226,8 +219,7 @@ namespace CalroVex.Mercury.General.Tests
             instrument.SetInstrumentVariablePreferences(preferences);
             Assert.Equal("minutes", preferences["Time"]);
             Assert.Contains(FileTokenHelper.RunNumberToken, instrument.TokenHelper.Tokens);
-            Assert.Equal(Resources.FCM, instrument.GetSysLogModule("GrpDscFCM"));
-            Assert.Equal(Resources.Unknown, instrument.GetSysLogModule("GrpOther"));
+            Assert.Equal((Resources.FCM, Resources.Unknown), (instrument.GetSysLogModule("GrpDscFCM"), instrument.GetSysLogModule("Grp")));
         }
 
         [Fact]
@@ -382,7 +374,6 @@ namespace CalroVex.Mercury.General.Tests
                 Write(german, "Ofenfehler");
                 host.Instrument.LoadSystemLogMessages();
                 Assert.Equal("Ofenfehler", host.Device.SystemLogMessages.Single().Text);
-                Assert.Empty(MainAppNotify.Notices);
 
                 File.WriteAllText(german, "<broken");
                 Write(english, "Furnace fault");

@@ -44,6 +44,13 @@ namespace CalroVex.Mercury.General.Tests
             return file;
         }
 
+        // End of the Mercury content header (type 13728, version 1, length 0) that the records follow.
+        private static int ContentStart(byte[] bytes)
+        {
+            var header = new byte[] { 0xA0, 0x35, 1, 0, 0, 0, 0 };
+            return Enumerable.Range(0, bytes.Length - 7).Last(i => bytes.Skip(i).Take(7).SequenceEqual(header)) + 7;
+        }
+
         private static IEnumerable<string> Tags(ResultsFileMercury file) => file.Records.Select(r => r.Tag);
 
         // ---- J15 ----
@@ -120,15 +127,43 @@ namespace CalroVex.Mercury.General.Tests
             Assert.False(new ExampleResultsFile().FastRead(new BinaryReader(new MemoryStream(foreign)), log, null));
             Assert.Contains(log.Messages, m => m.Contains("expected"));
 
-            // The Mercury content header (type 13728, version 1, length 0) is followed by the record count and the
-            // first record: tag "VER " and its Length.
-            int content = Enumerable.Range(0, bytes.Length - 7).Last(i => bytes.Skip(i).Take(7).SequenceEqual(new byte[] { 0xA0, 0x35, 1, 0, 0, 0, 0 }));
+            // After the record count comes the first record: tag "VER " and its Length.
+            int content = ContentStart(bytes);
             foreach (int length in new[] { bytes.Length, 4 })
             {
                 var bad = (byte[])bytes.Clone();
-                BitConverter.GetBytes(length).CopyTo(bad, content + 7 + 4 + 5);
+                BitConverter.GetBytes(length).CopyTo(bad, content + 4 + 5);
                 Assert.Throws<InvalidDataException>(() => new ExampleResultsFile().FastRead(new BinaryReader(new MemoryStream(bad)), null, null));
             }
+        }
+
+        [Fact]
+        public void Version4FileHasTheOlderPreambleAndNoOriginalProcedure()
+        {
+            var recorded = Recorded(out var host);
+            byte[] bytes = Written(recorded);
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            writer.Write((short)13729);
+            writer.Write((byte)4);
+            writer.Write(0);
+            writer.Write(bytes, 7, ContentStart(bytes) - 7);
+            recorded.WriteRecords(writer);
+            byte[] procedure = recorded.InstrumentLayerProcedure.ToBinary(103).ToArray();
+            writer.Write(procedure.Length);
+            writer.Write(procedure);
+            recorded.ProcedurePreamble.WriteToBinary(writer, 4);
+            recorded.ProcedureEpilogue.WriteToBinary(writer, 4);
+            writer.Flush();
+            BitConverter.GetBytes((int)stream.Length - 7).CopyTo(stream.GetBuffer(), 3);
+
+            var old = Read(stream.ToArray(), out long unread);
+
+            Assert.Equal(0, unread);
+            Assert.Equal(Tags(recorded), Tags(old));
+            Assert.Equal("Indium", old.ProcedurePreamble.Test_SampleName);
+            Assert.Equal(2, old.InstrumentLayerProcedure.Segments.Count);
+            Assert.Same(old.InstrumentLayerProcedure, old.OriginalInstrumentLayerProcedure);
         }
 
         [Fact]

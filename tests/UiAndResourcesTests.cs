@@ -99,6 +99,7 @@ namespace CalroVex.Mercury.General.Tests
 
             MainApp.App.Prefs.SetUserSetting("CameraName", "USB Cam 2");
             var form = new CameraPanel();
+            form.Show();
             Assert.Equal("USB Cam 2", form.VideoCaptureControl.CameraName);
             Assert.Equal("USB Cam 2", Find<Label>(form, "cameraName").Text);
 
@@ -109,8 +110,9 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal("USB Cam 3", MainApp.App.Prefs.GetUserSetting("CameraName"));
             Assert.Equal("USB Cam 3", Find<Label>(form, "cameraName").Text);
             Find<Button>(form, "buttonConfigureCamera").PerformClick();
-            Assert.Equal(1, ((VideoCaptureControlEx)form.VideoCaptureControl).PropertiesShown);
+            Assert.Equal(1, form.VideoCaptureControl.PropertiesShown);
             VideoCaptureControlEx.CameraToSelect = null;
+            form.Close();
         }
 
         [Fact]
@@ -155,7 +157,6 @@ namespace CalroVex.Mercury.General.Tests
         public void VariablesLoadFromTheEmbeddedFileAndNameMissingVariables()
         {
             var host = NewHost();
-            MercuryVariablesLoader.Instance.EnsureLoaded();
             Variable weight = VariablesManager.Instance.FindVariable(ThermalVariableConstants.Weight);
             Assert.Equal("Weight", weight.Name);
             Assert.Equal("mg", weight.Units);
