@@ -66,9 +66,6 @@ namespace CalroVex.Mercury.Example
 
             ((CalroVex.AliasService.Classes.AliasTable)CalroVex.AliasService.Classes.Factory.Resolve<CalroVex.AliasService.Interfaces.IAliasService>()).AddSystem("mercury");
 
-            // The application loads each plug-in's variable definitions at start.
-            MercuryVariablesLoader.Instance.EnsureLoaded();
-
             host.UI = new UIHandler();
             var views = (AppViewFactory)host.UI.AppViewFactory;
             views.Register(AppViewType.AppViewMercuryExperiment, () => new MercuryExperimentsViewSettings());

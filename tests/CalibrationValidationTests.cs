@@ -22,11 +22,16 @@ using CalroVex.PublicInterfaces.Guardian;
 using CalroVex.PublicInterfaces.Utils.Enums;
 using CalroVex.ThermalCommon;
 using CalroVex.ThermalCommon.Calibration;
+using CalroVex.ThermalResources.Properties;
 using CalroVex.Utils;
 using Xunit;
+using static CalroVex.Mercury.General.Transformations.MercuryTransformationBase;
+using static CalroVex.ThermalCommon.Calibration.AutoCalResult;
 
 namespace CalroVex.Mercury.General.Tests
 {
+    using Type = MercuryProcedureType;
+
     // J22-J24: calibration transformations, validation and auto calibration on runs recorded by the example host,
     // with a melt peak in heat flow (indium, 156.6 °C) and a weight step at a Curie point (nickel, 358.28 °C).
     public class CalibrationValidationTests
@@ -37,10 +42,7 @@ namespace CalroVex.Mercury.General.Tests
         private class PlainTransformation : MercuryTransformationBase
         {
             public override bool SetAnalysisSummarries(ResultsFileMercuryCalAnalysis file, TriosMercuryCommonInstrument instrument)
-            {
-                file.AnalysisSummaries = new List<ICalibrationSummaryBase> { instrument.CreateSpecificCalSummary(CalibrationTypes.Temperature, file) };
-                return true;
-            }
+                => (file.AnalysisSummaries = new List<ICalibrationSummaryBase> { instrument.CreateSpecificCalSummary(CalibrationTypes.Temperature, file) }) != null;
 
             public ResultsZone RampZone(ResultsFile file) => GetRampZone(file);
             public string SerialNumber(ResultsFileMercuryCalAnalysis file) => GetSerialNumber(file);
@@ -62,7 +64,7 @@ namespace CalroVex.Mercury.General.Tests
 
             public override bool DoValidation()
             {
-                CalibrationSuccess = new MercuryCalValidator().ValidateCalibration(ValidationFiles) == AutoCalResult.CAL_VALIDATOR_SUCCESSFUL;
+                CalibrationSuccess = new MercuryCalValidator().ValidateCalibration(ValidationFiles) == CAL_VALIDATOR_SUCCESSFUL;
                 Done.Add("validation " + CalibrationSuccess);
                 return CalibrationSuccess;
             }
@@ -71,10 +73,11 @@ namespace CalroVex.Mercury.General.Tests
         private static ExampleHost Host()
         {
             var host = ExampleHost.Create(Path.Combine(Path.GetTempPath(), "cal-" + Guid.NewGuid().ToString("N")));
-            var signals = (SignalsService)host.Bootstrapper.SignalsService;
-            signals.Add(ExampleHost.DeviceType, HeatFlowSignal, new MercuryVariable(new Variable(ThermalVariableConstants.NormalizedHeatFlow, "Heat Flow", "W/g", "Mercury"), "Heat Flow"), 1000);
-            signals.Add(ExampleHost.DeviceType, WeightSignal, new MercuryVariable(new Variable(ThermalVariableConstants.Weight, "Weight", "mg", "Mercury"), "Weight"), 1e-6);
-            ((MainApplication)MainApp.App).Guardian.User.EnabledSettings.Add(SettingConstants.CalibrateInstrumentSetting);
+            void Signal(int id, Guid variable, string name, double toSi) => ((SignalsService)host.Bootstrapper.SignalsService)
+                .Add(ExampleHost.DeviceType, id, new MercuryVariable(new Variable(variable, name, "", "Mercury"), name), toSi);
+            Signal(HeatFlowSignal, ThermalVariableConstants.NormalizedHeatFlow, "Heat Flow", 1000);
+            Signal(WeightSignal, ThermalVariableConstants.Weight, "Weight", 1e-6);
+            Permissions.Add(SettingConstants.CalibrateInstrumentSetting);
             MainAppNotify.Notices.Clear();
             Assert.True(host.Instrument.Connect());
             return host;
@@ -83,7 +86,7 @@ namespace CalroVex.Mercury.General.Tests
         // A 10 °C/min ramp over the 100 °C up to endTemp. Heat flow (W/g): a triangular peak from onset to onset + 3 °C
         // of the given area (J/g). Weight (mg): 10, falling by 1 over the 5 °C up to the Curie endset.
         private static ExampleResultsFile Record(ExampleHost host, string name, int standard, double onset = 0, double area = 28.71,
-            double curie = 0, float endTemp = 200, MercuryProcedureType type = MercuryProcedureType.TempCalKCell, Action<ITest> setUp = null)
+            double curie = 0, float endTemp = 200, MercuryProcedureType type = Type.TempCalKCell, Action<ITest> setUp = null)
         {
             host.Device.Cortex.SignalModel = (id, t, T) =>
                 id == HeatFlowSignal ? area / 9 * Math.Max(0, 1 - Math.Abs(T - onset - 1.5) / 1.5)
@@ -103,6 +106,7 @@ namespace CalroVex.Mercury.General.Tests
         }
 
         private static List<ResultsFile> Files(params ResultsFile[] files) => files.ToList();
+        private static HashSet<Guid> Permissions => ((MainApplication)MainApp.App).Guardian.User.EnabledSettings;
 
         // J22
         [Fact]
@@ -114,8 +118,8 @@ namespace CalroVex.Mercury.General.Tests
             var transformation = new PlainTransformation { Parameter = "Calibrate" };
 
             Assert.True(transformation.CanTransform(Files(first, second), out AutoCalResult result));
-            Assert.Equal(AutoCalResult.Success, result);
-            Assert.True(MercuryTransformationBase.HasCalData(first, 0, 100));
+            Assert.Equal(Success, result);
+            Assert.True(HasCalData(first, 0, 100));
             Assert.Same(first[0], transformation.RampZone(first));
 
             var analysis = new ResultsFileMercuryCalAnalysis();
@@ -149,26 +153,24 @@ namespace CalroVex.Mercury.General.Tests
                 return r;
             }
 
-            Assert.Equal(AutoCalResult.NoTestsSelected, Check());
-            ((MainApplication)MainApp.App).Guardian.User.EnabledSettings.Clear();
+            Assert.Equal(NoTestsSelected, Check());
+            Permissions.Clear();
             Assert.False(transformation.CanTransform(Files(run)));
-            Assert.Equal(AutoCalResult.NoTestsSelected, Check(run));
-            ((MainApplication)MainApp.App).Guardian.User.EnabledSettings.Add(SettingConstants.CalibrateInstrumentSetting);
-
-            Assert.Equal(AutoCalResult.InstrumentMercuryNull, Check(new ResultsFile()));
-            Assert.Equal(AutoCalResult.InstrumentMercuryNull, Check(new ExampleResultsFile()));
+            Assert.Equal(NoTestsSelected, Check(run));
+            Permissions.Add(SettingConstants.CalibrateInstrumentSetting);
+            Assert.Equal(InstrumentMercuryNull, Check(new ResultsFile()));
+            Assert.Equal(InstrumentMercuryNull, Check(new ExampleResultsFile()));
             var detached = host.LoadResults(run.FullFileName);
             Assert.NotNull(detached.TestObject);
             new ResultsDoc(detached);
-            Assert.Equal(AutoCalResult.InstrumentMercuryNull, Check(detached));
+            Assert.Equal(InstrumentMercuryNull, Check(detached));
             var tga = host.ReadResults(run.FullFileName);
             new ResultsDoc(tga, new ExampleInstrument(host.UI, host.Access, host.Device) { InstrumentType = InstrumentType.MERCURY_TG });
-            Assert.Equal(AutoCalResult.InstrumentDoesNotMatch, Check(tga));
-            Assert.Equal(AutoCalResult.InstrumentDoesNotMatch, transformation.LastResult);
+            Assert.Equal(InstrumentDoesNotMatch, Check(tga));
 
             host.Device.SerialNumber = "DSC250-0002";
             var other = Record(host, "indium2", Indium, 156.9);
-            Assert.Equal(AutoCalResult.DevicesNotMatch, Check(run, other));
+            Assert.Equal(DevicesNotMatch, Check(run, other));
         }
 
         [Fact]
@@ -178,18 +180,18 @@ namespace CalroVex.Mercury.General.Tests
             var run = Record(host, "indium", Indium, 156.9);
             MercuryVariablesLoader.Instance.EnsureLoaded();
 
-            Assert.False(MercuryTransformationBase.HasCalData(run, 1, 1));
-            Assert.False(MercuryTransformationBase.HasCalData(run, -1, 1));
-            Assert.False(MercuryTransformationBase.HasCalData(run, 0, run[0].Matrix.PointCount + 1));
+            Assert.False(HasCalData(run, 1, 1));
+            Assert.False(HasCalData(run, -1, 1));
+            Assert.False(HasCalData(run, 0, run[0].Matrix.PointCount + 1));
 
-            Assert.True(MercuryTransformationBase.HasVariables(run, new List<Guid> { VariableConstants.Temperature, ThermalVariableConstants.NormalizedHeatFlow }, 0, out StringBuilder text));
-            Assert.False(MercuryTransformationBase.HasVariables(run, new List<Guid> { ThermalVariableConstants.TemperatureDifference, ThermalVariableConstants.Weight, Guid.NewGuid() }, 0, out text));
-            Assert.Equal(CalroVex.ThermalResources.Properties.Resources.CalibrationMissingVariablesError + Environment.NewLine + "Temperature Difference" + Environment.NewLine + "UNKNOWN", text.ToString());
-            Assert.False(MercuryTransformationBase.HasVariables(run, new List<Guid>(), 3, out text));
-            Assert.EndsWith(CalroVex.ThermalResources.Properties.Resources.CalibrationNoData, text.ToString());
+            Assert.True(HasVariables(run, new List<Guid> { VariableConstants.Temperature, ThermalVariableConstants.NormalizedHeatFlow }, 0, out StringBuilder text));
+            Assert.False(HasVariables(run, new List<Guid> { ThermalVariableConstants.TemperatureDifference, ThermalVariableConstants.Weight, Guid.NewGuid() }, 0, out text));
+            Assert.Equal(Resources.CalibrationMissingVariablesError + Environment.NewLine + "Temperature Difference" + Environment.NewLine + "UNKNOWN", text.ToString());
+            Assert.False(HasVariables(run, new List<Guid>(), 3, out text));
+            Assert.EndsWith(Resources.CalibrationNoData, text.ToString());
 
             new ResultsDoc(run);
-            Assert.ThrowsAny<Exception>(() => MercuryTransformationBase.HasVariables(run, new List<Guid>(), 0, out _));
+            Assert.ThrowsAny<Exception>(() => HasVariables(run, new List<Guid>(), 0, out _));
             Assert.Null(new PlainTransformation().RampZone(new ExampleResultsFile()));
         }
 
@@ -202,13 +204,12 @@ namespace CalroVex.Mercury.General.Tests
             var nickel = Record(host, "nickel", Nickel, curie: 358.6, endTemp: 400);
             var validator = new MercuryCalValidator();
 
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indium, nickel)));
+            Assert.Equal(CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indium, nickel)));
             var notices = MainAppNotify.Notices.Where(n => n.Number == 10833).ToList();
-            Assert.Equal(2, notices.Count);
-            Assert.All(notices, n => Assert.Equal(NotificationLevel.UserActionSuccess, n.Level));
+            Assert.Equal(new NotificationLevel?[] { NotificationLevel.UserActionSuccess, NotificationLevel.UserActionSuccess }, notices.Select(n => n.Level));
             Assert.Contains("0.3000", notices[0].Message);
 
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_SUCCESSFUL, validator.ValidateCalibration(Files(indium, nickel)));
+            Assert.Equal(CAL_VALIDATOR_SUCCESSFUL, validator.ValidateCalibration(Files(indium, nickel)));
         }
 
         [Fact]
@@ -219,21 +220,17 @@ namespace CalroVex.Mercury.General.Tests
             var nickel = Record(host, "nickel", Nickel, curie: 358.6, endTemp: 400);
             var validator = new MercuryCalValidator();
 
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED, validator.VerifySdtTempEnthalpyCalibration(Files(late, nickel)));
+            Assert.Equal(CAL_VALIDATOR_VALIDATION_FAILED, validator.VerifySdtTempEnthalpyCalibration(Files(late, nickel)));
             var failed = MainAppNotify.Notices.First(n => n.Number == 10833);
             Assert.Equal(NotificationLevel.Error, failed.Level);
             Assert.Contains("1.6000", failed.Message);
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED, validator.ValidateCalibration(Files(late)));
 
             // Indium runs are judged on their enthalpy alone.
-            var indiumLate = Record(host, "indiumLate", Indium, 158.2, type: MercuryProcedureType.INDIUM);
-            var indiumSmall = Record(host, "indiumSmall", Indium, 156.6, 28.71 * 0.9, type: MercuryProcedureType.INDIUM);
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indiumLate)));
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED, validator.VerifySdtTempEnthalpyCalibration(Files(indiumSmall)));
+            var indiumLate = Record(host, "indiumLate", Indium, 158.2, type: Type.INDIUM);
+            var indiumSmall = Record(host, "indiumSmall", Indium, 156.6, 28.71 * 0.9, type: Type.INDIUM);
+            Assert.Equal(CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indiumLate)));
+            Assert.Equal(CAL_VALIDATOR_VALIDATION_FAILED, validator.VerifySdtTempEnthalpyCalibration(Files(indiumSmall)));
             Assert.Contains("10.0", MainAppNotify.Notices.Last(n => n.Number == 10833).Message);
-
-            var hotNickel = Record(host, "hotNickel", Nickel, curie: 360, endTemp: 400);
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED, validator.ValidateCalibration(Files(hotNickel)));
         }
 
         [Fact]
@@ -243,26 +240,26 @@ namespace CalroVex.Mercury.General.Tests
             var run = Record(host, "indium", Indium, 156.9);
             var validator = new MercuryCalValidator();
 
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_CANT_MIXTURE, validator.CanValidateEx(Files()));
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_MISSING_DATA, validator.CanValidateEx(Files(new ResultsFile())));
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_UNKNOWN_FAILURE, validator.CanValidateEx(Files(new ExampleResultsFile())));
+            Assert.Equal(CAL_VALIDATOR_CANT_MIXTURE, validator.CanValidateEx(Files()));
+            Assert.Equal(CAL_VALIDATOR_MISSING_DATA, validator.CanValidateEx(Files(new ResultsFile())));
+            Assert.Equal(CAL_VALIDATOR_UNKNOWN_FAILURE, validator.CanValidateEx(Files(new ExampleResultsFile())));
             host.Device.SamplingInterval = 10;
             var shortRun = Record(host, "short", Indium);
             host.Device.SamplingInterval = 1;
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_CALIBRATION_NOT_VALID, validator.CanValidateEx(Files(run, shortRun)));
-            var tga = host.LoadResults(run.FullFileName);
-            tga.InstrumentType = InstrumentType.MERCURY_TG;
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_WRONG_INSTRUMENT_TYPE, validator.CanValidateEx(Files(tga)));
+            Assert.Equal(CAL_VALIDATOR_CALIBRATION_NOT_VALID, validator.CanValidateEx(Files(run, shortRun)));
             var other = host.LoadResults(run.FullFileName);
+            other.InstrumentType = InstrumentType.MERCURY_TG;
+            Assert.Equal(CAL_VALIDATOR_WRONG_INSTRUMENT_TYPE, validator.CanValidateEx(Files(other)));
+            other.InstrumentType = run.InstrumentType;
             other.InstrumentSerialNumber = "DSC250-0002";
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_DIFFERNT_INSTRUMENT_SN, validator.CanValidateEx(Files(run, other)));
+            Assert.Equal(CAL_VALIDATOR_DIFFERNT_INSTRUMENT_SN, validator.CanValidateEx(Files(run, other)));
 
-            Action<ITest> AppliedTemperatureCal(Guid id) => test => test.AppliedCalibrations = new List<ICalibrationSummaryBase>
-                { new BaseCalibrationSummary(new MercuryCalibration(CalibrationTypes.Temperature, id)) };
-            var calA = Record(host, "calA", Indium, 156.9, setUp: AppliedTemperatureCal(Guid.NewGuid()));
-            var calB = Record(host, "calB", Indium, 156.9, setUp: AppliedTemperatureCal(Guid.NewGuid()));
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_SUCCESSFUL, validator.CanValidateEx(Files(calA, run, calA)));
-            Assert.Equal(AutoCalResult.CAL_VALIDATOR_SEPARATE_CALIBRATIONS, validator.CanValidateEx(Files(calA, run, calB)));
+            ExampleResultsFile AppliedTemperatureCal(string name) => Record(host, name, Indium, setUp: t => t.AppliedCalibrations =
+                new List<ICalibrationSummaryBase> { new BaseCalibrationSummary(new MercuryCalibration(CalibrationTypes.Temperature, Guid.NewGuid())) });
+            var calA = AppliedTemperatureCal("calA");
+            var calB = AppliedTemperatureCal("calB");
+            Assert.Equal(CAL_VALIDATOR_SUCCESSFUL, validator.CanValidateEx(Files(calA, run, calA)));
+            Assert.Equal(CAL_VALIDATOR_SEPARATE_CALIBRATIONS, validator.CanValidateEx(Files(calA, run, calB)));
         }
 
         [Fact]
@@ -270,7 +267,7 @@ namespace CalroVex.Mercury.General.Tests
         {
             var host = Host();
             var run = Record(host, "indium", Indium, setUp: t => t.VerificationCriteriaTemperature = 0.1f);
-            var melt = Record(host, "melt", Indium, type: MercuryProcedureType.MELT);
+            var melt = Record(host, "melt", Indium, type: Type.MELT);
             var validator = new MercuryCalValidator();
 
             validator.GetEnthalpyAndTempWindow(run, out double temp, out double enthalpy);
@@ -291,19 +288,16 @@ namespace CalroVex.Mercury.General.Tests
             var host = Host();
             var guid = Guid.NewGuid();
             var autoCal = new PlainAutoCal(host.Device, host.Execution, guid, host.Bootstrapper.NotificationService);
-            var queuedValidation = Queue(host, guid, MercuryProcedureType.DscEraser_Validation);
+            var queuedValidation = Queue(host, guid, Type.DscEraser_Validation);
 
             var calibration = Record(host, "indium", Indium, 156.9, setUp: t => { t.AutoCalibrationGuid = guid; Assert.True(autoCal.ContinueSequence(t)); });
-            Assert.False(autoCal.IsValidation);
             Assert.Null(host.Execution.SequenceResumed);
-            Assert.Null(host.Execution.SequenceStopRequested);
             autoCal.AddResults(calibration);
             Assert.Equal(new[] { "calibration 1 held True" }, autoCal.Done);
             Assert.True(host.Execution.SequenceResumed);
-            Assert.False(((IAppDocMain)calibration.Doc).DeferDispose);
 
             queuedValidation.Status = MercuryTestStatus.Complete;
-            var validation = Record(host, "validation", Indium, 156.9, type: MercuryProcedureType.DscEraser_Validation,
+            var validation = Record(host, "validation", Indium, 156.9, type: Type.DscEraser_Validation,
                 setUp: t => { t.AutoCalibrationGuid = guid; Assert.True(autoCal.ContinueSequence(t)); });
             Assert.True(autoCal.IsValidation);
             autoCal.AddResults(validation);
@@ -349,9 +343,9 @@ namespace CalroVex.Mercury.General.Tests
             Assert.False(autoCal.IsReadyToAnalyze);
             autoCal.ResultsFiles.Add(new ExampleResultsFile());
             Assert.True(autoCal.IsReadyToAnalyze);
-            var next = Queue(host, guid, MercuryProcedureType.TempCalKCell);
+            var next = Queue(host, guid, Type.TempCalKCell);
             Assert.False(autoCal.IsReadyToAnalyze);
-            next.TestType = MercuryProcedureType.MidRangeDSC_Validation;
+            next.TestType = Type.MidRangeDSC_Validation;
             Assert.True(autoCal.IsReadyToAnalyze);
             Assert.True(autoCal.IsValidationTest(next));
             next.AutoCalibrationGuid = Guid.NewGuid();

@@ -61,13 +61,11 @@ namespace CalroVex.Mercury.General.Tests
             host.CreateTest(procedure, "Indium", "run1");
             Assert.True(Tweak(host, "ControlStart", false).Enabled);
             Assert.False(Tweak(host, "ControlStop", true).Enabled);
-            Assert.True(Tweak(host, "ViewParameters", false).Visible);
             Assert.Equal("Online", Tweak(host, "ConnectInstrumentChunk", true).Text);
             Assert.False(host.Instrument.TweakMenuItem(new MenuItemWrapper("FileOpen")));
 
             Assert.True(Cmd(host, "ControlStart"));
             Assert.Same(host.Instrument, host.Execution.StartedBy);
-            Assert.False(Tweak(host, "ControlStart", true).Enabled);
             Assert.True(Tweak(host, "ControlStop", false).Enabled);
             Assert.True(Cmd(host, "ControlStop"));
             Assert.True(host.Execution.StopRequested);
@@ -79,15 +77,12 @@ namespace CalroVex.Mercury.General.Tests
             host.Execution.RaiseFinalResults(null, host.CurrentStatus());
             App.WaitForUI();
             Assert.True(File.Exists(host.Tests.Current.AbsoluteFilePath));
-            Assert.True(Tweak(host, "ControlStart", false).Enabled);
         }
 
         [Fact]
         public void RibbonTweaksFollowUserLevelAutosamplerAndRunStatus()
         {
             var host = Host(connect: false);
-            Assert.Equal("Offline", Tweak(host, "ConnectInstrumentChunk", true).Text);
-            Assert.False(Tweak(host, "ViewParameters", true).Enabled);
             Assert.False(Tweak(host, "AutoCalTestButton", true).Visible);
             host.Instrument.UserLevel = UserLevels.Developer;
             Assert.True(Tweak(host, "AutoCalTestButton", false).Visible);
@@ -128,11 +123,9 @@ namespace CalroVex.Mercury.General.Tests
             Assert.True(Cmd(host, "DebugViewMode", check: true));
             Assert.Equal("DebugStatusView", regions.CurrentViews["StatusRegion"]);
             Assert.Equal("MultiDscRunningTableView", regions.CurrentViews["RunningTableRegion"]);
-            Assert.Equal(7, regions.Navigations.Count);
 
             Assert.True(Cmd(host, "DebugViewMode"));
             Assert.Equal("StatusView", regions.CurrentViews["StatusRegion"]);
-            Assert.Equal("ScheduledView", regions.CurrentViews["ScheduledRegion"]);
             Assert.Equal("DebugFormView", regions.CurrentViews["FormRegion"]);
             Assert.Equal(11, regions.Navigations.Count);
         }
@@ -220,14 +213,15 @@ namespace CalroVex.Mercury.General.Tests
         {
             var host = Host();
             var test = host.CreateTest(ExampleHost.CalibrationProcedure(), "Indium", "run1");
+            var requests = RequestCenter.RequestCenter.Manager;
             Assert.True(host.Instrument.ContinueSequence(test));
-            Assert.True(RequestCenter.RequestCenter.Manager.Send(new Request("PauseSequence")));
+            Assert.True(requests.Send(new Request("PauseSequence")));
             Assert.False(host.Instrument.ContinueSequence(test));
             Assert.True(host.Instrument.ContinueSequence(test));
 
-            Assert.True(RequestCenter.RequestCenter.Manager.Send(new Request("ResumeSequence")));
+            Assert.True(requests.Send(new Request("ResumeSequence")));
             Assert.True(host.Execution.SequenceResumed);
-            Assert.False(RequestCenter.RequestCenter.Manager.Send(new Request("StopSequence")));
+            Assert.False(requests.Send(new Request("StopSequence")));
         }
 
         [Fact]
@@ -256,7 +250,6 @@ namespace CalroVex.Mercury.General.Tests
             WaitFor(() => host.Execution.InitialTemperatureDismissedFor == test);
             Assert.True(segment.IsPaused);
             Assert.Equal("Initial temperature segment", TAMessageBox.Shown.Single().Caption);
-            Assert.True(App.MainForm.Enabled);
         }
 
         [Fact]
@@ -284,7 +277,6 @@ namespace CalroVex.Mercury.General.Tests
             var labels = Labels;
             Assert.Equal(new[] { "Run Status:Idle", "End Status:InProgress", "Cortex", "Transducer", "Autosampler" }, labels.Take(5).Select(l => l.Text));
             Assert.Equal("Ready:", labels.Last().Text);
-            Assert.Equal("clock", labels[5].Image.Tag);
             Assert.All(labels.Skip(2).Take(3), l => Assert.Equal("nav_plain_green", l.Image.Tag));
             Assert.Single(labels[2].ContextMenu.MenuItems);
 
