@@ -112,7 +112,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.False(local.Instrument.Connect());
             Assert.False(local.Device.IsConnected);
 
-            var away = NewHost(address: "10.11.12.13");
+            var away = NewHost(address: "127.0.0.2");
             Assert.False(away.Instrument.Connect());
             Assert.False(away.Device.IsConnected);
             Assert.Empty(away.Tests.Tray);
