@@ -25,32 +25,16 @@ namespace CalroVex.AppCommonContainer
     using CalroVex.MercuryCommonExecutionService;
     using CalroVex.Utils;
 
-    public class RunStateChangedEventArgs : EventArgs
-    {
-        public RunStateChangedEventArgs(RunState oldState, RunState newState)
-        {
-            OldState = oldState;
-            NewState = newState;
-        }
-
-        public RunState OldState { get; }
-        public RunState NewState { get; }
-    }
-
-    public class AppCommonInstrument : INotifyPropertyChanged, CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument
+    // The application's instrument base: src's instrument gives every state and action, the base holds the UI handler
+    // and raises the new-results event the application listens for.
+    public abstract class AppCommonInstrument : INotifyPropertyChanged, CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        public event EventHandler<RunStateChangedEventArgs> RunStateChanged;
         public event EventHandler NewResults;
 
-        protected virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
-
+        // Nothing in this host listens for run state changes.
         protected void RaiseRunStateChangedEvent(RunState oldState, RunState newState)
         {
-            RunStateChanged?.Invoke(this, new RunStateChangedEventArgs(oldState, newState));
         }
 
         protected virtual void RaiseNewResultsEvent()
@@ -59,57 +43,29 @@ namespace CalroVex.AppCommonContainer
         }
 
         public IUIHandler UIHandler { get; protected set; }
+        public Prism.Unity.UnityBootstrapper Bootstrapper => BootstrapperSingleton.TheBootstrapper;
+        public CalroVex.InstrumentSupport.InstrumentType InstrumentType { get; set; }
 
-        private Prism.Unity.UnityBootstrapper _bootstrapper;
-
-        // The application's bootstrapper unless the host part gives this instrument another one.
-        public Prism.Unity.UnityBootstrapper Bootstrapper
-        {
-            get { return _bootstrapper ?? BootstrapperSingleton.TheBootstrapper; }
-            set { _bootstrapper = value; }
-        }
-
-        public virtual CalroVex.CommonComponents.ResultsHandler.ResultsFile Results { get; set; }
-        public virtual CalroVex.InstrumentSupport.InstrumentType InstrumentType { get; set; }
-        public virtual string InstrumentTypeName { get; set; }
-        public virtual string Name { get; set; }
-        public virtual string SerialNumber { get; set; }
-        public virtual string ConnectionPoint { get; set; }
-        public virtual bool CanCreateExperiments { get; set; }
-        public virtual IAppViewFactory AppViewFactory { get; set; }
-        public virtual bool CanRun { get; set; }
-        public virtual bool IsRunning { get; set; }
-        public virtual bool IsOnline { get; set; }
-        public virtual bool IsMaster { get; set; }
-        public virtual UserLevels UserLevel { get; set; }
-        public virtual RunState RunState { get; set; }
-        public virtual bool IsBusy { get; set; }
-        public virtual bool SingleInstanceOnly { get; set; }
-
-        public virtual object GetUIRequest()
-        {
-            return UIHandler?.GetUIRequest();
-        }
-
-        public virtual CalroVex.CommonComponents.ResultsHandler.ResultsFile CreateExperiment()
-        {
-            return Results;
-        }
-
-        public virtual void CloseConnection()
-        {
-            IsOnline = false;
-        }
-
-        public virtual bool RunTest(IAppDoc runDoc)
-        {
-            return false;
-        }
-
-        public virtual bool StopTest(bool stopOnError = false)
-        {
-            return false;
-        }
+        public abstract CalroVex.CommonComponents.ResultsHandler.ResultsFile Results { get; set; }
+        public abstract string InstrumentTypeName { get; }
+        public abstract string Name { get; }
+        public abstract string SerialNumber { get; }
+        public abstract string ConnectionPoint { get; }
+        public abstract bool CanCreateExperiments { get; }
+        public abstract IAppViewFactory AppViewFactory { get; }
+        public abstract bool CanRun { get; }
+        public abstract bool IsRunning { get; }
+        public abstract bool IsOnline { get; }
+        public abstract bool IsMaster { get; }
+        public abstract UserLevels UserLevel { get; set; }
+        public abstract RunState RunState { get; set; }
+        public abstract bool IsBusy { get; set; }
+        public abstract bool SingleInstanceOnly { get; }
+        public abstract object GetUIRequest();
+        public abstract CalroVex.CommonComponents.ResultsHandler.ResultsFile CreateExperiment();
+        public abstract void CloseConnection();
+        public abstract bool RunTest(IAppDoc runDoc);
+        public abstract bool StopTest(bool stopOnError = false);
     }
 }
 
@@ -117,33 +73,31 @@ namespace CalroVex.CommonComponents.General
 {
     public class FileNameToken
     {
-        public FileNameToken(string token, string displayName)
+        private readonly string _token;
+
+        public FileNameToken(string token)
         {
-            Token = token;
-            DisplayName = displayName;
+            _token = token;
         }
 
-        public string Token { get; }
-        public string DisplayName { get; }
-
-        public override string ToString() => Token;
+        public override string ToString() => _token;
     }
 
-    public class FileTokenHelper
+    public abstract class FileTokenHelper
     {
-        public static readonly FileNameToken InstrumentSerialNumberToken = new FileNameToken("<SerialNumber>", "Instrument serial number");
-        public static readonly FileNameToken InstrumentTypeToken = new FileNameToken("<InstrumentType>", "Instrument type");
-        public static readonly FileNameToken InstrumentNameToken = new FileNameToken("<InstrumentName>", "Instrument name");
-        public static readonly FileNameToken HolderToken = new FileNameToken("<Holder>", "Holder");
-        public static readonly FileNameToken OperatorToken = new FileNameToken("<Operator>", "Operator");
-        public static readonly FileNameToken ProjectToken = new FileNameToken("<Project>", "Project");
-        public static readonly FileNameToken SampleNameToken = new FileNameToken("<SampleName>", "Sample name");
-        public static readonly FileNameToken ProcedureNameToken = new FileNameToken("<ProcedureName>", "Procedure name");
-        public static readonly FileNameToken RunDateToken = new FileNameToken("<RunDate>", "Run date");
-        public static readonly FileNameToken RunNumberToken = new FileNameToken("<RunNumber>", "Run number");
-        public static readonly FileNameToken RunTimeToken = new FileNameToken("<RunTime>", "Run time");
+        public static readonly FileNameToken InstrumentSerialNumberToken = new FileNameToken("<SerialNumber>");
+        public static readonly FileNameToken InstrumentTypeToken = new FileNameToken("<InstrumentType>");
+        public static readonly FileNameToken InstrumentNameToken = new FileNameToken("<InstrumentName>");
+        public static readonly FileNameToken HolderToken = new FileNameToken("<Holder>");
+        public static readonly FileNameToken OperatorToken = new FileNameToken("<Operator>");
+        public static readonly FileNameToken ProjectToken = new FileNameToken("<Project>");
+        public static readonly FileNameToken SampleNameToken = new FileNameToken("<SampleName>");
+        public static readonly FileNameToken ProcedureNameToken = new FileNameToken("<ProcedureName>");
+        public static readonly FileNameToken RunDateToken = new FileNameToken("<RunDate>");
+        public static readonly FileNameToken RunNumberToken = new FileNameToken("<RunNumber>");
+        public static readonly FileNameToken RunTimeToken = new FileNameToken("<RunTime>");
 
-        public virtual List<FileNameToken> Tokens { get; set; } = new List<FileNameToken>();
+        public abstract List<FileNameToken> Tokens { get; }
     }
 
     public interface IDeepCopyableFrom { }
@@ -156,7 +110,8 @@ namespace CalroVex.PrismUtility
     public class NotificationObject : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        protected virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
@@ -172,34 +127,17 @@ namespace CalroVex.PublicInterfaces.Guardian
         public static readonly Guid SetFilePathInExperimentFormSettingGuid = new Guid("6b1f0d2e-3c4a-4e59-8a61-0c2d7e9f1a03");
     }
 
-    public interface IGuardianUser
+    // The signed-in user: enabled only for the settings the host part grants.
+    public class GuardianUser
     {
-        string Name { get; }
-        bool IsEnabled(Guid setting);
-    }
-
-    public interface IGuardian
-    {
-        IGuardianUser CurrentUser { get; }
-    }
-
-    // A signed-in user: enabled only for the settings the host part grants.
-    public class GuardianUser : IGuardianUser
-    {
-        public GuardianUser(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public HashSet<Guid> EnabledSettings { get; } = new HashSet<Guid>();
         public bool IsEnabled(Guid setting) => EnabledSettings.Contains(setting);
     }
 
-    public class Guardian : IGuardian
+    public class Guardian
     {
-        public GuardianUser User { get; set; } = new GuardianUser(string.Empty);
-        public IGuardianUser CurrentUser => User;
+        public GuardianUser User { get; } = new GuardianUser();
+        public GuardianUser CurrentUser => User;
     }
 }
 
@@ -239,17 +177,9 @@ namespace CalroVex.AliasService.Classes
 
     public static class Factory
     {
-        private static readonly Dictionary<Type, object> _services = new Dictionary<Type, object> { { typeof(IAliasService), new AliasTable() } };
+        private static readonly AliasTable Aliases = new AliasTable();
 
-        public static void Register<T>(T service)
-        {
-            lock (_services) _services[typeof(T)] = service;
-        }
-
-        public static object Resolve<T>()
-        {
-            lock (_services) return _services.TryGetValue(typeof(T), out var s) ? s : null;
-        }
+        public static object Resolve<T>() => typeof(T) == typeof(IAliasService) ? Aliases : null;
     }
 }
 
@@ -278,7 +208,6 @@ namespace CalroVex.UIComponents
 
 namespace CalroVex.Utils
 {
-    using CalroVex.PublicInterfaces.Mercury.MercuryCommonNotificationService;
     using CalroVex.PublicInterfaces.Utils.Enums;
 
     public enum UserLevels { Developer, BuildEngineer, Standard }
@@ -286,9 +215,7 @@ namespace CalroVex.Utils
     // src compares the app's UserLevels with both UserLevels.X and UserLevel.X.
     public static class UserLevel
     {
-        public const UserLevels Developer = UserLevels.Developer;
         public const UserLevels BuildEngineer = UserLevels.BuildEngineer;
-        public const UserLevels Standard = UserLevels.Standard;
     }
 
     public enum AppDocType { InstrumentExperiment, InstrumentCalibration }
@@ -303,32 +230,16 @@ namespace CalroVex.Utils
     public interface IInstrControlLimits { }
     public interface ILimitsPool : IInstrControlLimits { }
     public class LimitsPool : ILimitsPool { }
-
-    public class ProgressChangeEventArgs : EventArgs
-    {
-        public ProgressChangeEventArgs(int progress)
-        {
-            Progress = progress;
-        }
-
-        public int Progress { get; }
-    }
+    public class ProgressChangeEventArgs : EventArgs { }
+    public interface IAppViewSettings { }
 
     public interface IAppDoc
     {
-        int Type { get; }
-        string Context { get; }
         string FileName { get; set; }
         bool Dirty { get; set; }
         bool MustSaveAs { get; set; }
         bool NextSaveAutoSave { get; set; }
         bool IsDisposed { get; }
-    }
-
-    public interface IAppViewSettings
-    {
-        AppViewType ViewType { get; }
-        IAppView PhysicalView { get; }
     }
 
     public interface IAppViewFactory
@@ -360,19 +271,15 @@ namespace CalroVex.Utils
         object GetOwnerDrawnPane(object container, string contextKey, out bool addedByOwner, out object toolStrip);
     }
 
+    // The UI request and the owner-drawn panes are what the host part puts there.
     public class UIHandler : IUIHandler
     {
         public CalroVex.AppCommonContainer.AppCommonInstrument Instrument { get; set; }
-        public IAppViewFactory AppViewFactory { get; set; } = new AppViewFactory();
+        public IAppViewFactory AppViewFactory { get; } = new AppViewFactory();
         public object UIRequest { get; set; }
-        public int UIRequestCount { get; private set; }
         public Dictionary<string, object> OwnerDrawnPanes { get; } = new Dictionary<string, object>();
 
-        public object GetUIRequest()
-        {
-            UIRequestCount++;
-            return UIRequest;
-        }
+        public object GetUIRequest() => UIRequest;
 
         public object GetOwnerDrawnPane(object container, string contextKey, out bool addedByOwner, out object toolStrip)
         {
@@ -391,7 +298,7 @@ namespace CalroVex.Utils
         }
 
         public string MenuCmd { get; }
-        public string Parameter { get; set; }
+        public string Parameter { get; }
     }
 
     public interface ICmdConsumer
@@ -402,16 +309,17 @@ namespace CalroVex.Utils
 
     public class AutomationCommand
     {
+        private readonly string _command;
+
         public AutomationCommand(string command, string parameter)
         {
-            Command = command;
+            _command = command;
             Parameter = parameter;
         }
 
-        public string Command { get; }
         public string Parameter { get; }
 
-        public bool CommandMatch(string command) => string.Equals(Command, command, StringComparison.OrdinalIgnoreCase);
+        public bool CommandMatch(string command) => string.Equals(_command, command, StringComparison.OrdinalIgnoreCase);
     }
 
     public interface IImageProvider
@@ -423,36 +331,56 @@ namespace CalroVex.Utils
 
     public class MercuryLogger
     {
-        public List<string> Entries { get; } = new List<string>();
-
         public void Debug(string message, bool notify = false, Exception ex = null)
         {
-            lock (Entries) Entries.Add(ex == null ? message : message + " | " + ex.Message);
+            System.Diagnostics.Trace.WriteLine(ex == null ? message : message + " | " + ex.Message);
         }
     }
 
-    public class AppDocBase : IAppDoc, IAppDocMain, IDisposable
+    // What every document of the application holds; closing the document disposes it, unless disposal is deferred.
+    public class AppDoc : IAppDoc, IAppDocMain, IDisposable
     {
-        protected readonly object key = new object();
-        private readonly Stack<IUndoRedoCommand> _undo = new Stack<IUndoRedoCommand>();
-        private readonly Stack<IUndoRedoCommand> _redo = new Stack<IUndoRedoCommand>();
-        private IAppViewSettings _activeView;
         private bool _deferDispose;
         private bool _disposePending;
-
-        public virtual int Type { get; set; }
-        public virtual string Context { get; set; }
-        protected virtual IAppViewFactory AppViewFactory { get; set; }
-        public virtual event EventHandler<ProgressChangeEventArgs> LoadProgressChanged;
-        public virtual Image Image16 { get; set; }
-        public virtual string UndoDescription { get; set; }
-        public virtual string RedoDescription { get; set; }
 
         public string FileName { get; set; }
         public bool Dirty { get; set; }
         public bool MustSaveAs { get; set; }
         public bool NextSaveAutoSave { get; set; }
         public bool IsDisposed { get; private set; }
+
+        public bool DeferDispose
+        {
+            get { return _deferDispose; }
+            set
+            {
+                _deferDispose = value;
+                if (!value && _disposePending)
+                    Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            _disposePending = _deferDispose;
+            if (!_deferDispose)
+                IsDisposed = true;
+        }
+    }
+
+    // The base of the plug-in's own documents: they give the document's kind, undo and view rules; the base holds the views.
+    public abstract class AppDocBase : AppDoc
+    {
+        protected readonly object key = new object();
+        private IAppViewSettings _activeView;
+
+        public abstract int Type { get; }
+        public abstract string Context { get; }
+        protected abstract IAppViewFactory AppViewFactory { get; }
+        public abstract event EventHandler<ProgressChangeEventArgs> LoadProgressChanged;
+        public abstract Image Image16 { get; }
+        public abstract string UndoDescription { get; }
+        public abstract string RedoDescription { get; }
         public bool HideSingleTab { get; set; }
         public List<IAppViewSettings> Views { get; } = new List<IAppViewSettings>();
 
@@ -472,120 +400,40 @@ namespace CalroVex.Utils
             lock (key) Views.Add(view);
         }
 
-        public bool DeferDispose
-        {
-            get { return _deferDispose; }
-            set
-            {
-                _deferDispose = value;
-                if (!value && _disposePending)
-                    Dispose();
-            }
-        }
+        public abstract bool Do(IUndoRedoCommand cmd);
+        public abstract bool Undo();
+        public abstract bool Redo();
+        public abstract bool CanUndo();
+        public abstract bool CanRedo();
+        public abstract void Flush();
+        public abstract void Flush(List<object> toRemove);
+        public abstract bool CanRemoveView(IAppViewSettings view);
+        public abstract bool CanRemoveAllViewsButOne(IAppViewSettings view);
+        public abstract bool CanRemoveAllViews();
+        public abstract bool HandleCmd(MenuItemWrapper mi);
+        public abstract void CreateDefaultViews();
 
-        public void Dispose()
-        {
-            _disposePending = _deferDispose;
-            if (!_deferDispose)
-                IsDisposed = true;
-        }
-
-        protected void RaiseLoadProgressChanged(int progress)
-        {
-            LoadProgressChanged?.Invoke(this, new ProgressChangeEventArgs(progress));
-        }
-
-        public virtual bool Do(IUndoRedoCommand cmd)
-        {
-            lock (key)
-            {
-                _undo.Push(cmd);
-                _redo.Clear();
-                return true;
-            }
-        }
-
-        public virtual bool Undo()
-        {
-            lock (key)
-            {
-                if (_undo.Count == 0) return false;
-                _redo.Push(_undo.Pop());
-                return true;
-            }
-        }
-
-        public virtual bool Redo()
-        {
-            lock (key)
-            {
-                if (_redo.Count == 0) return false;
-                _undo.Push(_redo.Pop());
-                return true;
-            }
-        }
-
-        public virtual bool CanUndo() { lock (key) return _undo.Count > 0; }
-        public virtual bool CanRedo() { lock (key) return _redo.Count > 0; }
-
-        public virtual void Flush()
-        {
-            lock (key)
-            {
-                _undo.Clear();
-                _redo.Clear();
-            }
-        }
-
-        public virtual void Flush(List<object> toRemove)
-        {
-            lock (key)
-            {
-                var keep = _undo.Reverse().Where(c => !toRemove.Contains(c)).ToList();
-                _undo.Clear();
-                keep.ForEach(_undo.Push);
-                _redo.Clear();
-            }
-        }
-
-        public virtual bool CanRemoveView(IAppViewSettings view) => Views.Contains(view) && Views.Count > 1;
-        public virtual bool CanRemoveAllViewsButOne(IAppViewSettings view) => Views.Contains(view) && Views.Count > 1;
-        public virtual bool CanRemoveAllViews() => Views.Count > 0;
+        // The application's own menu items: a document tweaks none of them.
         public virtual bool TweakMenuItem(MenuItemWrapper mi) => false;
-        public virtual bool HandleCmd(MenuItemWrapper mi) => false;
-
-        public virtual void CreateDefaultViews()
-        {
-        }
     }
 
-    public class AppViewSettingsBase : IAppViewSettings
+    public abstract class AppViewSettingsBase : IAppViewSettings
     {
         protected readonly object Key = new object();
 
-        public AppViewSettingsBase(AppViewType viewType)
+        protected AppViewSettingsBase(AppViewType viewType)
         {
-            ViewType = viewType;
         }
 
-        public AppViewType ViewType { get; }
         public IAppView PhysicalView { get; set; }
 
-        public virtual bool FastRead(BinaryReader reader, CalroVex.CommonComponents.General.FastSerialization.IFastSerializationLog log, object o)
-        {
-            return reader.ReadInt32() == (int)ViewType;
-        }
-
-        public virtual void FastWrite(BinaryWriter writer, object o)
-        {
-            writer.Write((int)ViewType);
-        }
+        public abstract bool FastRead(BinaryReader reader, CalroVex.CommonComponents.General.FastSerialization.IFastSerializationLog log, object o);
+        public abstract void FastWrite(BinaryWriter writer, object o);
     }
 
     public interface IStatusBarItem
     {
         bool Visible { get; set; }
-        StatusBarPosition? Position { get; }
         void Add(StatusBarPosition position);
     }
 
@@ -601,6 +449,7 @@ namespace CalroVex.Utils
         IStatusBarItem CreateNewStatusBarItem(StatusBarItem kind);
     }
 
+    // A label shows once it is added to the bar.
     public class StatusBarLabel : IStatusBarLabel
     {
         private readonly List<IStatusBarItem> _bar;
@@ -614,11 +463,9 @@ namespace CalroVex.Utils
         public Image Image { get; set; }
         public ContextMenu ContextMenu { get; set; }
         public bool Visible { get; set; } = true;
-        public StatusBarPosition? Position { get; private set; }
 
         public void Add(StatusBarPosition position)
         {
-            Position = position;
             lock (_bar)
             {
                 if (!_bar.Contains(this))
@@ -649,19 +496,13 @@ namespace CalroVex.Utils
 
     public class AppPrefs
     {
-        private readonly Dictionary<string, object> _user = new Dictionary<string, object>();
+        private readonly AppSettings _user = new AppSettings();
 
         public string DataRoot { get; set; } = Path.Combine(Path.GetTempPath(), "CalroVexHost");
 
-        public void SetUserSetting(string name, object value)
-        {
-            lock (_user) _user[name] = value;
-        }
+        public void SetUserSetting(string name, object value) => _user.SetPreferenceValue(name, value);
 
-        public object GetUserSetting(string name)
-        {
-            lock (_user) return _user.TryGetValue(name, out var v) ? v : null;
-        }
+        public object GetUserSetting(string name) => _user.GetPreferenceValue(name);
 
         public string GetApplicationDataPath(ApplicationDataScope scope, string subFolder)
         {
@@ -693,40 +534,27 @@ namespace CalroVex.Utils
         void LoadFiles(DocumentType type, string[] fileNames);
     }
 
-    public class DocSavedEventArgs : EventArgs
-    {
-        public DocSavedEventArgs(IAppDoc doc, bool autoSave)
-        {
-            Doc = doc;
-            AutoSave = autoSave;
-        }
-
-        public IAppDoc Doc { get; }
-        public bool AutoSave { get; }
-    }
-
     // The stand-in application: documents, prefs, settings, the signed-in user, the status bar and
     // a UI "thread" (work is serialised; code run through InvokeForUI sees InvokeRequiredForUI false).
     public class MainApplication : IDocViewApp, IStatusBarHost, ICmdConsumer, IVariablesApp,
         CalroVex.CommonComponents.ResultsHandler.IHasInstrument, CalroVex.CommonComponents.ResultsHandler.IPerformBatchOnDoc
     {
         [ThreadStatic] private static int _uiDepth;
+        private readonly Thread _uiThread = Thread.CurrentThread;
         private readonly object _uiLock = new object();
         private readonly List<Task> _pendingUi = new List<Task>();
         private IAppDoc _activeDoc;
         private Form _mainForm;
 
-        public Thread UIThread { get; set; } = Thread.CurrentThread;
         public UserLevels UserLevel { get; set; } = UserLevels.Standard;
         public AppPrefs Prefs { get; } = new AppPrefs();
         public AppSettings Settings { get; } = new AppSettings();
-        public CalroVex.PublicInterfaces.Guardian.Guardian Guardian { get; set; } = new CalroVex.PublicInterfaces.Guardian.Guardian();
+        public CalroVex.PublicInterfaces.Guardian.Guardian Guardian { get; } = new CalroVex.PublicInterfaces.Guardian.Guardian();
         public DocumentManager DocumentManager { get; } = new DocumentManager();
-        public CalroVex.CommonComponents.Variables.VariablesHandler VariablesHandler { get; set; } = new CalroVex.CommonComponents.Variables.VariablesHandler();
+        public CalroVex.CommonComponents.Variables.VariablesHandler VariablesHandler { get; } = new CalroVex.CommonComponents.Variables.VariablesHandler();
         public List<IStatusBarItem> StatusBarItems { get; } = new List<IStatusBarItem>();
         public List<string> Commands { get; } = new List<string>();
-        public List<DocSavedEventArgs> Saves { get; } = new List<DocSavedEventArgs>();
-        public int AutoSaveSeconds { get; private set; }
+        public List<(IAppDoc Doc, bool AutoSave)> Saves { get; } = new List<(IAppDoc, bool)>();
         public string CurrentContext { get; set; }
         public IAppDoc RunningDoc { get; set; }
         public CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument Instrument { get; set; }
@@ -734,7 +562,6 @@ namespace CalroVex.Utils
 
         // The host part reads a document from a file (null when it cannot).
         public Func<DocumentType, string, IAppDoc> FileLoader { get; set; }
-        public event EventHandler<DocSavedEventArgs> FileSaved;
 
         public Form MainForm
         {
@@ -758,7 +585,7 @@ namespace CalroVex.Utils
             }
         }
 
-        public bool InvokeRequiredForUI => _uiDepth == 0 && Thread.CurrentThread != UIThread;
+        public bool InvokeRequiredForUI => _uiDepth == 0 && Thread.CurrentThread != _uiThread;
 
         public object InvokeForUI(Delegate method, params object[] args)
         {
@@ -804,16 +631,14 @@ namespace CalroVex.Utils
                         results.Results.FastWrite(writer, null);
                 }
             }
-            var e = new DocSavedEventArgs(doc, autoSave);
-            lock (Saves) Saves.Add(e);
-            FileSaved?.Invoke(this, e);
+            lock (Saves) Saves.Add((doc, autoSave));
             doc.Dirty = false;
             doc.NextSaveAutoSave = false;
         }
 
+        // This host saves only when asked to.
         public void ScheduleAutoSave(int seconds)
         {
-            AutoSaveSeconds = seconds;
         }
 
         public IAppDoc LoadFileSynchronous(DocumentType type, string fileName)
@@ -842,6 +667,7 @@ namespace CalroVex.Utils
             return new StatusBarLabel(StatusBarItems);
         }
 
+        // The application's menu has no items of its own to tweak.
         public bool TweakMenuItem(MenuItemWrapper mi)
         {
             return false;
@@ -858,19 +684,17 @@ namespace CalroVex.Utils
 
     public class Notice
     {
-        public Notice(NotificationLevel? level, int number, string message, Exception exception, bool dialog)
+        public Notice(NotificationLevel? level, int number, string message, bool dialog)
         {
             Level = level;
             Number = number;
             Message = message;
-            Exception = exception;
             Dialog = dialog;
         }
 
         public NotificationLevel? Level { get; }
         public int Number { get; }
         public string Message { get; }
-        public Exception Exception { get; }
         public bool Dialog { get; }
     }
 
@@ -878,61 +702,41 @@ namespace CalroVex.Utils
     public static class MainAppNotify
     {
         public static List<Notice> Notices { get; } = new List<Notice>();
-        public static event EventHandler<Notice> Notified;
 
         private static void Add(Notice notice)
         {
             lock (Notices) Notices.Add(notice);
-            Notified?.Invoke(null, notice);
         }
 
         public static void NotifyNoDialog(NotificationLevel level, int number, string message, Exception ex = null, bool log = true)
         {
-            Add(new Notice(level, number, message, ex, false));
+            Add(new Notice(level, number, message, false));
         }
 
         public static void NotifyDialog(NotificationLevel level, int number, string message, Exception ex = null, bool log = true, bool modal = false, object owner = null)
         {
-            Add(new Notice(level, number, message, ex, true));
+            Add(new Notice(level, number, message, true));
         }
 
         public static void NotifyNoDialogDebug(string message, Exception ex = null, bool log = true)
         {
-            Add(new Notice(null, 0, message, ex, false));
+            Add(new Notice(null, 0, message, false));
         }
 
         public static void NotifyDialogDebug(string message, Exception ex = null, bool log = true)
         {
-            Add(new Notice(null, 0, message, ex, true));
+            Add(new Notice(null, 0, message, true));
         }
     }
 
-    public class MessageBoxShownEventArgs : EventArgs
-    {
-        public MessageBoxShownEventArgs(string caption, string text, MessageBoxButtons buttons, MessageBoxIcon icon)
-        {
-            Caption = caption;
-            Text = text;
-            Buttons = buttons;
-            Icon = icon;
-        }
-
-        public string Caption { get; }
-        public string Text { get; }
-        public MessageBoxButtons Buttons { get; }
-        public MessageBoxIcon Icon { get; }
-    }
-
-    // Never shows UI: every box is recorded and answered with Answer, which the host part sets.
+    // Never shows UI: every box is recorded.
     public static class TAMessageBox
     {
-        public static DialogResult Answer { get; set; } = DialogResult.OK;
-        public static List<MessageBoxShownEventArgs> Shown { get; } = new List<MessageBoxShownEventArgs>();
+        public static List<(string Caption, string Text)> Shown { get; } = new List<(string, string)>();
 
-        public static DialogResult Show(IWin32Window owner, string caption, string text, MessageBoxButtons buttons, MessageBoxIcon icon, string details = null)
+        public static void Show(IWin32Window owner, string caption, string text, MessageBoxButtons buttons, MessageBoxIcon icon, string details = null)
         {
-            lock (Shown) Shown.Add(new MessageBoxShownEventArgs(caption, text, buttons, icon));
-            return Answer;
+            lock (Shown) Shown.Add((caption, text));
         }
     }
 
@@ -996,14 +800,12 @@ namespace CalroVex.Utils
         }
     }
 
+    // Watches a sample's scalars for the application's parameter views; nothing here reads it back.
     public class ScalarPoolMonitor : CalroVex.CommonComponents.ResultsHandler.IParametersChange
     {
         public ScalarPoolMonitor(CalroVex.CommonComponents.General.ScalarPool pool)
         {
-            Pool = pool;
         }
-
-        public CalroVex.CommonComponents.General.ScalarPool Pool { get; }
     }
 
     public static class FileUtils
@@ -1042,7 +844,7 @@ namespace CalroVex.CommonComponents.ResultsHandler
     using CalroVex.Utils;
 
     // The application's document for one results file; it is the file's Doc.
-    public class ResultsDoc : AppDocBase, IResultsDoc, IResultsDocEx, IResultsDocMain
+    public class ResultsDoc : AppDoc, IResultsDoc, IResultsDocEx, IResultsDocMain
     {
         public ResultsDoc(ResultsFile results, InstrumentGeneral.IInstrument instrument = null)
         {
@@ -1086,7 +888,6 @@ namespace CalroVex.VideoCapture
         public event EventHandler Connected;
 
         public string CameraName { get; private set; }
-        public bool IsConnected { get; private set; }
         public bool CaptureOn { get; set; }
         public bool BufferFrames { get; set; }
         public bool Paused { get; private set; }
@@ -1109,7 +910,6 @@ namespace CalroVex.VideoCapture
             if (CameraToSelect == null)
                 return;
             CameraName = CameraToSelect;
-            IsConnected = true;
             Connected?.Invoke(this, EventArgs.Empty);
         }
 
@@ -1152,19 +952,16 @@ namespace RequestCenter
     public interface IRequest
     {
         string Command { get; }
-        string Parameter { get; }
     }
 
     public class Request : IRequest
     {
-        public Request(string command, string parameter = null)
+        public Request(string command)
         {
             Command = command;
-            Parameter = parameter;
         }
 
         public string Command { get; }
-        public string Parameter { get; }
     }
 
     public interface IRequestHandler
@@ -1189,11 +986,6 @@ namespace RequestCenter
             }
         }
 
-        public void UnregisterHandler(IRequestHandler handler)
-        {
-            lock (_handlers) _handlers.Remove(handler);
-        }
-
         // Offers the request to each handler until one handles it.
         public bool Send(IRequest request)
         {
@@ -1206,22 +998,15 @@ namespace RequestCenter
 
 namespace Prism.Mvvm
 {
-    public abstract class BindableBase : INotifyPropertyChanged
+    public abstract class BindableBase : CalroVex.PrismUtility.NotificationObject
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected virtual bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+        protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
         {
             if (EqualityComparer<T>.Default.Equals(storage, value))
                 return false;
             storage = value;
             RaisePropertyChanged(propertyName);
             return true;
-        }
-
-        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
@@ -1262,11 +1047,9 @@ namespace Prism.Unity
 
         public virtual void Run()
         {
-            Container = CreateContainer();
+            Container = new UnityContainer();
             ConfigureContainer();
         }
-
-        protected virtual IUnityContainer CreateContainer() => new UnityContainer();
 
         protected virtual void ConfigureContainer()
         {
@@ -1301,35 +1084,16 @@ namespace TANotificationCenter
         public Dictionary<string, object> infoEx { get; set; }
     }
 
-    // Delivers each posted notification to the observers of its name and keeps the last one per name.
+    // Keeps the last notification posted under each name.
     public class NotificationCenter
     {
-        private readonly Dictionary<string, List<Action<Notification>>> _observers = new Dictionary<string, List<Action<Notification>>>();
-
         public static NotificationCenter Manager { get; } = new NotificationCenter();
 
         public Dictionary<string, Notification> Last { get; } = new Dictionary<string, Notification>();
 
-        public void addObserver(string name, Action<Notification> observer)
-        {
-            lock (_observers)
-            {
-                if (!_observers.TryGetValue(name, out var list))
-                    _observers[name] = list = new List<Action<Notification>>();
-                list.Add(observer);
-            }
-        }
-
         public void post(string name, Notification notification)
         {
-            Action<Notification>[] observers;
-            lock (_observers)
-            {
-                Last[name] = notification;
-                observers = _observers.TryGetValue(name, out var list) ? list.ToArray() : new Action<Notification>[0];
-            }
-            foreach (var observer in observers)
-                observer(notification);
+            lock (Last) Last[name] = notification;
         }
     }
 }

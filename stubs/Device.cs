@@ -95,8 +95,6 @@ namespace CalroVex.InstrumentSupport
         public List<MessageInfo> SystemLogMessages { get; set; } = new List<MessageInfo>();
         public bool IsConnected { get; private set; }
         public ConnectAs ConnectedAs { get; private set; }
-        public ConnectAs? GrantAs { get; set; }
-        public string ConnectedUser { get; private set; }
         public InstrumentConnectionState ConnectionState { get; private set; } = InstrumentConnectionState.Disconnected;
         public MercuryCortex Cortex { get; }
         public MercuryTransducer Transducer { get; }
@@ -111,7 +109,7 @@ namespace CalroVex.InstrumentSupport
         public event EventHandler<IMercuryNode> NodeOnlineStatusChanged;
         public event EventHandler<IMercuryNode> NodeActiveErrorsChanged;
 
-        // Only the device's own address answers; the granted role is GrantAs when the host set one.
+        // Only the device's own address answers; the requested role is granted.
         public InstrumentConnectResult Connect(string connectionPoint, ConnectAs requested, ref ConnectAs granted, ref Exception ex, bool takeControl, string userName)
         {
             if (connectionPoint != Address)
@@ -119,9 +117,8 @@ namespace CalroVex.InstrumentSupport
                 ex = new InvalidOperationException("No instrument answers at " + connectionPoint);
                 return InstrumentConnectResult.Failed;
             }
-            granted = GrantAs ?? requested;
+            granted = requested;
             ConnectedAs = granted;
-            ConnectedUser = userName;
             IsConnected = true;
             ConnectionState = InstrumentConnectionState.Connected;
             Cortex.NodeInitialized = true;
@@ -185,10 +182,10 @@ namespace CalroVex.MercuryDeviceSupport
             Optional = optional;
         }
 
-        public SimulatedMercuryInstrument Instrument { get; }
-        public MercuryNodeRole Role { get; set; }
-        public string LocalizedName { get; set; }
-        public bool Optional { get; set; }
+        protected SimulatedMercuryInstrument Instrument { get; }
+        public MercuryNodeRole Role { get; }
+        public string LocalizedName { get; }
+        public bool Optional { get; }
         public List<MercurySyslogNotificationStatus> Errors { get; } = new List<MercurySyslogNotificationStatus>();
         public bool HasActiveErrors => Errors.Count > 0;
         public Dictionary<CalibrationTypes, IMercuryCalibration> Calibrations { get; } = new Dictionary<CalibrationTypes, IMercuryCalibration>();
@@ -208,12 +205,6 @@ namespace CalroVex.MercuryDeviceSupport
         public void AddError(MercurySyslogNotificationStatus error)
         {
             Errors.Add(error);
-            Instrument.RaiseNodeActiveErrorsChanged(this);
-        }
-
-        public void ClearErrors()
-        {
-            Errors.Clear();
             Instrument.RaiseNodeActiveErrorsChanged(this);
         }
 
@@ -244,7 +235,7 @@ namespace CalroVex.MercuryDeviceSupport
 
     public class MercuryCortex : MercuryNode, INotifyPropertyChanged
     {
-        public const string PreambleFileName = "UiEndProcedure.dat";
+        private const string PreambleFileName = "UiEndProcedure.dat";
 
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
         private readonly List<IMercuryRecord> _dataFile = new List<IMercuryRecord>();
@@ -254,6 +245,7 @@ namespace CalroVex.MercuryDeviceSupport
         private MercuryProcedureEndStatus? _endStatus = MercuryProcedureEndStatus.InProgress;
         private string _progressMode;
         private double _currentTemperature;
+        private IMercuryProcedure _procedure;
 
         public MercuryCortex(SimulatedMercuryInstrument instrument) : base(instrument, MercuryNodeRole.Platform, "Cortex", false) { }
 
@@ -268,19 +260,16 @@ namespace CalroVex.MercuryDeviceSupport
         public bool IsDtaEnabled { get; set; }
         public bool NodeInitialized { get; set; }
         public bool IsShutDown { get; private set; }
-        public IMercuryProcedure Procedure { get; set; }
         public IInstrumentItem RealTimeSignalsStatus { get; private set; } = new MercuryRealTimeSignalsStatus();
         public IInstrumentItem DataFileStatus => new MercuryDataFileStatus { FileLength = (uint)_dataFile.Sum(r => r.Length) };
         public IReadOnlyList<IMercuryRecord> DataFile => _dataFile;
-        public IEnumerable<string> FileNames => _files.Keys;
-        public MercuryInstrumentItemSegmentFactory SegmentFactory { get; set; }
 
         // Value of any signal other than time and temperature at a point: (signal id, time s, temperature °C).
         public Func<int, double, double, double> SignalModel { get; set; }
 
         public IMercuryProcedure GetProcedure(Action<bool, IMercuryProcedure> callback)
         {
-            var procedure = Procedure == null ? null : (IMercuryProcedure)Procedure.Clone();
+            var procedure = (IMercuryProcedure)_procedure?.Clone();
             callback?.Invoke(procedure != null, procedure);
             return procedure;
         }
@@ -330,7 +319,7 @@ namespace CalroVex.MercuryDeviceSupport
         {
             var instrument = Instrument;
             int version = instrument.InstrumentProtocolVersion;
-            var factory = SegmentFactory ?? InstrumentItemSegmentFactorySingleton.SegmentFactory ?? new MercuryInstrumentItemSegmentFactory();
+            var factory = InstrumentItemSegmentFactorySingleton.SegmentFactory ?? new MercuryInstrumentItemSegmentFactory();
             var records = new List<IMercuryRecord>();
             void Append(IMercuryRecord r)
             {
@@ -338,7 +327,7 @@ namespace CalroVex.MercuryDeviceSupport
                 records.Add(r);
             }
 
-            Procedure = procedure;
+            _procedure = procedure;
             _dataFile.Clear();
             if (preamble != null)
                 _files[PreambleFileName] = preamble.ToArray();

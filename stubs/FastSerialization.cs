@@ -32,7 +32,7 @@ namespace CalroVex.CommonComponents.General.FastSerialization
 
     public class FastSerializationHelper
     {
-        public const int HeaderSize = 7;
+        internal const int HeaderSize = 7;
 
         /// <summary>Type id of the object at the current position, without consuming it; 0 when fewer than 2 bytes are left.</summary>
         public short PeekObjectTypeId(BinaryReader reader)
@@ -173,6 +173,31 @@ namespace CalroVex.CommonComponents.General.FastSerialization
         private void Log(string message)
         {
             _log?.Log((_owner != null ? _owner.GetType().Name + ": " : "") + message);
+        }
+    }
+
+    // An object's content written or read between its header (PreWrite/PostWrite, PreRead/PostRead).
+    internal static class Frame
+    {
+        public static void Write(short objectTypeId, byte version, BinaryWriter writer, Action content)
+        {
+            var helper = new FastSerializationWriteHelper2(objectTypeId, version, writer);
+            helper.PreWrite();
+            content();
+            helper.PostWrite();
+        }
+
+        // False without reading when the header does not fit; otherwise what content returns.
+        public static bool Read(short objectTypeId, byte version, BinaryReader reader, IFastSerializationLog log, object owner, Func<bool> content)
+        {
+            var helper = new FastSerializationReadHelper2(objectTypeId, version, reader, log, owner);
+            if (!helper.PreRead(out _, out _))
+            {
+                return false;
+            }
+            bool ok = content();
+            helper.PostRead();
+            return ok;
         }
     }
 }

@@ -8,13 +8,13 @@ namespace CalroVex.ThermalResources.Properties
         protected Resources() { }
 
         // Each image carries its resource name in Tag, so the host can tell which one is shown.
-        private static Bitmap Blank(int size, [System.Runtime.CompilerServices.CallerMemberName] string name = null) => new Bitmap(size, size) { Tag = name };
+        private static Bitmap Blank([System.Runtime.CompilerServices.CallerMemberName] string name = null) => new Bitmap(16, 16) { Tag = name };
 
-        public static Bitmap clock => Blank(16);
-        public static Bitmap nav_plain_blue_inactive => Blank(16);
-        public static Bitmap nav_plain_green => Blank(16);
-        public static Bitmap nav_plain_red => Blank(16);
-        public static Bitmap TableView16 => Blank(16);
+        public static Bitmap clock => Blank();
+        public static Bitmap nav_plain_blue_inactive => Blank();
+        public static Bitmap nav_plain_green => Blank();
+        public static Bitmap nav_plain_red => Blank();
+        public static Bitmap TableView16 => Blank();
 
         public static string Advanced => "Advanced";
         public static string AnotherUserIsConnectedToTheInstrument => "Another user is connected to the instrument.";

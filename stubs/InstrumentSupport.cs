@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using CalroVex.CommonComponents.General.FastSerialization;
 using CalroVex.InstrumentMercury;
 using CalroVex.InstrumentMercuryTypes.Segments;
@@ -26,7 +25,7 @@ namespace CalroVex.InstrumentSupport
     }
 
     // Besides Rubo (named by src), the members are the standards of the default tables.
-    public enum DefaultStandardsEnum { Indium, Tin, Lead, Zinc, Alumel, Nickel, Perkalloy, Iron, Rubo, Aluminum, Copper, FusedSilica, Sapphire }
+    public enum DefaultStandardsEnum { Indium, Tin, Lead, Zinc, Alumel, Nickel, Perkalloy, Iron, Rubo, Aluminum, Copper, FusedSilica }
 
     public enum InstrumentModels
     {
@@ -72,14 +71,12 @@ namespace CalroVex.InstrumentSupport
         MercuryInstrumentTypes GetInstrumentType { get; }
     }
 
-    // Lets src code under CalroVex.* that imports this namespace name the segment types as Enums.SegmentType.X.
+    // Lets src code under CalroVex.* that imports this namespace name the ramp segment type as Enums.SegmentType.Ramp.
     public static class Enums
     {
         public static class SegmentType
         {
             public const global::CalroVex.MercuryCommonTestService.Enums.SegmentType Ramp = global::CalroVex.MercuryCommonTestService.Enums.SegmentType.Ramp;
-            public const global::CalroVex.MercuryCommonTestService.Enums.SegmentType Equilibrate = global::CalroVex.MercuryCommonTestService.Enums.SegmentType.Equilibrate;
-            public const global::CalroVex.MercuryCommonTestService.Enums.SegmentType Autosampler = global::CalroVex.MercuryCommonTestService.Enums.SegmentType.Autosampler;
         }
     }
 
@@ -97,7 +94,6 @@ namespace CalroVex.InstrumentSupport
     public interface IThermalPan
     {
         int PanNumber { get; set; }
-        MercuryPanTypesEnum PanType { get; set; }
         string UserDescription { get; set; }
         void FastWrite(BinaryWriter writer, object o);
         bool FastRead(BinaryReader reader, IFastSerializationLog log, object o);
@@ -113,7 +109,6 @@ namespace CalroVex.InstrumentSupport
     public interface IMercuryProcedure : IInstrumentItem
     {
         MercuryProcedureType TemplateType { get; set; }
-        string Name { get; set; }
         List<int> SignalSection { get; }
         List<IMercurySegment> Segments { get; }
         int IndexOf(IMercurySegment segment);
@@ -159,8 +154,6 @@ namespace CalroVex.InstrumentSupport
 
         protected abstract void WriteContent(BinaryWriter writer);
         protected abstract void ReadContent(BinaryReader reader);
-
-        public override string ToString() => string.IsNullOrEmpty(UserName) ? Standard.ToString() : UserName;
     }
 
     public class MercuryTemperatureKCellStandard : MercuryStandard
@@ -289,21 +282,7 @@ namespace CalroVex.InstrumentSupport
 
     public class MercuryHeatCpStandard : MercuryStandard
     {
-        public MercuryHeatCpStandard() { }
-
-        public MercuryHeatCpStandard(DefaultStandardsEnum standard, string userName)
-        {
-            Standard = standard;
-            UserName = userName;
-        }
-
         public override MercuryStandardType StandardType => MercuryStandardType.HeatFlow;
-
-        public static List<MercuryHeatCpStandard> DefaultStandards => new List<MercuryHeatCpStandard>
-        {
-            new MercuryHeatCpStandard(DefaultStandardsEnum.Sapphire, "Sapphire"),
-        };
-
         protected override void WriteContent(BinaryWriter writer) { }
         protected override void ReadContent(BinaryReader reader) { }
     }
@@ -332,8 +311,6 @@ namespace CalroVex.InstrumentSupport
             ProcedureEndStatus = (MercuryProcedureEndStatus)reader.ReadUInt32();
             SegmentUniqueTag = reader.ReadUInt32();
         }
-
-        public override string ToString() => ProcedureRunStatus + "/" + ProcedureEndStatus;
     }
 
     // Status sent with the SyslogMessageNotification STAT record, and kept as a node's active errors.
@@ -385,8 +362,6 @@ namespace CalroVex.InstrumentSupport
             Module = reader.ReadString();
             Message = reader.ReadString();
         }
-
-        public override string ToString() => Level + ":" + FormattedMessage;
     }
 
     // Records whose payload layout is not the plain MercuryRecord: SGMT is uniqueTag(UInt32), segmentId(UInt32),
@@ -394,21 +369,21 @@ namespace CalroVex.InstrumentSupport
     public class MercurySgmtRecord : MercuryRecord
     {
         public const string RecordTag = "SGMT";
+        private readonly MercuryInstrumentItemSegmentFactory _factory;
         private IMercurySegment _segment;
 
         public MercurySgmtRecord(MercuryInstrumentItemSegmentFactory factory)
         {
             Tag = RecordTag;
-            Factory = factory;
+            _factory = factory;
         }
 
         public MercurySgmtRecord(MercuryInstrumentItemSegmentFactory factory, IMercurySegment segment, int protocolVersion = 0)
             : base(RecordTag, Compose(segment, protocolVersion))
         {
-            Factory = factory;
+            _factory = factory;
         }
 
-        public MercuryInstrumentItemSegmentFactory Factory { get; }
         public uint UniqueTag => GetUInt32(0);
         public uint SegmentId => GetUInt32(4);
 
@@ -429,7 +404,7 @@ namespace CalroVex.InstrumentSupport
 
         private IMercurySegment ParseSegment()
         {
-            var factory = Factory ?? InstrumentItemSegmentFactorySingleton.SegmentFactory;
+            var factory = _factory ?? InstrumentItemSegmentFactorySingleton.SegmentFactory;
             if (factory == null)
                 throw new InstrumentItemSegmentFactoryNotDefined();
             var segment = factory.CreateSegment(SegmentId);
@@ -464,7 +439,6 @@ namespace CalroVex.InstrumentSupport.TrayAndPans
         private const byte CurrentVersion = 1;
 
         public int PanNumber { get; set; }
-        public MercuryPanTypesEnum PanType { get; set; }
         public string UserDescription { get; set; } = "";
 
         public void FastWrite(BinaryWriter writer, object o)
@@ -472,7 +446,6 @@ namespace CalroVex.InstrumentSupport.TrayAndPans
             writer.Write(Marker);
             writer.Write(CurrentVersion);
             writer.Write(PanNumber);
-            writer.Write((int)PanType);
             writer.Write(UserDescription ?? "");
         }
 
@@ -483,7 +456,6 @@ namespace CalroVex.InstrumentSupport.TrayAndPans
                 if (reader.ReadInt16() != Marker || reader.ReadByte() > CurrentVersion)
                     return false;
                 PanNumber = reader.ReadInt32();
-                PanType = (MercuryPanTypesEnum)reader.ReadInt32();
                 UserDescription = reader.ReadString();
                 return true;
             }
@@ -499,12 +471,7 @@ namespace CalroVex.InstrumentMercury
 {
     public class UnknownSegmentIdException : Exception
     {
-        public UnknownSegmentIdException(uint segmentId) : base("Unknown segment id " + segmentId)
-        {
-            SegmentId = segmentId;
-        }
-
-        public uint SegmentId { get; }
+        public UnknownSegmentIdException(uint segmentId) : base("Unknown segment id " + segmentId) { }
     }
 }
 
@@ -594,14 +561,12 @@ namespace CalroVex.MercuryCommonTestService.Model
     // Test-level segments as a test's procedure lists them.
     public class RampSegment : ISegment
     {
-        public RampSegment() : this(new MercuryRampSegment()) { }
-
         public RampSegment(MercuryRampSegment segment)
         {
             InstrumentItemSegment = segment;
         }
 
-        public IMercurySegment InstrumentItemSegment { get; set; }
+        public IMercurySegment InstrumentItemSegment { get; }
         public SegmentType Type => SegmentType.Ramp;
         public string AsString => InstrumentItemSegment?.ToString() ?? "";
         public override string ToString() => AsString;
@@ -609,18 +574,15 @@ namespace CalroVex.MercuryCommonTestService.Model
 
     public class EquilibratePressureSegment : ISegment
     {
-        public float Pressure { get; set; }
         public SegmentType Type => SegmentType.Equilibrate;
-        public string AsString => string.Format(CultureInfo.CurrentCulture, "Equilibrate at {0:F2} MPa", Pressure);
+        public string AsString => "Equilibrate pressure";
         public override string ToString() => AsString;
     }
 
     public class EquilibrateTPSegment : ISegment
     {
-        public float Temperature { get; set; }
-        public float Pressure { get; set; }
         public SegmentType Type => SegmentType.Equilibrate;
-        public string AsString => string.Format(CultureInfo.CurrentCulture, "Equilibrate at {0:F2} °C, {1:F2} MPa", Temperature, Pressure);
+        public string AsString => "Equilibrate temperature and pressure";
         public override string ToString() => AsString;
     }
 
@@ -678,12 +640,15 @@ namespace CalroVex.MercuryDeviceSupport
             Version = item.Version;
         }
 
-        public static byte[] ToBytes(IInstrumentItem item, int version)
+        public static byte[] ToBytes(IInstrumentItem item, int version) => Write(writer => item.WriteToBinary(writer, version));
+
+        // The bytes a write produces.
+        internal static byte[] Write(Action<BinaryWriter> write)
         {
             using (var stream = new MemoryStream())
             {
                 var writer = new BinaryWriter(stream);
-                item.WriteToBinary(writer, version);
+                write(writer);
                 writer.Flush();
                 return stream.ToArray();
             }
@@ -701,39 +666,11 @@ namespace CalroVex.MercuryDeviceSupport
         }
     }
 
-    // A protocol message (GET response, status, calibration): its payload is ToBinary, parsed back by FromBinary.
-    // FastWrite/FastRead store it as an item block, so a status kept in a results file's metadata is saved with it.
-    public abstract class MercuryInstrumentMessage : InstrumentItemBase, IVeryFastSerializable
+    // An item with a payload (ToBinary, parsed back by FromBinary) that its block carries as Int32 length and bytes.
+    // A segment the factory cannot build is thrown; any other failure to parse is returned in ex.
+    public abstract class MercuryPayloadItem : InstrumentItemBase
     {
-        public void FastWrite(BinaryWriter writer, object o)
-        {
-            WriteToBinary(writer, 0);
-        }
-
-        public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
-        {
-            try
-            {
-                ReadFromBinary(reader, 0);
-                return true;
-            }
-            catch (Exception e) when (e is EndOfStreamException || e is InvalidDataException)
-            {
-                log?.Log(e.Message);
-                return false;
-            }
-        }
-
-        public List<byte> ToBinary(int version)
-        {
-            using (var stream = new MemoryStream())
-            {
-                var writer = new BinaryWriter(stream);
-                WriteContent(writer, version);
-                writer.Flush();
-                return stream.ToArray().ToList();
-            }
-        }
+        public List<byte> ToBinary(int version) => Write(writer => WriteContent(writer, version)).ToList();
 
         public bool FromBinary(List<byte> data, int version, out Exception ex)
         {
@@ -746,7 +683,7 @@ namespace CalroVex.MercuryDeviceSupport
                 }
                 return true;
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is UnknownSegmentIdException || e is InstrumentItemSegmentFactoryNotDefined))
             {
                 ex = e;
                 return false;
@@ -769,14 +706,38 @@ namespace CalroVex.MercuryDeviceSupport
                 throw new InvalidDataException("Cannot read " + GetType().Name, ex);
         }
 
+        protected abstract void WriteContent(BinaryWriter writer, int version);
+        protected abstract void ReadContent(BinaryReader reader, int version);
+    }
+
+    // A protocol message (GET response, status, calibration). FastWrite/FastRead store it as an item block, so a
+    // status kept in a results file's metadata is saved with it.
+    public abstract class MercuryInstrumentMessage : MercuryPayloadItem, IVeryFastSerializable
+    {
+        public void FastWrite(BinaryWriter writer, object o)
+        {
+            WriteToBinary(writer, 0);
+        }
+
+        public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
+        {
+            try
+            {
+                ReadFromBinary(reader, 0);
+                return true;
+            }
+            catch (Exception e) when (e is EndOfStreamException || e is InvalidDataException)
+            {
+                log?.Log(e.Message);
+                return false;
+            }
+        }
+
         public override void CopyFrom(object o)
         {
             base.CopyFrom(o);
             CopyThroughBinary((InstrumentItemBase)o);
         }
-
-        protected abstract void WriteContent(BinaryWriter writer, int version);
-        protected abstract void ReadContent(BinaryReader reader, int version);
     }
 
     public interface IMercuryCalibration : ICloneable
@@ -836,13 +797,12 @@ namespace CalroVex.MercuryDeviceSupport
 
     public class InstrumentItemPersistenceContraints
     {
+        // The common IDD version is taken for the caller's sake; only the protocol version shapes what is read.
         public InstrumentItemPersistenceContraints(int commonIDDVersion, int protocolVersion)
         {
-            CommonIDDVersion = commonIDDVersion;
             ProtocolVersion = protocolVersion;
         }
 
-        public int CommonIDDVersion { get; }
         public int ProtocolVersion { get; }
     }
 
@@ -857,7 +817,7 @@ namespace CalroVex.MercuryDeviceSupport
     // A record on the wire: Tag as 4 ASCII chars, Length (Int32, payload plus the 8 header bytes), payload (Data).
     public class MercuryRecord : IMercuryRecord
     {
-        public const int HeaderLength = 8;
+        private const int HeaderLength = 8;
         private List<byte> _data = new List<byte>();
 
         public MercuryRecord() { }
@@ -896,55 +856,12 @@ namespace CalroVex.MercuryDeviceSupport
             return data;
         }
 
-        public byte[] ToBytes()
-        {
-            var bytes = new List<byte>(Encoding.ASCII.GetBytes((Tag ?? "").PadRight(4).Substring(0, 4)));
-            bytes.AddRange(BitConverter.GetBytes(Data.Count + HeaderLength));
-            bytes.AddRange(Data);
-            return bytes.ToArray();
-        }
-
-        // Reads one record at offset; the record's type follows its tag.
-        public static IMercuryRecord FromBytes(byte[] bytes, int offset, MercuryInstrumentItemSegmentFactory segmentFactory, out int consumed)
-        {
-            if (bytes.Length - offset < HeaderLength)
-                throw new InvalidDataException("Truncated record header");
-            string tag = Encoding.ASCII.GetString(bytes, offset, 4);
-            int length = BitConverter.ToInt32(bytes, offset + 4);
-            if (length < HeaderLength || length > bytes.Length - offset)
-                throw new InvalidDataException("Invalid record length " + length);
-            var data = new List<byte>(bytes.Skip(offset + HeaderLength).Take(length - HeaderLength));
-            consumed = length;
-            return Create(tag, data, segmentFactory);
-        }
-
-        public static MercuryRecord Create(string tag, List<byte> data, MercuryInstrumentItemSegmentFactory segmentFactory)
-        {
-            MercuryRecord record;
-            switch (tag)
-            {
-                case MercuryVersionRecord.RecordTag: record = new MercuryVersionRecord(); break;
-                case MercuryGetRecord.RecordTag: record = new MercuryGetRecord(); break;
-                case MercurySgmtRecord.RecordTag: record = new MercurySgmtRecord(segmentFactory); break;
-                case MercuryStatRecord.RecordTag: record = new MercuryStatRecord(); break;
-                case MercuryDataRecord.RecordTag: record = new MercuryDataRecord(); break;
-                case MercuryEventRecord.RecordTag: record = new MercuryEventRecord(); break;
-                default: record = new MercuryRecord(); break;
-            }
-            record.Tag = tag;
-            record.Data = data;
-            record.Length = data.Count + HeaderLength;
-            return record;
-        }
-
         public virtual object Clone()
         {
             var clone = (MercuryRecord)MemberwiseClone();
             clone.Data = new List<byte>(_data);
             return clone;
         }
-
-        public override string ToString() => Tag + " (" + Length + ")";
     }
 
     // VER: Major (UInt32), Minor (UInt32).
@@ -1010,17 +927,11 @@ namespace CalroVex.MercuryDeviceSupport
     {
         public const string RecordTag = "DATA";
 
-        public MercuryDataRecord()
-        {
-            Tag = RecordTag;
-        }
-
         public MercuryDataRecord(IEnumerable<float> values)
             : base(RecordTag, values.SelectMany(BitConverter.GetBytes))
         {
         }
 
-        public int Count => Data.Count / 4;
         public double this[int index] => BitConverter.ToSingle(Data.GetRange(index * 4, 4).ToArray(), 0);
     }
 
@@ -1028,11 +939,6 @@ namespace CalroVex.MercuryDeviceSupport
     public class MercuryEventRecord : MercuryRecord
     {
         public const string RecordTag = "EVNT";
-
-        public MercuryEventRecord()
-        {
-            Tag = RecordTag;
-        }
 
         public MercuryEventRecord(uint eventType, uint eventData)
             : base(RecordTag, BitConverter.GetBytes(eventType).Concat(BitConverter.GetBytes(eventData)))
@@ -1149,25 +1055,14 @@ namespace CalroVex.MercuryDeviceSupport
         protected override void ReadContent(BinaryReader reader, int version) => SourceTwoSampleGas = (MercurySourceTwoGasType)reader.ReadInt32();
     }
 
+    // Knows the ramp, the only instrument segment of the stand-in.
     public class MercuryInstrumentItemSegmentFactory
     {
-        private readonly Dictionary<uint, Func<IMercurySegment>> _creators = new Dictionary<uint, Func<IMercurySegment>>();
-
-        public MercuryInstrumentItemSegmentFactory()
+        public IMercurySegment CreateSegment(uint segmentId)
         {
-            Register(MercuryRampSegment.Id, () => new MercuryRampSegment());
-        }
-
-        public void Register(uint segmentId, Func<IMercurySegment> creator)
-        {
-            _creators[segmentId] = creator;
-        }
-
-        public virtual IMercurySegment CreateSegment(uint segmentId)
-        {
-            if (!_creators.TryGetValue(segmentId, out var creator))
+            if (segmentId != MercuryRampSegment.Id)
                 throw new UnknownSegmentIdException(segmentId);
-            return creator();
+            return new MercuryRampSegment();
         }
     }
 
@@ -1183,7 +1078,7 @@ namespace CalroVex.MercuryDeviceSupport
 
     // Procedure bytes: template type (UInt32), name, signal count and ids (Int32), segment count, and per segment its id
     // (UInt32), unique tag (UInt32), length (Int32) and bytes. Segments are built by the singleton segment factory.
-    public class MercuryProcedure : InstrumentItemBase, IMercuryProcedure
+    public class MercuryProcedure : MercuryPayloadItem, IMercuryProcedure
     {
         public MercuryProcedureType TemplateType { get; set; }
         public string Name { get; set; } = "";
@@ -1208,97 +1103,53 @@ namespace CalroVex.MercuryDeviceSupport
             return Segments.FirstOrDefault(s => s.UniqueTag == uniqueTag);
         }
 
-        public List<byte> ToBinary(int protocolVersion)
+        protected override void WriteContent(BinaryWriter writer, int protocolVersion)
         {
-            using (var stream = new MemoryStream())
+            writer.Write((uint)TemplateType);
+            writer.Write(Name ?? "");
+            writer.Write(SignalSection.Count);
+            foreach (var signal in SignalSection)
+                writer.Write(signal);
+            writer.Write(Segments.Count);
+            foreach (var segment in Segments)
             {
-                var writer = new BinaryWriter(stream);
-                writer.Write((uint)TemplateType);
-                writer.Write(Name ?? "");
-                writer.Write(SignalSection.Count);
-                foreach (var signal in SignalSection)
-                    writer.Write(signal);
-                writer.Write(Segments.Count);
-                foreach (var segment in Segments)
+                var payload = ToBytes(segment, protocolVersion);
+                writer.Write(segment.SegmentId);
+                writer.Write(segment.UniqueTag);
+                writer.Write(payload.Length);
+                writer.Write(payload);
+            }
+        }
+
+        // Read in full before anything is set, so a procedure that fails to parse stays as it was.
+        protected override void ReadContent(BinaryReader reader, int protocolVersion)
+        {
+            var templateType = (MercuryProcedureType)reader.ReadUInt32();
+            var name = reader.ReadString();
+            int signalCount = reader.ReadInt32();
+            var signals = new List<int>();
+            for (int i = 0; i < signalCount; i++)
+                signals.Add(reader.ReadInt32());
+            int segmentCount = reader.ReadInt32();
+            var segments = new List<IMercurySegment>();
+            for (int i = 0; i < segmentCount; i++)
+            {
+                var factory = InstrumentItemSegmentFactorySingleton.SegmentFactory;
+                if (factory == null)
+                    throw new InstrumentItemSegmentFactoryNotDefined();
+                var segment = factory.CreateSegment(reader.ReadUInt32());
+                segment.UniqueTag = reader.ReadUInt32();
+                int length = reader.ReadInt32();
+                using (var segmentReader = new BinaryReader(new MemoryStream(reader.ReadBytes(length))))
                 {
-                    var payload = ToBytes(segment, protocolVersion);
-                    writer.Write(segment.SegmentId);
-                    writer.Write(segment.UniqueTag);
-                    writer.Write(payload.Length);
-                    writer.Write(payload);
+                    segment.ReadFromBinary(segmentReader, protocolVersion);
                 }
-                writer.Flush();
-                return stream.ToArray().ToList();
+                segments.Add(segment);
             }
-        }
-
-        // A segment id the factory does not know, or no factory while segments are present, is thrown; any other
-        // failure is returned in ex and leaves the procedure as it was.
-        public bool FromBinary(List<byte> data, int protocolVersion, out Exception ex)
-        {
-            ex = null;
-            try
-            {
-                using (var reader = new BinaryReader(new MemoryStream(data.ToArray())))
-                {
-                    var templateType = (MercuryProcedureType)reader.ReadUInt32();
-                    var name = reader.ReadString();
-                    int signalCount = reader.ReadInt32();
-                    var signals = new List<int>();
-                    for (int i = 0; i < signalCount; i++)
-                        signals.Add(reader.ReadInt32());
-                    int segmentCount = reader.ReadInt32();
-                    var segments = new List<IMercurySegment>();
-                    for (int i = 0; i < segmentCount; i++)
-                    {
-                        var factory = InstrumentItemSegmentFactorySingleton.SegmentFactory;
-                        if (factory == null)
-                            throw new InstrumentItemSegmentFactoryNotDefined();
-                        var segment = factory.CreateSegment(reader.ReadUInt32());
-                        segment.UniqueTag = reader.ReadUInt32();
-                        int length = reader.ReadInt32();
-                        using (var segmentReader = new BinaryReader(new MemoryStream(reader.ReadBytes(length))))
-                        {
-                            segment.ReadFromBinary(segmentReader, protocolVersion);
-                        }
-                        segments.Add(segment);
-                    }
-                    TemplateType = templateType;
-                    Name = name;
-                    SignalSection = signals;
-                    Segments = segments;
-                }
-                return true;
-            }
-            catch (UnknownSegmentIdException)
-            {
-                throw;
-            }
-            catch (InstrumentItemSegmentFactoryNotDefined)
-            {
-                throw;
-            }
-            catch (Exception e)
-            {
-                ex = e;
-                return false;
-            }
-        }
-
-        public override void WriteToBinary(BinaryWriter writer, int resultsFileVersion)
-        {
-            base.WriteToBinary(writer, resultsFileVersion);
-            var bytes = ToBinary(resultsFileVersion);
-            writer.Write(bytes.Count);
-            writer.Write(bytes.ToArray());
-        }
-
-        public override void ReadFromBinary(BinaryReader reader, int resultsFileVersion)
-        {
-            base.ReadFromBinary(reader, resultsFileVersion);
-            int length = reader.ReadInt32();
-            if (!FromBinary(reader.ReadBytes(length).ToList(), resultsFileVersion, out var ex))
-                throw new InvalidDataException("Cannot read the procedure", ex);
+            TemplateType = templateType;
+            Name = name;
+            SignalSection = signals;
+            Segments = segments;
         }
 
         public override void CopyFrom(object o)
@@ -1310,8 +1161,6 @@ namespace CalroVex.MercuryDeviceSupport
             SignalSection = new List<int>(source.SignalSection);
             Segments = source.Segments.Select(s => (IMercurySegment)s.Clone()).ToList();
         }
-
-        public override string ToString() => string.Join("; ", Segments.Select(s => s.ToString()));
     }
 
     // A file on the instrument, named by its known type or by a plain name; Data holds its bytes.
@@ -1322,18 +1171,10 @@ namespace CalroVex.MercuryDeviceSupport
             FileName = fileName;
         }
 
-        public MercuryFile(MercuryKnownFileType knownFileType) : this(knownFileType.ToString())
-        {
-            KnownFileType = knownFileType;
-        }
+        public MercuryFile(MercuryKnownFileType knownFileType) : this(knownFileType.ToString()) { }
 
-        public MercuryFile(IMercuryInstrument instrument, MercuryKnownFileType knownFileType) : this(knownFileType)
-        {
-            Instrument = instrument;
-        }
+        public MercuryFile(IMercuryInstrument instrument, MercuryKnownFileType knownFileType) : this(knownFileType) { }
 
-        public IMercuryInstrument Instrument { get; }
-        public MercuryKnownFileType? KnownFileType { get; }
         public string FileName { get; }
         public List<byte> Data { get; } = new List<byte>();
     }
@@ -1341,9 +1182,11 @@ namespace CalroVex.MercuryDeviceSupport
     // Item blocks: Int32 length, then the item's WriteToBinary bytes; a reader always ends at the block's end.
     public static class MercuryInstrumentItemBinaryWriter
     {
-        public static void WriteToBinary(IInstrumentItem item, BinaryWriter writer)
+        public static void WriteToBinary(IInstrumentItem item, BinaryWriter writer) => WriteBlock(item, writer, 0);
+
+        internal static void WriteBlock(IInstrumentItem item, BinaryWriter writer, int version)
         {
-            var bytes = InstrumentItemBase.ToBytes(item, 0);
+            var bytes = InstrumentItemBase.ToBytes(item, version);
             writer.Write(bytes.Length);
             writer.Write(bytes);
         }
@@ -1351,7 +1194,9 @@ namespace CalroVex.MercuryDeviceSupport
 
     public static class MercuryInstrumentItemBinaryReader
     {
-        public static bool ReadFromBinary(IInstrumentItem item, BinaryReader reader)
+        public static void ReadFromBinary(IInstrumentItem item, BinaryReader reader) => ReadBlock(item, reader, 0);
+
+        internal static void ReadBlock(IInstrumentItem item, BinaryReader reader, int version)
         {
             int length = reader.ReadInt32();
             var bytes = reader.ReadBytes(length);
@@ -1359,9 +1204,8 @@ namespace CalroVex.MercuryDeviceSupport
                 throw new EndOfStreamException("Truncated instrument item block");
             using (var itemReader = new BinaryReader(new MemoryStream(bytes)))
             {
-                item.ReadFromBinary(itemReader, 0);
+                item.ReadFromBinary(itemReader, version);
             }
-            return true;
         }
     }
 
@@ -1377,12 +1221,7 @@ namespace CalroVex.MercuryDeviceSupport
             _item = item;
         }
 
-        public void WriteToBinary(BinaryWriter writer)
-        {
-            var bytes = InstrumentItemBase.ToBytes(_item, _version);
-            writer.Write(bytes.Length);
-            writer.Write(bytes);
-        }
+        public void WriteToBinary(BinaryWriter writer) => MercuryInstrumentItemBinaryWriter.WriteBlock(_item, writer, _version);
     }
 
     public class MercuryInstrumentItemResultsFileReader
@@ -1396,18 +1235,7 @@ namespace CalroVex.MercuryDeviceSupport
             _item = item;
         }
 
-        public bool ReadFromBinary(BinaryReader reader)
-        {
-            int length = reader.ReadInt32();
-            var bytes = reader.ReadBytes(length);
-            if (bytes.Length != length)
-                throw new EndOfStreamException("Truncated instrument item block");
-            using (var itemReader = new BinaryReader(new MemoryStream(bytes)))
-            {
-                _item.ReadFromBinary(itemReader, _version);
-            }
-            return true;
-        }
+        public void ReadFromBinary(BinaryReader reader) => MercuryInstrumentItemBinaryReader.ReadBlock(_item, reader, _version);
     }
 
     // An entry of the history list.

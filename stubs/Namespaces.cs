@@ -1,7 +1,6 @@
-// Placeholders for namespaces of the larger application that src imports but uses no type from.
+// Placeholders for namespaces of the larger application that src imports but that no stand-in type or nested namespace declares.
 
 namespace CalroVex.AliasResources { internal static class NamespacePlaceholder { } }
-namespace CalroVex.AliasService { internal static class NamespacePlaceholder { } }
 namespace CalroVex.AppCommonBootStrapper { internal static class NamespacePlaceholder { } }
 namespace CalroVex.AppCommonPublicInterfaces { internal static class NamespacePlaceholder { } }
 namespace CalroVex.BarCodeReader.Dispatcher { internal static class NamespacePlaceholder { } }
@@ -20,16 +19,12 @@ namespace CalroVex.CommunicationEvents { internal static class NamespacePlacehol
 namespace CalroVex.DataPackSupport { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Excess { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ExecutionService { internal static class NamespacePlaceholder { } }
-namespace CalroVex.General { internal static class NamespacePlaceholder { } }
 namespace CalroVex.General.DataStructures { internal static class NamespacePlaceholder { } }
 namespace CalroVex.General.Interfaces { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Global { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Guardian { internal static class NamespacePlaceholder { } }
 namespace CalroVex.HistoryService { internal static class NamespacePlaceholder { } }
-namespace CalroVex.InstrumentMercuryTypes { internal static class NamespacePlaceholder { } }
-namespace CalroVex.InstrumentMercuryTypes.Actions.Commands { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypes.Actions.Commands.GDM { internal static class NamespacePlaceholder { } }
-namespace CalroVex.InstrumentMercuryTypesDsc { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypesDsc.DscDsc25 { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypesDsc.DscDsc250 { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentMercuryTypesDsc.DscDsc2500 { internal static class NamespacePlaceholder { } }
@@ -46,16 +41,11 @@ namespace CalroVex.InstrumentMercuryTypesTga.TgaTGA5500 { internal static class 
 namespace CalroVex.InstrumentSupport.Admin { internal static class NamespacePlaceholder { } }
 namespace CalroVex.InstrumentSupport.SignalSection { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Interrupt { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.Controls.KCell { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.Controls.StatusBarPanels { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury.DataMgmt { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury.DataMgmt.CalibrationSupport { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury.DataMgmt.CalibrationSupport.CalibrationSummary { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.DataMgmt.CalibrationSupport.CalibrationSummary.DataPack { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.DataMgmt.DataPackSupport { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.DataMgmt.InstrumentSupport { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury.FileSupport { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.FileSupport.EventAnalysis { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.FileSupport.ResultsFileDataPackWrappers { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.General.Converters { internal static class NamespacePlaceholder { } }
@@ -65,16 +55,13 @@ namespace CalroVex.Mercury.General.Views.ReportGeneratorComponents { internal st
 namespace CalroVex.Mercury.Global { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.Hardware { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.IO { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury.PluginManagement { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.PluginManagement.BoardPlugin { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.PluginManagement.TestPlugin { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.Resources { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.ThermalPans { internal static class NamespacePlaceholder { } }
-namespace CalroVex.Mercury.Types { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Mercury.Types.TestType { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonApplicationService.DropdownSelections { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonCalibrationService.CalibrationProceduresBase { internal static class NamespacePlaceholder { } }
-namespace CalroVex.MercuryCommonCalibrationService.Dialogs { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonCalibrationService.Dialogs.HeatCapacity { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonCalibrationService.Summaries { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonEnumerations.MercuryCommonTest { internal static class NamespacePlaceholder { } }
@@ -89,7 +76,6 @@ namespace CalroVex.MercuryCommonTestService.Serialization { internal static clas
 namespace CalroVex.MercuryCommonTestService.XMLModel { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonUnitsService.Converters { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonUnitsService.VariableHelpers { internal static class NamespacePlaceholder { } }
-namespace CalroVex.MercuryCommonVisualization { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonVisualization.Descriptors { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonVisualization.Enumerations { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryCommonVisualization.SampleEvent { internal static class NamespacePlaceholder { } }
@@ -99,7 +85,7 @@ namespace CalroVex.MercuryDeviceSupport.Commands { internal static class Namespa
 namespace CalroVex.MercuryDsc.Instrument { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryRawData { internal static class NamespacePlaceholder { } }
 namespace CalroVex.MercuryResults { internal static class NamespacePlaceholder { } }
-namespace CalroVex.PublicInterfaces.Utils { internal static class NamespacePlaceholder { } }
+namespace CalroVex.PublicInterfaces.Mercury.MercuryCommonNotificationService { internal static class NamespacePlaceholder { } }
 namespace CalroVex.PublicInterfaces.Utils.General { internal static class NamespacePlaceholder { } }
 namespace CalroVex.PublicInterfaces.Utils.Variables { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ThermalCommon.PluginSupport.PluginManagement { internal static class NamespacePlaceholder { } }
@@ -107,7 +93,6 @@ namespace CalroVex.ThermalCommon.TmaThermal { internal static class NamespacePla
 namespace CalroVex.ThermalCommon.UI { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ThermalCommon.Visualization { internal static class NamespacePlaceholder { } }
 namespace CalroVex.ThermalCommonUI { internal static class NamespacePlaceholder { } }
-namespace CalroVex.ThermalResources { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Types { internal static class NamespacePlaceholder { } }
 namespace CalroVex.UIComponents.Theming { internal static class NamespacePlaceholder { } }
 namespace CalroVex.Utils.MainApp { internal static class NamespacePlaceholder { } }

@@ -10,6 +10,8 @@ using CalroVex.CommonComponents.General.FastSerialization;
 
 namespace CalroVex.CommonComponents.General
 {
+    using Scalar = CalroVex.CommonComponents.ResultsHandler.Scalar;
+
     public static class ScalarIds
     {
         public static readonly Guid AnalysisTemplatePath = new Guid("56d4be3e-7fe7-52c3-876e-ab285175f396");
@@ -39,43 +41,28 @@ namespace CalroVex.CommonComponents.General
     /// <summary>A typed value: empty, text, flag, integer or floating point.</summary>
     public class SuperValue
     {
-        private enum ValueKind : byte { Empty, String, Bool, Int, UInt, Long, Float, Double, DateTime }
+        private enum ValueKind : byte { Empty, String, Bool, Int, UInt, Float, Double }
 
         private ValueKind _kind;
         private object _value;
-
-        public bool IsEmpty => _kind == ValueKind.Empty;
-        public object Value => _value;
 
         public void SetValue(string value) { Set(ValueKind.String, value ?? string.Empty); }
         public void SetValue(bool value) { Set(ValueKind.Bool, value); }
         public void SetValue(int value) { Set(ValueKind.Int, value); }
         public void SetValue(uint value) { Set(ValueKind.UInt, value); }
-        public void SetValue(long value) { Set(ValueKind.Long, value); }
         public void SetValue(float value) { Set(ValueKind.Float, value); }
         public void SetValue(double value) { Set(ValueKind.Double, value); }
-        public void SetValue(DateTime value) { Set(ValueKind.DateTime, value); }
-
-        public void Clear() { Set(ValueKind.Empty, null); }
-
-        protected virtual void OnValueChanged() { }
 
         private void Set(ValueKind kind, object value)
         {
             _kind = kind;
             _value = value;
-            OnValueChanged();
         }
 
+        /// <summary>The value as invariant text; empty when empty.</summary>
         public string GetString()
         {
-            switch (_kind)
-            {
-                case ValueKind.Empty: return string.Empty;
-                case ValueKind.String: return (string)_value;
-                case ValueKind.DateTime: return ((DateTime)_value).ToString("o", CultureInfo.InvariantCulture);
-                default: return Convert.ToString(_value, CultureInfo.InvariantCulture);
-            }
+            return Convert.ToString(_value, CultureInfo.InvariantCulture);
         }
 
         /// <summary>The value as a number; NaN when empty or not numeric text.</summary>
@@ -86,9 +73,6 @@ namespace CalroVex.CommonComponents.General
                 case ValueKind.Empty: return double.NaN;
                 case ValueKind.String:
                     return double.TryParse((string)_value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : double.NaN;
-                case ValueKind.Bool: return (bool)_value ? 1.0 : 0.0;
-                case ValueKind.DateTime: return ((DateTime)_value).ToOADate();
-                case ValueKind.Float: return (float)_value;
                 default: return Convert.ToDouble(_value, CultureInfo.InvariantCulture);
             }
         }
@@ -132,10 +116,8 @@ namespace CalroVex.CommonComponents.General
                 case ValueKind.Bool: writer.Write((bool)_value); break;
                 case ValueKind.Int: writer.Write((int)_value); break;
                 case ValueKind.UInt: writer.Write((uint)_value); break;
-                case ValueKind.Long: writer.Write((long)_value); break;
                 case ValueKind.Float: writer.Write((float)_value); break;
                 case ValueKind.Double: writer.Write((double)_value); break;
-                case ValueKind.DateTime: writer.Write(((DateTime)_value).ToBinary()); break;
             }
         }
 
@@ -149,57 +131,38 @@ namespace CalroVex.CommonComponents.General
                 case ValueKind.Bool: _value = reader.ReadBoolean(); break;
                 case ValueKind.Int: _value = reader.ReadInt32(); break;
                 case ValueKind.UInt: _value = reader.ReadUInt32(); break;
-                case ValueKind.Long: _value = reader.ReadInt64(); break;
                 case ValueKind.Float: _value = reader.ReadSingle(); break;
                 case ValueKind.Double: _value = reader.ReadDouble(); break;
-                case ValueKind.DateTime: _value = DateTime.FromBinary(reader.ReadInt64()); break;
                 default: throw new InvalidDataException("Unknown scalar value kind " + (byte)kind);
             }
             _kind = kind;
         }
-
-        public override string ToString() { return GetString(); }
     }
 
     /// <summary>Scalars by id. The indexer adds an empty scalar for an id not yet present.</summary>
-    public class ScalarBucket : IEnumerable<CalroVex.CommonComponents.ResultsHandler.Scalar>
+    public class ScalarBucket : IEnumerable<Scalar>
     {
         private const short ObjectTypeId = 12304;
         private const byte Version = 1;
-        private readonly List<CalroVex.CommonComponents.ResultsHandler.Scalar> _scalars = new List<CalroVex.CommonComponents.ResultsHandler.Scalar>();
-
-        public int Count => _scalars.Count;
-        public List<Guid> Ids => _scalars.Select(s => s.Id).ToList();
+        private readonly List<Scalar> _scalars = new List<Scalar>();
 
         public bool Contains(Guid id)
         {
             return _scalars.Any(s => s.Id == id);
         }
 
-        public CalroVex.CommonComponents.ResultsHandler.Scalar Add(Guid id)
+        public Scalar Add(Guid id)
         {
             var scalar = _scalars.FirstOrDefault(s => s.Id == id);
             if (scalar == null)
             {
-                scalar = new CalroVex.CommonComponents.ResultsHandler.Scalar(id);
+                scalar = new Scalar(id);
                 _scalars.Add(scalar);
             }
             return scalar;
         }
 
-        public void Add(CalroVex.CommonComponents.ResultsHandler.Scalar scalar)
-        {
-            CheckParameter.ForNull(scalar, nameof(scalar));
-            Remove(scalar.Id);
-            _scalars.Add(scalar);
-        }
-
-        public bool Remove(Guid id)
-        {
-            return _scalars.RemoveAll(s => s.Id == id) > 0;
-        }
-
-        public CalroVex.CommonComponents.ResultsHandler.Scalar this[Guid id] => Add(id);
+        public Scalar this[Guid id] => Add(id);
 
         /// <summary>The scalar's value as text; empty when the bucket does not hold it.</summary>
         public string FromScalarStr(Guid id)
@@ -208,54 +171,42 @@ namespace CalroVex.CommonComponents.General
             return scalar == null ? string.Empty : scalar.GetString();
         }
 
-        public void CopyFrom(ScalarBucket other)
-        {
-            _scalars.Clear();
-            foreach (var scalar in other._scalars)
-            {
-                _scalars.Add((CalroVex.CommonComponents.ResultsHandler.Scalar)scalar.Clone());
-            }
-        }
-
         public ScalarBucket Clone()
         {
             var clone = new ScalarBucket();
-            clone.CopyFrom(this);
+            clone._scalars.AddRange(_scalars.Select(s => (Scalar)s.Clone()));
             return clone;
         }
 
         public void FastWrite(BinaryWriter writer, object o)
         {
-            var helper = new FastSerializationWriteHelper2(ObjectTypeId, Version, writer);
-            helper.PreWrite();
-            writer.Write(_scalars.Count);
-            foreach (var scalar in _scalars)
+            Frame.Write(ObjectTypeId, Version, writer, () =>
             {
-                scalar.FastWrite(writer, o);
-            }
-            helper.PostWrite();
+                writer.Write(_scalars.Count);
+                foreach (var scalar in _scalars)
+                {
+                    scalar.FastWrite(writer, o);
+                }
+            });
         }
 
         public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            var helper = new FastSerializationReadHelper2(ObjectTypeId, Version, reader, log, this);
-            if (!helper.PreRead(out byte version, out int length))
+            return Frame.Read(ObjectTypeId, Version, reader, log, this, () =>
             {
-                return false;
-            }
-            _scalars.Clear();
-            int count = reader.ReadInt32();
-            for (int i = 0; i < count; i++)
-            {
-                var scalar = new CalroVex.CommonComponents.ResultsHandler.Scalar(Guid.Empty);
-                scalar.FastRead(reader, log, o);
-                _scalars.Add(scalar);
-            }
-            helper.PostRead();
-            return true;
+                _scalars.Clear();
+                int count = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
+                {
+                    var scalar = new Scalar(Guid.Empty);
+                    scalar.FastRead(reader, log, o);
+                    _scalars.Add(scalar);
+                }
+                return true;
+            });
         }
 
-        public IEnumerator<CalroVex.CommonComponents.ResultsHandler.Scalar> GetEnumerator() { return _scalars.GetEnumerator(); }
+        public IEnumerator<Scalar> GetEnumerator() { return _scalars.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
@@ -266,52 +217,38 @@ namespace CalroVex.CommonComponents.General
 
         public ScalarBucket MainBucket { get; private set; } = new ScalarBucket();
 
-        public CalroVex.CommonComponents.ResultsHandler.Scalar this[Guid id] => MainBucket[id];
+        public Scalar this[Guid id] => MainBucket[id];
 
         public bool ContainsScalar(Guid id)
         {
             return MainBucket.Contains(id);
         }
 
-        public void CopyFrom(ScalarPool other)
-        {
-            MainBucket.CopyFrom(other.MainBucket);
-        }
-
         public ScalarPool Clone()
         {
-            var clone = new ScalarPool();
-            clone.CopyFrom(this);
-            return clone;
+            return new ScalarPool { MainBucket = MainBucket.Clone() };
         }
 
         public void FastWrite(BinaryWriter writer, object o)
         {
-            var helper = new FastSerializationWriteHelper2(ObjectTypeId, Version, writer);
-            helper.PreWrite();
-            MainBucket.FastWrite(writer, o);
-            helper.PostWrite();
+            Frame.Write(ObjectTypeId, Version, writer, () => MainBucket.FastWrite(writer, o));
         }
 
         public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            var helper = new FastSerializationReadHelper2(ObjectTypeId, Version, reader, log, this);
-            if (!helper.PreRead(out byte version, out int length))
+            return Frame.Read(ObjectTypeId, Version, reader, log, this, () =>
             {
-                return false;
-            }
-            var bucket = new ScalarBucket();
-            bool ok = bucket.FastRead(reader, log, o);
-            if (ok)
-            {
-                MainBucket = bucket;
-            }
-            helper.PostRead();
-            return ok;
+                var bucket = new ScalarBucket();
+                bool ok = bucket.FastRead(reader, log, o);
+                if (ok)
+                {
+                    MainBucket = bucket;
+                }
+                return ok;
+            });
         }
     }
 }
-
 namespace CalroVex.CommonComponents.ResultsHandler
 {
     using CalroVex.CommonComponents.General;
@@ -341,9 +278,9 @@ namespace CalroVex.CommonComponents.ResultsHandler
             Show = show;
         }
 
-        public GraphTextPosition Position { get; set; }
-        public Guid ScalarId { get; set; }
-        public GraphTextShow Show { get; set; }
+        public GraphTextPosition Position { get; }
+        public Guid ScalarId { get; }
+        public GraphTextShow Show { get; }
     }
 
     public class SummaryScalarsContext { }
@@ -400,8 +337,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
         RunningState RunningState { get; }
         bool IsDisposed { get; }
         bool MustSaveAs { get; set; }
-        bool NextSaveAutoSave { get; set; }
-        bool Dirty { get; set; }
     }
 
     public interface IResultsDocEx
@@ -422,16 +357,14 @@ namespace CalroVex.CommonComponents.ResultsHandler
 
     public class Attachment
     {
-        public Attachment() { }
-
         public Attachment(string name, byte[] data)
         {
             Name = name;
             Data = data;
         }
 
-        public string Name { get; set; } = string.Empty;
-        public byte[] Data { get; set; } = new byte[0];
+        public string Name { get; }
+        public byte[] Data { get; }
 
         public Attachment Clone()
         {
@@ -460,24 +393,21 @@ namespace CalroVex.CommonComponents.ResultsHandler
 
         public void FastWrite(BinaryWriter writer, object o)
         {
-            var helper = new FastSerializationWriteHelper2(ObjectTypeId, Version, writer);
-            helper.PreWrite();
-            writer.Write(Id.ToByteArray());
-            WriteValue(writer);
-            helper.PostWrite();
+            Frame.Write(ObjectTypeId, Version, writer, () =>
+            {
+                writer.Write(Id.ToByteArray());
+                WriteValue(writer);
+            });
         }
 
         public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            var helper = new FastSerializationReadHelper2(ObjectTypeId, Version, reader, log, this);
-            if (!helper.PreRead(out byte version, out int length))
+            return Frame.Read(ObjectTypeId, Version, reader, log, this, () =>
             {
-                return false;
-            }
-            Id = new Guid(reader.ReadBytes(16));
-            ReadValue(reader);
-            helper.PostRead();
-            return true;
+                Id = new Guid(reader.ReadBytes(16));
+                ReadValue(reader);
+                return true;
+            });
         }
     }
 
@@ -502,38 +432,26 @@ namespace CalroVex.CommonComponents.ResultsHandler
 
         public virtual void FastWrite(BinaryWriter writer, object o)
         {
-            var helper = new FastSerializationWriteHelper2(ObjectTypeId, Version, writer);
-            helper.PreWrite();
-            writer.Write(SampleAutoSave);
-            ScalarPool.FastWrite(writer, o);
-            helper.PostWrite();
+            Frame.Write(ObjectTypeId, Version, writer, () =>
+            {
+                writer.Write(SampleAutoSave);
+                ScalarPool.FastWrite(writer, o);
+            });
         }
 
         public virtual bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            var helper = new FastSerializationReadHelper2(ObjectTypeId, Version, reader, log, this);
-            if (!helper.PreRead(out byte version, out int length))
+            return Frame.Read(ObjectTypeId, Version, reader, log, this, () =>
             {
-                return false;
-            }
-            SampleAutoSave = reader.ReadBoolean();
-            var pool = new ScalarPool();
-            bool ok = pool.FastRead(reader, log, o);
-            if (ok)
-            {
-                ScalarPool = pool;
-            }
-            helper.PostRead();
-            return ok;
-        }
-
-        public virtual void CopyFrom(object o)
-        {
-            CheckParameter.ForNull(o);
-            var other = o as Sample;
-            CheckParameter.ForAsFailure(other);
-            SampleAutoSave = other.SampleAutoSave;
-            ScalarPool = other.ScalarPool.Clone();
+                SampleAutoSave = reader.ReadBoolean();
+                var pool = new ScalarPool();
+                bool ok = pool.FastRead(reader, log, o);
+                if (ok)
+                {
+                    ScalarPool = pool;
+                }
+                return ok;
+            });
         }
 
         /// <summary>A copy of the same type with its own scalar pool.</summary>
@@ -546,39 +464,35 @@ namespace CalroVex.CommonComponents.ResultsHandler
     }
 
     /// <summary>One segment of a results file: its scalars, matrix and comments.</summary>
-    public class ResultsZone : ICloneable
+    public class ResultsZone
     {
         private const short ObjectTypeId = 12336;
         private const byte Version = 1;
 
         private readonly List<string> _comments = new List<string>();
+        private readonly ResultsFile _file;
 
         public ResultsZone(ResultsFile file)
         {
-            File = file;
+            _file = file;
             Matrix = new ResultsMatrix();
             Matrix.Calculator = file?.CreateCalculator(Matrix);
         }
 
-        public ResultsFile File { get; internal set; }
         public Guid Id { get; private set; } = Guid.NewGuid();
         public string Name { get; set; } = string.Empty;
         public int StepIndex { get; set; } = -1;
         public ScalarPool ScalarPool { get; private set; } = new ScalarPool();
-        public ResultsMatrix Matrix { get; private set; }
+        public ResultsMatrix Matrix { get; }
 
-        /// <summary>Index of the last point reported complete through BackupPoint; -1 before any.</summary>
-        public int LastBackedUpPoint { get; private set; } = -1;
-
-        /// <summary>Marks the point as complete and tells the file's listeners that it changed.</summary>
+        /// <summary>Tells the file's listeners that the (complete) point changed.</summary>
         public void BackupPoint(int index)
         {
             if (index < 0 || index >= Matrix.PointCount)
             {
                 throw new ArgumentOutOfRangeException(nameof(index));
             }
-            LastBackedUpPoint = index;
-            File?.RaiseChanged("Point");
+            _file?.RaiseChanged("Point");
         }
 
         public List<string> GetComments()
@@ -602,59 +516,47 @@ namespace CalroVex.CommonComponents.ResultsHandler
             Id = other.Id;
             Name = other.Name;
             StepIndex = other.StepIndex;
-            LastBackedUpPoint = other.LastBackedUpPoint;
             _comments.Clear();
             _comments.AddRange(other._comments);
             ScalarPool = other.ScalarPool.Clone();
             Matrix.CopyFrom(other.Matrix);
         }
 
-        public object Clone()
-        {
-            var clone = new ResultsZone(File);
-            clone.CopyFrom(this);
-            return clone;
-        }
-
         public void FastWrite(BinaryWriter writer, object o)
         {
-            var helper = new FastSerializationWriteHelper2(ObjectTypeId, Version, writer);
-            helper.PreWrite();
-            writer.Write(Id.ToByteArray());
-            writer.Write(Name ?? string.Empty);
-            writer.Write(StepIndex);
-            writer.Write(_comments.Count);
-            foreach (string comment in _comments)
+            Frame.Write(ObjectTypeId, Version, writer, () =>
             {
-                writer.Write(comment);
-            }
-            ScalarPool.FastWrite(writer, o);
-            Matrix.FastWrite(writer, o);
-            helper.PostWrite();
+                writer.Write(Id.ToByteArray());
+                writer.Write(Name ?? string.Empty);
+                writer.Write(StepIndex);
+                writer.Write(_comments.Count);
+                foreach (string comment in _comments)
+                {
+                    writer.Write(comment);
+                }
+                ScalarPool.FastWrite(writer, o);
+                Matrix.FastWrite(writer, o);
+            });
         }
 
         public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            var helper = new FastSerializationReadHelper2(ObjectTypeId, Version, reader, log, this);
-            if (!helper.PreRead(out byte version, out int length))
+            return Frame.Read(ObjectTypeId, Version, reader, log, this, () =>
             {
-                return false;
-            }
-            Id = new Guid(reader.ReadBytes(16));
-            Name = reader.ReadString();
-            StepIndex = reader.ReadInt32();
-            _comments.Clear();
-            int count = reader.ReadInt32();
-            for (int i = 0; i < count; i++)
-            {
-                _comments.Add(reader.ReadString());
-            }
-            var pool = new ScalarPool();
-            bool ok = pool.FastRead(reader, log, o) && Matrix.FastRead(reader, log, o);
-            ScalarPool = pool;
-            LastBackedUpPoint = Matrix.PointCount - 1;
-            helper.PostRead();
-            return ok;
+                Id = new Guid(reader.ReadBytes(16));
+                Name = reader.ReadString();
+                StepIndex = reader.ReadInt32();
+                _comments.Clear();
+                int count = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
+                {
+                    _comments.Add(reader.ReadString());
+                }
+                var pool = new ScalarPool();
+                bool ok = pool.FastRead(reader, log, o) && Matrix.FastRead(reader, log, o);
+                ScalarPool = pool;
+                return ok;
+            });
         }
     }
 
@@ -711,7 +613,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
         public Sample Sample { get; set; }
         public ScalarPool ScalarPool { get; private set; } = new ScalarPool();
         public Dictionary<string, object> MetadataEx { get; private set; } = new Dictionary<string, object>();
-        public bool FastReadCompleted { get; private set; }
         protected bool AlreadyDisposed { get; private set; }
 
         public virtual bool IsThermalResultsFile => false;
@@ -783,20 +684,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
             return zone;
         }
 
-        public bool RemoveZone(ResultsZone zone)
-        {
-            bool removed;
-            lock (Key)
-            {
-                removed = _zones.Remove(zone);
-            }
-            if (removed)
-            {
-                RaiseChanged("Zone");
-            }
-            return removed;
-        }
-
         public void RaiseChanged(params string[] changes)
         {
             Events.RaiseChanged(this, new MultipleEventArgs(changes));
@@ -843,7 +730,7 @@ namespace CalroVex.CommonComponents.ResultsHandler
                 {
                     if (!bucket.Contains(scalar.Id))
                     {
-                        bucket.Add((Scalar)scalar.Clone());
+                        bucket.Add(scalar.Id).CopyValueFrom(scalar);
                     }
                 }
             }
@@ -892,26 +779,25 @@ namespace CalroVex.CommonComponents.ResultsHandler
         {
             lock (Key)
             {
-                var helper = new FastSerializationWriteHelper2(ResultsFileObjectTypeId, ResultsFileVersion, writer);
-                helper.PreWrite();
-                writer.Write(Id.ToByteArray());
-                writer.Write(Name ?? string.Empty);
-                writer.Write(FullFileName ?? string.Empty);
-                writer.Write(OriginalFileName ?? string.Empty);
-                writer.Write(CompanyName ?? string.Empty);
-                writer.Write(RunDateTime.ToBinary());
-                writer.Write((int)InstrumentType);
-                writer.Write(InstrumentSerialNumber ?? string.Empty);
-                WriteMetadataEx(writer);
-                writer.Write(Sample != null);
-                Sample?.FastWrite(writer, o);
-                ScalarPool.FastWrite(writer, o);
-                writer.Write(_zones.Count);
-                foreach (ResultsZone zone in _zones)
+                Frame.Write(ResultsFileObjectTypeId, ResultsFileVersion, writer, () =>
                 {
-                    zone.FastWrite(writer, o);
-                }
-                helper.PostWrite();
+                    writer.Write(Id.ToByteArray());
+                    writer.Write(Name ?? string.Empty);
+                    writer.Write(FullFileName ?? string.Empty);
+                    writer.Write(OriginalFileName ?? string.Empty);
+                    writer.Write(CompanyName ?? string.Empty);
+                    writer.Write(RunDateTime.ToBinary());
+                    writer.Write((int)InstrumentType);
+                    WriteMetadataEx(writer);
+                    writer.Write(Sample != null);
+                    Sample?.FastWrite(writer, o);
+                    ScalarPool.FastWrite(writer, o);
+                    writer.Write(_zones.Count);
+                    foreach (ResultsZone zone in _zones)
+                    {
+                        zone.FastWrite(writer, o);
+                    }
+                });
             }
         }
 
@@ -919,44 +805,33 @@ namespace CalroVex.CommonComponents.ResultsHandler
         {
             lock (Key)
             {
-                var helper = new FastSerializationReadHelper2(ResultsFileObjectTypeId, ResultsFileVersion, reader, log, this);
-                if (!helper.PreRead(out byte version, out int length))
+                bool ok = Frame.Read(ResultsFileObjectTypeId, ResultsFileVersion, reader, log, this, () =>
                 {
-                    return false;
-                }
-                Id = new Guid(reader.ReadBytes(16));
-                Name = reader.ReadString();
-                FullFileName = reader.ReadString();
-                OriginalFileName = reader.ReadString();
-                CompanyName = reader.ReadString();
-                RunDateTime = DateTime.FromBinary(reader.ReadInt64());
-                InstrumentType = (CalroVex.InstrumentSupport.InstrumentType)reader.ReadInt32();
-                InstrumentSerialNumber = reader.ReadString();
-                ReadMetadataEx(reader);
-                if (reader.ReadBoolean())
-                {
-                    short sampleTypeId = new FastSerializationHelper().PeekObjectTypeId(reader);
-                    Sample = LoadSample(sampleTypeId, reader, log, o);
-                }
-                else
-                {
-                    Sample = null;
-                }
-                var pool = new ScalarPool();
-                bool ok = pool.FastRead(reader, log, o);
-                ScalarPool = pool;
-                _zones.Clear();
-                int count = reader.ReadInt32();
-                for (int i = 0; ok && i < count; i++)
-                {
-                    var zone = new ResultsZone(this);
-                    ok = zone.FastRead(reader, log, o);
-                    if (ok)
+                    Id = new Guid(reader.ReadBytes(16));
+                    Name = reader.ReadString();
+                    FullFileName = reader.ReadString();
+                    OriginalFileName = reader.ReadString();
+                    CompanyName = reader.ReadString();
+                    RunDateTime = DateTime.FromBinary(reader.ReadInt64());
+                    InstrumentType = (CalroVex.InstrumentSupport.InstrumentType)reader.ReadInt32();
+                    ReadMetadataEx(reader);
+                    Sample = reader.ReadBoolean() ? LoadSample(new FastSerializationHelper().PeekObjectTypeId(reader), reader, log, o) : null;
+                    var pool = new ScalarPool();
+                    bool read = pool.FastRead(reader, log, o);
+                    ScalarPool = pool;
+                    _zones.Clear();
+                    int count = reader.ReadInt32();
+                    for (int i = 0; read && i < count; i++)
                     {
-                        _zones.Add(zone);
+                        var zone = new ResultsZone(this);
+                        read = zone.FastRead(reader, log, o);
+                        if (read)
+                        {
+                            _zones.Add(zone);
+                        }
                     }
-                }
-                helper.PostRead();
+                    return read;
+                });
                 if (ok)
                 {
                     OnFastReadComplete();
@@ -974,36 +849,29 @@ namespace CalroVex.CommonComponents.ResultsHandler
             return sample;
         }
 
+        /// <summary>Called when a read has finished; nothing more to do in this base.</summary>
         protected virtual void OnFastReadComplete()
         {
-            FastReadCompleted = true;
         }
 
-        private enum MetadataExKind : byte { String, Bytes, Bool, Int, Long, Double, Guid, Serializable }
-
-        /// <summary>Writes the entries whose values can be stored (text, bytes, numbers, Guid, fast-serializable objects).</summary>
+        /// <summary>Writes the entries whose values can be stored: byte arrays and fast-serializable objects.</summary>
         private void WriteMetadataEx(BinaryWriter writer)
         {
-            var entries = MetadataEx.Where(p => p.Value != null && KindOf(p.Value) != null).ToList();
+            var entries = MetadataEx.Where(p => p.Value is byte[] || p.Value is IVeryFastSerializable && p.Value.GetType().GetConstructor(Type.EmptyTypes) != null).ToList();
             writer.Write(entries.Count);
             foreach (var entry in entries)
             {
-                MetadataExKind kind = KindOf(entry.Value).Value;
                 writer.Write(entry.Key);
-                writer.Write((byte)kind);
-                switch (kind)
+                writer.Write(entry.Value is byte[]);
+                if (entry.Value is byte[] bytes)
                 {
-                    case MetadataExKind.String: writer.Write((string)entry.Value); break;
-                    case MetadataExKind.Bytes: writer.Write(((byte[])entry.Value).Length); writer.Write((byte[])entry.Value); break;
-                    case MetadataExKind.Bool: writer.Write((bool)entry.Value); break;
-                    case MetadataExKind.Int: writer.Write((int)entry.Value); break;
-                    case MetadataExKind.Long: writer.Write((long)entry.Value); break;
-                    case MetadataExKind.Double: writer.Write((double)entry.Value); break;
-                    case MetadataExKind.Guid: writer.Write(((Guid)entry.Value).ToByteArray()); break;
-                    case MetadataExKind.Serializable:
-                        writer.Write(entry.Value.GetType().AssemblyQualifiedName);
-                        ((IVeryFastSerializable)entry.Value).FastWrite(writer, null);
-                        break;
+                    writer.Write(bytes.Length);
+                    writer.Write(bytes);
+                }
+                else
+                {
+                    writer.Write(entry.Value.GetType().AssemblyQualifiedName);
+                    ((IVeryFastSerializable)entry.Value).FastWrite(writer, null);
                 }
             }
         }
@@ -1015,49 +883,23 @@ namespace CalroVex.CommonComponents.ResultsHandler
             for (int i = 0; i < count; i++)
             {
                 string key = reader.ReadString();
-                var kind = (MetadataExKind)reader.ReadByte();
-                switch (kind)
+                if (reader.ReadBoolean())
                 {
-                    case MetadataExKind.String: metadata[key] = reader.ReadString(); break;
-                    case MetadataExKind.Bytes:
-                        int size = reader.ReadInt32();
-                        if (size < 0 || size > reader.BaseStream.Length - reader.BaseStream.Position)
-                        {
-                            throw new InvalidDataException("Invalid metadata length " + size);
-                        }
-                        metadata[key] = reader.ReadBytes(size);
-                        break;
-                    case MetadataExKind.Bool: metadata[key] = reader.ReadBoolean(); break;
-                    case MetadataExKind.Int: metadata[key] = reader.ReadInt32(); break;
-                    case MetadataExKind.Long: metadata[key] = reader.ReadInt64(); break;
-                    case MetadataExKind.Double: metadata[key] = reader.ReadDouble(); break;
-                    case MetadataExKind.Guid: metadata[key] = new Guid(reader.ReadBytes(16)); break;
-                    case MetadataExKind.Serializable:
-                        Type type = Type.GetType(reader.ReadString(), true);
-                        var value = (IVeryFastSerializable)Activator.CreateInstance(type);
-                        value.FastRead(reader, null, null);
-                        metadata[key] = value;
-                        break;
-                    default: throw new InvalidDataException("Unknown metadata kind " + (byte)kind);
+                    int size = reader.ReadInt32();
+                    if (size < 0 || size > reader.BaseStream.Length - reader.BaseStream.Position)
+                    {
+                        throw new InvalidDataException("Invalid metadata length " + size);
+                    }
+                    metadata[key] = reader.ReadBytes(size);
+                }
+                else
+                {
+                    var value = (IVeryFastSerializable)Activator.CreateInstance(Type.GetType(reader.ReadString(), true));
+                    value.FastRead(reader, null, null);
+                    metadata[key] = value;
                 }
             }
             MetadataEx = metadata;
-        }
-
-        private static MetadataExKind? KindOf(object value)
-        {
-            switch (value)
-            {
-                case string _: return MetadataExKind.String;
-                case byte[] _: return MetadataExKind.Bytes;
-                case bool _: return MetadataExKind.Bool;
-                case int _: return MetadataExKind.Int;
-                case long _: return MetadataExKind.Long;
-                case double _: return MetadataExKind.Double;
-                case Guid _: return MetadataExKind.Guid;
-                case IVeryFastSerializable _ when value.GetType().GetConstructor(Type.EmptyTypes) != null: return MetadataExKind.Serializable;
-                default: return null;
-            }
         }
 
         #endregion
@@ -1111,7 +953,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
             CompanyName = other.CompanyName;
             RunDateTime = other.RunDateTime;
             InstrumentType = other.InstrumentType;
-            InstrumentSerialNumber = other.InstrumentSerialNumber;
             Sample = other.Sample == null ? null : (Sample)other.Sample.Clone();
             ScalarPool = other.ScalarPool.Clone();
             MetadataEx = other.MetadataEx.ToDictionary(p => p.Key, p => p.Value is byte[] bytes ? bytes.Clone() : p.Value);

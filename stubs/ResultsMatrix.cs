@@ -1,5 +1,5 @@
-// Stand-in for the results matrix of a zone: columns of points, value flags, point attachments, hidden and calculated
-// columns, and the calculator base.
+// Stand-in for the results matrix of a zone: columns of points, value flags, point attachments, hidden columns,
+// and the calculator base.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,29 +9,16 @@ using CalroVex.CommonComponents.General.FastSerialization;
 
 namespace CalroVex.CommonComponents.ResultsHandler
 {
-    /// <summary>Computes the calculated columns of a matrix; this base offers none.</summary>
+    /// <summary>Computes the calculated columns of a matrix; the calculators here offer none.</summary>
     public class ResultsMatrixCalculator
     {
         public ResultsMatrixCalculator(ResultsMatrix matrix)
         {
-            Matrix = matrix;
-        }
-
-        public ResultsMatrix Matrix { get; }
-
-        public virtual IEnumerable<Guid> AvailableCalculatedVariables => Enumerable.Empty<Guid>();
-
-        public virtual double Calculate(Guid variable, int index)
-        {
-            return double.NaN;
         }
     }
 
-    /// <summary>
-    /// Columns (one per variable) of points; per-value flags, per-point attachments, columns hidden from the user and
-    /// calculated columns whose values come from the calculator.
-    /// </summary>
-    public class ResultsMatrix : ICloneable
+    /// <summary>Columns (one per variable) of points; per-value flags, per-point attachments and columns hidden from the user.</summary>
+    public class ResultsMatrix
     {
         private const short ObjectTypeId = 12320;
         private const byte Version = 1;
@@ -39,18 +26,16 @@ namespace CalroVex.CommonComponents.ResultsHandler
         private readonly List<Guid> _columns = new List<Guid>();
         private readonly Dictionary<Guid, List<double>> _values = new Dictionary<Guid, List<double>>();
         private readonly HashSet<Guid> _hidden = new HashSet<Guid>();
-        private readonly HashSet<Guid> _calculated = new HashSet<Guid>();
         private readonly Dictionary<Guid, Dictionary<int, long>> _flags = new Dictionary<Guid, Dictionary<int, long>>();
         private readonly SortedDictionary<int, List<Attachment>> _attachments = new SortedDictionary<int, List<Attachment>>();
 
         public int PointCount { get; private set; }
-        public List<Guid> Variables => new List<Guid>(_columns);
         public ResultsMatrixCalculator Calculator { get; set; }
         public bool CalculatorPresent => Calculator != null;
 
         public bool ContainsVariable(Guid variable)
         {
-            return _values.ContainsKey(variable) || _calculated.Contains(variable);
+            return _values.ContainsKey(variable);
         }
 
         /// <summary>Adds a stored column; existing points get NaN in it.</summary>
@@ -64,35 +49,9 @@ namespace CalroVex.CommonComponents.ResultsHandler
             _values[variable] = Enumerable.Repeat(double.NaN, PointCount).ToList();
         }
 
-        public void RemoveVariable(Guid variable)
-        {
-            _columns.Remove(variable);
-            _values.Remove(variable);
-            _calculated.Remove(variable);
-            _hidden.Remove(variable);
-            _flags.Remove(variable);
-        }
-
-        public bool IsCalculatedVariable(Guid variable)
-        {
-            return _calculated.Contains(variable);
-        }
-
-        /// <summary>Adds a calculated column for each variable the calculator offers that the matrix lacks.</summary>
+        /// <summary>Adds the calculated columns the calculator offers; none here.</summary>
         public void AddAvailableCalculatedVariables()
         {
-            if (Calculator == null)
-            {
-                return;
-            }
-            foreach (Guid variable in Calculator.AvailableCalculatedVariables)
-            {
-                if (!ContainsVariable(variable))
-                {
-                    _columns.Add(variable);
-                    _calculated.Add(variable);
-                }
-            }
         }
 
         public void SetColumnHiddenFromUser(Guid variable, bool hidden)
@@ -106,11 +65,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
             {
                 _hidden.Remove(variable);
             }
-        }
-
-        public bool IsColumnHiddenFromUser(Guid variable)
-        {
-            return _hidden.Contains(variable);
         }
 
         /// <summary>Appends empty (NaN) points.</summary>
@@ -130,25 +84,15 @@ namespace CalroVex.CommonComponents.ResultsHandler
         public void SetValue(Guid variable, int index, double value)
         {
             CheckPoint(index);
-            if (!_values.TryGetValue(variable, out List<double> column))
-            {
-                throw new ArgumentException("No stored column for variable " + variable, nameof(variable));
-            }
-            column[index] = value;
+            CheckColumn(variable);
+            _values[variable][index] = value;
         }
 
         public double GetDouble(Guid variable, int index)
         {
             CheckPoint(index);
-            if (_values.TryGetValue(variable, out List<double> column))
-            {
-                return column[index];
-            }
-            if (_calculated.Contains(variable) && Calculator != null)
-            {
-                return Calculator.Calculate(variable, index);
-            }
-            throw new ArgumentException("Matrix has no column for variable " + variable, nameof(variable));
+            CheckColumn(variable);
+            return _values[variable][index];
         }
 
         public void SetValueFlag(Guid variable, int index, long flags)
@@ -170,11 +114,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
             }
         }
 
-        public long GetValueFlag(Guid variable, int index)
-        {
-            return _flags.TryGetValue(variable, out Dictionary<int, long> columnFlags) && columnFlags.TryGetValue(index, out long flags) ? flags : 0;
-        }
-
         public void AddPointAttachment(int index, Attachment attachment)
         {
             CheckPoint(index);
@@ -185,11 +124,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
                 _attachments[index] = list;
             }
             list.Add(attachment);
-        }
-
-        public List<Attachment> GetPointAttachments(int index)
-        {
-            return _attachments.TryGetValue(index, out List<Attachment> list) ? new List<Attachment>(list) : new List<Attachment>();
         }
 
         public List<int> PointsWithAttachments => _attachments.Keys.ToList();
@@ -216,7 +150,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
             _columns.Clear();
             _values.Clear();
             _hidden.Clear();
-            _calculated.Clear();
             _flags.Clear();
             _attachments.Clear();
             _columns.AddRange(other._columns);
@@ -225,7 +158,6 @@ namespace CalroVex.CommonComponents.ResultsHandler
                 _values[pair.Key] = new List<double>(pair.Value);
             }
             _hidden.UnionWith(other._hidden);
-            _calculated.UnionWith(other._calculated);
             foreach (var pair in other._flags)
             {
                 _flags[pair.Key] = new Dictionary<int, long>(pair.Value);
@@ -237,84 +169,63 @@ namespace CalroVex.CommonComponents.ResultsHandler
             PointCount = other.PointCount;
         }
 
-        public object Clone()
-        {
-            var clone = new ResultsMatrix();
-            clone.CopyFrom(this);
-            return clone;
-        }
-
         public void FastWrite(BinaryWriter writer, object o)
         {
-            var helper = new FastSerializationWriteHelper2(ObjectTypeId, Version, writer);
-            helper.PreWrite();
-            writer.Write(PointCount);
-            writer.Write(_columns.Count);
-            foreach (Guid variable in _columns)
+            Frame.Write(ObjectTypeId, Version, writer, () =>
             {
-                writer.Write(variable.ToByteArray());
-                bool calculated = _calculated.Contains(variable);
-                writer.Write(calculated);
-                writer.Write(_hidden.Contains(variable));
-                if (!calculated)
+                writer.Write(PointCount);
+                writer.Write(_columns.Count);
+                foreach (Guid variable in _columns)
                 {
+                    writer.Write(variable.ToByteArray());
+                    writer.Write(_hidden.Contains(variable));
                     foreach (double value in _values[variable])
                     {
                         writer.Write(value);
                     }
                 }
-            }
-            var flagged = _flags.Where(p => p.Value.Count > 0).ToList();
-            writer.Write(flagged.Count);
-            foreach (var pair in flagged)
-            {
-                writer.Write(pair.Key.ToByteArray());
-                writer.Write(pair.Value.Count);
-                foreach (var flag in pair.Value)
+                var flagged = _flags.Where(p => p.Value.Count > 0).ToList();
+                writer.Write(flagged.Count);
+                foreach (var pair in flagged)
                 {
-                    writer.Write(flag.Key);
-                    writer.Write(flag.Value);
+                    writer.Write(pair.Key.ToByteArray());
+                    writer.Write(pair.Value.Count);
+                    foreach (var flag in pair.Value)
+                    {
+                        writer.Write(flag.Key);
+                        writer.Write(flag.Value);
+                    }
                 }
-            }
-            writer.Write(_attachments.Count);
-            foreach (var pair in _attachments)
-            {
-                writer.Write(pair.Key);
-                writer.Write(pair.Value.Count);
-                foreach (Attachment attachment in pair.Value)
+                writer.Write(_attachments.Count);
+                foreach (var pair in _attachments)
                 {
-                    writer.Write(attachment.Name ?? string.Empty);
-                    writer.Write(attachment.Data.Length);
-                    writer.Write(attachment.Data);
+                    writer.Write(pair.Key);
+                    writer.Write(pair.Value.Count);
+                    foreach (Attachment attachment in pair.Value)
+                    {
+                        writer.Write(attachment.Name ?? string.Empty);
+                        writer.Write(attachment.Data.Length);
+                        writer.Write(attachment.Data);
+                    }
                 }
-            }
-            helper.PostWrite();
+            });
         }
 
         public bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            var helper = new FastSerializationReadHelper2(ObjectTypeId, Version, reader, log, this);
-            if (!helper.PreRead(out byte version, out int length))
+            return Frame.Read(ObjectTypeId, Version, reader, log, this, () =>
             {
-                return false;
-            }
-            var calculator = Calculator;
-            CopyFrom(new ResultsMatrix());
-            Calculator = calculator;
-            int pointCount = reader.ReadInt32();
-            int columnCount = reader.ReadInt32();
-            for (int c = 0; c < columnCount; c++)
-            {
-                var variable = new Guid(reader.ReadBytes(16));
-                bool calculated = reader.ReadBoolean();
-                bool hidden = reader.ReadBoolean();
-                _columns.Add(variable);
-                if (calculated)
+                CopyFrom(new ResultsMatrix());
+                int pointCount = reader.ReadInt32();
+                int columnCount = reader.ReadInt32();
+                for (int c = 0; c < columnCount; c++)
                 {
-                    _calculated.Add(variable);
-                }
-                else
-                {
+                    var variable = new Guid(reader.ReadBytes(16));
+                    _columns.Add(variable);
+                    if (reader.ReadBoolean())
+                    {
+                        _hidden.Add(variable);
+                    }
                     var column = new List<double>(pointCount);
                     for (int i = 0; i < pointCount; i++)
                     {
@@ -322,45 +233,40 @@ namespace CalroVex.CommonComponents.ResultsHandler
                     }
                     _values[variable] = column;
                 }
-                if (hidden)
+                PointCount = pointCount;
+                int flaggedCount = reader.ReadInt32();
+                for (int c = 0; c < flaggedCount; c++)
                 {
-                    _hidden.Add(variable);
+                    var variable = new Guid(reader.ReadBytes(16));
+                    int count = reader.ReadInt32();
+                    var columnFlags = new Dictionary<int, long>();
+                    for (int i = 0; i < count; i++)
+                    {
+                        int index = reader.ReadInt32();
+                        columnFlags[index] = reader.ReadInt64();
+                    }
+                    _flags[variable] = columnFlags;
                 }
-            }
-            PointCount = pointCount;
-            int flaggedCount = reader.ReadInt32();
-            for (int c = 0; c < flaggedCount; c++)
-            {
-                var variable = new Guid(reader.ReadBytes(16));
-                int count = reader.ReadInt32();
-                var columnFlags = new Dictionary<int, long>();
-                for (int i = 0; i < count; i++)
+                int attachmentPoints = reader.ReadInt32();
+                for (int p = 0; p < attachmentPoints; p++)
                 {
                     int index = reader.ReadInt32();
-                    columnFlags[index] = reader.ReadInt64();
-                }
-                _flags[variable] = columnFlags;
-            }
-            int attachmentPoints = reader.ReadInt32();
-            for (int p = 0; p < attachmentPoints; p++)
-            {
-                int index = reader.ReadInt32();
-                int count = reader.ReadInt32();
-                var list = new List<Attachment>();
-                for (int i = 0; i < count; i++)
-                {
-                    string name = reader.ReadString();
-                    int size = reader.ReadInt32();
-                    if (size < 0 || size > reader.BaseStream.Length - reader.BaseStream.Position)
+                    int count = reader.ReadInt32();
+                    var list = new List<Attachment>();
+                    for (int i = 0; i < count; i++)
                     {
-                        throw new InvalidDataException("Invalid attachment length " + size);
+                        string name = reader.ReadString();
+                        int size = reader.ReadInt32();
+                        if (size < 0 || size > reader.BaseStream.Length - reader.BaseStream.Position)
+                        {
+                            throw new InvalidDataException("Invalid attachment length " + size);
+                        }
+                        list.Add(new Attachment(name, reader.ReadBytes(size)));
                     }
-                    list.Add(new Attachment(name, reader.ReadBytes(size)));
+                    _attachments[index] = list;
                 }
-                _attachments[index] = list;
-            }
-            helper.PostRead();
-            return true;
+                return true;
+            });
         }
     }
 }

@@ -38,11 +38,6 @@ namespace CalroVex.PublicInterfaces.Utils.Enums
     }
 }
 
-namespace CalroVex.PublicInterfaces.Mercury.MercuryCommonNotificationService
-{
-    internal static class NamespacePlaceholder { }
-}
-
 namespace CalroVex.Utils
 {
     public enum ApplicationDataScope { AllUsers }
@@ -148,15 +143,11 @@ namespace CalroVex.MercuryCommonExecutionService
         public event Action<IMercuryRecord> NewRecord;
         public event Action<IMercuryFile, MercuryProcedureStatus> FinalResults;
 
-        public IExecutionServiceInstrumentDelegate InstrumentDelegate { get; set; }
-        public IExecutionServiceErrorDelegate ErrorDelegate { get; set; }
-
         public ICommand Start { get; }
         public ICommand Stop { get; }
         public bool Started { get; private set; }
-        public ITest CurrentTest { get; set; }
-        public ISegment CurrentSegment { get; set; }
-        public IMercuryProcedure CurrentProcedure { get; private set; }
+        public ITest CurrentTest { get; private set; }
+        public ISegment CurrentSegment { get; private set; }
 
         // What the plug-in asked for, kept for the host.
         public object StartedBy { get; private set; }
@@ -167,7 +158,7 @@ namespace CalroVex.MercuryCommonExecutionService
         public bool AppClosing { get; private set; }
         public IMercuryProcedure ResumedProcedure { get; private set; }
         public int ResumeOffset { get; private set; }
-        public bool ResumeFetch { get; private set; }
+        private IMercuryProcedure _currentProcedure;
 
         public bool CanRun(bool showReason)
         {
@@ -214,7 +205,6 @@ namespace CalroVex.MercuryCommonExecutionService
         {
             ResumedProcedure = procedure;
             ResumeOffset = offset;
-            ResumeFetch = fetch;
             ITest test = _testService.CreateNew(null);
             if (testBytes != null)
             {
@@ -247,7 +237,7 @@ namespace CalroVex.MercuryCommonExecutionService
 
         public void RaiseProcedureStart(IMercuryProcedure procedure, bool resume)
         {
-            CurrentProcedure = procedure;
+            _currentProcedure = procedure;
             ProcedureStart?.Invoke(procedure, resume);
         }
 
@@ -255,19 +245,13 @@ namespace CalroVex.MercuryCommonExecutionService
         public ISegment SegmentForInstrumentSegmentId(MercurySgmtRecord segmentRecord)
         {
             List<ISegment> segments = CurrentTest?.Procedure?.Segments;
-            int index = CurrentProcedure != null && segmentRecord.Segment != null ? CurrentProcedure.IndexOf(segmentRecord.Segment) : -1;
+            int index = _currentProcedure != null && segmentRecord.Segment != null ? _currentProcedure.IndexOf(segmentRecord.Segment) : -1;
             return segments != null && index >= 0 && index < segments.Count ? segments[index] : null;
         }
 
-        public void RaiseSegmentStart(ISegment segment)
-        {
-            CurrentSegment = segment;
-            InstrumentDelegate?.SegmentStart(segment);
-        }
+        public void RaiseSegmentStart(ISegment segment) => CurrentSegment = segment;
 
         public void RaiseNewRecord(IMercuryRecord record) => NewRecord?.Invoke(record);
-
-        public void RaiseReady(IMercuryFile file) => Ready?.Invoke(file);
 
         // The finished test leaves the queue: Complete, or Incomplete when the run ended in error.
         public void RaiseFinalResults(IMercuryFile file, MercuryProcedureStatus status)
@@ -284,8 +268,6 @@ namespace CalroVex.MercuryCommonExecutionService
             CancelTest?.Invoke();
             Started = false;
         }
-
-        public void RaiseError(Exception e) => ErrorDelegate?.ExecutionServiceError(e);
     }
 }
 
@@ -347,9 +329,7 @@ namespace CalroVex.MercuryCommonTestService
             NotificationService = notificationService;
         }
 
-        public event Action<ITest> FirstScheduled;
-
-        public IMercuryInstrument InstrumentService { get; set; }
+        public IMercuryInstrument InstrumentService { get; }
         public ICalibrationService CalibrationService { get; set; }
         public INotificationService NotificationService { get; }
         public List<IThermalPan> Tray { get; set; } = new List<IThermalPan>();
@@ -389,13 +369,9 @@ namespace CalroVex.MercuryCommonTestService
             }
         }
 
+        // Nothing in this host waits for the first scheduled test.
         public void NotifyFirstScheduledIfPresent()
         {
-            ITest first = Tests.FirstOrDefault(t => t.Status == MercuryTestStatus.QueuedToStart);
-            if (first != null)
-            {
-                FirstScheduled?.Invoke(first);
-            }
         }
 
         // Tests written one after another as the instrument procedure's binary followed by the test's own bytes.
@@ -405,7 +381,7 @@ namespace CalroVex.MercuryCommonTestService
             var reader = new BinaryReader(stream);
             while (stream.Position < stream.Length)
             {
-IInstrumentItem item = instrument.GetProcedureOfType(MercuryProcedureType.Unknown);
+                IInstrumentItem item = instrument.GetProcedureOfType(MercuryProcedureType.Unknown);
                 MercuryInstrumentItemBinaryReader.ReadFromBinary(item, reader);
                 ITest test = new MercuryTest(instrument, this);
                 test.FromInstrument(item, instrument);
@@ -532,21 +508,9 @@ namespace CalroVex.MercuryCommonCalibrationService
 
     // Holds the calibration summaries and the calibration sets; the current (default) and auto sets are kept as
     // text files "<type>.calset" in CalibrationSetFolder: the name, then one "CalibrationType=GUID" line per calibration.
-    public class CalibrationService : ICalibrationService, INotifyPropertyChanged
+    public class CalibrationService : ICalibrationService
     {
-        private List<ICalibrationSummaryBase> _allCalibrations = new List<ICalibrationSummaryBase>();
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        public List<ICalibrationSummaryBase> AllCalibrations
-        {
-            get => _allCalibrations;
-            set
-            {
-                _allCalibrations = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AllCalibrations)));
-            }
-        }
+        public List<ICalibrationSummaryBase> AllCalibrations { get; set; } = new List<ICalibrationSummaryBase>();
 
         public string CalibrationSetFolder { get; set; }
         public List<CalibrationSet> UserCalibrationSets { get; } = new List<CalibrationSet>();
@@ -583,7 +547,7 @@ namespace CalroVex.MercuryCommonCalibrationService
             }
         }
 
-        public void SaveCalibrationSetFile(CalSetType type)
+        private void SaveCalibrationSetFile(CalSetType type)
         {
             string path = SetPath(type);
             if (path == null)
@@ -614,23 +578,12 @@ namespace CalroVex.MercuryCommonUnitsService
 {
     using CalroVex.CommonComponents.Variables;
 
-    public enum TimeUnits { Seconds, Minutes, Hours }
+    public enum TimeUnits { Minutes, Hours }
 
     // Internal units are seconds.
     public static class UnitsHandlerBase
     {
-        public static double ToInternal(double value, TimeUnits units)
-        {
-            switch (units)
-            {
-                case TimeUnits.Minutes:
-                    return value * 60.0;
-                case TimeUnits.Hours:
-                    return value * 3600.0;
-                default:
-                    return value;
-            }
-        }
+        public static double ToInternal(double value, TimeUnits units) => value * (units == TimeUnits.Hours ? 3600.0 : 60.0);
     }
 
     public interface IUnitsService
@@ -702,7 +655,7 @@ namespace CalroVex.MercuryCommonSignalsService
     // number is left as it is and flagged (1).
     public class SignalConverter
     {
-        public const int InvalidValueFlag = 1;
+        private const int InvalidValueFlag = 1;
 
         private readonly Dictionary<IMercuryVariable, (double Scale, double Offset)> _conversions = new Dictionary<IMercuryVariable, (double, double)>();
 
@@ -777,7 +730,7 @@ namespace CalroVex.MercuryCommonApplicationService
         bool ResumeCompleted { get; set; }
         bool Upgrading { get; }
         VariablesHandler VariablesHandler { get; set; }
-        CalroVex.PublicInterfaces.Guardian.IGuardian Guardian { get; }
+        CalroVex.PublicInterfaces.Guardian.Guardian Guardian { get; }
         System.Windows.Forms.DialogResult PostTAMessageBox(string title, string text, System.Windows.Forms.MessageBoxButtons buttons,
             System.Windows.Forms.MessageBoxIcon icon, string details = null);
         bool PostTAYesNOMessageBox(string title, string text);
@@ -790,7 +743,6 @@ namespace CalroVex.MercuryCommonApplicationService
     public class ApplicationService : IApplicationService
     {
         private bool _applicationInitialized;
-        private bool _resumeCompleted;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -807,21 +759,12 @@ namespace CalroVex.MercuryCommonApplicationService
             set
             {
                 _applicationInitialized = value;
-                RaisePropertyChanged(nameof(ApplicationInitialized));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ApplicationInitialized)));
             }
         }
 
-        public bool ResumeCompleted
-        {
-            get => _resumeCompleted;
-            set
-            {
-                _resumeCompleted = value;
-                RaisePropertyChanged(nameof(ResumeCompleted));
-            }
-        }
-
-        public CalroVex.PublicInterfaces.Guardian.IGuardian Guardian { get; set; }
+        public bool ResumeCompleted { get; set; }
+        public CalroVex.PublicInterfaces.Guardian.Guardian Guardian { get; set; }
 
         // Message boxes: each one posted is kept as (title, text); they answer MessageBoxAnswer and YesNoAnswer.
         public List<(string Title, string Text)> PostedMessages { get; } = new List<(string, string)>();
@@ -850,7 +793,5 @@ namespace CalroVex.MercuryCommonApplicationService
         public void MakeTarePreweighVisible(TarePreweigh preweigh) => TarePreweighShown = preweigh;
 
         public void CloseApp() => CloseRequested = true;
-
-        private void RaisePropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

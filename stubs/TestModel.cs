@@ -31,7 +31,6 @@ namespace CalroVex.MercuryCommonTestService
         string Comments { get; set; }
         string Tokens { get; set; }
         string FileDirectory { get; set; }
-        string FileName { get; set; }
         string AbsoluteFilePath { get; set; }
         uint Id { get; set; }
         bool CheckBox1 { get; set; }
@@ -136,12 +135,6 @@ namespace CalroVex.MercuryCommonTestService
             set => _fileDirectory = value ?? "";
         }
 
-        public string FileName
-        {
-            get => _fileName;
-            set => _fileName = value ?? "";
-        }
-
         // The path is the directory plus the file name, so moving the test to another directory moves its file.
         public string AbsoluteFilePath
         {
@@ -159,13 +152,9 @@ namespace CalroVex.MercuryCommonTestService
             var procedure = new MercuryProcedure { TemplateType = TestType, Name = ProcedureName ?? "" };
             if (Procedure != null)
             {
-                foreach (var segment in Procedure.Segments)
+                foreach (var ramp in Procedure.Segments.OfType<RampSegment>())
                 {
-                    var item = TestProcedure.InstrumentSegmentOf(segment);
-                    if (item != null)
-                    {
-                        procedure.AddSegment((IMercurySegment)item.Clone());
-                    }
+                    procedure.AddSegment((IMercurySegment)ramp.InstrumentItemSegment.Clone());
                 }
                 procedure.SignalSection.AddRange(Procedure.Signals.Select(x => x.Key));
             }
@@ -187,15 +176,10 @@ namespace CalroVex.MercuryCommonTestService
 
         public void FastWrite(BinaryWriter writer, object o = null)
         {
-            using (var mem = new MemoryStream())
-            {
-                var w = new BinaryWriter(mem);
-                WriteContent(w);
-                w.Flush();
-                writer.Write(SerialVersion);
-                writer.Write((int)mem.Length);
-                writer.Write(mem.ToArray());
-            }
+            var content = InstrumentItemBase.Write(WriteContent);
+            writer.Write(SerialVersion);
+            writer.Write(content.Length);
+            writer.Write(content);
         }
 
         public bool FastRead(BinaryReader reader, IFastSerializationLog log = null, object o = null)
@@ -214,11 +198,11 @@ namespace CalroVex.MercuryCommonTestService
             return true;
         }
 
-        protected virtual void WriteContent(BinaryWriter w)
+        private void WriteContent(BinaryWriter w)
         {
             w.Write((int)TestType);
             w.Write((int)TestMode);
-            WriteStandard(w, Standard);
+            TypedItem.Write(w, Standard);
             w.Write(SampleName ?? "");
             w.Write(ProcedureName ?? "");
             w.Write(Operator ?? "");
@@ -251,11 +235,11 @@ namespace CalroVex.MercuryCommonTestService
             WriteCalibrations(w, AppliedCalibrations);
         }
 
-        protected virtual void ReadContent(BinaryReader r)
+        private void ReadContent(BinaryReader r)
         {
             TestType = (MercuryProcedureType)r.ReadInt32();
             TestMode = (MercuryTestMode)r.ReadInt32();
-            Standard = ReadStandard(r);
+            Standard = (MercuryStandard)TypedItem.Read(r);
             SampleName = r.ReadString();
             ProcedureName = r.ReadString();
             Operator = r.ReadString();
@@ -289,28 +273,6 @@ namespace CalroVex.MercuryCommonTestService
             AppliedCalibrations = ReadCalibrations(r);
         }
 
-        private static void WriteStandard(BinaryWriter w, MercuryStandard standard)
-        {
-            w.Write(standard != null);
-            if (standard != null)
-            {
-                w.Write(standard.GetType().AssemblyQualifiedName);
-                MercuryInstrumentItemBinaryWriter.WriteToBinary(standard, w);
-            }
-        }
-
-        private static MercuryStandard ReadStandard(BinaryReader r)
-        {
-            if (!r.ReadBoolean())
-            {
-                return null;
-            }
-            var type = Type.GetType(r.ReadString(), true);
-            var standard = (MercuryStandard)Activator.CreateInstance(type);
-            MercuryInstrumentItemBinaryReader.ReadFromBinary(standard, r);
-            return standard;
-        }
-
         // Each summary is stored as its type name and its own FastWrite bytes; one that cannot be rebuilt is left out.
         private static void WriteCalibrations(BinaryWriter w, List<ICalibrationSummaryBase> calibrations)
         {
@@ -318,14 +280,7 @@ namespace CalroVex.MercuryCommonTestService
             w.Write(list.Count);
             foreach (var cal in list)
             {
-                byte[] bytes;
-                using (var mem = new MemoryStream())
-                {
-                    var cw = new BinaryWriter(mem);
-                    cal.FastWrite(cw, null);
-                    cw.Flush();
-                    bytes = mem.ToArray();
-                }
+                var bytes = InstrumentItemBase.Write(cw => cal.FastWrite(cw, null));
                 w.Write(cal.GetType().AssemblyQualifiedName);
                 w.Write(bytes.Length);
                 w.Write(bytes);
@@ -396,7 +351,7 @@ namespace CalroVex.MercuryCommonTestService
             Comments = src.Comments;
             Tokens = src.Tokens;
             FileDirectory = src.FileDirectory;
-            FileName = src.FileName;
+            _fileName = Path.GetFileName(src.AbsoluteFilePath ?? "");
             Id = src.Id;
             CheckBox1 = src.CheckBox1;
             CheckBox2 = src.CheckBox2;
@@ -421,11 +376,29 @@ namespace CalroVex.MercuryCommonTestService
         }
     }
 
-    public class MercurySdtTest : MercuryTest, ISdtTest
+    // An instrument item stored with its type: a presence flag, the type's name and the item block.
+    internal static class TypedItem
     {
-        public MercurySdtTest() { }
+        public static void Write(BinaryWriter writer, IInstrumentItem item)
+        {
+            writer.Write(item != null);
+            if (item != null)
+            {
+                writer.Write(item.GetType().AssemblyQualifiedName);
+                MercuryInstrumentItemBinaryWriter.WriteToBinary(item, writer);
+            }
+        }
 
-        public MercurySdtTest(IMercuryInstrument instrument, ITestService testService = null) : base(instrument, testService) { }
+        public static IInstrumentItem Read(BinaryReader reader)
+        {
+            if (!reader.ReadBoolean())
+            {
+                return null;
+            }
+            var item = (IInstrumentItem)Activator.CreateInstance(Type.GetType(reader.ReadString(), true));
+            MercuryInstrumentItemBinaryReader.ReadFromBinary(item, reader);
+            return item;
+        }
     }
 }
 
@@ -451,21 +424,8 @@ namespace CalroVex.MercuryCommonTestService.Procedures
             Signals.Clear();
             if (item is IMercuryProcedure procedure)
             {
-                foreach (var segment in procedure.Segments)
-                {
-                    Segments.Add(segment is MercuryRampSegment ramp ? new RampSegment(ramp) : (ISegment)new InstrumentSegment(segment));
-                }
+                Segments.AddRange(procedure.Segments.OfType<MercuryRampSegment>().Select(ramp => new RampSegment(ramp)));
                 Signals.AddRange(procedure.SignalSection.Select(id => new KeyValuePair<int, bool>(id, true)));
-            }
-        }
-
-        public static IMercurySegment InstrumentSegmentOf(ISegment segment)
-        {
-            switch (segment)
-            {
-                case RampSegment ramp: return ramp.InstrumentItemSegment;
-                case InstrumentSegment other: return other.InstrumentItemSegment;
-                default: return null;
             }
         }
 
@@ -474,39 +434,11 @@ namespace CalroVex.MercuryCommonTestService.Procedures
             var copy = new TestProcedure();
             foreach (var segment in Segments)
             {
-                var item = InstrumentSegmentOf(segment);
-                if (item == null)
-                {
-                    copy.Segments.Add(segment);
-                }
-                else
-                {
-                    var clone = (IMercurySegment)item.Clone();
-                    copy.Segments.Add(clone is MercuryRampSegment ramp ? new RampSegment(ramp) : (ISegment)new InstrumentSegment(clone));
-                }
+                copy.Segments.Add(segment is RampSegment ramp ? new RampSegment((MercuryRampSegment)ramp.InstrumentItemSegment.Clone()) : segment);
             }
             copy.Signals.AddRange(Signals);
             return copy;
         }
-    }
-
-    // A test-level segment over an instrument segment other than a ramp; its type follows the segment's name.
-    public class InstrumentSegment : ISegment
-    {
-        public InstrumentSegment(IMercurySegment segment)
-        {
-            InstrumentItemSegment = segment;
-        }
-
-        public IMercurySegment InstrumentItemSegment { get; }
-
-        public CalroVex.MercuryCommonTestService.Enums.SegmentType Type =>
-            (InstrumentItemSegment.Name ?? "").IndexOf("Autosampler", StringComparison.OrdinalIgnoreCase) >= 0
-                ? CalroVex.MercuryCommonTestService.Enums.SegmentType.Autosampler
-                : CalroVex.MercuryCommonTestService.Enums.SegmentType.Equilibrate;
-
-        public string AsString => InstrumentItemSegment.ToString();
-        public override string ToString() => AsString;
     }
 }
 
@@ -552,7 +484,7 @@ namespace CalroVex.MercuryCommonCalibrationService
                 writer.Write((int)pair.Key);
                 writer.Write(pair.Value.ToByteArray());
             }
-            WriteResponse(writer, InstrumentResponse);
+            MercuryCommonTestService.TypedItem.Write(writer, InstrumentResponse as IInstrumentItem);
         }
 
         public virtual bool FastRead(BinaryReader reader, IFastSerializationLog log = null, object o = null)
@@ -569,32 +501,8 @@ namespace CalroVex.MercuryCommonCalibrationService
             {
                 Dependencies[(CalibrationTypes)reader.ReadInt32()] = new Guid(reader.ReadBytes(16));
             }
-            InstrumentResponse = ReadResponse(reader);
+            InstrumentResponse = (IMercuryCalibration)MercuryCommonTestService.TypedItem.Read(reader);
             return true;
-        }
-
-        // The response is stored as its type name and its instrument item block.
-        private static void WriteResponse(BinaryWriter writer, IMercuryCalibration response)
-        {
-            var item = response as IInstrumentItem;
-            writer.Write(item != null);
-            if (item != null)
-            {
-                writer.Write(item.GetType().AssemblyQualifiedName);
-                MercuryInstrumentItemBinaryWriter.WriteToBinary(item, writer);
-            }
-        }
-
-        private static IMercuryCalibration ReadResponse(BinaryReader reader)
-        {
-            if (!reader.ReadBoolean())
-            {
-                return null;
-            }
-            var type = Type.GetType(reader.ReadString(), true);
-            var item = (IInstrumentItem)Activator.CreateInstance(type);
-            MercuryInstrumentItemBinaryReader.ReadFromBinary(item, reader);
-            return (IMercuryCalibration)item;
         }
 
         public virtual object Clone()
@@ -619,8 +527,6 @@ namespace CalroVex.MercuryCommonCalibrationService
 
     public class ImagingCalibrationSummary : BaseCalibrationSummary
     {
-        public ImagingCalibrationSummary() { }
-        public ImagingCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "Imaging";
     }
 
@@ -640,43 +546,31 @@ namespace CalroVex.MercuryCommonCalibrationService
 
     public class MassSpecSampleGasCalibrationSummary : BaseCalibrationSummary
     {
-        public MassSpecSampleGasCalibrationSummary() { }
-        public MassSpecSampleGasCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "Mass Spec Sample Gas";
     }
 
     public class ThermocoupleCalibrationSummary : BaseCalibrationSummary
     {
-        public ThermocoupleCalibrationSummary() { }
-        public ThermocoupleCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "Thermocouple";
     }
 
     public class KConstantCalibrationSummary : BaseCalibrationSummary
     {
-        public KConstantCalibrationSummary() { }
-        public KConstantCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "K Constant";
     }
 
     public class KCellMassFlowDeadTimeCalibrationSummary : KConstantCalibrationSummary
     {
-        public KCellMassFlowDeadTimeCalibrationSummary() { }
-        public KCellMassFlowDeadTimeCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "K Cell Mass Flow Dead Time";
     }
 
     public class KCellPlumbingDeadTimeCalibrationSummary : KConstantCalibrationSummary
     {
-        public KCellPlumbingDeadTimeCalibrationSummary() { }
-        public KCellPlumbingDeadTimeCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "K Cell Plumbing Dead Time";
     }
 
     public class KCellEvaporationDeadTimeCalibrationSummary : KConstantCalibrationSummary
     {
-        public KCellEvaporationDeadTimeCalibrationSummary() { }
-        public KCellEvaporationDeadTimeCalibrationSummary(IMercuryCalibration response) : base(response) { }
         public override string LocalizedType => "K Cell Evaporation Dead Time";
     }
 }

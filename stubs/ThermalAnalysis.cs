@@ -91,8 +91,6 @@ namespace CalroVex.CommonComponents.Analysis
             }
         }
 
-        public int PointCount => _rows.Count;
-
         // Value of column 'to' where column 'from' equals value (first bracketing pair of points).
         // Outside the data: the nearer end's value when clampToEnds, otherwise NaN.
         public double LinearInterpolate(int from, int to, double value, bool clampToEnds)
@@ -260,7 +258,7 @@ namespace CalroVex.ThermalCommon.Analysis
             return c.X[s] - dev[s] / m;
         }
 
-        internal static PeakResult Peak(Curve c, int direction)
+        private static PeakResult Peak(Curve c, int direction)
         {
             int n = c.Count;
             double x0 = c.X[0], y0 = c.Y[0], x1 = c.X[n - 1], y1 = c.Y[n - 1];
@@ -314,7 +312,7 @@ namespace CalroVex.ThermalCommon.Analysis
 
 namespace CalroVex.ThermalCommon
 {
-    // Calculator of a thermal zone's matrix; it derives no extra columns in this stand-in.
+    // Calculator of a thermal zone's matrix; it derives no extra columns in this stand-in, so it has nothing to prepare.
     public class ResultsMatrixCalculatorThermal : ResultsMatrixCalculator
     {
         public ResultsMatrixCalculatorThermal(ResultsMatrix matrix)
@@ -322,11 +320,8 @@ namespace CalroVex.ThermalCommon
         {
         }
 
-        public bool IsInitialized { get; private set; }
-
         public void InitCalculator()
         {
-            IsInitialized = true;
         }
     }
 }

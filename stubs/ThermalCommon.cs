@@ -34,18 +34,17 @@ namespace CalroVex.CommonComponents.Variables
 
     public class Variable
     {
+        // The group (the loading assembly's name) is not kept.
         public Variable(Guid id, string name, string units, string group)
         {
             Id = id;
             Name = name;
             Units = units;
-            Group = group;
         }
 
         public Guid Id { get; }
         public string Name { get; }
         public string Units { get; }
-        public string Group { get; }
 
         public string GetCurrentName(IVariablePreferences preferences)
         {
@@ -123,7 +122,7 @@ namespace CalroVex.CommonComponents.Variables
 
     public class VariablesHandler
     {
-        public IVariablePreferences VariablePreferences { get; set; } = new VariablePreferences();
+        public IVariablePreferences VariablePreferences { get; } = new VariablePreferences();
 
         public Variable GetVariable(Guid id)
         {
@@ -133,7 +132,7 @@ namespace CalroVex.CommonComponents.Variables
 
     public static class AppVariablesHelper
     {
-        public static VariablesHandler VariablesHandler { get; set; } = new VariablesHandler();
+        public static VariablesHandler VariablesHandler { get; } = new VariablesHandler();
     }
 }
 
@@ -185,7 +184,7 @@ namespace CalroVex.ThermalCommon
     // A thermal sample; its fields are kept in the sample's scalars, so they serialise and copy with them.
     public class SampleThermal : Sample
     {
-        public const short SampleThermalObjectTypeId = 12368;
+        private const short SampleThermalObjectTypeId = 12368;
         private static readonly Guid UseSampleNameId = NamedIds.Of("SampleThermal.UseSampleName");
         private static readonly Guid PanTypeNameId = NamedIds.Of("SampleThermal.PanType");
         private static readonly Guid IsExothermDownId = NamedIds.Of("SampleThermal.IsExothermDown");
@@ -234,7 +233,6 @@ namespace CalroVex.ThermalCommon.Calibration
     {
         None,
         Calibrate,
-        Validate,
     }
 
     public static class AutoCalThermalFactory
@@ -253,76 +251,79 @@ namespace CalroVex.ThermalCommon.Analysis
     using CalroVex.CommonComponents.Analysis;
     using CalroVex.CommonComponents.Variables;
 
-    public abstract class ValidateCurie
+    // What both validators hold: the file, and the ramp zone the derived validator picks with its index (-1 until then).
+    public abstract class ZoneValidator
     {
         protected ResultsFile rf;
         protected ResultsZone rz;
 
-        protected ValidateCurie(ResultsFile results)
+        protected ZoneValidator(ResultsFile results)
         {
             rf = results;
-            RampIndex = -1;
         }
 
-        public int RampIndex { get; protected set; }
-        public virtual Guid WeightVariable => ThermalVariableConstants.Weight;
+        public int RampIndex { get; protected set; } = -1;
+    }
+
+    public abstract class ValidateCurie : ZoneValidator
+    {
+        protected ValidateCurie(ResultsFile results)
+            : base(results)
+        {
+        }
+
         public abstract bool IsCurie { get; }
         public abstract bool FetchRefValues(out double tempCurie, out string standardName);
 
         // Endset of the Curie step in the ramp zone: window found around the reference temperature,
         // then the step's tangent meeting the final plateau.
-        public virtual bool FetchAutoCalc(double tempCurie, out double endset)
+        public bool FetchAutoCalc(double tempCurie, out double endset)
         {
             endset = double.NaN;
             if (rz == null) return false;
             try
             {
-                var columns = new List<Guid> { VariableConstants.ExperimentTimeSeconds, VariableConstants.Temperature, WeightVariable };
+                var columns = new List<Guid> { VariableConstants.ExperimentTimeSeconds, VariableConstants.Temperature, ThermalVariableConstants.Weight };
                 var cpm = new CuriePtMatrix(rz.Matrix, columns, tempCurie, true);
                 if (!cpm.GetTempLimitSlopeLimit(out double right, out double right2))
                     return false;
-                endset = AnalysisUtils.CalculateCuriePtTemperature(rz, WeightVariable, VariableConstants.Temperature, cpm.GetTempStart(), right, right2);
+                endset = AnalysisUtils.CalculateCuriePtTemperature(rz, ThermalVariableConstants.Weight, VariableConstants.Temperature, cpm.GetTempStart(), right, right2);
             }
             catch (Exception)
             {
                 return false;
             }
-            return !double.IsNaN(endset) && !double.IsInfinity(endset);
+            return Curve.Finite(endset);
         }
     }
 
-    public abstract class ValidateTemperatureEnthalpy
+    public abstract class ValidateTemperatureEnthalpy : ZoneValidator
     {
-        protected const double WindowBelow = 14;
-        protected const double WindowAbove = 16;
-        protected ResultsFile rf;
-        protected ResultsZone rz;
+        private const double WindowBelow = 14;
+        private const double WindowAbove = 16;
 
         protected ValidateTemperatureEnthalpy(ResultsFile results)
+            : base(results)
         {
-            rf = results;
-            RampIndex = -1;
         }
 
-        public int RampIndex { get; protected set; }
-        public virtual Guid HeatFlowVariable => ThermalVariableConstants.NormalizedHeatFlow;
         public abstract bool FetchRefValues(out double tempRef, out double enthalpyRef, out string standard);
 
         // Onset and peak area (unsigned) of the melt in the ramp zone, 14 below to 16 above the reference.
-        public virtual bool FetchAutoCalc(double tempRef, out double tempOnset, out double enthalpy)
+        public bool FetchAutoCalc(double tempRef, out double tempOnset, out double enthalpy)
         {
             tempOnset = enthalpy = double.NaN;
             if (rz == null) return false;
             try
             {
-                enthalpy = Math.Abs(AnalysisUtils.CalculateEnthalpy(rz, HeatFlowVariable, VariableConstants.Temperature, tempRef - WindowBelow, tempRef + WindowAbove));
+                enthalpy = Math.Abs(AnalysisUtils.CalculateEnthalpy(rz, ThermalVariableConstants.NormalizedHeatFlow, VariableConstants.Temperature, tempRef - WindowBelow, tempRef + WindowAbove));
                 tempOnset = rz.ScalarPool[AnalysisScalarIds.OnsetX].GetNumericValue();
             }
             catch (Exception)
             {
                 return false;
             }
-            return !double.IsNaN(tempOnset) && !double.IsInfinity(tempOnset) && !double.IsNaN(enthalpy) && !double.IsInfinity(enthalpy);
+            return Curve.Finite(tempOnset) && Curve.Finite(enthalpy);
         }
     }
 }
@@ -357,18 +358,18 @@ namespace CalroVex.ThermalCommon.Calibration
             return failed ? AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED : AutoCalResult.CAL_VALIDATOR_SUCCESSFUL;
         }
 
-        protected virtual AutoCalResult ValidateCurie(ResultsFile rf, ValidateCurie validator)
+        private AutoCalResult ValidateCurie(ResultsFile rf, ValidateCurie validator)
         {
             if (validator.RampIndex < 0) return AutoCalResult.CAL_VALIDATOR_CALIBRATION_NOT_VALID;
             if (!validator.FetchRefValues(out double tempRef, out string standard)) return AutoCalResult.CAL_VALIDATOR_ERROR_GETTING_KCELL_DATA;
             GetTempWindow(rf, out double tempWindow);
             if (!validator.FetchAutoCalc(tempRef, out double measured)) return AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED;
             double delta = Math.Abs(measured - tempRef);
-            return Report(delta <= tempWindow, string.Format(CultureInfo.CurrentCulture, "{0}: temperature {1:F4} from reference (window {2})", GetTextStandardText(standard), delta, tempWindow));
+            return Report(delta <= tempWindow, TemperatureText(standard, delta, tempWindow));
         }
 
         // An enthalpy window below zero means the enthalpy is not checked.
-        protected virtual AutoCalResult ValidateTemperatureEnthalpy(ResultsFile rf, ValidateTemperatureEnthalpy validator)
+        private AutoCalResult ValidateTemperatureEnthalpy(ResultsFile rf, ValidateTemperatureEnthalpy validator)
         {
             if (validator == null || validator.RampIndex < 0) return AutoCalResult.CAL_VALIDATOR_CALIBRATION_NOT_VALID;
             if (!validator.FetchRefValues(out double tempRef, out double enthalpyRef, out string standard)) return AutoCalResult.CAL_VALIDATOR_ERROR_GETTING_KCELL_DATA;
@@ -376,7 +377,7 @@ namespace CalroVex.ThermalCommon.Calibration
             if (!validator.FetchAutoCalc(tempRef, out double onset, out double enthalpy)) return AutoCalResult.CAL_VALIDATOR_VALIDATION_FAILED;
             double delta = Math.Abs(onset - tempRef);
             bool pass = delta <= tempWindow;
-            string text = string.Format(CultureInfo.CurrentCulture, "{0}: temperature {1:F4} from reference (window {2})", GetTextStandardText(standard), delta, tempWindow);
+            string text = TemperatureText(standard, delta, tempWindow);
             if (enthalpyWindow >= 0 && enthalpyRef != 0)
             {
                 double error = Math.Abs((enthalpy - enthalpyRef) / enthalpyRef);
@@ -384,6 +385,11 @@ namespace CalroVex.ThermalCommon.Calibration
                 text += string.Format(CultureInfo.CurrentCulture, ", enthalpy {0:F4} % from reference (window {1} %)", 100 * error, 100 * enthalpyWindow);
             }
             return Report(pass, text);
+        }
+
+        private string TemperatureText(string standard, double delta, double window)
+        {
+            return string.Format(CultureInfo.CurrentCulture, "{0}: temperature {1:F4} from reference (window {2})", GetTextStandardText(standard), delta, window);
         }
 
         private static AutoCalResult Report(bool pass, string text)

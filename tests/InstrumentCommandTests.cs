@@ -74,8 +74,7 @@ namespace CalroVex.Mercury.General.Tests
             host.Execution.RaiseProcedureStart(procedure, false);
             foreach (var record in host.Device.Cortex.RunProcedure(procedure))
                 host.Execution.RaiseNewRecord(record);
-            host.Execution.RaiseFinalResults(null, host.CurrentStatus());
-            App.WaitForUI();
+            host.FinishRun();
             Assert.True(File.Exists(host.Tests.Current.AbsoluteFilePath));
         }
 

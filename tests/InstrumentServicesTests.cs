@@ -347,6 +347,7 @@ namespace CalroVex.Mercury.General.Tests
 
             records.Insert(records.FindLastIndex(r => r.Tag == "DATA"), new MercuryEventRecord(1, 7));
             records.ForEach(host.Execution.RaiseNewRecord);
+            WaitFor(() => ((ResultsFileMercury)host.Instrument.Results).Records.Contains(records.Last(r => r.Tag != "DATA")));
             host.Execution.RaiseFinalResults(null, host.CurrentStatus());
             var zone = host.Instrument.Results[host.Instrument.Results.Count - 1];
             Assert.Equal(zone.Matrix.PointCount - 1, zone.Matrix.PointsWithAttachments.Single());
