@@ -881,7 +881,7 @@ namespace CalroVex.VideoCapture
 
         public VideoCaptureControlEx(string cameraName)
         {
-            CameraName = cameraName ?? string.Empty;
+            CameraName = cameraName;
             BackColor = Color.Black;
         }
 

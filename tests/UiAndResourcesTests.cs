@@ -40,6 +40,7 @@ namespace CalroVex.Mercury.General.Tests
             var host = NewHost();
             Assert.Throws<NullReferenceException>(() => host.Instrument.CaptureImage);
             Assert.True(host.Instrument.Connect());
+            MainApp.App.Prefs.SetUserSetting("CameraName", "USB Cam 2");
             Panel panel = host.Instrument.ImageControlPanel;
             Assert.Same(panel, host.Instrument.ImageControlPanel);
             var form = (CameraPanel)panel.FindForm();
@@ -59,7 +60,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(new System.Drawing.Rectangle(0, 0, 480, 360), video.Bounds);
             Assert.True(settings.Visible);
             Assert.Equal(new System.Drawing.Size(480, 360), host.Instrument.CaptureImage.Size);
-            Assert.Equal("", MainApp.App.Prefs.GetUserSetting("CameraName"));
+            Assert.Equal("USB Cam 2", MainApp.App.Prefs.GetUserSetting("CameraName")); // the instrument's unnamed camera keeps it
 
             // Widening the picture keeps height = 0.75 × width and grows the panel by the same amount; the check box
             // and the settings follow below it.
