@@ -26,7 +26,7 @@ namespace CalroVex.Mercury.General
     {
         /// <summary>
         /// Ends a procedure: stops Cortex video capture, records the final status in the results
-        /// metadata, clears the per-run procedure and zone state, and moves RunState to IDLE.
+        /// metadata, clears the per-run procedure and zone state, and moves RunState to Idle.
         /// </summary>
         protected virtual void ProcedureEnd(IMercuryFile file, MercuryProcedureStatus status)
         {
@@ -49,9 +49,9 @@ namespace CalroVex.Mercury.General
             _zoneToUniqueTag.Clear();
 
             TheNotificationService.LogDebugMessage("ProcedureEnd(plugin) about to move RunState to idle");
-            // The state moves to IDLE before the save. Setting RunState raises RunStateChanged, so
-            // listeners see IDLE while the save may still be pending.
-            RunState = RunState.IDLE;
+            // The state moves to Idle before the save. Setting RunState raises RunStateChanged, so
+            // listeners see Idle while the save may still be pending.
+            RunState = RunState.Idle;
 
             // Only non-standalone connections in a document-view application save the data file
             // here.

@@ -338,7 +338,7 @@ namespace CalroVex.Mercury.General
         case SystemLogLevelEnum.Verbose:
           return NotificationLevel.Debug;
         case SystemLogLevelEnum.Info:
-          return NotificationLevel.Information;
+          return NotificationLevel.Info;
         case SystemLogLevelEnum.Warning:
           return NotificationLevel.Warning;
         case SystemLogLevelEnum.Error:

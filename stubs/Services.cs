@@ -26,7 +26,7 @@ namespace CalroVex.PublicInterfaces.Utils.Enums
         Level1,
         Level4,
         Info,
-        Information = Info,
+        Information,
         Status,
         Success,
         UserActionSuccess,
@@ -58,7 +58,7 @@ namespace CalroVex.MercuryCommonExecutionService
     public enum RunState
     {
         Idle,
-        IDLE = Idle,
+        IDLE,
         Running,
         Stopped,
     }

@@ -158,7 +158,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(file, results.ProcedurePreamble.AbsoluteFilePath);
             Assert.NotNull(results.ProcedureEpilogue);
             Assert.Equal(MercuryProcedureEndStatus.Completed, ((MercuryProcedureStatus)results.MetadataEx["MercuryProcedureStatus"]).ProcedureEndStatus);
-            Assert.Equal(RunState.IDLE, host.Instrument.RunState);
+            Assert.Equal(RunState.Idle, host.Instrument.RunState);
             var app = (MainApplication)MainApp.App;
             Assert.Contains(app.Saves, s => s.AutoSave);
             Assert.Equal(2, host.ReadResults(file).ZoneIds.Count);

@@ -318,14 +318,16 @@ namespace CalroVex.Mercury.General.Tests
             Syslog(SystemLogLevelEnum.Error, clear: true);
             Syslog(SystemLogLevelEnum.Warning, ignore: true);
             Syslog(SystemLogLevelEnum.Debug);
-            var infos = Notices(n => n.Number == 501 && n.Level == NotificationLevel.Info, 2);
+            Syslog(SystemLogLevelEnum.Info);
+            var infos = Notices(n => n.Number == 501 && n.Level == NotificationLevel.Info, 3);
+            Assert.Contains(infos, n => n.Message == "Furnace fault");
             Assert.Contains(infos, n => n.Message == "Clear Sent:  Furnace fault");
             Assert.Contains(infos, n => n.Message == R.IgnoreMessage + ": Furnace fault");
 
             host.Application.Upgrading = true;
             Syslog(SystemLogLevelEnum.Error);
             Thread.Sleep(200);
-            Assert.Equal(3, Notices(n => n.Number == 501).Count);
+            Assert.Equal(4, Notices(n => n.Number == 501).Count);
         }
 
         [Fact]
