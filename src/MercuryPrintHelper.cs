@@ -66,8 +66,8 @@ namespace CalroVex.Mercury.General
         {
             using (var printer = new TaListPrinter())
             {
-                // Uses CurrentTest as left by the last call that refreshed it, so a preview can
-                // show an older test or an empty page.
+                GetCurrentTest();
+
                 PrepPrint();
 
                 printer.PrintPreview(_sbPrintText.ToString());

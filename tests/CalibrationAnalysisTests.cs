@@ -264,9 +264,12 @@ namespace CalroVex.Mercury.General.Tests
             Assert.False(analysis.ApplyKCell);
             Assert.True(analysis.ApplyTempOffset);
 
-            host.Device.GetInstrumentType = MercuryInstrumentTypes.DSC250;
+            host.Device.GetInstrumentType = MercuryInstrumentTypes.SDT;
             helper.CreateFileAnalysisObject(slow);
             Assert.Equal(Onset + 36, helper.RightTemp, 3);
+            host.Device.GetInstrumentType = MercuryInstrumentTypes.DSC250;
+            helper.CreateFileAnalysisObject(slow);
+            Assert.Equal(Onset + 16, helper.RightTemp, 3);
 
             Assert.Null(helper.CreateFileAnalysisObject(cte));
             Assert.NotNull(helper.CreateFileAnalysisObject(new ExampleResultsFile()));

@@ -248,8 +248,8 @@ namespace CalroVex.Mercury.General.Tests
             int setups = TaListPrinter.PageSetups;
             var helper = new ExamplePrintHelper(file.Doc);
 
-            helper.PrintTest(false);
             helper.PreviewTest();
+            helper.PrintTest(false);
             helper.TestPageSetup();
 
             var lines = TaListPrinter.Printed.Single().Split(new[] { Environment.NewLine }, StringSplitOptions.None);

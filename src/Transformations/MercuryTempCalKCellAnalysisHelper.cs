@@ -25,7 +25,7 @@ namespace CalroVex.Mercury.General.Transformations
 
         /// <summary>
         /// Window limits in degrees around the standard's user temperature: the analysis runs from
-        /// 14 below to 16 above, or 36 above on a DSC250.
+        /// 14 below to 16 above, or 36 above on an SDT.
         /// </summary>
         protected const double TempOnsetLeftDef = 14;
         protected const double TempOnsetRightDef = 16;
@@ -99,7 +99,7 @@ namespace CalroVex.Mercury.General.Transformations
                 }
                 MainAppNotify.NotifyDialogDebug("Auto Analysis Left Temp = " + LeftTemp, null, false);
                 // The cast throws if the instrument service is not an IMercuryInstrumentBase.
-                RightTemp = aao.Standard.UserTemperature + (((IMercuryInstrumentBase)test.InstrumentService).GetInstrumentType == MercuryInstrumentTypes.DSC250 ? TempOnsetRightDefSdt : TempOnsetRightDef);
+                RightTemp = aao.Standard.UserTemperature + (((IMercuryInstrumentBase)test.InstrumentService).GetInstrumentType == MercuryInstrumentTypes.SDT ? TempOnsetRightDefSdt : TempOnsetRightDef);
                 MainAppNotify.NotifyDialogDebug("Auto Analysis Right Temp = " + RightTemp, null, false);
                 
                 if (rf.Sample is SampleThermal) {
