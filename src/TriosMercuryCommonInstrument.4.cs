@@ -264,8 +264,8 @@ namespace CalroVex.Mercury.General
                     handled = true;
                     break;
                 case "InstrumentShutdown":
-                    // Shutdown is enabled only while the procedure run status is Normal.
-                    if (TheMercuryInstrument.Cortex.ProcedureRunStatus == MercuryProcedureRunStatus.Normal)
+                    // Shutdown is enabled only while the procedure run status is Idle.
+                    if (TheMercuryInstrument.Cortex.ProcedureRunStatus == MercuryProcedureRunStatus.Idle)
                         mi.Enabled = true;
                     else
                         mi.Enabled = false;

@@ -431,7 +431,7 @@ namespace CalroVex.Mercury.General
                     {
                         case MercuryProcedureRunStatus.Idle:
                             return  CalroVex.ThermalResources.Properties.Resources.Idle;
-                        case MercuryProcedureRunStatus.InTest:
+                        case MercuryProcedureRunStatus.Test:
                             return  CalroVex.ThermalResources.Properties.Resources.Running;
                         case MercuryProcedureRunStatus.PreTest:
                             return  CalroVex.ThermalResources.Properties.Resources.PreTest;

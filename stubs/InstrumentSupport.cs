@@ -44,7 +44,7 @@ namespace CalroVex.InstrumentSupport
         UserStoppedInPreTest, UserStoppedInTest, UserStoppedInPostTest
     }
 
-    public enum MercuryProcedureRunStatus { Idle, Normal, PreTest, InTest, Test, PostTest, Running, Paused, Progress, CompleteWaiting, CompleteNotWaiting }
+    public enum MercuryProcedureRunStatus { Idle, PreTest, Test, PostTest, Running, Paused, Progress, CompleteWaiting, CompleteNotWaiting }
 
     public enum MercuryProcedureType
     {

@@ -92,9 +92,9 @@ namespace CalroVex.Mercury.General.Tests
             Assert.False(Tweak(host, "TrayConfigButton", true).Enabled);
             Assert.False(Tweak(host, "TrayConfigChunk", true).Visible);
 
-            Assert.False(Tweak(host, "InstrumentShutdown", true).Enabled);
-            host.Device.Cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Normal;
             Assert.True(Tweak(host, "InstrumentShutdown", false).Enabled);
+            host.Device.Cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Test;
+            Assert.False(Tweak(host, "InstrumentShutdown", true).Enabled);
         }
 
         [Fact]

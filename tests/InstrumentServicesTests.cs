@@ -207,6 +207,8 @@ namespace CalroVex.Mercury.General.Tests
             cortex.ProgressMode = "Equilibrating";
             cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Progress;
             Assert.Equal("Equilibrating", instrument.RealTimeStatus);
+            cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Test;
+            Assert.Equal(R.Running, instrument.RealTimeStatus);
             cortex.ProcedureRunStatus = MercuryProcedureRunStatus.CompleteWaiting;
             Assert.Equal("Unknown", instrument.RealTimeStatus);
 
