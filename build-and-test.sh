@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/CalroVex.Mercury.General.Tests.csproj -nologo -v q
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 status=0
 MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Debug/net48/CalroVex.Mercury.General.Tests.dll -noshadow -parallel none -xml tests/bin/results.xml "$@" || status=$?
 python3 -c "
