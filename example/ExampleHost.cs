@@ -147,31 +147,15 @@ namespace CalroVex.Mercury.Example
             {
                 Execution.RaiseNewRecord(record);
             }
-            // A real run outlasts the start of the plug-in's record worker, which FinalResults waits on: the final
-            // status comes once the worker has taken the run's last kept record.
-            var last = records.LastOrDefault(r => r.Tag != "DATA");
-            System.Threading.SpinWait.SpinUntil(() => last == null || (Instrument.Results as ResultsFileMercury)?.Records.Contains(last) == true, 10000);
             FinishRun();
             return test.AbsoluteFilePath;
         }
 
-        // The run ends as the application ends it: once the plug-in has taken in the instrument's data file (its
-        // results hold the data file's length as their offset), the final results come with the instrument's status.
+        // The run ends as the application ends it: the final results come with the instrument's status.
         public void FinishRun()
         {
-            int length = Device.Cortex.DataFile.Sum(r => r.Length);
-            System.Threading.SpinWait.SpinUntil(() => TakenIn() == length, 10000);
             Execution.RaiseFinalResults(null, CurrentStatus());
             ((MainApplication)MainApp.App).WaitForUI();
-        }
-
-        private int TakenIn()
-        {
-            var results = Instrument.Results;
-            if (results == null)
-                return -1;
-            lock (results)
-                return results.ScalarPool[ThermalScalarIds.InstrumentDataFileOffset].GetInt();
         }
 
         public MercuryProcedureStatus CurrentStatus()

@@ -113,6 +113,15 @@ namespace CalroVex.Mercury.Example
 
         public override IThermalPan CreateThermalPan() => new ThermalPan();
 
+        // A sequence run that carries an autocal GUID installs that calibration's autocal, which then takes the run's
+        // final results; the sequence goes on only when both the instrument and the autocal allow it.
+        public override bool ContinueSequence(ITest test)
+        {
+            if (test.AutoCalibrationGuid != Guid.Empty && test.AutoCalibrationGuid != _autoCal.Guid)
+                _autoCal = CreateAutoCalFromProcedureType(test.TestType, test.AutoCalibrationGuid);
+            return base.ContinueSequence(test) && _autoCal.ContinueSequence(test);
+        }
+
         protected override IAutoCalInterface CreateAutoCalFromProcedureType(MercuryProcedureType procedureType, Guid guid)
         {
             return procedureType == MercuryProcedureType.TempCalKCell || procedureType == MercuryProcedureType.MidRangeDSC_Validation

@@ -146,16 +146,14 @@ namespace CalroVex.Mercury.General
                                             .Where(x => x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType)
                                             .OrderBy(x => x.Date)).Count;
 
-                            // Count is refreshed before each removal, so one more item than
-                            // necessary is removed. For example, with 10 stored: the pass that
-                            // sees 10 removes one (count=10), the next sees 9 and removes another,
-                            // and the loop ends with 8.
+                            // Count is the number left after each removal, so with 10 stored the
+                            // oldest is removed and 9 remain, leaving room for the incoming one.
                             while (count >= 10)
                             {
                                 var sortedCals = new List<ICalibrationSummaryBase>(TheCalibrationService.AllCalibrations
                                                     .Where(x => x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType)
                                                     .OrderBy(x => x.Date));
-                                count = sortedCals.Count;
+                                count = sortedCals.Count - 1;
                                 TheCalibrationService.AllCalibrations.Remove(sortedCals.First());
                             }
                         }
@@ -222,15 +220,15 @@ namespace CalroVex.Mercury.General
                                                  && x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType)
                                         .OrderBy(x => x.Date)).Count;
 
-                        // This uses the same refresh-then-remove order as the DSC evaporation
-                        // branch, so a full list of 10 is trimmed to 8.
+                        // This trims as the DSC evaporation branch does, so a full list of 10
+                        // is trimmed to 9.
                         while (count >= 10)
                         {
                             var sortedCals = new List<ICalibrationSummaryBase>(TheCalibrationService.AllCalibrations
                                                 .Where(x => x is BaseCalibrationSummary
                                                          && x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType)
                                                 .OrderBy(x => x.Date));
-                            count = sortedCals.Count;
+                            count = sortedCals.Count - 1;
                             TheCalibrationService.AllCalibrations.Remove(sortedCals.First());
                         }
                         break;
@@ -303,16 +301,18 @@ namespace CalroVex.Mercury.General
                 return false;
             }
 
-            // The whole batch is rejected if any item is invalid, before anything is sent. This
-            // error dialog is shown even when displayError is false.
+            // The whole batch is rejected if any item is invalid, before anything is sent.
             if (summaries.Any(x => !x.InstrumentResponse.IsValid))
             {
                 var error = Resources.CalibrationContainsBadData;
 
-                Task.Factory.StartNew(() =>
+                if (displayError)
                 {
-                    MainAppNotify.NotifyDialog(NotificationLevel.Alert, 2008, error, null);
-                });
+                    Task.Factory.StartNew(() =>
+                    {
+                        MainAppNotify.NotifyDialog(NotificationLevel.Alert, 2008, error, null);
+                    });
+                }
                 return false;
             }
 

@@ -113,27 +113,35 @@ namespace CalroVex.Mercury.General
             writer.Write(AbsoluteFilePath.Length);
             writer.Write(AbsoluteFilePath.ToCharArray());
 
-            // A presence flag and a type tag come before the standard, so the reader knows which
-            // concrete standard class to create.
-            if (Test_Standard != null)
+            // The standard, pan type and test names exist only from version 101, and the test bytes
+            // only from 102. An older version writes nothing for them, matching the reader.
+            if (Version >= 101)
             {
-                writer.Write(true);
-                writer.Write((int)Test_Standard.StandardType);
-                Test_Standard.WriteToBinary(writer, 0);
-            }
-            else
-            {
-                writer.Write(false);
+                // A presence flag and a type tag come before the standard, so the reader knows
+                // which concrete standard class to create.
+                if (Test_Standard != null)
+                {
+                    writer.Write(true);
+                    writer.Write((int)Test_Standard.StandardType);
+                    Test_Standard.WriteToBinary(writer, 0);
+                }
+                else
+                {
+                    writer.Write(false);
+                }
+
+                writer.Write((int)Test_PanType);
+                writer.Write(Test_Name);
+                writer.Write(Test_SampleName);
+                writer.Write(Test_ProcedureName);
+                writer.Write(Test_Id);
             }
 
-            writer.Write((int)Test_PanType);
-            writer.Write(Test_Name);
-            writer.Write(Test_SampleName);
-            writer.Write(Test_ProcedureName);
-            writer.Write(Test_Id);
-
-            writer.Write(Test_TestBytes.Count);
-            writer.Write(Test_TestBytes.ToArray());
+            if (Version >= 102)
+            {
+                writer.Write(Test_TestBytes.Count);
+                writer.Write(Test_TestBytes.ToArray());
+            }
 
             // The original test bytes exist only from version 103. An older version writes nothing
             // for them, matching the reader.

@@ -252,7 +252,7 @@ namespace CalroVex.Mercury.General
                         // Signals unknown to the signals service are left out of the list.
                         if (SignalsService.ContainsKey(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key) == true)
                         {
-                            if (i > 0) { sb.Append("; "); }
+                            if (sb.Length > 0) { sb.Append("; "); }
                             var s = SignalsService.Find(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key);
                             if (s != null)
                             {
@@ -395,7 +395,11 @@ namespace CalroVex.Mercury.General
 
                 if (_originalTestObject == null)
                 {
-                    // Unlike TestObject, Doc is not checked for null before use here.
+                    if (Doc == null)
+                    {
+                        return null;
+                    }
+
                     if ((Doc.Instrument as TriosMercuryCommonInstrument) == null)
                     {
                         return null;
@@ -431,9 +435,9 @@ namespace CalroVex.Mercury.General
         {
             get
             {
-                // Only the very last STAT record is looked at; if it is some other status, null is
-                // returned even when an earlier segment change exists.
-                var statusRecord = Records.FindLast(x => x.Tag == "STAT") as MercuryStatRecord;
+                // The last segment-change status is taken; later statuses of other kinds are passed
+                // over.
+                var statusRecord = Records.FindLast(x => x.Tag == "STAT" && (x as MercuryStatRecord)?.Substatus == (uint)MercuryStatusPost.ProcedureSegmentChanged) as MercuryStatRecord;
                 if (statusRecord == null)
                 {
                     return null;
@@ -1135,15 +1139,13 @@ namespace CalroVex.Mercury.General
                     {
                         case MercuryStatusPost.SyslogMessageNotification:
 
-                            // Counts every syslog status, also those without ErrSet, so entry
-                            // numbers can skip values and "NoneFound" shows only when no syslog
-                            // status exists at all.
-                            count++;
                             var status = new MercurySyslogNotificationStatus((Doc.Instrument as TriosMercuryCommonInstrument).TheMercuryInstrument);
                             // Syslog payloads skip 5 leading bytes instead of the usual 4.
                             status.FromBinary(record.Data.GetRange(5, record.Data.Count - 5), InstrumentProtocolVersion, out mdlEx);
+                            // Only the listed entries, those with ErrSet, are counted.
                             if (status.ErrSet)
                             {
+                                count++;
                                 parameterList.Add(new string[] { string.Format(Properties.Resources.ExperimentLogEntry, count), status.FormattedMessage, "ExperimentLogEntry" + count.ToString() });
                             }
                             break;

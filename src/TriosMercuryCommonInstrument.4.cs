@@ -89,9 +89,9 @@ namespace CalroVex.Mercury.General
             if (!node.IsOnline)
                 item.Image = Resources.nav_plain_blue_inactive;
 
-            // Green needs the node both online and ready; an online node that is not ready gets
-            // red, and an offline node keeps the inactive blue image.
-            if (node.IsOnline && node.IsReadyForExperiment)
+            // Green needs the node online, ready and free of active errors; any other online node
+            // gets red, and an offline node keeps the inactive blue image.
+            if (node.IsOnline && node.IsReadyForExperiment && !node.HasActiveErrors)
                 item.Image = Resources.nav_plain_green;
 
             else if (node.IsOnline)
@@ -510,9 +510,9 @@ namespace CalroVex.Mercury.General
                 {
                     BinaryWriter writer = new BinaryWriter(mem);
 
-                    // Only the count is written, with no records after it, so the instrument file
-                    // is just the 4-byte header.
-                    writer.Write(TheCalibrationService.AllCalibrations.Count);
+                    // A count of 0 with no records after it, so the instrument file is just the
+                    // 4-byte header.
+                    writer.Write(0);
                     data = mem.ToArray().ToList();
                 }
 

@@ -315,9 +315,9 @@ namespace CalroVex.Mercury.General {
                         }
                     }
                 // Reassigned only when something was added, so PropertyChanged fires only on a
-                // real change. The logged number is the total count, not the count added.
+                // real change.
                 if (localCalibrationsCopy.Count != this.TheCalibrationService.AllCalibrations.Count) {
-                    this.TheNotificationService.LogDebugMessage("Added " + localCalibrationsCopy.Count + " Cal summaries from the instrument");
+                    this.TheNotificationService.LogDebugMessage("Added " + (localCalibrationsCopy.Count - this.TheCalibrationService.AllCalibrations.Count) + " Cal summaries from the instrument");
                     TheCalibrationService.AllCalibrations = localCalibrationsCopy; // reassign for properychanged reasons
                     }
 
@@ -408,16 +408,17 @@ namespace CalroVex.Mercury.General {
 
 
         public virtual void ResumeProcedure(MercuryProcedureStatus status, bool fetch = false) {
-            // _resuming suppresses camera frame capture in the status handler. Nothing in this
-            // method clears it.
+            // _resuming suppresses camera frame capture in the status handler until ProcedureEnd,
+            // or until this method returns without handing the resume on.
             this._resuming = true;
 
             var cortex = this._theMercuryInstrument.Cortex;
             var procedure = this._theMercuryInstrument.Cortex.GetProcedure(null);
 
-            // Both early returns leave _resuming set and _procedurePreamble unchanged.
+            // Both early returns leave _procedurePreamble unchanged.
             if (procedure == null) {
                 this.TheNotificationService.LogDebugMessage("RESUME PROCEDURE FAILED, INSTRUMENT DID NOT RETURN PROCEDURE!");
+                this._resuming = false;
                 return;
                 }
 
@@ -425,6 +426,7 @@ namespace CalroVex.Mercury.General {
             var issueDataFile = new MercuryFile("UiEndProcedure.dat");
             if (!cortex.ReadFile(issueDataFile, null)) {
                 this.TheNotificationService.LogDebugMessage("TriosMercuryCommonInstrument.ResumeProcedure failed!  Unable to read preamble from instrument.");
+                this._resuming = false;
                 return;
                 }
 
@@ -464,6 +466,7 @@ namespace CalroVex.Mercury.General {
                 }
             else {
                 this._procedurePreamble = null;
+                this._resuming = false;
                 if (status.ProcedureRunStatus == MercuryProcedureRunStatus.Paused) {
                     this.Results.Doc.Dirty = false;
                     this.RunState = RunState.Stopped;

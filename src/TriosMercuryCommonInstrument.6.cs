@@ -84,12 +84,10 @@ namespace CalroVex.Mercury.General
         // test's FinalResults or cancel leaves the old one unable to accept records; NewRecord
         // relies on this being assigned before the first record arrives.
         _records = new BlockingCollection<IMercuryRecord>(new ConcurrentQueue<IMercuryRecord>());
+        _doneProcessingRecordsEvent = new ManualResetEvent(false);
         Task.Factory.StartNew(() =>
         {
           bool firstRun = true;
-          // The event is created inside the worker, so FinalResults must not run before the worker
-          // has started or it waits on the previous test's event, or on null for the first test.
-          _doneProcessingRecordsEvent = new ManualResetEvent(false);
           while(true)
           {
             // Cancellation is checked only between batches; a batch already in progress finishes
@@ -238,6 +236,7 @@ namespace CalroVex.Mercury.General
 
         //now that the test is completely done and the results file is done we should update the autocal
         _autoCal.AddResults(Results, false);
+        TheNotificationService.LogDebugMessage("FinalResults(plugin) end", false, null);
       };
 
       TheHistoryService.HistoryEvent += TheHistoryService_HistoryEvent;
@@ -245,9 +244,6 @@ namespace CalroVex.Mercury.General
       // The autocal is assigned after the handlers are attached but before any test can finish, so
       // FinalResults always has an instance to call.
       _autoCal = new EmptyAutoCal(this.TheExecutionService, Guid.NewGuid());
-
-      // This message is logged once at setup time, not when FinalResults runs.
-      TheNotificationService.LogDebugMessage("FinalResults(plugin) end", false, null);
     }
 
     public virtual void PostTest(IMercuryFile file, MercuryProcedureStatus status) {}

@@ -105,8 +105,8 @@ namespace CalroVex.Mercury.General
 						std.RemoveAll(x => !x.IsCurie);
 	
 					// Any exception in the read, merge or filter lands in the catch below, so a
-					// truncated or mismatched file falls back to the full default list. The Curie
-					// filter is never applied on that path.
+					// truncated or mismatched file falls back to the default list, filtered the
+					// same way.
 					return std; // if we got to here, then we successfully read the file
 				}
 				catch (Exception)
@@ -117,7 +117,11 @@ namespace CalroVex.Mercury.General
 			}
 
 			// reach here if file doesn't exist or we failed to read it
-			return new List<MercuryTemperatureKCellStandard>(DefaultTemperatureKCellStandards);
+			var defaults = new List<MercuryTemperatureKCellStandard>(DefaultTemperatureKCellStandards);
+			if (!TheMercuryInstrument.Cortex.IsDtaEnabled &&
+				((IMercuryInstrumentBase)TheMercuryInstrument).GetInstrumentType == MercuryInstrumentTypes.Multi_Quad)
+				defaults.RemoveAll(x => !x.IsCurie);
+			return defaults;
         }
 
 		public bool SaveCTEStandardTableToFile()
@@ -161,10 +165,8 @@ namespace CalroVex.Mercury.General
         protected virtual List<MercuryCTEStandard> GetCTEStandardsList()
         {
             var std = new List<MercuryCTEStandard>();
-            // The read path comes from Prefs rather than
-            // TheApplicationService.AllUsersInstrumentPath, which the save uses, so load and save
-            // find the same file only when both resolve to the same folder.
-            var fileDir = MainApp.App.Prefs.GetApplicationDataPath(ApplicationDataScope.AllUsers, InstrumentTypeName);
+            // The file is read from the folder SaveCTEStandardTableToFile writes to.
+            var fileDir = TheApplicationService.AllUsersInstrumentPath;
 
             if (File.Exists(fileDir + @"\Misc\" + "CTEStandards.std"))
             {

@@ -549,21 +549,19 @@ namespace CalroVex.Mercury.General
                 return true;
             else
             {
-                // This message always reports MaxPanNumber + 1 as the expected count, even for
-                // non-Powder types where the check above expects MaxPanNumber + 2.
-                _logger.Debug("Failed to read " + (this.TheMercuryInstrument.MaxPanNumber + 1).ToString() + " Pans from the tray file.  Loading defualt tray.  Number of pans found: " + tray.Count.ToString(), false, null);
+                _logger.Debug("Failed to read " + (this.TheMercuryInstrument.MaxPanNumber + (TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Powder ? 1 : 2)).ToString() + " Pans from the tray file.  Loading defualt tray.  Number of pans found: " + tray.Count.ToString(), false, null);
                 return false;
             }
         }
 
         /// <summary>
         /// Serializes the tray as an Int32 count followed by each pan's FastWrite data, the same
-        /// layout LoadTray reads. It returns false whenever the instrument is disconnected, even
-        /// when a local path is given.
+        /// layout LoadTray reads. Without a local path it returns false while the instrument is
+        /// disconnected.
         /// </summary>
         public bool SaveTray(List<IThermalPan> tray, string path = "")
         {
-            if (!TheMercuryInstrument.IsConnected)
+            if (string.IsNullOrEmpty(path) && !TheMercuryInstrument.IsConnected)
             {
                 return false;
             }

@@ -417,7 +417,8 @@ namespace CalroVex.CommonComponents.ResultsHandler
         public const short SampleObjectTypeId = 12352;
         private const byte Version = 1;
 
-        public ScalarPool ScalarPool { get; private set; } = new ScalarPool();
+        /// <summary>The sample's fields; a results file's sample keeps them in the file's own scalar pool.</summary>
+        public ScalarPool ScalarPool { get; internal set; } = new ScalarPool();
         public bool SampleAutoSave { get; set; }
 
         /// <summary>Kept in the sample's scalars under the sample-name graph text id.</summary>
@@ -610,8 +611,23 @@ namespace CalroVex.CommonComponents.ResultsHandler
         /// <summary>The document showing this file; set by the document.</summary>
         public IResultsDoc Doc { get; set; }
         public ResultsFileEvents Events { get; } = new ResultsFileEvents();
-        public Sample Sample { get; set; }
+        private Sample _sample;
+        public Sample Sample { get => _sample; set { _sample = value; ShareSamplePool(); } }
         public ScalarPool ScalarPool { get; private set; } = new ScalarPool();
+
+        // The sample's fields go into the file's scalar pool (those the file lacks are copied in), so the file's
+        // main bucket holds them and both read and write the same scalars.
+        private void ShareSamplePool()
+        {
+            if (_sample == null || _sample.ScalarPool == ScalarPool)
+                return;
+            foreach (Scalar scalar in _sample.ScalarPool.MainBucket)
+            {
+                if (!ScalarPool.ContainsScalar(scalar.Id))
+                    ScalarPool.MainBucket.Add(scalar.Id).CopyValueFrom(scalar);
+            }
+            _sample.ScalarPool = ScalarPool;
+        }
         public Dictionary<string, object> MetadataEx { get; private set; } = new Dictionary<string, object>();
         protected bool AlreadyDisposed { get; private set; }
 
@@ -819,6 +835,7 @@ namespace CalroVex.CommonComponents.ResultsHandler
                     var pool = new ScalarPool();
                     bool read = pool.FastRead(reader, log, o);
                     ScalarPool = pool;
+                    ShareSamplePool();
                     _zones.Clear();
                     int count = reader.ReadInt32();
                     for (int i = 0; read && i < count; i++)
@@ -953,8 +970,8 @@ namespace CalroVex.CommonComponents.ResultsHandler
             CompanyName = other.CompanyName;
             RunDateTime = other.RunDateTime;
             InstrumentType = other.InstrumentType;
-            Sample = other.Sample == null ? null : (Sample)other.Sample.Clone();
             ScalarPool = other.ScalarPool.Clone();
+            Sample = other.Sample == null ? null : (Sample)other.Sample.Clone();
             MetadataEx = other.MetadataEx.ToDictionary(p => p.Key, p => p.Value is byte[] bytes ? bytes.Clone() : p.Value);
             return other;
         }

@@ -217,6 +217,7 @@ namespace CalroVex.ThermalCommon.Calibration
         NewerTATestSelected,
         InstrumentDoesNotMatch,
         DevicesNotMatch,
+        CalibrateInstrumentNotEnabled,
         CAL_VALIDATOR_SUCCESSFUL,
         CAL_VALIDATOR_CANT_MIXTURE,
         CAL_VALIDATOR_MISSING_DATA,

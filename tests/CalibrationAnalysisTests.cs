@@ -187,6 +187,7 @@ namespace CalroVex.Mercury.General.Tests
             {
                 Standard = Indium, ApplyKCell = true, SampleSize = 5.2f, ResultFileProcedureGuid = Guid.NewGuid(), LowerTempRange = 140,
                 TempMeasured = new PerMode { { MercuryHeatFlowType.DSC, new FloatPropertyChangeWrapper { Float = 156.7f } } },
+                KCellMeasured = new PerMode { { MercuryHeatFlowType.DSC, new FloatPropertyChangeWrapper { Float = 1.02f } } },
                 OnsetSlope = new PerMode { { MercuryHeatFlowType.MDSC, slope } },
             };
             var changes = Changes(kcell);
@@ -197,12 +198,18 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(-900f, kcellRead.OnsetSlope[MercuryHeatFlowType.MDSC].Float);
             Assert.Equal(kcell.ResultFileProcedureGuid, kcellRead.ResultFileProcedureGuid);
             Assert.True(kcellRead.ApplyKCell && kcellRead.SampleSize == 5.2f && kcellRead.LowerTempRange == 0);
+            changes = Changes(kcellRead);
+            kcellRead.TempMeasured[MercuryHeatFlowType.DSC].Float = 156.8f;
+            kcellRead.KCellMeasured[MercuryHeatFlowType.DSC].Float = 1.03f;
+            kcellRead.OnsetSlope[MercuryHeatFlowType.MDSC].Float = -901f;
+            Assert.Equal(new[] { "TempMeasured", "KCellMeasured", "OnsetSlope" }, changes);
 
             var at = (SampleLocationEnum)2;
             var leaf = new FloatPropertyChangeWrapper { Float = 156.5f };
             var multi = new MultiTempCalKCellAnalysis
             {
                 TempMeasured = new Dictionary<MercuryHeatFlowType, PerLocation> { { MercuryHeatFlowType.TGH, new PerLocation { { at, leaf } } } },
+                KCellMeasured = new Dictionary<MercuryHeatFlowType, PerLocation> { { MercuryHeatFlowType.TGH, new PerLocation { { at, new FloatPropertyChangeWrapper { Float = 1.1f } } } } },
                 OnsetSlope = new Dictionary<MercuryHeatFlowType, PerLocation> { { MercuryHeatFlowType.DSC, new PerLocation { { at, new FloatPropertyChangeWrapper { Float = 3f } } } } },
             };
             changes = Changes(multi);
@@ -211,6 +218,11 @@ namespace CalroVex.Mercury.General.Tests
             var multiRead = Read(Write(multi), new MultiTempCalKCellAnalysis());
             Assert.Equal(156.4f, multiRead.FirstTempMeasured[at].Float);
             Assert.Equal(3f, multiRead.OnsetSlope[MercuryHeatFlowType.DSC][at].Float);
+            changes = Changes(multiRead);
+            multiRead.FirstTempMeasured[at].Float = 156.3f;
+            multiRead.KCellMeasured[MercuryHeatFlowType.TGH][at].Float = 1.2f;
+            multiRead.OnsetSlope[MercuryHeatFlowType.DSC][at].Float = 4f;
+            Assert.Equal(new[] { "TempMeasured", "FirstTempMeasured", "KCellMeasured", "OnsetSlope" }, changes);
 
             var rubo = new TempCalRuboAnalysis { Standard = new MercuryRuboTemperatureStandard("Nickel", 358.28f, new[] { 0f, 2f }) };
             rubo.PressureSettingToMeasuredCurie[2f].CurieMeasurement.Float = 358.1f;

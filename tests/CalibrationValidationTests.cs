@@ -127,6 +127,7 @@ namespace CalroVex.Mercury.General.Tests
             var scalars = analysis.ScalarPool.MainBucket;
             Assert.Equal((int)AutoCalAction.Calibrate, scalars[ThermalScalarIds.AutoAnalysisMode].GetInt());
             Assert.Equal("DSC250-0001", scalars[ThermalScalarIds.TransducerSerialNumber].GetString());
+            Assert.Equal(host.Tests.Current.SelectedPanType.PanType.ToString(), scalars[ThermalScalarIds.PanTypeId].GetString());
             Assert.Equal(103, analysis.InstrumentProtocolVersion);
             Assert.True(Guid.TryParse(scalars[ThermalScalarIds.ExperimentId].GetString(), out _));
             var expected = new MemoryStream();
@@ -153,11 +154,10 @@ namespace CalroVex.Mercury.General.Tests
                 return r;
             }
 
-            Assert.Equal(NoTestsSelected, Check());
             Permissions.Clear();
-            Assert.False(transformation.CanTransform(Files(run)));
-            Assert.Equal(NoTestsSelected, Check(run));
+            Assert.Equal(CalibrateInstrumentNotEnabled, Check(run));
             Permissions.Add(SettingConstants.CalibrateInstrumentSetting);
+            Assert.Equal(NoTestsSelected, Check());
             Assert.Equal(InstrumentMercuryNull, Check(new ResultsFile()));
             Assert.Equal(InstrumentMercuryNull, Check(new ExampleResultsFile()));
             var detached = host.LoadResults(run.FullFileName);
@@ -167,6 +167,7 @@ namespace CalroVex.Mercury.General.Tests
             var tga = host.ReadResults(run.FullFileName);
             new ResultsDoc(tga, new ExampleInstrument(host.UI, host.Access, host.Device) { InstrumentType = InstrumentType.MERCURY_TG });
             Assert.Equal(InstrumentDoesNotMatch, Check(tga));
+            Assert.Equal(InstrumentDoesNotMatch, Check(run, tga));
 
             host.Device.SerialNumber = "DSC250-0002";
             var other = Record(host, "indium2", Indium, 156.9);
@@ -203,6 +204,7 @@ namespace CalroVex.Mercury.General.Tests
             var indium = Record(host, "indium", Indium, 156.9);
             var nickel = Record(host, "nickel", Nickel, curie: 358.6, endTemp: 400);
             var validator = new MercuryCalValidator();
+            indium.ProcedurePreamble.OriginalTest_TestBytes.Clear(); // as a preamble older than version 103 reads
 
             Assert.Equal(CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indium, nickel)));
             var notices = MainAppNotify.Notices.Where(n => n.Number == 10833).ToList();
@@ -231,6 +233,11 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(CAL_VALIDATOR_SUCCESSFUL, validator.VerifySdtTempEnthalpyCalibration(Files(indiumLate)));
             Assert.Equal(CAL_VALIDATOR_VALIDATION_FAILED, validator.VerifySdtTempEnthalpyCalibration(Files(indiumSmall)));
             Assert.Contains("10.0", MainAppNotify.Notices.Last(n => n.Number == 10833).Message);
+
+            // A run without a ramp zone holds no calibration.
+            foreach (var zone in nickel)
+                zone.ScalarPool.MainBucket[ThermalScalarIds.SegmentId].SetValue(0u);
+            Assert.Equal(CAL_VALIDATOR_CALIBRATION_NOT_VALID, validator.VerifySdtTempEnthalpyCalibration(Files(nickel)));
         }
 
         [Fact]
@@ -274,7 +281,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(0.1, temp);
             Assert.Equal(0.02, enthalpy, 10);
             validator.GetTempWindow(run, out temp);
-            Assert.Equal((double)0.1f, temp);
+            Assert.Equal(0.1, temp);
             validator.GetEnthalpyAndTempWindow(melt, out temp, out enthalpy);
             Assert.Equal(-0.01, enthalpy);
             validator.GetEnthalpyAndTempWindow(new ExampleResultsFile(), out temp, out enthalpy);
@@ -303,6 +310,27 @@ namespace CalroVex.Mercury.General.Tests
             autoCal.AddResults(validation);
             Assert.Equal("validation True", autoCal.Done.Last());
             Assert.Null(host.Execution.SequenceStopRequested);
+        }
+
+        [Fact]
+        public void SequenceRunsOfOneAutoCalAreCalibratedTogetherThroughTheInstrument()
+        {
+            var host = Host();
+            var guid = Guid.NewGuid();
+            var second = Queue(host, guid, Type.TempCalKCell);
+            void Continue(ITest t)
+            {
+                t.AutoCalibrationGuid = guid;
+                Assert.True(host.Instrument.ContinueSequence(t));
+            }
+
+            Record(host, "indium1", Indium, 156.9, setUp: Continue);
+            Assert.Null(host.Execution.SequenceResumed);
+            second.Status = MercuryTestStatus.Complete;
+            Record(host, "indium2", Indium, 156.7, setUp: Continue);
+
+            Assert.Contains(((NotificationService)host.Bootstrapper.NotificationService).Messages, m => m.Message == "Calibrated from 2 runs");
+            Assert.True(host.Execution.SequenceResumed);
         }
 
         [Fact]
@@ -351,7 +379,6 @@ namespace CalroVex.Mercury.General.Tests
             next.AutoCalibrationGuid = Guid.NewGuid();
             Assert.False(autoCal.IsValidationTest(next));
             Assert.True(autoCal.IsReadyToAnalyze);
-            Assert.True(new EmptyAutoCal(host.Execution, guid).ContinueSequence(next));
         }
 
         private static ITest Queue(ExampleHost host, Guid guid, MercuryProcedureType type)

@@ -322,8 +322,10 @@ namespace CalroVex.Mercury.General.Tests
             host.Execution.RaiseAboutToStartTest(host.CreateTest(ExampleHost.CalibrationProcedure(), "Indium", "run1"));
             App.RunningDoc = new MercuryExperimentsDoc(host.Instrument);
             host.Device.Transducer.IsReadyForExperiment = false;
+            host.Device.Cortex.AddError(new MercurySyslogNotificationStatus(host.Device) { Level = SystemLogLevelEnum.Error, Message = "Furnace fault" });
             host.Instrument.GetUIRequest();
             Assert.Same(App.RunningDoc, App.ActiveDoc);
+            Assert.Equal("nav_plain_red", Labels[2].Image.Tag); // online and ready, but with an active error
             Assert.Contains("GotoActiveDocument", App.Commands);
             Assert.Equal(2, Labels[2].ContextMenu.MenuItems.Count);
             Assert.Equal("nav_plain_red", Labels[3].Image.Tag);

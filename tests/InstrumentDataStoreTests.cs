@@ -87,8 +87,9 @@ namespace CalroVex.Mercury.General.Tests
 
             host.Device.Disconnect();
             string file = Path.Combine(host.Folder, "offline.bin");
-            Assert.False(host.Instrument.SaveTray(Tray(52), file));
-            Assert.False(File.Exists(file));
+            Assert.False(host.Instrument.SaveTray(Tray(52)));
+            Assert.True(host.Instrument.SaveTray(Tray(52), file));
+            Assert.True(host.Instrument.LoadTray(out var saved, file));
             Assert.True(host.Instrument.LoadTray(out var offline));
             Assert.Equal(52, offline.Count);
         }
@@ -121,6 +122,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(summaries.Select(s => s.Date), fromInstrument.Concat(fromFile).Select(s => s.Date).Distinct());
 
             Assert.True(host.Instrument.AppServiceClearCalibrationSummaries());
+            Assert.Equal(new byte[4], host.Device.Cortex.GetStoredFile(MercuryKnownFileType.CalibrationSummaries.ToString()));
             Assert.Empty(host.Bootstrapper.CalibrationService.AllCalibrations);
             Assert.Empty(host.Instrument.GetAppliedCalibrations());
         }
@@ -179,17 +181,22 @@ namespace CalroVex.Mercury.General.Tests
         {
             var host = Connected();
             var service = host.Bootstrapper.CalibrationService;
-            var old = Enumerable.Range(0, 10).Select(i => new BaseCalibrationSummary(Response(CalibrationTypes.Temperature))
+            List<ICalibrationSummaryBase> History(CalibrationTypes type) => Enumerable.Range(0, 10).Select(i => new BaseCalibrationSummary(Response(type))
                 { Date = DateTime.Now.AddDays(i - 20), IsApplied = true }).ToList<ICalibrationSummaryBase>();
+            var old = History(CalibrationTypes.Temperature);
+            var oldDeadTimes = History(CalibrationTypes.KCellEvaporationDeadTime);
             var oldConstants = new IntegrationConstantCalibrationSummary(Response(CalibrationTypes.IntegrationConstants));
-            service.AllCalibrations = old.Concat(new[] { oldConstants }).ToList();
+            service.AllCalibrations = old.Concat(oldDeadTimes).Concat(new[] { oldConstants }).ToList();
             var temperature = new BaseCalibrationSummary(Response(CalibrationTypes.Temperature));
+            var deadTime = new BaseCalibrationSummary(Response(CalibrationTypes.KCellEvaporationDeadTime));
             var constants = new IntegrationConstantCalibrationSummary(Response(CalibrationTypes.IntegrationConstants));
 
-            Assert.True(host.Instrument.ApplyCalibration(new List<ICalibrationSummaryBase> { temperature, constants }));
+            Assert.True(host.Instrument.ApplyCalibration(new List<ICalibrationSummaryBase> { temperature, deadTime, constants }));
 
-            Assert.Equal(Guids(old.Skip(2)).Concat(new[] { temperature.InstrumentResponse.GUID, constants.InstrumentResponse.GUID }), Guids(service.AllCalibrations));
-            Assert.Equal(new ICalibrationSummaryBase[] { temperature, constants }, host.Instrument.GetAppliedCalibrations());
+            // Each history keeps its 10 newest: the oldest makes room for the new one.
+            Assert.Equal(Guids(old.Skip(1)).Concat(Guids(oldDeadTimes.Skip(1))).Concat(new[] { temperature.InstrumentResponse.GUID, deadTime.InstrumentResponse.GUID, constants.InstrumentResponse.GUID }),
+                Guids(service.AllCalibrations));
+            Assert.Equal(new ICalibrationSummaryBase[] { temperature, deadTime, constants }, host.Instrument.GetAppliedCalibrations());
         }
 
         [Fact]
@@ -202,8 +209,12 @@ namespace CalroVex.Mercury.General.Tests
             host.Device.Cortex.ProcedureRunStatus = MercuryProcedureRunStatus.Idle;
 
             var invalid = new ExampleCalibrationSummary(host.Device, new MercuryCalibration { CalibrationType = CalibrationTypes.KCell });
+            Assert.False(host.Instrument.ApplyCalibration(new List<ICalibrationSummaryBase> { summary, invalid }, false));
             Assert.False(host.Instrument.ApplyCalibration(new List<ICalibrationSummaryBase> { summary, invalid }));
             Assert.Empty(host.Device.Cortex.Calibrations);
+            System.Threading.SpinWait.SpinUntil(() => Noticed(NotificationLevel.Alert, Resources.CalibrationContainsBadData), 3000);
+            System.Threading.Thread.Sleep(100);
+            lock (MainAppNotify.Notices) Assert.Single(MainAppNotify.Notices, n => n.Message == Resources.CalibrationContainsBadData);
 
             host.Device.Transducer.IsOnline = false;
             var imaging = new ThermalImaginingCalibrationSummary(Response(CalibrationTypes.ThermalImaging));
@@ -219,6 +230,7 @@ namespace CalroVex.Mercury.General.Tests
         public void StandardsTablesAreSavedAndReadBackMergedWithDefaults()
         {
             var host = Connected();
+            host.Application.AllUsersInstrumentPath = Path.Combine(host.Folder, "Instrument data"); // not the prefs' folder
             host.Instrument.TemperatureStandardsList = new List<MercuryTemperatureKCellStandard>
                 { new MercuryTemperatureKCellStandard(DefaultStandardsEnum.Indium, "Indium (lab)", 156.4f, 28.5f) };
             host.Instrument.CTEStandardList = new List<MercuryCTEStandard>
@@ -227,6 +239,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.True(host.Instrument.SaveTempStandardTableToFile());
             Assert.True(host.Instrument.SaveCTEStandardTableToFile());
             var restarted = ExampleHost.Create(host.Folder);
+            restarted.Application.AllUsersInstrumentPath = host.Application.AllUsersInstrumentPath;
             var temperatures = restarted.Instrument.TemperatureStandardsList;
             var cte = restarted.Instrument.CTEStandardList;
 
@@ -250,7 +263,8 @@ namespace CalroVex.Mercury.General.Tests
 
             File.WriteAllBytes(misc + "TemperatureStandards.std", new byte[] { 3, 0, 0, 0, 1 });
             host.Device.Cortex.IsDtaEnabled = false;
-            Assert.Equal(8, host.Instrument.GetTemperatureStandardTable().Count);
+            Assert.Equal(4, host.Instrument.GetTemperatureStandardTable().Count(s => s.IsCurie));
+            Assert.Equal(4, host.Instrument.GetTemperatureStandardTable().Count);
             Assert.True(Noticed(NotificationLevel.Error));
             File.WriteAllBytes(misc + "CTEStandards.std", new byte[] { 3, 0, 0, 0, 1 });
             Assert.Equal(3, host.Instrument.CTEStandardList.Count);

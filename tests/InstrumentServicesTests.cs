@@ -336,6 +336,7 @@ namespace CalroVex.Mercury.General.Tests
         public void CameraFramesBecomePointAttachments()
         {
             var host = Connected();
+            host.Application.ApplicationInitialized = true; // nothing on the instrument to resume
             Func<Control, IEnumerable<Control>> all = null;
             all = parent => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(all(c)));
             var video = all(host.Instrument.ImageControlPanel).OfType<CalroVex.VideoCapture.VideoCaptureControlEx>().Single();
@@ -351,7 +352,6 @@ namespace CalroVex.Mercury.General.Tests
 
             records.Insert(records.FindLastIndex(r => r.Tag == "DATA"), new MercuryEventRecord(1, 7));
             records.ForEach(host.Execution.RaiseNewRecord);
-            WaitFor(() => ((ResultsFileMercury)host.Instrument.Results).Records.Contains(records.Last(r => r.Tag != "DATA")));
             host.Execution.RaiseFinalResults(null, host.CurrentStatus());
             var zone = host.Instrument.Results[host.Instrument.Results.Count - 1];
             Assert.Equal(zone.Matrix.PointCount - 1, zone.Matrix.PointsWithAttachments.Single());

@@ -61,11 +61,19 @@ namespace CalroVex.Mercury.General.Tests
         [Fact]
         public void OlderVersionsStopAtTheirLastFieldGroup()
         {
-            var read101 = RoundTrip(Filled(101), out _);
+            // Each version writes only what it reads, so a preamble read from an older file is written back as it was.
+            var read100 = RoundTrip(Filled(100), out long unread);
+            Assert.Equal(0, unread);
+            Assert.Equal(@"C:\Data\run1.tri", read100.AbsoluteFilePath);
+            RoundTrip(read100, out unread);
+            Assert.Equal(0, unread);
+
+            var read101 = RoundTrip(Filled(101), out unread);
+            Assert.Equal(0, unread);
             Assert.Equal("Indium", read101.Test_SampleName);
             Assert.Empty(read101.Test_TestBytes);
 
-            var read102 = RoundTrip(Filled(102), out long unread);
+            var read102 = RoundTrip(Filled(102), out unread);
             Assert.Equal(0, unread);
             Assert.Equal(new byte[] { 1, 2, 3 }, read102.Test_TestBytes);
             Assert.Empty(read102.OriginalTest_TestBytes);

@@ -110,9 +110,9 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(5u, ((MercuryProcedureStatus)file.MetadataEx["MercuryProcedureStatus"]).SegmentUniqueTag);
             Assert.Equal(MercuryProcedureRunStatus.Test, file.LastStatusInFile.ProcedureRunStatus);
 
-            // Only the very last STAT counts: a syslog status after it leaves no segment status.
+            // A syslog status after the segment change leaves it the last status in the file.
             file.AddRecord(new MercuryStatRecord(MercuryStatusPost.SyslogMessageNotification, new MercurySyslogNotificationStatus { ErrSet = true }, 103));
-            Assert.Null(file.LastStatusInFile);
+            Assert.Equal(MercuryProcedureRunStatus.Test, file.LastStatusInFile.ProcedureRunStatus);
         }
 
         [Fact]
@@ -172,6 +172,7 @@ namespace CalroVex.Mercury.General.Tests
             var recorded = Recorded(out var host);
             var copy = Read(Written(recorded), out _);
             Assert.Null(copy.TestObject);
+            Assert.Null(copy.OriginalTestObject);
 
             new ResultsDoc(copy, host.Instrument);
             copy.ProcedurePreamble.Test_TestBytes.Clear();
@@ -200,14 +201,15 @@ namespace CalroVex.Mercury.General.Tests
             Assert.StartsWith((1.0).ToString(), Value("SamplingRate"));
             Assert.Equal("7", Value("CommonIDDVersion"));
             Assert.Equal("1.103", Value("CortexVersion"));
-            Assert.Equal("Cell: overheat", Value("ExperimentLogEntry2"));
-            Assert.DoesNotContain(rows, r => r[2] == "ExperimentLogEntry1" || r[2] == "NoneFound");
+            Assert.Equal("Cell: overheat", Value("ExperimentLogEntry1"));
+            Assert.DoesNotContain(rows, r => r[2] == "ExperimentLogEntry2" || r[2] == "NoneFound");
             Assert.Equal("Ramp 10.00 °C/min to 180.00 °C", Value("MethodLogEntry2"));
             Assert.Contains(rows, r => r[0] == "Cal Set Name");
             var aliases = (IAliasService)CalroVex.AliasService.Classes.Factory.Resolve<IAliasService>();
             Assert.Equal(aliases.Get("mercury", "SerialNumber").ToString(), rows.Single(r => r[2] == "SerialNumber")[3]);
             Assert.Equal(new[] { "H", "H" }, rows.Where(r => r[2] == "Configuration" || r[2] == "MethodLog").Select(r => r[4]));
 
+            file.TestObject.Procedure.Signals.Insert(0, new KeyValuePair<int, bool>(999, true)); // unknown to the signals service
             var metadata = file.Metadata;
             Assert.Equal("Temperature and cell constant", metadata["procedurename"]);
             Assert.Equal("Ramp 20.00 °C/min to 100.00 °C; Ramp 10.00 °C/min to 180.00 °C", metadata["proceduresegments"]);
@@ -226,6 +228,7 @@ namespace CalroVex.Mercury.General.Tests
             var file = new ExampleResultsFile();
             var host = ExampleHost.Create(Path.Combine(Path.GetTempPath(), "rf-" + Guid.NewGuid().ToString("N")));
             new ResultsDoc(file, host.Instrument);
+            file.AddRecord(new MercuryStatRecord(MercuryStatusPost.SyslogMessageNotification, new MercurySyslogNotificationStatus { Module = "Cell", Message = "info" }, 103));
             MainApp.App.UserLevel = UserLevels.Standard;
 
             var rows = file.GetListOfParameters(file.Doc);

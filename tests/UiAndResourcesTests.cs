@@ -38,7 +38,6 @@ namespace CalroVex.Mercury.General.Tests
         public void CameraPanelShowsTheInstrumentsCameraWithItsLayoutAndKeepsTheAspectRatio()
         {
             var host = NewHost();
-            Assert.Throws<NullReferenceException>(() => host.Instrument.CaptureImage);
             Assert.True(host.Instrument.Connect());
             MainApp.App.Prefs.SetUserSetting("CameraName", "USB Cam 2");
             Panel panel = host.Instrument.ImageControlPanel;

@@ -344,13 +344,13 @@ namespace CalroVex.Mercury.General.CalibrationSummary
       private void FastReadContent(BinaryReader reader, IFastSerializationLog log, byte thisVersion, object o)
       {
          int countTemp = reader.ReadInt32();
-         // Assigning a fresh map through the setter unsubscribes the old leaves. Entries added
-         // afterwards with Add are not subscribed, because the setter only saw an empty map.
-         TempMeasured = (new Dictionary<MercuryHeatFlowType, Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>>());
+         // Each map is built first and then assigned once through its setter, which unsubscribes
+         // the old leaves and subscribes every leaf read.
+         var tempMeasured = new Dictionary<MercuryHeatFlowType, Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>>();
          for (int i = 0; i < countTemp; i++)
          {
             MercuryHeatFlowType heatFlow = (MercuryHeatFlowType)reader.ReadInt32();
-            TempMeasured.Add(heatFlow, new Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>());
+            tempMeasured.Add(heatFlow, new Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>());
             int countTempMeasured = reader.ReadInt32();
 
             for (int j = 0; j < countTempMeasured; j++)
@@ -359,18 +359,19 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   // Add throws on a repeated mode or location in the stream, unlike the onset
                   // slope reader, which skips repeats.
-                  TempMeasured[heatFlow].Add(loc, new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
+                  tempMeasured[heatFlow].Add(loc, new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
                }
             }
          }
+         TempMeasured = tempMeasured;
          Standard = new MercuryTemperatureKCellStandard();
          Standard.ReadFromBinary(reader, 1);
          int countKCell = reader.ReadInt32();
-         KCellMeasured = (new Dictionary<MercuryHeatFlowType, Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>>());
+         var kCellMeasured = new Dictionary<MercuryHeatFlowType, Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>>();
          for (int i = 0; i < countKCell; i++)
          {
             MercuryHeatFlowType heatFlow = (MercuryHeatFlowType)reader.ReadInt32();
-            KCellMeasured.Add(heatFlow, new Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>());
+            kCellMeasured.Add(heatFlow, new Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>());
 
             int countKCellMeasured = reader.ReadInt32();
 
@@ -378,16 +379,17 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             {
                SampleLocationEnum loc = (SampleLocationEnum)reader.ReadInt32();
                {
-                  KCellMeasured[heatFlow].Add(loc, new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
+                  kCellMeasured[heatFlow].Add(loc, new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
                }
             }
          }
+         KCellMeasured = kCellMeasured;
          ApplyTempOffset = reader.ReadBoolean();
          ApplyKCell = reader.ReadBoolean();
          ResultFileProcedureGuid = new Guid(reader.ReadBytes(16));
          // Reset before the version check so that streams older than version 2 load with an empty
          // slope map rather than keeping the previous values.
-         OnsetSlope = (new Dictionary<MercuryHeatFlowType, Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>>());
+         var onsetSlope = new Dictionary<MercuryHeatFlowType, Dictionary<SampleLocationEnum, FloatPropertyChangeWrapper>>();
          if (2 <= thisVersion)
          {
             int onsetSlopeCount = reader.ReadInt32();
@@ -407,12 +409,13 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                      perLocSlopes.Add(loc, new FloatPropertyChangeWrapper() {Float = locSlope });
                   }
                }
-               if (!OnsetSlope.ContainsKey(heatFlow))
+               if (!onsetSlope.ContainsKey(heatFlow))
                {
-                  OnsetSlope.Add(heatFlow, perLocSlopes);
+                  onsetSlope.Add(heatFlow, perLocSlopes);
                }
             }
          }
+         OnsetSlope = onsetSlope;
       }
       #endregion IVeryFastSerializable members
 

@@ -303,24 +303,27 @@ namespace CalroVex.Mercury.General.CalibrationSummary
         /// </summary>
         private void FastReadContent(BinaryReader reader, IFastSerializationLog log, byte thisVersion, object o)
         {
-            // Each dictionary is replaced through its setter so the change handlers are rehooked.
-            // A key repeated in the stream makes Add throw.
+            // Each dictionary is built first and then assigned once through its setter, so the
+            // change handlers are hooked to every value read. A key repeated in the stream makes
+            // Add throw.
             int KFECount = reader.ReadInt32();
-            TempMeasured = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
+            var tempMeasured = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
             for (int i = 0; i < KFECount; i++)
             {
                 // The key is read before the value because C# evaluates arguments left to right,
                 // which matches the write order.
-                TempMeasured.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
+                tempMeasured.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
             }
+            TempMeasured = tempMeasured;
             Standard = new MercuryTemperatureKCellStandard();
             Standard.ReadFromBinary(reader, 1);
             int oesCount = reader.ReadInt32();
-            KCellMeasured = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
+            var kCellMeasured = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
             for (int i = 0; i < oesCount; i++)
             {
-                KCellMeasured.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
+                kCellMeasured.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
             }
+            KCellMeasured = kCellMeasured;
             ApplyTempOffset = reader.ReadBoolean();
             ApplyKCell = reader.ReadBoolean();
             ResultFileProcedureGuid = new Guid(reader.ReadBytes(16));
@@ -344,11 +347,12 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             if (thisVersion > 2)
             {
                 int oslpCount = reader.ReadInt32();
-                OnsetSlope = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
+                var onsetSlope = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
                 for (int i = 0; i < oslpCount; i++)
                 {
-                    OnsetSlope.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
+                    onsetSlope.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
                 }
+                OnsetSlope = onsetSlope;
             }
         }
 

@@ -171,10 +171,6 @@ namespace CalroVex.Mercury.General.ResultValidations
         {
             // Only the temperature window is used; the enthalpy window output is discarded.
             GetEnthalpyAndTempWindow(rf, out tempWindow, out var endeds);
-
-            var m = ((rf as ResultsFileMercury).TestObject);
-            // Overwrites the converted window with the raw stored value.
-            tempWindow = m.VerificationCriteriaTemperature;
         }
         /// <summary>
         /// Returns the standard name unchanged.

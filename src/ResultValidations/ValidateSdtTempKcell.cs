@@ -32,13 +32,12 @@ namespace CalroVex.Mercury.General.ResultValidations
             #region parse zones
 
             // Unlike the other validators this loop does not break, so RampIndex ends up at the
-            // last matching zone.
+            // last matching zone. It stays -1 when no zone matches.
+            RampIndex = -1;
             foreach (var zone in results)
             {
                 if (zone.ScalarPool.MainBucket.Contains(ThermalScalarIds.SegmentId) && zone.ScalarPool.MainBucket[ThermalScalarIds.SegmentId].GetUInt() == 196614u)
                 {
-                    // RampIndex stays at 0 when no zone matches, so the check for a negative index
-                    // never catches that case here.
                     RampIndex = results.IndexOf(zone);
                 }
             }
@@ -50,8 +49,7 @@ namespace CalroVex.Mercury.General.ResultValidations
                 // This is a direct cast, so a standard of any other type throws instead of
                 // becoming null.
                 Standard = (MercuryTemperatureKCellStandard)_mercuryResultsFile.TestObject.Standard;
-                // The test type is read from OriginalTestObject, not from TestObject.
-                TestType = _mercuryResultsFile.OriginalTestObject.TestType;
+                TestType = _mercuryResultsFile.TestObject.TestType;
             }
 
             // The analysis object is built from the file before any Fetch method can run.

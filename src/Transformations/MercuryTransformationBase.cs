@@ -56,10 +56,9 @@ namespace CalroVex.Mercury.General.Transformations
             }
 
 
-            // Returns false here without setting LastResult, so the overload with an out parameter
-            // reports the previous result.
             if (!MainApp.App.Guardian.CurrentUser.IsEnabled(SettingConstants.CalibrateInstrumentSetting))
             {
+                LastResult = AutoCalResult.CalibrateInstrumentNotEnabled;
                 return false;
             }
 
@@ -112,9 +111,7 @@ namespace CalroVex.Mercury.General.Transformations
                 }
 
 
-                // These two checks read results[0] on every pass, not the current file, so only
-                // the first file's instrument is checked.
-                if (((IHasInstrument)results[0].Doc).Instrument == null || !(((IHasInstrument)results[0].Doc).Instrument is TriosMercuryCommonInstrument))
+                if (((IHasInstrument)rf.Doc).Instrument == null || !(((IHasInstrument)rf.Doc).Instrument is TriosMercuryCommonInstrument))
                 {
                     if (CanTransformLoggingEnabled)
                     {
@@ -124,7 +121,7 @@ namespace CalroVex.Mercury.General.Transformations
                    return false;
                 }
 
-                if (mainApp.Instrument.InstrumentType != (((IHasInstrument)results[0].Doc).Instrument as TriosMercuryCommonInstrument).InstrumentType)
+                if (mainApp.Instrument.InstrumentType != (((IHasInstrument)rf.Doc).Instrument as TriosMercuryCommonInstrument).InstrumentType)
                 {
                     if (CanTransformLoggingEnabled)
                     {
