@@ -164,6 +164,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.NotNull(detached.TestObject);
             new ResultsDoc(detached);
             Assert.Equal(InstrumentMercuryNull, Check(detached));
+            Assert.Equal(InstrumentMercuryNull, Check(run, detached));
             var tga = host.ReadResults(run.FullFileName);
             new ResultsDoc(tga, new ExampleInstrument(host.UI, host.Access, host.Device) { InstrumentType = InstrumentType.MERCURY_TG });
             Assert.Equal(InstrumentDoesNotMatch, Check(tga));
