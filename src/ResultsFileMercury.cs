@@ -443,15 +443,10 @@ namespace CalroVex.Mercury.General
                     return null;
                 }
 
-                if (statusRecord.Substatus == (uint)MercuryStatusPost.ProcedureSegmentChanged)
-                {
-                    MercuryProcedureStatus status = new MercuryProcedureStatus();
-                    Exception ex;
-                    status.FromBinary(statusRecord.Data.GetRange(4, statusRecord.Data.Count - 4), InstrumentProtocolVersion, out ex);
-                    return status;
-                }
-
-                return null;
+                MercuryProcedureStatus status = new MercuryProcedureStatus();
+                Exception ex;
+                status.FromBinary(statusRecord.Data.GetRange(4, statusRecord.Data.Count - 4), InstrumentProtocolVersion, out ex);
+                return status;
             }
         }
 

@@ -97,17 +97,11 @@ namespace CalroVex.Mercury.General
 					// default rather than duplicating it.
 					foreach (var item in DefaultTemperatureKCellStandards.Where(item => std.All(x => x.Standard != item.Standard)))
 						std.Add(item);
-					// On a Multi_Quad instrument without DTA enabled, only Curie standards are
-					// kept. This filter runs after the merge, so it removes non-Curie defaults as
-					// well as non-Curie file entries.
-					if (!TheMercuryInstrument.Cortex.IsDtaEnabled && 
-						((IMercuryInstrumentBase)TheMercuryInstrument).GetInstrumentType == MercuryInstrumentTypes.Multi_Quad)
-						std.RemoveAll(x => !x.IsCurie);
-	
-					// Any exception in the read, merge or filter lands in the catch below, so a
-					// truncated or mismatched file falls back to the default list, filtered the
-					// same way.
-					return std; // if we got to here, then we successfully read the file
+					// The offered standards are filtered after the merge, so non-Curie defaults are
+					// removed as well as non-Curie file entries. Any exception in the read, merge or
+					// filter lands in the catch below, so a truncated or mismatched file falls back
+					// to the default list, filtered the same way.
+					return OfferedTemperatureStandards(std); // if we got to here, then we successfully read the file
 				}
 				catch (Exception)
 				{
@@ -117,11 +111,18 @@ namespace CalroVex.Mercury.General
 			}
 
 			// reach here if file doesn't exist or we failed to read it
-			var defaults = new List<MercuryTemperatureKCellStandard>(DefaultTemperatureKCellStandards);
-			if (!TheMercuryInstrument.Cortex.IsDtaEnabled &&
-				((IMercuryInstrumentBase)TheMercuryInstrument).GetInstrumentType == MercuryInstrumentTypes.Multi_Quad)
-				defaults.RemoveAll(x => !x.IsCurie);
-			return defaults;
+			return OfferedTemperatureStandards(new List<MercuryTemperatureKCellStandard>(DefaultTemperatureKCellStandards));
+        }
+
+        /// <summary>
+        /// On a Multi_Quad instrument without DTA enabled, only Curie standards are kept.
+        /// </summary>
+        private List<MercuryTemperatureKCellStandard> OfferedTemperatureStandards(List<MercuryTemperatureKCellStandard> std)
+        {
+            if (!TheMercuryInstrument.Cortex.IsDtaEnabled &&
+                ((IMercuryInstrumentBase)TheMercuryInstrument).GetInstrumentType == MercuryInstrumentTypes.Multi_Quad)
+                std.RemoveAll(x => !x.IsCurie);
+            return std;
         }
 
 		public bool SaveCTEStandardTableToFile()

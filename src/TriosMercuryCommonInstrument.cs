@@ -545,11 +545,12 @@ namespace CalroVex.Mercury.General
             // for any other type; with MaxPanNumber 50 that is 51 or 52 pans. Any other count,
             // including the empty list left after a read exception, makes this return false even
             // though the pans read so far stay in the out list.
-            if (tray.Count == TheMercuryInstrument.MaxPanNumber + (TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Powder ? 1 : 2))
+            int expectedPans = TheMercuryInstrument.MaxPanNumber + (TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Powder ? 1 : 2);
+            if (tray.Count == expectedPans)
                 return true;
             else
             {
-                _logger.Debug("Failed to read " + (this.TheMercuryInstrument.MaxPanNumber + (TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Powder ? 1 : 2)).ToString() + " Pans from the tray file.  Loading defualt tray.  Number of pans found: " + tray.Count.ToString(), false, null);
+                _logger.Debug("Failed to read " + expectedPans.ToString() + " Pans from the tray file.  Loading defualt tray.  Number of pans found: " + tray.Count.ToString(), false, null);
                 return false;
             }
         }
