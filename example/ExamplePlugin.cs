@@ -166,17 +166,24 @@ namespace CalroVex.Mercury.Example
 
         public override string LocalizedType => InstrumentResponse?.CalibrationType.ToString() ?? "Calibration";
 
+        // Framed as one object around the base summary and the response, as the library's derived objects are.
+        private const short ObjectTypeId = 13600;
+
         public override void FastWrite(BinaryWriter writer, object o)
         {
+            var helper = new FastSerializationWriteHelper2(ObjectTypeId, 1, writer);
+            helper.PreWrite();
             base.FastWrite(writer, o);
             writer.Write(InstrumentResponse is IInstrumentItem);
             if (InstrumentResponse is IInstrumentItem response)
                 MercuryInstrumentItemBinaryWriter.WriteToBinary(response, writer);
+            helper.PostWrite();
         }
 
         public override bool FastRead(BinaryReader reader, IFastSerializationLog log, object o)
         {
-            if (!base.FastRead(reader, log, o))
+            var helper = new FastSerializationReadHelper2(ObjectTypeId, 1, reader, log, this);
+            if (!helper.PreRead(out _, out _) || !base.FastRead(reader, log, o))
                 return false;
             if (reader.ReadBoolean())
             {
@@ -184,6 +191,7 @@ namespace CalroVex.Mercury.Example
                 MercuryInstrumentItemBinaryReader.ReadFromBinary(response, reader);
                 InstrumentResponse = response;
             }
+            helper.PostRead();
             return true;
         }
 

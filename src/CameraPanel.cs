@@ -47,15 +47,15 @@ namespace CalroVex.Mercury.General
                 _lastCameraName = videoCaptureControl.CameraName;
                 SaveLayout();
             }
+        }
 
-            // Each reconnect stores the camera now in use, so the next start picks the same
-            // device.
-            _videoControl.Connected += (object sender, EventArgs args) =>
-            {
-                cameraName.Text = _videoControl.CameraName;
-                _lastCameraName = _videoControl.CameraName;
-                SaveLayout();
-            };
+        // Each reconnect stores the camera now in use, so the next start picks the same
+        // device.
+        private void VideoControlConnected(object sender, EventArgs args)
+        {
+            cameraName.Text = _videoControl.CameraName;
+            _lastCameraName = _videoControl.CameraName;
+            SaveLayout();
         }
 
         #endregion Constructors
@@ -80,6 +80,7 @@ namespace CalroVex.Mercury.General
         /// </summary>
         public void ReplaceCameraControl(VideoCaptureControlEx videoCaptureControl = null)
         {
+            var previous = _videoControl;
             _videoControl = videoCaptureControl;
 
             if (_videoControl == null)
@@ -101,17 +102,23 @@ namespace CalroVex.Mercury.General
                 _videoControl.SetupLivePanel(videoControlP);
             }
 
-            // The placeholder comes out and the live control takes its place in the same panel.
+            // The placeholder, or the control that an earlier call put there, comes out and the
+            // live control takes its place in the same panel.
             mercurylivePanel.Controls.Remove(videoControlP);
+            if (previous != null)
+            {
+                mercurylivePanel.Controls.Remove(previous);
+                previous.SizeChanged -= VideoControlSizeChanged;
+                previous.Connected -= VideoControlConnected;
+            }
             mercurylivePanel.Controls.Add(_videoControl);
 
             cameraName.Text = _videoControl.CameraName;
             _lastCameraName = _videoControl.CameraName;
             SaveLayout();
 
-            // The handler is added on each call, so calling this more than once attaches it more
-            // than once.
             _videoControl.SizeChanged += VideoControlSizeChanged;
+            _videoControl.Connected += VideoControlConnected;
         }
 
         public Panel DisplayPanel
@@ -199,7 +206,7 @@ namespace CalroVex.Mercury.General
         {
             get
             {
-                return _videoControl.Image;
+                return _videoControl?.Image;
             }
         }
 
@@ -209,7 +216,8 @@ namespace CalroVex.Mercury.General
             set
             {
                 _captureOn = value;
-                _videoControl.CaptureOn = _captureOn;
+                if (_videoControl != null)
+                    _videoControl.CaptureOn = _captureOn;
             }
         }
 

@@ -97,14 +97,14 @@ namespace CalroVex.Mercury.General
 
                             if (this.TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Trios)
                             {
-                                // After a K-cell calibration is dropped, this still checks the
-                                // Thermocouple dependency rather than the KCell one.
-                                foreach (var cal in new List<ICalibrationSummaryBase>(tempImagingCals.Where(cal => cal.Dependencies[CalibrationTypes.Thermocouple] == null)))
+                                // After a K-cell calibration is dropped, the imaging entries
+                                // are checked on their KCell dependency.
+                                foreach (var cal in new List<ICalibrationSummaryBase>(tempImagingCals.Where(cal => cal.Dependencies[CalibrationTypes.KCell] == null)))
                                 {
                                     TheCalibrationService.AllCalibrations.Remove(cal);
                                 }
 
-                                foreach (var cal in new List<ICalibrationSummaryBase>(thermalImagingCals.Where(cal => cal.Dependencies[CalibrationTypes.Thermocouple] == null)))
+                                foreach (var cal in new List<ICalibrationSummaryBase>(thermalImagingCals.Where(cal => cal.Dependencies[CalibrationTypes.KCell] == null)))
                                 {
                                     TheCalibrationService.AllCalibrations.Remove(cal);
                                 }
@@ -241,16 +241,18 @@ namespace CalroVex.Mercury.General
 
             if (newList.Any(x => x is KConstantCalibrationSummary))
             {
-                // clean up all Dead-time calibrations that are applied because of the K
-                var toRemove = newList.Where(x => x is KConstantCalibrationSummary).ToList();
+                // clean up all Dead-time calibrations that are applied because of a K no longer kept
+                var kCals = newList.Where(x => x is KConstantCalibrationSummary).ToList();
 
-                toRemove.RemoveAll(x => x is KCellMassFlowDeadTimeCalibrationSummary
+                kCals.RemoveAll(x => x is KCellMassFlowDeadTimeCalibrationSummary
                                 || x is KCellPlumbingDeadTimeCalibrationSummary
                                 || x is KCellEvaporationDeadTimeCalibrationSummary);
 
-                // toRemove holds the K-constant entries that are not dead-time types. Dead-time
-                // summaries that are also K-constant summaries stay in the list.
-                newList.RemoveAll(toRemove.Contains);
+                // kCals holds the K-constant entries that are not dead-time types. A dead-time
+                // summary whose KCell dependency names none of them is removed; the K history stays.
+                newList.RemoveAll(x => x is KConstantCalibrationSummary && !kCals.Contains(x)
+                                && x.Dependencies.ContainsKey(CalibrationTypes.KCell)
+                                && !kCals.Any(k => k.InstrumentResponse.GUID == x.Dependencies[CalibrationTypes.KCell]));
             }
             // The incoming calibration is always appended after the pruning, so it is never
             // removed by the steps above.

@@ -252,10 +252,10 @@ namespace CalroVex.Mercury.General
                         // Signals unknown to the signals service are left out of the list.
                         if (SignalsService.ContainsKey(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key) == true)
                         {
-                            if (sb.Length > 0) { sb.Append("; "); }
                             var s = SignalsService.Find(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key);
                             if (s != null)
                             {
+                                if (sb.Length > 0) { sb.Append("; "); }
                                 var name = s.Description;
                                 sb.Append(name);
                             }
@@ -339,7 +339,8 @@ namespace CalroVex.Mercury.General
                     return null;
                 }
 
-                // Created and cached before reading, so later calls return this instance.
+                // Created and cached before reading, so later calls return this instance; a failed
+                // read clears it again.
                 _testObject = CreateEmptyTestForDeserializing();
 
                 var memStream = new MemoryStream(ProcedurePreamble.Test_TestBytes.ToArray());
@@ -350,7 +351,8 @@ namespace CalroVex.Mercury.General
                 }
                 catch (Exception eX)
                 {
-                    MainAppNotify.NotifyNoDialogDebug("Failed to deserialize Test in result file: " + eX.InnerException, null);
+                    MainAppNotify.NotifyNoDialogDebug("Failed to deserialize Test in result file: " + eX, null);
+                    _testObject = null;
                     return null;
                 }
 
@@ -785,7 +787,7 @@ namespace CalroVex.Mercury.General
                         {
                             // A parse failure in any GET response is reported and the record stays
                             // in Records; only its scalar is not set.
-                            MainAppNotify.NotifyNoDialog(NotificationLevel.Level1, 10000, "Exception creating scalar bucket in results file: " + ex.InnerException);
+                            MainAppNotify.NotifyNoDialog(NotificationLevel.Level1, 10000, "Exception creating scalar bucket in results file: " + ex);
                         }
                     }
                     break;

@@ -134,8 +134,8 @@ namespace CalroVex.Mercury.General
 
         /// <summary>
         /// Summaries are rebuilt only when the load target is a results doc whose instrument is a
-        /// TriosMercuryCommonInstrument. Otherwise each summary's type id is read but its body is
-        /// not, so later reads start at the wrong place.
+        /// TriosMercuryCommonInstrument. Otherwise each summary's body is skipped whole, so the
+        /// applied flag is still read from its place.
         /// </summary>
         private void FastReadContent(BinaryReader reader, object o)
         {
@@ -145,14 +145,22 @@ namespace CalroVex.Mercury.General
             {
                 var type = (CalibrationTypes)reader.ReadInt32();
                 var fileLoading = o as IResultsDoc;
+                TriosMercuryCommonInstrument loader = null;
                 if (fileLoading != null)
                 {
-                    var loader = ((IHasInstrument)fileLoading).Instrument as TriosMercuryCommonInstrument;
+                    loader = ((IHasInstrument)fileLoading).Instrument as TriosMercuryCommonInstrument;
                     // A summary the instrument does not return is dropped, so the loaded count can
                     // be less than the stored count.
                     var summary = loader?.ReadDerivedCalSummary(type, reader, null);  // no params
                     if (summary != null)
                         AnalysisSummaries.Add(summary);
+                }
+                if (loader == null)
+                {
+                    // Each summary is one framed object, so its header gives the length to skip.
+                    var skip = new FastSerializationReadHelper2(new FastSerializationHelper().PeekObjectTypeId(reader), byte.MaxValue, reader, null, this);
+                    if (skip.PreRead(out _, out _))
+                        skip.PostRead();
                 }
             }
             // Version 1 files have no applied flag and are treated as applied; version 2 and later
@@ -218,6 +226,7 @@ namespace CalroVex.Mercury.General
 
                 if (resultsFile.AnalysisSummaries != null)
                     AnalysisSummaries = resultsFile.AnalysisSummaries.Select(summary => (ICalibrationSummaryBase)((ICloneable)summary).Clone()).ToList();
+                CalIsApplied = resultsFile.CalIsApplied;
             }
         }
 

@@ -639,6 +639,7 @@ namespace CalroVex.Mercury.General
             {
                 //This is very Specific to thermal instruments, and probably should not be generic here
                 double expTime = _zone.Matrix.GetDouble(VariableConstants.ExperimentTimeSeconds, 0);
+                _zone.ScalarPool.MainBucket.Add(ScalarIds.RunTimeAtStart);
                 _zone.ScalarPool.MainBucket[ScalarIds.RunTimeAtStart].SetValue(expTime);
             }
         }

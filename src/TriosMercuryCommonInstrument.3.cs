@@ -365,7 +365,7 @@ namespace CalroVex.Mercury.General
 
                 // If a run was already in progress when the UI came up, switch to the active
                 // document.
-                if (IsRunning && (MainApp.App as IDocViewApp).RunningDoc != null)
+                if (IsRunning && (MainApp.App as IDocViewApp)?.RunningDoc != null)
                 {
                     (MainApp.App as ICmdConsumer).HandleCmd(new MenuItemWrapper("GotoActiveDocument"));
                 }

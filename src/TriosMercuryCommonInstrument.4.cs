@@ -477,20 +477,19 @@ namespace CalroVex.Mercury.General
                     try
                     {
                         // write to local file
-                        FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write);
-                        stream.Write(data.ToArray(), 0, data.Count);
-                        stream.Close();
+                        using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write))
+                            stream.Write(data.ToArray(), 0, data.Count);
                     }
                     catch (Exception ex)
                     {
-                        TheNotificationService.LogDebugMessage("Failed to save the caldata file locally: " + ex.InnerException);
+                        TheNotificationService.LogDebugMessage("Failed to save the caldata file locally: " + ex);
                         return false;
                     }
                 }
             }
             catch (Exception ex)
             {
-                MainAppNotify.NotifyNoDialog(NotificationLevel.Error, 10000, "Failed saving cal summaries file due to exception: " + ex.InnerException);
+                MainAppNotify.NotifyNoDialog(NotificationLevel.Error, 10000, "Failed saving cal summaries file due to exception: " + ex);
                 return false;
             }
 
@@ -529,7 +528,7 @@ namespace CalroVex.Mercury.General
             }
             catch (Exception ex)
             {
-                MainAppNotify.NotifyNoDialog(NotificationLevel.Error, 10000, "Failed clearing cal summaries file due to exception: " + ex.InnerException);
+                MainAppNotify.NotifyNoDialog(NotificationLevel.Error, 10000, "Failed clearing cal summaries file due to exception: " + ex);
                 return false;
             }
 

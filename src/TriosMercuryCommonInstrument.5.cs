@@ -63,6 +63,13 @@ namespace CalroVex.Mercury.General {
                 AppDomain.CurrentDomain.FirstChanceException -= _firstChanceExceptionHandler;
                 _firstChanceExceptionHandler = null;
 
+                if (_theMercuryInstrument != null)
+                {
+                    _theMercuryInstrument.ConnectionStateChanged -= _connectionStateChangedHandler;
+                    if (_theMercuryInstrument.Cortex != null)
+                        _theMercuryInstrument.Cortex.PropertyChanged -= this.CortexOnPropertyChanged;
+                }
+
                 // Assumes each status bar item's context menu has at least one item, the one whose
                 // Click was hooked.
                 foreach (var pair in this._nodeStatusBarItemMap)
@@ -181,8 +188,9 @@ namespace CalroVex.Mercury.General {
             this.InitializeBootstrapper();
 
             Connected(TheMercuryInstrument.ConnectionState);
-            // This handler is added on every successful Connect and is never removed in Dispose.
-            _theMercuryInstrument.ConnectionStateChanged += mState => {
+            // The handler of an earlier Connect is replaced, not added to; Dispose removes it.
+            _theMercuryInstrument.ConnectionStateChanged -= _connectionStateChangedHandler;
+            _connectionStateChangedHandler = mState => {
                 Debug.WriteLine("connection state notify");
                 switch (mState) {
                     case InstrumentConnectionState.Connected:
@@ -199,7 +207,9 @@ namespace CalroVex.Mercury.General {
                         break;
                     }
                 };
+            _theMercuryInstrument.ConnectionStateChanged += _connectionStateChangedHandler;
 
+            this._theMercuryInstrument.Cortex.PropertyChanged -= this.CortexOnPropertyChanged;
             this._theMercuryInstrument.Cortex.PropertyChanged += this.CortexOnPropertyChanged;
 
             return connected;
@@ -385,7 +395,7 @@ namespace CalroVex.Mercury.General {
                 return;
                 }
 
-            // Load failures are swallowed, so Results may stay null. The event is still set in
+            // Load failures are logged, and Results may stay null. The event is still set in
             // finally, so a waiter is never left blocked.
             try {
                 var doc = MainApp.App is IDocViewApp docViewApp ? docViewApp.LoadFileSynchronous(DocumentType.Result, filename) : null;
@@ -397,7 +407,8 @@ namespace CalroVex.Mercury.General {
                     this.Results.Doc.MustSaveAs = false;
                     }
                 }
-            catch (Exception) {
+            catch (Exception ex) {
+                this.TheNotificationService.LogDebugMessage("Failed to open the results file for resume: " + ex);
                 }
             finally {
                 if (done != null) {
@@ -577,9 +588,7 @@ namespace CalroVex.Mercury.General {
                         }
                     }
                 catch (Exception e) {
-                    // Only the inner exception is logged, which is null for exceptions raised
-                    // directly.
-                    TheNotificationService.LogDebugMessage("EXCEPTION reading syslog message: " + e.InnerException);
+                    TheNotificationService.LogDebugMessage("EXCEPTION reading syslog message: " + e);
                     }
                 }
             } // ENDDEFMETHOD()

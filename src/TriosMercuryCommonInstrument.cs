@@ -97,6 +97,7 @@ namespace CalroVex.Mercury.General
 
         private object _resultsFileEventLock = new object();
         protected EventHandler<FirstChanceExceptionEventArgs> _firstChanceExceptionHandler;
+        private Action<InstrumentConnectionState> _connectionStateChangedHandler;
         protected Dictionary<ResultsZone, uint> _zoneToUniqueTag = new Dictionary<ResultsZone, uint>();
         protected bool disposed = false;
 
@@ -416,8 +417,8 @@ namespace CalroVex.Mercury.General
             {MercuryProcedureEndStatus.ErrorInPostTest, Resources.ErrorInPostTest},
             {MercuryProcedureEndStatus.ErrorInPreTest, Resources.ErrorInPreTest},
             {MercuryProcedureEndStatus.ErrorInTest, Resources.ErrorInTest},
-            {MercuryProcedureEndStatus.InProgress, Resources.NotRun},
-            {MercuryProcedureEndStatus.Inconclusive, Resources.Running},
+            {MercuryProcedureEndStatus.InProgress, Resources.Running},
+            {MercuryProcedureEndStatus.Inconclusive, Resources.NotRun},
             {MercuryProcedureEndStatus.UserStoppedInPostTest, Resources.UserStoppedInPostTest},
             {MercuryProcedureEndStatus.UserStoppedInPreTest, Resources.UserStoppedInPreTest},
             {MercuryProcedureEndStatus.UserStoppedInTest, Resources.UserStoppedInTest}
@@ -529,7 +530,7 @@ namespace CalroVex.Mercury.General
             }
             catch (Exception e)
             {
-                TheNotificationService.LogDebugMessage("Failed to load tray configuration, loaded empty list. " + e.InnerException?.ToString(), false, null);
+                TheNotificationService.LogDebugMessage("Failed to load tray configuration, loaded empty list. " + e.ToString(), false, null);
                 tray = new List<IThermalPan>();
             }
             // Close and clean up the reader
@@ -603,13 +604,12 @@ namespace CalroVex.Mercury.General
                         {
                             // FileMode.Create overwrites an existing tray file completely rather
                             // than appending to it.
-                            FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write);
-                            fileStream.Write(stream.ToArray(), 0, (Int32)stream.Length);
-                            fileStream.Close();
+                            using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write))
+                                fileStream.Write(stream.ToArray(), 0, (Int32)stream.Length);
                         }
                         catch (Exception e)
                         {
-                            TheNotificationService.LogDebugMessage("Failed to save the tray configuration file locally: " + e.InnerException?.ToString(), false, null);
+                            TheNotificationService.LogDebugMessage("Failed to save the tray configuration file locally: " + e.ToString(), false, null);
                             return false;
                         }
                     }
@@ -618,7 +618,7 @@ namespace CalroVex.Mercury.General
             }
             catch (Exception e)
             {
-                MainAppNotify.NotifyNoDialog(NotificationLevel.Error, 10000, "Failed saving tray configuraiton file due to exception: " + e.InnerException?.ToString(), null, false);
+                MainAppNotify.NotifyNoDialog(NotificationLevel.Error, 10000, "Failed saving tray configuraiton file due to exception: " + e.ToString(), null, false);
                 return false;
             }
         }

@@ -141,10 +141,21 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(loaded.ScalarPool.MainBucket[ThermalScalarIds.ExperimentId].GetString(), loaded.Metadata["procedureGUID"]);
 
             var clone = (ResultsFileMercuryCalAnalysis)loaded.Clone();
+            Assert.True(clone.CalIsApplied);
             var cloned = (CalibrationSummaryBase)clone.AnalysisSummaries.Single();
             Assert.NotSame(read.Dependencies, cloned.Dependencies);
             Assert.Equal(read.Dependencies, cloned.Dependencies);
             Assert.NotSame(read.SourceFiles.Single(), cloned.SourceFiles.Single());
+
+            // Without an instrument to build them, the summaries are skipped and the flag after them is still read.
+            analysis.CalIsApplied = false;
+            var bare = Read(Write(analysis), new ResultsFileMercuryCalAnalysis());
+            Assert.Empty(bare.AnalysisSummaries);
+            Assert.False(bare.CalIsApplied);
+
+            // A summary built from the file alone has no instrument response, and clones without one.
+            var fromFile = new CalibrationSummaryBase(host.Device, host.Tests, analysis);
+            Assert.Null(((CalibrationSummaryBase)fromFile.Clone()).InstrumentResponse);
         }
 
         [Fact]

@@ -347,11 +347,12 @@ namespace CalroVex.Mercury.General.Tests
             var empty = new ExampleResultsFile();
             new ResultsDoc(empty, host.Instrument);
             autoCal.ResultsFiles.Add(empty);
+            ((IAppDocMain)empty.Doc).DeferDispose = true;
 
             Assert.False(autoCal.ContinueCalibration(new ResultsFile()));
             Assert.False(autoCal.ContinueCalibration(empty));
             Assert.Empty(autoCal.ResultsFiles);
-            Assert.True(((IAppDocMain)empty.Doc).DeferDispose);
+            Assert.False(((IAppDocMain)empty.Doc).DeferDispose);
             Assert.True(autoCal.ContinueCalibration(clean));
 
             autoCal.AddResults(errored);

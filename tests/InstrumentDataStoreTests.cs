@@ -186,7 +186,13 @@ namespace CalroVex.Mercury.General.Tests
             var old = History(CalibrationTypes.Temperature);
             var oldDeadTimes = History(CalibrationTypes.KCellEvaporationDeadTime);
             var oldConstants = new IntegrationConstantCalibrationSummary(Response(CalibrationTypes.IntegrationConstants));
-            service.AllCalibrations = old.Concat(oldDeadTimes).Concat(new[] { oldConstants }).ToList();
+            // The K history stays; only the dead time whose K has left the history goes.
+            var kCell = new KConstantCalibrationSummary { InstrumentResponse = Response(CalibrationTypes.KCell) };
+            var kDeadTime = new KCellPlumbingDeadTimeCalibrationSummary { InstrumentResponse = Response(CalibrationTypes.KCellPlumbingDeadTime) };
+            kDeadTime.Dependencies[CalibrationTypes.KCell] = kCell.InstrumentResponse.GUID;
+            var orphan = new KCellPlumbingDeadTimeCalibrationSummary { InstrumentResponse = Response(CalibrationTypes.KCellPlumbingDeadTime) };
+            orphan.Dependencies[CalibrationTypes.KCell] = Guid.NewGuid();
+            service.AllCalibrations = old.Concat(oldDeadTimes).Concat(new ICalibrationSummaryBase[] { oldConstants, kCell, kDeadTime, orphan }).ToList();
             var temperature = new BaseCalibrationSummary(Response(CalibrationTypes.Temperature));
             var deadTime = new BaseCalibrationSummary(Response(CalibrationTypes.KCellEvaporationDeadTime));
             var constants = new IntegrationConstantCalibrationSummary(Response(CalibrationTypes.IntegrationConstants));
@@ -194,7 +200,7 @@ namespace CalroVex.Mercury.General.Tests
             Assert.True(host.Instrument.ApplyCalibration(new List<ICalibrationSummaryBase> { temperature, deadTime, constants }));
 
             // Each history keeps its 10 newest: the oldest makes room for the new one.
-            Assert.Equal(Guids(old.Skip(1)).Concat(Guids(oldDeadTimes.Skip(1))).Concat(new[] { temperature.InstrumentResponse.GUID, deadTime.InstrumentResponse.GUID, constants.InstrumentResponse.GUID }),
+            Assert.Equal(Guids(old.Skip(1)).Concat(Guids(oldDeadTimes.Skip(1))).Concat(Guids(new ICalibrationSummaryBase[] { kCell, kDeadTime, temperature, deadTime, constants })),
                 Guids(service.AllCalibrations));
             Assert.Equal(new ICalibrationSummaryBase[] { temperature, deadTime, constants }, host.Instrument.GetAppliedCalibrations());
         }

@@ -178,6 +178,11 @@ namespace CalroVex.Mercury.General.Tests
             copy.ProcedurePreamble.Test_TestBytes.Clear();
             Assert.Null(copy.TestObject);
             Assert.Equal("Indium", copy.OriginalTestObject.SampleName);
+
+            // Bytes that fail to read give no test, on the second call as on the first.
+            copy.ProcedurePreamble.Test_TestBytes.AddRange(new byte[] { 1, 2 });
+            Assert.Null(copy.TestObject);
+            Assert.Null(copy.TestObject);
         }
 
         // ---- J16 ----

@@ -113,6 +113,11 @@ namespace CalroVex.Mercury.General.Tests
             Assert.Equal(1, form.VideoCaptureControl.PropertiesShown);
             VideoCaptureControlEx.CameraToSelect = null;
             form.Close();
+
+            // A panel built without a video control captures nothing rather than failing.
+            var bare = new CameraPanel(0);
+            bare.CaptureEnabled = true;
+            Assert.Null(bare.CaptureImage);
         }
 
         [Fact]

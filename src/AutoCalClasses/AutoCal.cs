@@ -102,13 +102,13 @@ namespace CalroVex.Mercury.General.AutoCalClasses
             if (!(resultsFile is ResultsFileMercury resultsFileMercury)) return false;
 
             MercuryProcedureStatus status = resultsFileMercury.LastStatusInFile;
-            // A file with no status yet holds no data, so it is dropped from the calibration files
-            // and false is returned.
+            // A file with no status yet holds no data, so it is dropped from the calibration files,
+            // its document is released and false is returned.
             if (status == null)
             {
                 // this is a new file and hasn't had status's updated - basically the file is empty.  We don't need to save this result
                 if (resultsFile.Doc != null)
-                    ((IAppDocMain)resultsFile.Doc).DeferDispose = true;
+                    ((IAppDocMain)resultsFile.Doc).DeferDispose = false;
                 _resultFiles.Remove(resultsFile);
                 return false;
             }

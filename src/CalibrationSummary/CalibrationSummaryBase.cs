@@ -385,8 +385,8 @@ namespace CalroVex.Mercury.General.CalibrationSummary
         try { testItem = test.ToInstrument(); }
         catch (Exception ex)
         {
-          _testService.NotificationService.LogDebugMessage($"Test failed toInstrument inside {InstrumentResponse.CalibrationType}");
-          _testService.NotificationService.LogDebugMessage($"Exception Details: {ex.InnerException}");
+          _testService.NotificationService.LogDebugMessage($"Test failed toInstrument inside {InstrumentResponse?.CalibrationType}");
+          _testService.NotificationService.LogDebugMessage($"Exception Details: {ex}");
           _testService.NotificationService.LogDebugMessage($"Using default procedure");
           // When a test cannot convert itself, a default energy calibration procedure is written
           // in its place, so each test still writes one procedure block ahead of its own data, as
@@ -490,7 +490,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
       catch (Exception e)
       {
         _testService.NotificationService.LogDebugMessage(
-     $"Failed to deserialize common cal summary of description: {_description} Exception: {e.InnerException}",
+     $"Failed to deserialize common cal summary of description: {_description} Exception: {e}",
      logInReleaseMode: false);
       }
 
@@ -544,9 +544,9 @@ namespace CalroVex.Mercury.General.CalibrationSummary
           Dependencies.Add(pair.Key, pair.Value);
         }
         Date = obj.Date;
-        // This throws when the source has no instrument response, as summaries built from analysis
-        // files do.
-        InstrumentResponse = (IMercuryCalibration)obj.InstrumentResponse.Clone();
+        // Summaries built from analysis files may have no instrument response; the copy then has
+        // none either.
+        InstrumentResponse = (IMercuryCalibration)obj.InstrumentResponse?.Clone();
       }
     }
     #endregion

@@ -61,8 +61,13 @@ namespace CalroVex.Mercury.General.ResultValidations
         public bool FetchCurieAutoCalc(out double tempCurie)
         {
             MainAppNotify.NotifyNoDialogDebug("Performing SDT Curie Auto Calc", null);
-            // Uses the standard's expected temperature as input, so Standard must be non-null
-            // here.
+            // Uses the standard's expected temperature as input; without a standard there is
+            // nothing to measure against.
+            if (Standard == null)
+            {
+                tempCurie = double.NaN;
+                return false;
+            }
             tempCurie = _analysisHelper.GetEndsetTemp(_mercuryResultsFile, ThermalVariableConstants.Weight, VariableConstants.Temperature, Standard.UserTemperature, false);
             MainAppNotify.NotifyNoDialogDebug("Endset Measured temp found to be: " + tempCurie.ToString(), null);
             // A NaN or infinite result from the analysis is reported as a failed measurement.
