@@ -119,8 +119,6 @@ namespace CalroVex.Mercury.General.ResultValidations
             }
             catch (Exception mEx)
             {
-                // Only the inner exception is logged, which is null for exceptions that do not
-                // wrap another one.
                 MainAppNotify.NotifyNoDialogDebug("Exception in MercuryCalValidator CanValidateEx: " + mEx, null);
                 return AutoCalResult.CAL_VALIDATOR_UNKNOWN_FAILURE;
             }
