@@ -342,7 +342,7 @@ namespace CalroVex.Mercury.General
                     {
                         handled = true;
                         TheNotificationService.LogDebugButtonPressMessage("Shutdown instrument pressed from the ribbon", false);
-                        if (TheApplicationService.PostTAMessageBox(Resources.ShutdownTitle, Resources.ShutdownVerification, SystemWindowsForms.MessageBoxButtons.YesNo, SystemWindowsForms.MessageBoxIcon.Information) == SystemWindowsForms.DialogResult.Yes)
+                        if (TheApplicationService.PostTAMessageBox(Resources.ShutdownTitle, Resources.ShutdownVerification, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                         {
                             // The instrument is shut down before the application closes.
                             TheMercuryInstrument.Cortex.ShutDown();

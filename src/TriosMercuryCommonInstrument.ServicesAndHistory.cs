@@ -585,7 +585,7 @@ namespace CalroVex.Mercury.General
       var selectedDocs = (MainApp.App as IDocViewApp).DocumentManager.GetSelectedDocuments();
       if(selectedDocs.Count == 0)
       {
-        TheApplicationService.PostTAMessageBox("Error", "No result files are selected", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error);
+        TheApplicationService.PostTAMessageBox("Error", "No result files are selected", MessageBoxButtons.OK, MessageBoxIcon.Error);
         return;
       }
 
@@ -596,7 +596,7 @@ namespace CalroVex.Mercury.General
       {
         if( ! (iAppDoc is IResults) )
         {
-          TheApplicationService.PostTAMessageBox("Error", "Selected doc was null when casting to IResults", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error);
+          TheApplicationService.PostTAMessageBox("Error", "Selected doc was null when casting to IResults", MessageBoxButtons.OK, MessageBoxIcon.Error);
           return;
         }
 
@@ -604,7 +604,7 @@ namespace CalroVex.Mercury.General
 
         if(resultsFile == null)
         {
-          TheApplicationService.PostTAMessageBox("Error", "Selected doc was null when casting to ResultsFileMercury", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error);
+          TheApplicationService.PostTAMessageBox("Error", "Selected doc was null when casting to ResultsFileMercury", MessageBoxButtons.OK, MessageBoxIcon.Error);
           return;
         }
         var testObject = resultsFile.TestObject;
@@ -617,7 +617,7 @@ namespace CalroVex.Mercury.General
           // for the first file.
           if( testObject.TestType != MercuryProcedureType.ThermalLag && testObject.AutoCalibrationGuid == Guid.Empty)
           {
-            TheApplicationService.PostTAMessageBox("Error", "Selected doc had an empty autocal GUID", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error, iAppDoc.FileName);
+            TheApplicationService.PostTAMessageBox("Error", "Selected doc had an empty autocal GUID", MessageBoxButtons.OK, MessageBoxIcon.Error, iAppDoc.FileName);
             return;
           }
           autoCalGuid = testObject.AutoCalibrationGuid;
@@ -630,7 +630,7 @@ namespace CalroVex.Mercury.General
           {
             if(testObject.TestType != MercuryProcedureType.CommonDSCParameter)
             {
-              TheApplicationService.PostTAMessageBox("Error", "Result doc had a different autocal GUID than previous", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error,
+              TheApplicationService.PostTAMessageBox("Error", "Result doc had a different autocal GUID than previous", MessageBoxButtons.OK, MessageBoxIcon.Error,
                 "Guid looking for: " + autoCalGuid + " Guid found: " + testObject.AutoCalibrationGuid + " On doc: " + iAppDoc.FileName);
               return;
             }
@@ -643,7 +643,7 @@ namespace CalroVex.Mercury.General
         // All selected files must share one procedure type, which is taken from the first file.
         if(autoCalProcedureType != procedureType)
         {
-          TheApplicationService.PostTAMessageBox("Error", "Selected Files Procedure Types do not match", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error,
+          TheApplicationService.PostTAMessageBox("Error", "Selected Files Procedure Types do not match", MessageBoxButtons.OK, MessageBoxIcon.Error,
                                 "Looking for: " + autoCalProcedureType + " Found: " + procedureType);
           return;
         }
@@ -653,7 +653,7 @@ namespace CalroVex.Mercury.General
 
       if(autoCal is EmptyAutoCal)
       { 
-        TheApplicationService.PostTAMessageBox("Error", "Cannot perform autocal as returned autocal type for the procedure was empty", SystemWindowsForms.MessageBoxButtons.OK, SystemWindowsForms.MessageBoxIcon.Error,
+        TheApplicationService.PostTAMessageBox("Error", "Cannot perform autocal as returned autocal type for the procedure was empty", MessageBoxButtons.OK, MessageBoxIcon.Error,
                                                "Procedure Type: " + autoCalProcedureType);
       }
 

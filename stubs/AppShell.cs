@@ -740,27 +740,6 @@ namespace CalroVex.Utils
         }
     }
 
-    // Src writes SystemWindowsForms.X.Y for the WinForms values.
-    public static class SystemWindowsForms
-    {
-        public static class MessageBoxButtons
-        {
-            public const System.Windows.Forms.MessageBoxButtons OK = System.Windows.Forms.MessageBoxButtons.OK;
-            public const System.Windows.Forms.MessageBoxButtons YesNo = System.Windows.Forms.MessageBoxButtons.YesNo;
-        }
-
-        public static class MessageBoxIcon
-        {
-            public const System.Windows.Forms.MessageBoxIcon Error = System.Windows.Forms.MessageBoxIcon.Error;
-            public const System.Windows.Forms.MessageBoxIcon Information = System.Windows.Forms.MessageBoxIcon.Information;
-        }
-
-        public static class DialogResult
-        {
-            public const System.Windows.Forms.DialogResult Yes = System.Windows.Forms.DialogResult.Yes;
-        }
-    }
-
     // Keeps the text it is given instead of printing.
     public class TaListPrinter : IDisposable
     {
