@@ -280,9 +280,9 @@ namespace CalroVex.Mercury.General
 
         protected void LoadLayout()
         {
-            var _prefs = MainApp.App.Prefs;
+            var prefs = MainApp.App.Prefs;
 
-            _lastCameraName = (string)_prefs.GetUserSetting("CameraName");
+            _lastCameraName = (string)prefs.GetUserSetting("CameraName");
             // A missing setting becomes an empty string, so _lastCameraName is never null after
             // loading.
             if (string.IsNullOrEmpty(_lastCameraName))

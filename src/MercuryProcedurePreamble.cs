@@ -260,32 +260,32 @@ namespace CalroVex.Mercury.General
             base.CopyFrom(o);
             CheckParameter.ForNull(o);
 
-            var obj = o as MercuryProcedurePreamble;
-            CheckParameter.ForAsFailure(obj);
+            var source = o as MercuryProcedurePreamble;
+            CheckParameter.ForAsFailure(source);
 
-            AbsoluteFilePath = obj.AbsoluteFilePath;
+            AbsoluteFilePath = source.AbsoluteFilePath;
 
-            CheckBox1 = obj.CheckBox1;
-            CheckBox2 = obj.CheckBox2;
-            CheckBox3 = obj.CheckBox3;
+            CheckBox1 = source.CheckBox1;
+            CheckBox2 = source.CheckBox2;
+            CheckBox3 = source.CheckBox3;
 
-            Test_Id = obj.Test_Id;
-            Test_Name = obj.Test_Name;
-            Test_PanType = obj.Test_PanType;
-            Test_ProcedureName = obj.Test_ProcedureName;
-            Test_SampleName = obj.Test_SampleName;
+            Test_Id = source.Test_Id;
+            Test_Name = source.Test_Name;
+            Test_PanType = source.Test_PanType;
+            Test_ProcedureName = source.Test_ProcedureName;
+            Test_SampleName = source.Test_SampleName;
 
             // Both standards are cloned rather than shared, so editing a copy's standard leaves
             // the source unchanged.
-            Test_Standard = obj.Test_Standard == null ? null : obj.Test_Standard.Clone() as MercuryStandard;
-            Test_TemperatureStandard = obj.Test_TemperatureStandard == null ? null : obj.Test_TemperatureStandard.Clone() as MercuryTemperatureKCellStandard;
+            Test_Standard = source.Test_Standard == null ? null : source.Test_Standard.Clone() as MercuryStandard;
+            Test_TemperatureStandard = source.Test_TemperatureStandard == null ? null : source.Test_TemperatureStandard.Clone() as MercuryTemperatureKCellStandard;
             
             // The byte lists are copied into new lists for the same reason.
-            Test_TestBytes = new List<byte>(obj.Test_TestBytes);
-            OriginalTest_TestBytes = new List<byte>(obj.OriginalTest_TestBytes);
+            Test_TestBytes = new List<byte>(source.Test_TestBytes);
+            OriginalTest_TestBytes = new List<byte>(source.OriginalTest_TestBytes);
             
-            Test_TestMode = obj.Test_TestMode;
-            Test_TestType = obj.Test_TestType;
+            Test_TestMode = source.Test_TestMode;
+            Test_TestType = source.Test_TestType;
         }
     }
 

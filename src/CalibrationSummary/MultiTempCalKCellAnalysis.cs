@@ -37,7 +37,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   foreach (SampleLocationEnum loc in _tempMeasured[heatFlow].Keys)
                   {
-                     _tempMeasured[heatFlow][loc].PropertyChanged -= MultiTempCalKCellAnalysis_PropertyChanged;
+                     _tempMeasured[heatFlow][loc].PropertyChanged -= TempMeasured_PropertyChanged;
                   }
                }
             }
@@ -48,7 +48,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   foreach (SampleLocationEnum loc in _tempMeasured[heatFlow].Keys)
                   {
-                     _tempMeasured[heatFlow][loc].PropertyChanged += MultiTempCalKCellAnalysis_PropertyChanged;
+                     _tempMeasured[heatFlow][loc].PropertyChanged += TempMeasured_PropertyChanged;
                   }
                }
             }
@@ -63,7 +63,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
       /// A change in any temperature leaf also changes what FirstTempMeasured returns, so both
       /// names are raised.
       /// </summary>
-      void MultiTempCalKCellAnalysis_PropertyChanged(object sender, PropertyChangedEventArgs e)
+      void TempMeasured_PropertyChanged(object sender, PropertyChangedEventArgs e)
       {
          RaisePropertyChanged("TempMeasured");
          RaisePropertyChanged("FirstTempMeasured");
@@ -82,7 +82,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   foreach (SampleLocationEnum loc in _kCellMeasured[heatFlow].Keys)
                   {
-                     _kCellMeasured[heatFlow][loc].PropertyChanged -= MultiTempCalKCellAnalysis_PropertyChanged1;
+                     _kCellMeasured[heatFlow][loc].PropertyChanged -= KCellMeasured_PropertyChanged;
                   }
 
                }
@@ -94,7 +94,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   foreach (SampleLocationEnum loc in _kCellMeasured[heatFlow].Keys)
                   {
-                     _kCellMeasured[heatFlow][loc].PropertyChanged += MultiTempCalKCellAnalysis_PropertyChanged1;
+                     _kCellMeasured[heatFlow][loc].PropertyChanged += KCellMeasured_PropertyChanged;
                   }
                }
             }
@@ -113,7 +113,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   foreach (SampleLocationEnum loc in _onsetSlope[heatFlow].Keys)
                   {
-                     _onsetSlope[heatFlow][loc].PropertyChanged -= MultiTempCalKCellAnalysis_PropertyChanged2;
+                     _onsetSlope[heatFlow][loc].PropertyChanged -= OnsetSlope_PropertyChanged;
                   }
 
                }
@@ -125,7 +125,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                {
                   foreach (SampleLocationEnum loc in _onsetSlope[heatFlow].Keys)
                   {
-                     _onsetSlope[heatFlow][loc].PropertyChanged += MultiTempCalKCellAnalysis_PropertyChanged2;
+                     _onsetSlope[heatFlow][loc].PropertyChanged += OnsetSlope_PropertyChanged;
                   }
                }
             }
@@ -133,13 +133,13 @@ namespace CalroVex.Mercury.General.CalibrationSummary
          }
       }
 
-      void MultiTempCalKCellAnalysis_PropertyChanged2(object sender, PropertyChangedEventArgs e)
+      void OnsetSlope_PropertyChanged(object sender, PropertyChangedEventArgs e)
       {
          RaisePropertyChanged("OnsetSlope");
       }
       #endregion OnsetSlope
 
-      void MultiTempCalKCellAnalysis_PropertyChanged1(object sender, PropertyChangedEventArgs e)
+      void KCellMeasured_PropertyChanged(object sender, PropertyChangedEventArgs e)
       {
          RaisePropertyChanged("KCellMeasured");
       }

@@ -306,9 +306,9 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             // Each dictionary is built first and then assigned once through its setter, so the
             // change handlers are hooked to every value read. A key repeated in the stream makes
             // Add throw.
-            int KFECount = reader.ReadInt32();
+            int tempCount = reader.ReadInt32();
             var tempMeasured = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
-            for (int i = 0; i < KFECount; i++)
+            for (int i = 0; i < tempCount; i++)
             {
                 // The key is read before the value because C# evaluates arguments left to right,
                 // which matches the write order.
@@ -317,9 +317,9 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             TempMeasured = tempMeasured;
             Standard = new MercuryTemperatureKCellStandard();
             Standard.ReadFromBinary(reader, 1);
-            int oesCount = reader.ReadInt32();
+            int kCellCount = reader.ReadInt32();
             var kCellMeasured = new Dictionary<MercuryHeatFlowType, FloatPropertyChangeWrapper>();
-            for (int i = 0; i < oesCount; i++)
+            for (int i = 0; i < kCellCount; i++)
             {
                 kCellMeasured.Add((MercuryHeatFlowType)reader.ReadInt32(), new FloatPropertyChangeWrapper() { Float = reader.ReadSingle() });
             }

@@ -78,8 +78,8 @@ namespace CalroVex.Mercury.General.ResultValidations
             MainAppNotify.NotifyNoDialogDebug("Performing SDT Onset Auto Calc", null);
             // Passes the opposite of the sample's IsExothermDown setting; the cast requires a
             // SampleThermal sample.
-            bool isExothermDown = ((_mercuryResultsFile.Sample as SampleThermal).IsExothermDown) ? false : true;
-            tempMelt = _analysisHelper.GetTempOnset(_mercuryResultsFile, ThermalVariableConstants.TemperatureDifference, VariableConstants.Temperature, isExothermDown);
+            bool usePeakMin = ((_mercuryResultsFile.Sample as SampleThermal).IsExothermDown) ? false : true;
+            tempMelt = _analysisHelper.GetTempOnset(_mercuryResultsFile, ThermalVariableConstants.TemperatureDifference, VariableConstants.Temperature, usePeakMin);
             MainAppNotify.NotifyNoDialogDebug("Onset Measured temp found to be: " + tempMelt.ToString(), null);
             return !double.IsNaN(tempMelt) && !double.IsInfinity(tempMelt);
         }

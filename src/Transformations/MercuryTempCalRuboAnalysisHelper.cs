@@ -248,19 +248,19 @@ namespace CalroVex.Mercury.General.Transformations
                 }
 
             // look backwards in the matrix for the return of a non-nan
-            double previousTemp2 = 0;
+            double previousTimePos = 0;
             for (int index = rz.Matrix.PointCount - 1; index >= 0; index--)
                 if (!double.IsNaN(rz.Matrix.GetDouble(yVariable, index)) && !double.IsInfinity(rz.Matrix.GetDouble(yVariable, index)))
                 {
-                    previousTemp2 = rz.Matrix.GetDouble(xVariable, index);
+                    previousTimePos = rz.Matrix.GetDouble(xVariable, index);
                     break;
                 }
             if (XStart2 < firstTempValue)    // time fails
                 XStart2 = firstTempValue;
 
 
-            var RightValue2 = newMatrix.LinearInterpolate(0, 1, previousTemp2 - 50, true);
-            var RightValue = newMatrix.LinearInterpolate(0, 1, previousTemp2 - 60, true);
+            var RightValue2 = newMatrix.LinearInterpolate(0, 1, previousTimePos - 50, true);
+            var RightValue = newMatrix.LinearInterpolate(0, 1, previousTimePos - 60, true);
 
             //Find the index and lower limit in time to start looking.
             LeftTemp = XStart2;

@@ -189,7 +189,7 @@ namespace CalroVex.Mercury.General.Transformations
         /// </summary>
         public static bool HasVariables(ResultsFile rf, List<Guid> variables, int zone, out StringBuilder missingVariablesText)
         {
-            bool success = false;
+            bool anyVariableMissing = false;
             missingVariablesText = new StringBuilder(Resources.CalibrationMissingVariablesError);
             //Ensure safe index and non-null result matrix
             if (rf.Count <= zone || zone < 0 || rf[zone].Matrix == null)
@@ -218,14 +218,14 @@ namespace CalroVex.Mercury.General.Transformations
 
                     // The flag is set when a variable is missing, so the method returns its
                     // inverse.
-                    success = true;
+                    anyVariableMissing = true;
                     missingVariablesText.AppendLine();
                     missingVariablesText.Append(name);
                 }
             }
 
 
-            return !success;
+            return !anyVariableMissing;
         }
 
 
