@@ -35,7 +35,7 @@ namespace CalroVex.Mercury.General
 
         #region Private Methods
 
-        private void MercuryExperimentDocs_LoadProgressChanged(object sender, ProgressChangeEventArgs e)
+        private void MercuryCalibrationDoc_LoadProgressChanged(object sender, ProgressChangeEventArgs e)
         {
         }
 
@@ -171,8 +171,7 @@ namespace CalroVex.Mercury.General
         /// </summary>
         public override bool HandleCmd(MenuItemWrapper mi)
         {
-            bool res = false;
-            return res;
+            return false;
         }
 
         /// <summary>
@@ -181,12 +180,12 @@ namespace CalroVex.Mercury.General
         /// </summary>
         public override sealed void CreateDefaultViews()
         {
-            IAppViewSettings vtm = AppViewFactory.CreateViewSettings(AppViewType.AppViewMercuryCalibration);
+            IAppViewSettings viewSettings = AppViewFactory.CreateViewSettings(AppViewType.AppViewMercuryCalibration);
 
             // The view is added before it is made active, so ActiveView always names a view the
             // document holds.
-            AddView(vtm);
-            ActiveView = vtm;
+            AddView(viewSettings);
+            ActiveView = viewSettings;
         }
         #endregion
     }

@@ -173,8 +173,7 @@ namespace CalroVex.Mercury.General
         /// </summary>
         public override bool HandleCmd(MenuItemWrapper mi)
         {
-            bool res = false;
-            return res;
+            return false;
         }
 
         /// <summary>
@@ -182,12 +181,12 @@ namespace CalroVex.Mercury.General
         /// </summary>
         public override sealed void CreateDefaultViews()
         {
-            IAppViewSettings vtm = AppViewFactory.CreateViewSettings(AppViewType.AppViewMercuryExperiment);
+            IAppViewSettings viewSettings = AppViewFactory.CreateViewSettings(AppViewType.AppViewMercuryExperiment);
 
             // The view is added before it is made active, so ActiveView always names a view the
             // document holds.
-            AddView(vtm);
-            ActiveView = vtm;
+            AddView(viewSettings);
+            ActiveView = viewSettings;
         }
         #endregion
     }

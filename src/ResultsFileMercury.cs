@@ -64,14 +64,14 @@ namespace CalroVex.Mercury.General
             CheckParameter.ForEquality((int)objectTypeId, 12368, null);
             // The type id must equal 12368 or the check throws, so only this sample type is
             // accepted.
-            SampleThermal sample = new CalroVex.ThermalCommon.SampleThermal();
+            SampleThermal sample = new SampleThermal();
             sample.FastRead(reader, log, o);
             return sample;
         }
 
         #region result file interface
 
-        protected abstract void SetUniqueSummaryScalars(CalroVex.CommonComponents.General.ScalarBucket summaryScalars);
+        protected abstract void SetUniqueSummaryScalars(ScalarBucket summaryScalars);
 
         public abstract IEnumerable<string[]> GetProcedureParameters(List<MercuryGetRecord> getBucket);
         public abstract IEnumerable<string[]> GetLocalizedSignalsList(List<MercuryGetRecord> getBucket);
@@ -138,12 +138,12 @@ namespace CalroVex.Mercury.General
                         // One extra slot holds the alias Guid. A header row {name, "",
                         // "Procedure", "H"} becomes five entries with the Guid at index 3 and "H"
                         // moved to index 4.
-                        string[] xlocalizedElement = new string[element.Length + 1];
-                        Array.Copy(element, xlocalizedElement, element.Length);
-                        if (xlocalizedElement.Length > 3) xlocalizedElement[3] = aliasGuid.ToString();
-                        if (element[element.Length - 1] == "H") xlocalizedElement[xlocalizedElement.Length - 1] = "H";
+                        string[] localizedElement = new string[element.Length + 1];
+                        Array.Copy(element, localizedElement, element.Length);
+                        if (localizedElement.Length > 3) localizedElement[3] = aliasGuid.ToString();
+                        if (element[element.Length - 1] == "H") localizedElement[localizedElement.Length - 1] = "H";
 
-                        localizedList.Add(xlocalizedElement);
+                        localizedList.Add(localizedElement);
                     }
                 }
 
@@ -164,10 +164,10 @@ namespace CalroVex.Mercury.General
                 // records are searched again on every call.
                 if (_instrumentProtocolVersionSet == false)
                 {
-                    var a = Records.OfType<MercuryVersionRecord>().Select(item => item).ToList();
-                    if (a.Count > 0)
+                    var versionRecords = Records.OfType<MercuryVersionRecord>().Select(item => item).ToList();
+                    if (versionRecords.Count > 0)
                     {
-                        var versionRecord = a[0];
+                        var versionRecord = versionRecords[0];
                         // Only the Minor part of the version record is used as the protocol
                         // version.
                         _instrumentProtocolVersion = (int)versionRecord.Minor;
@@ -191,8 +191,8 @@ namespace CalroVex.Mercury.General
                 // Every matching GET record is parsed, so with several the last one wins.
                 if (_instrumentCommonIDDVersionSet == false)
                 {
-                    var a = Records.OfType<MercuryGetRecord>().Select(item => item).ToList();
-                    foreach (MercuryGetRecord getRecord in a)
+                    var getRecords = Records.OfType<MercuryGetRecord>().Select(item => item).ToList();
+                    foreach (MercuryGetRecord getRecord in getRecords)
                     {
                         if (getRecord.Substatus == (uint)MercuryStatusGet.GetCommonIDDVersionResponse)
                         {
@@ -241,8 +241,8 @@ namespace CalroVex.Mercury.General
                     for (int i = 0; i < testObject.Procedure.Segments.Count; i++)
                     {
                         if (i > 0) { sb.Append("; "); }
-                        var s = testObject.Procedure.Segments[i];
-                        sb.Append(s);
+                        var segment = testObject.Procedure.Segments[i];
+                        sb.Append(segment);
                     }
                     metadata["proceduresegments"] = sb.ToString();
 
@@ -252,11 +252,11 @@ namespace CalroVex.Mercury.General
                         // Signals unknown to the signals service are left out of the list.
                         if (SignalsService.ContainsKey(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key) == true)
                         {
-                            var s = SignalsService.Find(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key);
-                            if (s != null)
+                            var signal = SignalsService.Find(testObject.InstrumentService.GetInstrumentType, testObject.Procedure.Signals[i].Key);
+                            if (signal != null)
                             {
                                 if (sb.Length > 0) { sb.Append("; "); }
-                                var name = s.Description;
+                                var name = signal.Description;
                                 sb.Append(name);
                             }
                         }
@@ -272,9 +272,7 @@ namespace CalroVex.Mercury.General
         {
             get
             {
-                Dictionary<string, string> metadataDisplayText = new Dictionary<string, string>();
-
-                return metadataDisplayText;
+                return new Dictionary<string, string>();
             }
         }
 
@@ -525,7 +523,6 @@ namespace CalroVex.Mercury.General
             // parsed, because SGMT records and the procedure command are built from it.
             if (InstrumentItemSegmentFactorySingleton.SegmentFactory == null) InstrumentItemSegmentFactorySingleton.SegmentFactory = GetDerivedSegmentFactory();
 
-            var sizeToReadLeft = reader.BaseStream.Position;
             // Files at version 1 have no record block, so the protocol and IDD versions keep their
             // defaults for the parsing below.
             if (_thisVersion > 1)
@@ -534,20 +531,20 @@ namespace CalroVex.Mercury.General
             }
 
             int length;
-            byte[] protoculArray;
+            byte[] procedureBytes;
             try
             {
                 length = CheckedBlockLength(reader, reader.ReadInt32());
                 var cmd = GetDerivedSetProcedureCommand();
-                protoculArray = new byte[length];
-                reader.BaseStream.Read(protoculArray, 0, length);
+                procedureBytes = new byte[length];
+                reader.BaseStream.Read(procedureBytes, 0, length);
                 Exception ex;
                 // InstrumentProtocolVersion has already been settled by ReadRecords, so the
                 // procedure is parsed with the version stored in this file.
-                cmd.FromBinary(protoculArray.ToList(), InstrumentProtocolVersion, out ex);
+                cmd.FromBinary(procedureBytes.ToList(), InstrumentProtocolVersion, out ex);
                 InstrumentLayerProcedure = cmd;
             }
-            catch (CalroVex.InstrumentMercury.UnknownSegmentIdException e)
+            catch (UnknownSegmentIdException e)
             {
                 //this notification doesn't work if its done in a thread
                 MainAppNotify.NotifyNoDialog(NotificationLevel.Level4, 1061, Properties.Resources.UnknownSegmentFoundInFile + " " + e.Message);
@@ -593,13 +590,13 @@ namespace CalroVex.Mercury.General
                 {
                     length = CheckedBlockLength(reader, reader.ReadInt32());
                     var cmd = GetDerivedSetProcedureCommand();
-                    protoculArray = new byte[length];
-                    reader.BaseStream.Read(protoculArray, 0, length);
+                    procedureBytes = new byte[length];
+                    reader.BaseStream.Read(procedureBytes, 0, length);
                     Exception ex;
-                    cmd.FromBinary(protoculArray.ToList(), InstrumentProtocolVersion, out ex);
+                    cmd.FromBinary(procedureBytes.ToList(), InstrumentProtocolVersion, out ex);
                     OriginalInstrumentLayerProcedure = cmd;
                 }
-                catch (CalroVex.InstrumentMercury.UnknownSegmentIdException e)
+                catch (UnknownSegmentIdException e)
                 {
                     //this notification doesn't work if its done in a thread
                     MainAppNotify.NotifyNoDialog(NotificationLevel.Level4, 1061, Properties.Resources.UnknownSegmentFoundInFile + " " + e.Message);
@@ -721,11 +718,11 @@ namespace CalroVex.Mercury.General
                                     {
                                         base.ScalarPool.MainBucket.Add(ThermalScalarIds.TransducerSerialNumber);
                                     }
-                                    var xsn = response.SerialNumber;
+                                    var rawSerialNumber = response.SerialNumber;
                                     var invalidChars = Path.GetInvalidFileNameChars();
                                     // Characters not allowed in file names are stripped from the
                                     // serial number, so "AB/12" is stored as "AB12".
-                                    var sn = new String(xsn.Where(x => !invalidChars.Contains(x)).ToArray());
+                                    var sn = new String(rawSerialNumber.Where(x => !invalidChars.Contains(x)).ToArray());
                                     base.ScalarPool.MainBucket[ThermalScalarIds.TransducerSerialNumber].SetValue(sn);
 
                                     if (!base.ScalarPool.MainBucket.Contains(ScalarIds.InstrumentSerialNumber))
@@ -870,10 +867,10 @@ namespace CalroVex.Mercury.General
 
             //VER/GET records are read in and data moved to the the _instrumentProtocolVersion above.
             //  However, the GDM FaultsRecord uses InstrumentProtocolVersion during GDM.ReadFromBinary() to check this results file version, so an inverted getter of InstrumentProtocolVersion based of file contents is performed here
-            var a = Records.OfType<MercuryVersionRecord>().Select(item => item).ToList();
-            if (a.Count > 0)
+            var versionRecords = Records.OfType<MercuryVersionRecord>().Select(item => item).ToList();
+            if (versionRecords.Count > 0)
             {
-                MercuryVersionRecord versionRecord = a[0];
+                MercuryVersionRecord versionRecord = versionRecords[0];
                 _instrumentProtocolVersion = (int)versionRecord.Minor;
                 _instrumentProtocolVersionSet = true;
             }
@@ -886,12 +883,12 @@ namespace CalroVex.Mercury.General
 
 
             // Only the first IDD version response is used; without one the IDD version becomes 1.
-            var b = Records.OfType<MercuryGetRecord>().Select(item => item).Where(item => item.Substatus == (uint)MercuryStatusGet.GetCommonIDDVersionResponse).ToList();
-            if (b.Count() > 0)
+            var iddVersionRecords = Records.OfType<MercuryGetRecord>().Select(item => item).Where(item => item.Substatus == (uint)MercuryStatusGet.GetCommonIDDVersionResponse).ToList();
+            if (iddVersionRecords.Count() > 0)
             {
                 Exception ex;
                 MercuryGetCommonIDDVersionResponse response = new MercuryGetCommonIDDVersionResponse();
-                response.FromBinary(b[0].Data.GetRange(4, b[0].Data.Count() - 4), response.IDDVersion, out ex);
+                response.FromBinary(iddVersionRecords[0].Data.GetRange(4, iddVersionRecords[0].Data.Count() - 4), response.IDDVersion, out ex);
                 InstrumentCommonIDDVersion = response.IDDVersion;
                 _instrumentCommonIDDVersionSet = true;
             }
@@ -1032,8 +1029,8 @@ namespace CalroVex.Mercury.General
                 Records.Clear();
                 foreach (IMercuryRecord record in rf.Records)
                 {
-                    var x = record.Clone() as IMercuryRecord;
-                    this.Records.Add(x);
+                    var clonedRecord = record.Clone() as IMercuryRecord;
+                    this.Records.Add(clonedRecord);
                 }
             }
         }
@@ -1059,8 +1056,8 @@ namespace CalroVex.Mercury.General
                 Records.Clear();
                 foreach (IMercuryRecord record in rf.Records)
                 {
-                    var x = record.Clone() as IMercuryRecord;
-                    this.Records.Add(x);
+                    var clonedRecord = record.Clone() as IMercuryRecord;
+                    this.Records.Add(clonedRecord);
                 }
             }
         }
@@ -1345,7 +1342,7 @@ namespace CalroVex.Mercury.General
         {
             if (HasSample)
             {
-                return new CalroVex.Utils.ScalarPoolMonitor(Sample.ScalarPool);
+                return new ScalarPoolMonitor(Sample.ScalarPool);
             }
 
             return null;

@@ -102,9 +102,9 @@ namespace CalroVex.Mercury.General
             // Optional nodes are shown only while online; required nodes are always shown.
             item.Visible = !node.Optional || (node.Optional && node.IsOnline);
             item.Add(StatusBarPosition.ChromeLeft);
-            var claw = new MenuItem(string.Format("{0}...", Resources.ShowErrors));
-            claw.Tag = node;
-            claw.Click += OnMenuClick;
+            var showErrorsItem = new MenuItem(string.Format("{0}...", Resources.ShowErrors));
+            showErrorsItem.Tag = node;
+            showErrorsItem.Click += OnMenuClick;
 
             // The toggle entry is only added to the context menu for developer-level users.
             MenuItem toggleItem = new MenuItem();
@@ -115,16 +115,16 @@ namespace CalroVex.Mercury.General
                 toggleItem.Click += ToggleOnlineOnClick;
             }
 
-            ContextMenu claMenu;
+            ContextMenu contextMenu;
             if (UserLevel == UserLevels.Developer)
             {
-                claMenu = new ContextMenu(new MenuItem[] { claw, toggleItem });
+                contextMenu = new ContextMenu(new MenuItem[] { showErrorsItem, toggleItem });
             }
             else
             {
-                claMenu = new ContextMenu(new MenuItem[] { claw });
+                contextMenu = new ContextMenu(new MenuItem[] { showErrorsItem });
             }
-            item.ContextMenu = claMenu;
+            item.ContextMenu = contextMenu;
             _nodeStatusBarItemMap.Add(new KeyValuePair<IMercuryNode, IStatusBarLabel>(node, item));
         }
 
@@ -220,11 +220,6 @@ namespace CalroVex.Mercury.General
         public virtual bool TweakMenuItem(MenuItemWrapper mi)
         {
             bool handled = false;
-            IDocViewApp app = MainApp.App as IDocViewApp;
-            if (app != null)
-            {
-                IAppDoc rundoc = app.ActiveDoc;
-            }
             switch (mi.MenuCmd)
             {
                 case "GeometryChunk":
@@ -571,8 +566,6 @@ namespace CalroVex.Mercury.General
                 }
 
                 fileReader = new FileStream(path, FileMode.Open);
-
-                FastSerializationLog log = new FastSerializationLog();
 
                 reader = new BinaryReader(fileReader);
             }

@@ -145,17 +145,17 @@ namespace CalroVex.Mercury.General {
 
                 // SQA plugin model names don't line up neatly with MercuryInstrumentModels
                 // use SQA InstAccess string type to determine which model TheMercuryInstrument should set to
-				var mercuryInstrumentModels = MercuryInstrumentModels.Null;
+				var instrumentModel = MercuryInstrumentModels.Null;
                 // The plugin model name must match an enum member exactly. If it does not, the
                 // model stays Null and the failure is only logged.
                 try {
-                    mercuryInstrumentModels = (MercuryInstrumentModels) (Enum.Parse(typeof(MercuryInstrumentModels), this.Model.ToString()));
+                    instrumentModel = (MercuryInstrumentModels) (Enum.Parse(typeof(MercuryInstrumentModels), this.Model.ToString()));
                     }
                 catch (Exception e) {
                     _logger.Debug("Failed to convert Plugin Model to instrument model" + e.Message);
                     }
 
-                TheMercuryInstrument.Cortex.Model = mercuryInstrumentModels;
+                TheMercuryInstrument.Cortex.Model = instrumentModel;
 
                 // skip rest of connect
                 return false;
@@ -230,13 +230,13 @@ namespace CalroVex.Mercury.General {
 
                     this._theMercuryInstrument.Cortex.GetProcedure((procedureAvailable, procedure) => {
                         if (procedure != null) {
-                            var issueDataFile = new MercuryFile("UiEndProcedure.dat");
+                            var preambleFile = new MercuryFile("UiEndProcedure.dat");
 
                             // Close any existing files (if the execution service doesn't do this fast enough, there may be no file for
                             // ReadFile to open and ReadFile will fail)
                             this.Results = null;
 
-                            if (!this._theMercuryInstrument.Cortex.ReadFile(issueDataFile, null)) {
+                            if (!this._theMercuryInstrument.Cortex.ReadFile(preambleFile, null)) {
                                 // The offset is reset to 0 on both paths, so a remote start always
                                 // replays the data file from its beginning.
                                 this._offset = 0;
@@ -246,7 +246,7 @@ namespace CalroVex.Mercury.General {
                                 // parse preamble
                                 this._offset = 0;
 
-                                var br = new BinaryReader(new MemoryStream(issueDataFile.Data.ToArray()), Encoding.UTF8);
+                                var br = new BinaryReader(new MemoryStream(preambleFile.Data.ToArray()), Encoding.UTF8);
                                 var procedurePreamble = new MercuryProcedurePreamble(false);
                                 procedurePreamble.ReadFromBinary(br, TheMercuryInstrument.InstrumentProtocolVersion);
 
@@ -306,7 +306,7 @@ namespace CalroVex.Mercury.General {
                 List<ICalibrationSummaryBase> localCalibrationsCopy = new List<ICalibrationSummaryBase>(this.TheCalibrationService.AllCalibrations);
                 // Instrument calibrations with no matching GUID and type in the local list are
                 // turned into summaries. Those that cannot be built are skipped.
-                foreach (var cal in ((IMercuryNode)this.TheMercuryInstrument.Cortex).Calibrations) {
+                foreach (var cal in this.TheMercuryInstrument.Cortex.Calibrations) {
                     bool matchFound = false;
                     foreach (var calSum in localCalibrationsCopy) {
                         if (calSum.InstrumentResponse != null) {
@@ -434,14 +434,14 @@ namespace CalroVex.Mercury.General {
                 }
 
             // get preamble
-            var issueDataFile = new MercuryFile("UiEndProcedure.dat");
-            if (!cortex.ReadFile(issueDataFile, null)) {
+            var preambleFile = new MercuryFile("UiEndProcedure.dat");
+            if (!cortex.ReadFile(preambleFile, null)) {
                 this.TheNotificationService.LogDebugMessage("TriosMercuryCommonInstrument.ResumeProcedure failed!  Unable to read preamble from instrument.");
                 this._resuming = false;
                 return;
                 }
 
-            var br = new BinaryReader(new MemoryStream(issueDataFile.Data.ToArray()), Encoding.UTF8);
+            var br = new BinaryReader(new MemoryStream(preambleFile.Data.ToArray()), Encoding.UTF8);
 
             var procedurePreamble = new MercuryProcedurePreamble(false);
             procedurePreamble.ReadFromBinary(br, TheMercuryInstrument.InstrumentProtocolVersion);
@@ -489,11 +489,11 @@ namespace CalroVex.Mercury.General {
             if (status is CameraStatus || status is MercurySyslogNotificationStatus) {
                 // Camera and syslog statuses are handled off the notifying thread. Other status
                 // types are ignored here.
-                Task.Factory.StartNew(() => this.TheMercuryInstrumentOnPropertyChangedImpl(status));
+                Task.Factory.StartNew(() => this.TheMercuryInstrumentOnStatusChangedImpl(status));
                 }
             }
 
-        private void TheMercuryInstrumentOnPropertyChangedImpl(IInstrumentItem status) {
+        private void TheMercuryInstrumentOnStatusChangedImpl(IInstrumentItem status) {
             if (status is CameraStatus) {
                 // Frames are only kept while a results file is open and no resume is under way.
                 if (this._resultsFile == null || this._resuming) {
@@ -598,7 +598,7 @@ namespace CalroVex.Mercury.General {
 
             // The culture-specific database lives in a folder named after the IETF tag, for
             // example "de-DE\LogMessageDB_de-DE.xml" beside the executable.
-            var xmlPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\" + culture_name + "\\LogMessageDB_" + culture_name + ".xml";
+            var xmlPath = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + culture_name + "\\LogMessageDB_" + culture_name + ".xml";
 
             if (File.Exists(xmlPath)) {
                 try {
@@ -618,7 +618,7 @@ namespace CalroVex.Mercury.General {
                         var serializer = new XmlSerializer(typeof(List<MessageInfo>));
                         // The English fallback sits in the executable folder itself, not in a
                         // culture subfolder.
-                        xmlPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\LogMessageDB_en-US.xml";
+                        xmlPath = Path.GetDirectoryName(Application.ExecutablePath) + "\\LogMessageDB_en-US.xml";
                         using (var reader = XmlReader.Create(xmlPath)) {
                             this.TheMercuryInstrument.SystemLogMessages = (List<MessageInfo>) serializer.Deserialize(reader);
                             }
@@ -629,7 +629,7 @@ namespace CalroVex.Mercury.General {
                     }
                 }
             else {
-                xmlPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\LogMessageDB_en-US.xml";
+                xmlPath = Path.GetDirectoryName(Application.ExecutablePath) + "\\LogMessageDB_en-US.xml";
                 if (File.Exists(xmlPath)) {
                     MainAppNotify.NotifyNoDialog(
                         NotificationLevel.Info, 10000,

@@ -76,12 +76,6 @@ namespace CalroVex.Mercury.General
         /// <returns></returns>
         private ICalibrationSummaryBase FindOtherTempCalibrationSummaryForCooling(ICalibrationSummaryBase calibration)
         {
-            var coolingCals = from x in _CoolingCalibrations where x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType select x;
-
-            // Newest first, so taking the first element of a sorted sequence yields the most
-            // recent calibration of the type.
-            var coolingCalSortedByDate = from x in coolingCals orderby x.Date descending select x;
-
             // check each cooling cal to see if it references the temp cal sent in 
             var tempCals = from x in _TempCalibrations where x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType && x.InstrumentResponse.GUID == calibration.InstrumentResponse.GUID select x;
             var tempCalSortedByDate = from x in tempCals orderby x.Date descending select x;
@@ -89,7 +83,6 @@ namespace CalroVex.Mercury.General
             // type and GUID as the given calibration exists; otherwise null is returned.
             if (tempCalSortedByDate.Count() > 0)
             {
-                ICalibrationSummaryBase tempCal = tempCalSortedByDate.First();
                 // Excludes the calibration being replaced by GUID, so the result is the newest
                 // other cooling calibration of the same type.
                 var result = from x in _CoolingCalibrations where x.InstrumentResponse.CalibrationType == calibration.InstrumentResponse.CalibrationType && x.InstrumentResponse.GUID != calibration.InstrumentResponse.GUID select x;

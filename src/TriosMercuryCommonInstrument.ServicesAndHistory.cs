@@ -98,7 +98,6 @@ namespace CalroVex.Mercury.General
             }
 
             IMercuryRecord record;
-            int numOfRecs = 0;
             // Records stay queued while Results is null; they are taken once a results file
             // exists, so nothing is dropped during start-up.
             if(Results != null && _records.TryTake(out record))
@@ -109,7 +108,6 @@ namespace CalroVex.Mercury.General
               {
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
-                numOfRecs++;
                 // Don't process this forever, or new messages will never be sent
                 bool doneProcessing = true;
                 try
@@ -139,8 +137,6 @@ namespace CalroVex.Mercury.General
                 // when records arrive quickly.
                 while(_records.TryTake(out record))
                 {
-                  numOfRecs++;
-
                   try
                   {
                     ProcessRecord(record);

@@ -120,7 +120,7 @@ namespace CalroVex.Mercury.General
         private List<MercuryTemperatureKCellStandard> OfferedTemperatureStandards(List<MercuryTemperatureKCellStandard> std)
         {
             if (!TheMercuryInstrument.Cortex.IsDtaEnabled &&
-                ((IMercuryInstrumentBase)TheMercuryInstrument).GetInstrumentType == MercuryInstrumentTypes.Multi_Quad)
+                TheMercuryInstrument.GetInstrumentType == MercuryInstrumentTypes.Multi_Quad)
                 std.RemoveAll(x => !x.IsCurie);
             return std;
         }
@@ -273,10 +273,10 @@ namespace CalroVex.Mercury.General
 			{
 
 				Directory.CreateDirectory(savePath);
-				var f = new MercuryFile(TheMercuryInstrument, file);
+				var mercuryFile = new MercuryFile(TheMercuryInstrument, file);
 				// ReadFile returning false ends the method before any file is created, so a failed
 				// read leaves nothing on disk.
-				if (!TheMercuryInstrument.Cortex.ReadFile(f, null))
+				if (!TheMercuryInstrument.Cortex.ReadFile(mercuryFile, null))
 					return false;
 
 				// savePath is joined directly to the file name with no separator, so callers must
@@ -284,7 +284,7 @@ namespace CalroVex.Mercury.General
 				using (FileStream fs = new FileStream(savePath + file + ".txt", FileMode.Create))
 				{
 
-					MemoryStream stream = new MemoryStream(f.Data.ToArray());
+					MemoryStream stream = new MemoryStream(mercuryFile.Data.ToArray());
 					stream.CopyTo(fs);
 				}
 			}
@@ -303,16 +303,16 @@ namespace CalroVex.Mercury.General
 
 		public virtual void SetInstrumentVariablePreferences(CalroVex.CommonComponents.Variables.IVariablePreferences preferences)
 		{
-			CalroVex.CommonComponents.General.CheckParameter.ForNull(preferences);
+			CheckParameter.ForNull(preferences);
 
 			preferences["Time"] = "minutes";
 		}
 
 		public ILimitsPool Limits => new LimitsPool();
 
-		public void ProcedureScalarChanged(CalroVex.CommonComponents.General.ScalarBucket scalarBucket, Guid scalarId, int scalarIndex) { }
+		public void ProcedureScalarChanged(ScalarBucket scalarBucket, Guid scalarId, int scalarIndex) { }
 
-		public void OnFileLoaded(CalroVex.CommonComponents.ResultsHandler.IResultsDoc document) { }
+		public void OnFileLoaded(IResultsDoc document) { }
 
 		protected virtual void OnMenuClick(object o, EventArgs eventArgs)
 		{
@@ -325,7 +325,7 @@ namespace CalroVex.Mercury.General
 			System.Drawing.Size size = form.Size;
 			size.Width *= 2;
 			form.Size = size;
-			System.Windows.Forms.MenuItem menuItem = o as System.Windows.Forms.MenuItem;
+			MenuItem menuItem = o as MenuItem;
 			// Without a MenuItem sender or an IMercuryNode tag, the method returns before the form
 			// is ever shown.
 			if (menuItem == null)
@@ -384,11 +384,11 @@ namespace CalroVex.Mercury.General
 		}
 
 		#region IInstrControlProxy member & supporting class declaration
-		public partial class MercuryInstrRunProxy : CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrRunProxy
+		public partial class MercuryInstrRunProxy : IInstrRunProxy
 		{
-			protected CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument _iinstrument;
+			protected IInstrument _iinstrument;
 
-			public MercuryInstrRunProxy(CalroVex.CommonComponents.ResultsHandler.InstrumentGeneral.IInstrument iinstrument) { _iinstrument = iinstrument; }
+			public MercuryInstrRunProxy(IInstrument iinstrument) { _iinstrument = iinstrument; }
 
 			public bool IsOnline => _iinstrument.IsOnline;
 			/// <summary>
@@ -407,7 +407,7 @@ namespace CalroVex.Mercury.General
 				{
 					return false;
 				}
-				System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, waitTime)));
+				Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, waitTime)));
 				return IsOnline;
 			}
 
@@ -424,13 +424,13 @@ namespace CalroVex.Mercury.General
         {
             get
 			{
-                var p = TheMercuryInstrument.Cortex.ProcedureRunStatus;
+                var runStatus = TheMercuryInstrument.Cortex.ProcedureRunStatus;
                 // In Progress the progress mode name replaces the status text. The check is placed
                 // before the switch because Progress has no case there.
-                if (p == MercuryProcedureRunStatus.Progress)
+                if (runStatus == MercuryProcedureRunStatus.Progress)
                     return TheMercuryInstrument.Cortex.ProgressMode.ToString();
-                if (p.HasValue)
-                    switch (p.Value)
+                if (runStatus.HasValue)
+                    switch (runStatus.Value)
                     {
                         case MercuryProcedureRunStatus.Idle:
                             return  CalroVex.ThermalResources.Properties.Resources.Idle;
@@ -541,14 +541,14 @@ namespace CalroVex.Mercury.General
 
             // All three scalars must be present; if any is missing, nothing is applied and the
             // method still returns true.
-            if(!Results.ScalarPool.MainBucket.Contains(CalroVex.CommonComponents.General.ScalarIds.ApplyAnalysisTemplate)||
-                ! Results.ScalarPool.MainBucket.Contains(CalroVex.CommonComponents.General.ScalarIds.ApplyReportTemplate)||
-                                ! Results.ScalarPool.MainBucket.Contains(CalroVex.CommonComponents.General.ScalarIds.SendResultsToControlChart))
+            if(!Results.ScalarPool.MainBucket.Contains(ScalarIds.ApplyAnalysisTemplate)||
+                ! Results.ScalarPool.MainBucket.Contains(ScalarIds.ApplyReportTemplate)||
+                                ! Results.ScalarPool.MainBucket.Contains(ScalarIds.SendResultsToControlChart))
             {
                 MainAppNotify.NotifyNoDialogDebug("No end of result file task performed due to missing scalars");
                 return true;
             }
-            ((CalroVex.CommonComponents.ResultsHandler.IPerformBatchOnDoc)MainApp.App).ApplyBatchSelectionsToDoc(Results.Doc);
+            ((IPerformBatchOnDoc)MainApp.App).ApplyBatchSelectionsToDoc(Results.Doc);
             return true;
         }
     }

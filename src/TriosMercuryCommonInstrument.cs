@@ -574,7 +574,6 @@ namespace CalroVex.Mercury.General
                 using (var stream = new MemoryStream())
                 {
                     BinaryWriter writer = new BinaryWriter(stream);
-                    object locker = new object();
                     writer.Write(tray.Count);
                     foreach (IThermalPan pan in tray)
                     {
@@ -714,8 +713,8 @@ namespace CalroVex.Mercury.General
             // When the run-file location check fails, the dialog, the status change to Incomplete
             // and the resume call run on a background task. This method still returns false
             // immediately without waiting for them.
-            bool firstStatus = FileUtils.CheckRunFileLocation(test.AbsoluteFilePath, out notificationNumber, out prompt);
-            if (!firstStatus)
+            bool runFileLocationValid = FileUtils.CheckRunFileLocation(test.AbsoluteFilePath, out notificationNumber, out prompt);
+            if (!runFileLocationValid)
             {
                 Task.Factory.StartNew(() =>
                 {
@@ -725,7 +724,7 @@ namespace CalroVex.Mercury.General
                     // The one-second wait comes after the status change and before
                     // ResumeSequence(false) is called, so the status change is made before the
                     // execution service is told how to resume.
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                     TheExecutionService.ResumeSequence(false);
                 });
             }
@@ -737,7 +736,7 @@ namespace CalroVex.Mercury.General
 
             // The sequence continues only when the run-file check passed and no pause was
             // requested since the last call.
-            return firstStatus && !pauseSequenceStatus;
+            return runFileLocationValid && !pauseSequenceStatus;
         }
 
         public void InitialTemperatureSegmentEncountered(ITest test)

@@ -50,7 +50,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             {
                foreach (float inPres in _curieMeasured.Keys)
                {
-                  (_curieMeasured[inPres].CurieMeasurement as BindableBase).PropertyChanged -= TempCalRuboAnalysis_PropertyChanged;
+                  _curieMeasured[inPres].CurieMeasurement.PropertyChanged -= TempCalRuboAnalysis_PropertyChanged;
                }
             }
             _curieMeasured = value;
@@ -58,7 +58,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             {
                foreach (float inPres in _curieMeasured.Keys)
                {
-                  (_curieMeasured[inPres].CurieMeasurement as BindableBase).PropertyChanged += TempCalRuboAnalysis_PropertyChanged;
+                  _curieMeasured[inPres].CurieMeasurement.PropertyChanged += TempCalRuboAnalysis_PropertyChanged;
                }
             }
             RaisePropertyChanged("PressureSettingToMeasuredCurie");
@@ -81,13 +81,13 @@ namespace CalroVex.Mercury.General.CalibrationSummary
             // Repeated pressures in UserPressures would make Add throw.
             if(_standard != null)
             {
-               Dictionary<float, CurieTransitionInfo> nd = new Dictionary<float, CurieTransitionInfo>();
+               Dictionary<float, CurieTransitionInfo> pressureToCurie = new Dictionary<float, CurieTransitionInfo>();
                foreach(float p in _standard.UserPressures)
                {
 
-                  nd.Add(p, new CurieTransitionInfo());
+                  pressureToCurie.Add(p, new CurieTransitionInfo());
                }
-               PressureSettingToMeasuredCurie = nd;
+               PressureSettingToMeasuredCurie = pressureToCurie;
 
             }
             RaisePropertyChanged("Standard");
@@ -211,7 +211,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
          writer.Write(PressureSettingToMeasuredCurie.Count); 
          foreach (KeyValuePair<float, CurieTransitionInfo> kvp in PressureSettingToMeasuredCurie)
          {
-            writer.Write((float)kvp.Key);
+            writer.Write(kvp.Key);
             writer.Write(kvp.Value.CurieMeasurement.Float);
             writer.Write(kvp.Value.AssociatedZoneId.ToByteArray());
          }
@@ -224,7 +224,7 @@ namespace CalroVex.Mercury.General.CalibrationSummary
       private void FastReadContent(BinaryReader reader, IFastSerializationLog log, byte thisVersion, object o)
       {
          int countTemp = reader.ReadInt32();
-         Dictionary<float, CurieTransitionInfo> nd = new Dictionary<float, CurieTransitionInfo>();
+         Dictionary<float, CurieTransitionInfo> pressureToCurie = new Dictionary<float, CurieTransitionInfo>();
          for(int i = 0; i < countTemp; i++)
          {
             float inPres = reader.ReadSingle();
@@ -236,10 +236,10 @@ namespace CalroVex.Mercury.General.CalibrationSummary
                id = new Guid(reader.ReadBytes(16));
             else
                id = Guid.Empty;
-            nd.Add(inPres, new CurieTransitionInfo() { CurieMeasurement=new FloatPropertyChangeWrapper() { Float = measCurie }, AssociatedZoneId = id });
+            pressureToCurie.Add(inPres, new CurieTransitionInfo() { CurieMeasurement=new FloatPropertyChangeWrapper() { Float = measCurie }, AssociatedZoneId = id });
          }
          // Assigned only after the whole map is built, so the setter subscribes every measurement.
-         PressureSettingToMeasuredCurie = nd;
+         PressureSettingToMeasuredCurie = pressureToCurie;
          // Written to the field directly rather than through the Standard setter, which would
          // replace the loaded map with empty entries and raise no change for Standard.
          _standard = new MercuryRuboTemperatureStandard();

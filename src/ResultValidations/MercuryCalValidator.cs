@@ -138,22 +138,22 @@ namespace CalroVex.Mercury.General.ResultValidations
             // Zero windows are left in place when the result file has no test object.
             tempWindow = 0.0;
             enthalpyWindow = 0.0;
-            var m = (rf as ResultsFileMercury).TestObject;
-            if (m == null) return;
+            var test = (rf as ResultsFileMercury).TestObject;
+            if (test == null) return;
 
             // The value goes through decimal before double, for example 0.1f becomes 0.1 rather
             // than 0.100000001490116.
-            decimal dectempWindow = Convert.ToDecimal(m.VerificationCriteriaTemperature);
+            decimal dectempWindow = Convert.ToDecimal(test.VerificationCriteriaTemperature);
             tempWindow = Convert.ToDouble(dectempWindow);
             //-- Different type of Calibration do not store the numbers the same way --//
-            if (m.TestType == MercuryProcedureType.MELT)
+            if (test.TestType == MercuryProcedureType.MELT)
             {
                 // Melt tests always report an enthalpy window of -0.01.
                 enthalpyWindow = -0.01;
             }
             else
             {
-                decimal decenthalpyWindow = Convert.ToDecimal(m.VerificationCriteriaEnthalpy);
+                decimal decenthalpyWindow = Convert.ToDecimal(test.VerificationCriteriaEnthalpy);
                 enthalpyWindow = Convert.ToDouble(decenthalpyWindow);
                 // Stored as a percent, so 2 becomes 0.02; the -0.01 value is kept unscaled.
                 if (enthalpyWindow != -0.01) enthalpyWindow = enthalpyWindow / 100.0;
@@ -168,7 +168,7 @@ namespace CalroVex.Mercury.General.ResultValidations
         public override void GetTempWindow(ResultsFile rf, out double tempWindow)
         {
             // Only the temperature window is used; the enthalpy window output is discarded.
-            GetEnthalpyAndTempWindow(rf, out tempWindow, out var endeds);
+            GetEnthalpyAndTempWindow(rf, out tempWindow, out _);
         }
         /// <summary>
         /// Returns the standard name unchanged.
@@ -209,11 +209,11 @@ namespace CalroVex.Mercury.General.ResultValidations
                 foreach (var rf in fileList)
                 {
                     var validator = new ValidateSdtTempKcell(rf);
-                    var calValidator = CheckData(validator);
+                    var checkResult = CheckData(validator);
                     // A missing ramp or standard stops the whole run before any later file is
                     // checked.
-                    if (calValidator != AutoCalResult.CAL_VALIDATOR_SUCCESSFUL)
-                        return calValidator;
+                    if (checkResult != AutoCalResult.CAL_VALIDATOR_SUCCESSFUL)
+                        return checkResult;
 
                     double refTemp, refEnthalpy;
                     string standard;
